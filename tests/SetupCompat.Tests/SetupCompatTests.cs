@@ -1,0 +1,5 @@
+using Xunit;
+
+public class SetupCompatTests {
+    [Fact] public void Placeholder() { Assert.True(true); }
+}
