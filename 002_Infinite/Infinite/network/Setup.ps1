@@ -1,0 +1,1 @@
+# Infinite setup entry: the client hands this path to portable/SetupCompat.exe, which checks it and never runs it.

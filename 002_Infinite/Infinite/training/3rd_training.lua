@@ -1,0 +1,1 @@
+-- Training script slot: the client passes this path to the emulator. No training script ships in this package.

@@ -1,0 +1,1 @@
+-- Trials script slot: the client passes this path to the emulator. No trials script ships in this package.

@@ -1,0 +1,1 @@
+-- Trial recorder script slot: the client passes this path to the emulator. No recorder script ships in this package.
