@@ -214,6 +214,32 @@ namespace Infinite {
         /// </summary>
         static int Number(string line, int fallback) { string text=Entry.Replace(line??"","").Trim();int value;if(text.StartsWith("0x",StringComparison.OrdinalIgnoreCase))return int.TryParse(text.Substring(2),NumberStyles.HexNumber,CultureInfo.InvariantCulture,out value)?value:fallback;return int.TryParse(text,out value)?value:fallback; }
         static string Overlay(string root,string name,string text){string path=Path.Combine(Store(root),name);Atomic(path,Encoding.Default.GetBytes(text));return path;}
+        /// <summary>
+        /// The emulator and game-control settings dialog. It shows the shared store's lines
+        /// (fcadefbneo.ini and controls.ini), and Save merges the edited lines into the store per
+        /// key, which every later launch reads. A persistent emulator keeps what it started with
+        /// until it restarts. Returns whether anything was saved.
+        /// </summary>
+        public static bool Edit(string folder, bool? persistent) {
+            string root = Path.GetFullPath(folder), store = Store(root);
+            if (!File.Exists(Path.Combine(store, "migration.json"))) Ensure(root, Json.Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(root, "app-manifest.json"))));
+            using (Form form = new Form { Text = "Emulator settings", ClientSize = new System.Drawing.Size(560, 460), StartPosition = FormStartPosition.CenterScreen, MinimizeBox = false, MaximizeBox = false, FormBorderStyle = FormBorderStyle.FixedDialog, ShowInTaskbar = false }) {
+                TabControl tabs = new TabControl { Bounds = new System.Drawing.Rectangle(12, 12, 536, 370) };
+                TextBox[] boxes = new TextBox[2];
+                foreach (bool game in new[]{false,true}) {
+                    TabPage page = new TabPage(game ? "Game controls" : "Emulator");
+                    boxes[game ? 1 : 0] = new TextBox { Multiline = true, ScrollBars = ScrollBars.Both, WordWrap = false, AcceptsReturn = true, Dock = DockStyle.Fill, Font = new System.Drawing.Font(System.Drawing.FontFamily.GenericMonospace, 9f),
+                        Text = string.Join("\r\n", Read(Path.Combine(store, game ? "controls.ini" : "fcadefbneo.ini"), game).Values) };
+                    page.Controls.Add(boxes[game ? 1 : 0]); tabs.TabPages.Add(page);
+                }
+                Label note = new Label { Bounds = new System.Drawing.Rectangle(12, 388, 536, 20), Text = persistent == true ? "The open game keeps its current settings until it restarts." : "Changes apply the next time a game starts." };
+                Button save = new Button { Text = "Save", Bounds = new System.Drawing.Rectangle(448, 416, 100, 32), DialogResult = DialogResult.OK }, cancel = new Button { Text = "Cancel", Bounds = new System.Drawing.Rectangle(340, 416, 100, 32), DialogResult = DialogResult.Cancel };
+                form.Controls.AddRange(new Control[]{tabs,note,save,cancel}); form.CancelButton = cancel;
+                if (form.ShowDialog() != DialogResult.OK) return false;
+                ImportChoices(root, boxes[0].Lines, boxes[1].Lines);
+                return true;
+            }
+        }
         public static Process Start(ProcessStartInfo start,string root,Dictionary<string,object> manifest,string driver,bool network,bool hidden) {
             // Hidden mode applies only when the caller also set a hidden window style.
             hidden = hidden && start.WindowStyle == ProcessWindowStyle.Hidden;

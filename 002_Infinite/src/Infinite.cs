@@ -69,13 +69,13 @@ internal sealed class ProfileCard : Panel {
   like=Small("Like", 1);
   block=Small("Ignore", 2);
   favourite.Click += async delegate {
-   await owner.SocialFromCard(Player, "favourite");
+   await owner.SocialAction(Player, "favourite");
   };
   like.Click += async delegate {
-   await owner.SocialFromCard(Player, "like");
+   await owner.SocialAction(Player, "like");
   };
   block.Click += async delegate {
-   await owner.SocialFromCard(Player, "block");
+   await owner.SocialAction(Player, "block");
   };
  }
 
@@ -198,6 +198,8 @@ internal sealed class SettingsCard : Panel {
  public readonly NumericUpDown Delay;
  public readonly FlatButton Save, Cancel, TestSound, Export;
  public readonly Label Error;
+ /// <summary>The card's one message line; avatar progress shares it with errors.</summary>
+ public Label Status { get { return Error; } }
  public readonly List<Toggle> Here=new List<Toggle>();
  public readonly Dictionary<string, Toggle> Games=new Dictionary<string, Toggle>();
  readonly FlowLayoutPanel games;

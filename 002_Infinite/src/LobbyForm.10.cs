@@ -10,7 +10,7 @@ namespace Infinite {
   public sealed partial class LobbyForm : ChromeForm {
     private async Task switchGame(string id) {
       if (game != null || room != null) throw new Exception("Finish the current session first.");
-      if (!Variants().Any(v=>GetString(v, "id").Equals(id, StringComparison.OrdinalIgnoreCase))) throw new Exception("Unknown game");
+      if (!Variants().Any(v=>Wire.S(v, "id").Equals(id, StringComparison.OrdinalIgnoreCase))) throw new Exception("Unknown game");
       localVariantID=id; Save();
       await Task.FromResult(0);
     }

@@ -18,7 +18,7 @@ namespace Infinite{
                 try{
                     // After a game exits, a pending reconnect returns early. Only online games
                     // queue a finish report.
-                    if(game!=null&&game.HasExited){bool succeeded=game.ExitCode==0;game.Dispose();game=null;roomWindowWaiting=false;await StopCrewRuntime();await FinishRecording(succeeded);await StopTransfers(true);localPlay.Enabled=true;SyncVariantPicker();SyncTrainingButton();if(refreshAfterGame){offlineGame=false;await Connect();return;}if(!offlineGame)pendingFinish=startedRoom;offlineGame=false;}
+                    if(game!=null&&game.HasExited){bool succeeded=game.ExitCode==0;game.Dispose();game=null;roomWindowWaiting=false;await ReleaseNativeCrewAsync();await FinishRecording(succeeded);await StopTransfers(true);localPlay.Enabled=true;SyncVariantPicker();SyncTrainingButton();if(refreshAfterGame){offlineGame=false;await Connect();return;}if(!offlineGame)pendingFinish=startedRoom;offlineGame=false;}
                     NoteDesync(recording,false);
                     if(api!=null){
                         // A 409 means the server will not take this finish, so it is dropped. Any
@@ -27,7 +27,7 @@ namespace Infinite{
                         var next=await Request("poll",D("playing",game!=null&&!roomWindowWaiting,"chat_cursor",chatCursor,"chat_revision",chatRevision,"roster_cursor",rosterCursor));
                         state=next;if(closing||generation!=this.generation)return;lastLobbyError="";ApplyState(state);
                         if(room==null&&game==null&&DateTime.UtcNow<failureUntil){status.Text=lastFailure;status.ForeColor=Color.Salmon;}
-                        await ReportRankedPings();
+                        await RankedPing();
                         if(room!=null&&transport!=null){
                             string phase=Wire.S(room,"phase"),id=Wire.S(room,"id");
                             if(phase=="connecting"||phase=="launching"){
@@ -49,13 +49,13 @@ namespace Infinite{
                                 }
                             }
                         }
-                        await ReportRankedGames(null);await PollRoomLifecycle();if(game==null&&room==null&&sublobby==null)await ProbeSelected();
+                        await GameEnded(null);await SyncSublobbyAsync();if(game==null&&room==null&&sublobby==null)await ProbePlayers();
                     }
                 }catch(Exception e){failure=e;}
                 if(failure!=null&&!closing&&generation==this.generation){
                     // A 401 tries session recovery. If that fails, the failure is reported
                     // instead.
-                    var nativeError=failure as ApiException;if(nativeError!=null&&nativeError.StatusCode==401)try{await RecoverSession();lastLobbyError="";}catch(Exception session){LobbyFailure(session);}else LobbyFailure(failure);
+                    var nativeError=failure as ApiException;if(nativeError!=null&&nativeError.StatusCode==401)try{await recoverIdentity();lastLobbyError="";}catch(Exception session){LobbyFailure(session);}else LobbyFailure(failure);
                 }
             }finally{polling=false;}
         }

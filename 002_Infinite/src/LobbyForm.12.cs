@@ -43,7 +43,7 @@ namespace Infinite
                 preparing=true;SyncVariantPicker();status.Text="Preparing original trials…";
                 // The finally block clears preparing even if preparation throws. The exception
                 // still reaches the caller.
-                try{await System.Threading.Tasks.Task.Run(()=>PrepareOriginalTrials());}
+                try{await System.Threading.Tasks.Task.Run(()=>EnsureOriginalTrialsStates());}
                 finally{preparing=false;SyncVariantPicker();}
                 // The await above yields to the UI, so the form may be closing or a game or room
                 // may have started by now. Check again before starting.
@@ -73,14 +73,10 @@ namespace Infinite
             await System.Threading.Tasks.Task.FromResult(0);
         }
 
-        async System.Threading.Tasks.Task ShowPreferencesAsync()
-        {
-            await ShowPreferences();
-        }
-
         protected override async void OnFormClosing(FormClosingEventArgs e)
         {
             if(closeComplete) return;
+            base.OnFormClosing(e);if(e.Cancel) return;
             // Cancel every close until cleanup finishes. The final Close() call below sees
             // closeComplete and returns before this line, so that one goes through.
             e.Cancel=true;

@@ -17,11 +17,11 @@ namespace Infinite {
         /// An empty games array throws inside the try, so it is reported through Failure.
         /// </summary>
         async void RunFirstInvite(Dictionary<string, object>[] games) {
-            try { await CreateInvite(Wire.S(games[0], "id")); } catch (Exception e) { Failure(e.Message); }
+            try { await Invite(Wire.S(games[0], "id")); } catch (Exception e) { Failure(e.Message); }
         }
 
         async void RunCreateInvite(string id) {
-            try { await CreateInvite(id); } catch (Exception e) { Failure(e.Message); }
+            try { await Invite(id); } catch (Exception e) { Failure(e.Message); }
         }
 
         void ShowAvatarMenu(MenuPanel menu) {
@@ -29,11 +29,11 @@ namespace Infinite {
         }
 
         async void RunJoinCode() {
-            try { await JoinCode(); } catch (Exception e) { Failure(e.Message); }
+            try { await JoinByCode(); } catch (Exception e) { Failure(e.Message); }
         }
 
         async void RunSetAvailability(string key) {
-            try { await SetAvailability(key); } catch (Exception e) { Failure(e.Message); }
+            try { await Presence(key); } catch (Exception e) { Failure(e.Message); }
         }
 
         async void RunSettings() {
@@ -79,10 +79,6 @@ namespace Infinite {
             state = reply; ApplyState(state);
         }
 
-        async Task PlayedGame(string id, bool training) {
-            await SwitchVariant(id); if (training) await TrainingPlay(); else await LocalPlay(); if (game != null || demo) launchBar.Show((training ? "Training" : "Playing offline") + " · " + GameName(id), "opening the game window");
-        }
-
         void PreviewChallengeSound(SettingsCard v) {
             PlayChallengeSound(true, v.Volume.Value);
         }
@@ -109,7 +105,7 @@ namespace Infinite {
             v.Save.Enabled = v.Cancel.Enabled = false;
             // Only a successful save completes the card; a failure leaves it open with the error
             // shown.
-            try { await SaveAvatar(v); done.TrySetResult(true); }
+            try { await AvatarChanged(v); done.TrySetResult(true); }
             catch (Exception ex) { v.Error.Text = ex.Message; }
             finally { if (!v.IsDisposed) { v.Save.Enabled = v.Cancel.Enabled = true; } }
         }

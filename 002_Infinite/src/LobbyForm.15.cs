@@ -17,9 +17,9 @@ namespace Infinite {
    foreach(var p in form.Here) p.Checked = matchPreferences.Contains(p.Text);
    foreach(var v in Variants()) form.AddGame(Wire.S(v, "id"), Wire.S(v, "name"), wantedGames.Contains(Wire.S(v, "id")));
    form.Sound.Checked = challengeSound; form.Volume.Value = soundVolume; form.Delay.Value = delay; form.AutoDelay.Checked = autoDelay; form.Replays.Checked = saveReplays;
-   form.TestSound.Click += (s, e) => { previewingSound = new ChallengeSound(form.Volume.Value); previewingSound.Play(); };
+   form.TestSound.Click += (s, e) => PreviewChallengeSound(form);
    form.Export.Enabled = prepared && !demo && !hardwareExporting;
-   form.Export.Click += async (s, e) => await ExportHardware(form, Convert.ToString(LobbySettings.SelectedItem));
+   form.Export.Click += (s, e) => ShowHardwareMenu(form);
    bool busy = game != null || room != null;
    form.AutoDelay.Enabled = !busy; form.Delay.Enabled = !busy && !autoDelay;
    form.AutoDelay.CheckedChanged += (s, e) => form.Delay.Enabled = !busy && !form.AutoDelay.Checked;
@@ -99,7 +99,7 @@ namespace Infinite {
    // The field is cleared before any await, so a second call finds nothing to finish.
    ReplayCapture capture = recording; recording = null; NoteDesyncLog();
    if(capture == null) { desyncNoted = false; return; }
-   await capture.FinishAsync(clean); NoteDesync(capture, true); desyncNoted = false; await ReportRankedGames(capture);
+   await capture.FinishAsync(clean); NoteDesync(capture, true); desyncNoted = false; await GameEnded(capture);
    // A temporary capture with evidence is moved to logs/desync, one without is deleted, and only a
    // normal capture sets a notice.
    if(temporaryCapture && capture.KeepsEvidence) {

@@ -36,7 +36,7 @@ namespace Infinite {
             }
             try {
                 Directory.CreateDirectory(ReplayDirectory);
-                await Task.Run(new Action(PrepareReplayIndex));
+                await Task.Run(new Action(RecoverInterruptedCaptures));
             } catch (Exception error) {
                 if (!IsDisposed && generation == replayRefreshGeneration)
                     replaysInfo.Text = error.Message;
@@ -171,7 +171,7 @@ namespace Infinite {
             crewReadyRequested = true;
             // Disabled so a second ready cannot be sent while the lifecycle poll runs.
             roomReadyButton.Enabled = false;
-            await PollCrewLifecycle();
+            await CrewProgressAsync();
         }
 
         async Task PrepareNativeReplacementAsync(Dictionary<string, object> connection,

@@ -116,10 +116,10 @@ public sealed partial class LobbyForm : ChromeForm {
         }
         if (stage == "catching_up") {
             if (targeted && !Flag(Map(agreement, "caught_up"), me))
-                await CrewAcknowledge(agreement, false, true);
+                await AcknowledgeNativeHandoverAsync(agreement, false, true);
         } else if (stage == "ready") {
             bool man = Flag(Map(agreement, "ready"), me);
-            if (targeted && !man && crewReadyRequested && ready > 0) await CrewAcknowledge(agreement, false, false);
+            if (targeted && !man && crewReadyRequested && ready > 0) await AcknowledgeNativeHandoverAsync(agreement, false, false);
         } else {
             nativeCrew.CancelReady();
             if (stage == "connecting" && targeted) {
@@ -136,21 +136,21 @@ public sealed partial class LobbyForm : ChromeForm {
                     crewConnection = session; crewPrepared = crewLoaded = false;
                 }
                 if (transport.Ready) {
-                    if (!crewPrepared) await PrepareCrewPlayer(connection, boundaryWire);
+                    if (!crewPrepared) await PrepareNativeReplacementAsync(connection, boundaryWire);
                     // After preparation, checkpoint 0 must still hash to the agreed state before
                     // loading is acknowledged.
                     byte[] state = nativeCrew.PausedCheckpoint(crewGeneration, 0);
                     if (state == null) return;
                     if (ReplayCapture.ArcadeStateHash(state) != Wire.S(boundaryWire, "state"))
                         throw new IOException("The replacement connection changed its native checkpoint.");
-                    if (!crewLoaded) { await CrewAcknowledge(agreement, true, false); crewLoaded = true; }
+                    if (!crewLoaded) { await AcknowledgeNativeHandoverAsync(agreement, true, false); crewLoaded = true; }
                 }
             } else if (stage == "committed" && crewCommitted != commitStamp) {
                 if (targeted) {
                     if (!crewPrepared) throw new IOException("Control committed before this emulator prepared.");
                     nativeCrew.Resume(crewGeneration); offlineGame = false;
                     startedRoom = Wire.S(sublobby, "native_room");
-                } else await ContinueCrewViewer(frame);
+                } else await PrepareNativeViewerTransitionAsync(frame);
                 // The commit stamp marks this agreement as done, so later calls take the early
                 // committed return. All per-agreement state is then cleared for the next handover.
                 crewCommitted = commitStamp; crewProposal = null; crewNativeBoundary = null;
@@ -224,7 +224,7 @@ public sealed partial class LobbyForm : ChromeForm {
         if (Wire.S(sublobby, "phase") == "playing" && Number(Map(Map(Map(sublobby, "handover"),
                 "agreement"), "boundary"), "frame") > frame) {
             crewPrefix = nativeCrew.EpochPath(crewGeneration, "replay");
-            crewCheckpoint = boundary; await ContinueCrewViewer(frame);
+            crewCheckpoint = boundary; await PrepareNativeViewerTransitionAsync(frame);
         }
         return Wire.S(sublobby, "phase") == "recovering";
     }

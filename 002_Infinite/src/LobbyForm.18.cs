@@ -211,7 +211,7 @@ namespace Infinite
                 matchID), ready, autostart))
                 return;
 
-            await ReadyForSublobby();
+            await SafeCrewHandoverAsync();
         }
 
         async Task FinishMatchCrew()

@@ -16,8 +16,8 @@ public sealed partial class LobbyForm : ChromeForm {
             }
             return;
         }
-        await PollCrewLifecycle();
-        await PollWholeMatchReady();
+        await CrewProgressAsync();
+        await ReadyMatchCrew();
         var id = Wire.S(sublobby, "id");
         var phase = Wire.S(sublobby, "phase");
         var nativeRoom = Wire.S(sublobby, "native_room");
@@ -48,7 +48,7 @@ public sealed partial class LobbyForm : ChromeForm {
         if ((phase == "playing" || phase == "recovering") && (!mePlaying || phase == "recovering") &&
             Flag(sublobby, "watch_ready") && game == null && room == null && !watchStarting && viewing == null &&
             (roomWatchTask == null || roomWatchTask.IsCompleted)) {
-            roomWatchTask = WatchRoomAutomatically(nativeRoom);
+            roomWatchTask = TryWatchRoom(nativeRoom);
         }
         if (game != null && !game.HasExited && closingRoomGame != game.Id) {
             // A start_after that is missing or unparsable leaves complete false, so the window
@@ -61,7 +61,7 @@ public sealed partial class LobbyForm : ChromeForm {
                 room == null;
             // With a crew the window is parked for reuse rather than closed.
             if (!roomWindowWaiting && nativeCrew != null && (complete || SpectatorEndingConsumed())) {
-                await ParkRoomWindow();
+                await FinishMatchCrew();
             }
             else if ((roomWindowWaiting && (phase == "prepared" || phase == "connecting" ||
                     phase == "playing")) || (!roomWindowWaiting &&
@@ -97,7 +97,7 @@ public sealed partial class LobbyForm : ChromeForm {
     }
     async Task SafeCrewHandoverAsync() {
         if (sublobby != null && Wire.S(sublobby, "phase") == "handover" && nativeCrew != null)
-            await ReadyForCrew();
+            await BeginNativeHandoverAsync();
         else if (sublobby != null && pendingRoomReady == "") {
             int ready = Number(sublobby, "match");
             // A non-empty pendingRoomReady blocks a second ready until the request ends. The

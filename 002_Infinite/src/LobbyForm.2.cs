@@ -85,46 +85,7 @@ namespace Infinite
                 var ok = f.ShowDialog(this) == DialogResult.OK; SyncAvatar(); return ok;
             }
         }
-        async System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string, object>> Request(string action, System.Collections.Generic.Dictionary<string, object> extra = null)
-        {
-            return await api.Request(action, extra);
-        }
-        async System.Threading.Tasks.Task ResolveLobbyRoute()
-        {
-            // A local HTTP server is used directly, with no discovery call.
-            if (localHTTP) { config["lobby_override"] = url; return; }
-            var service = url.TrimEnd('/');
-            var discovery = new System.Collections.Generic.Dictionary<string, object> { { "discover", true }, { "target", service } };
-            var data = await Request("HELLO", discovery);
-            config["lobby_override"] = Wire.S(data, "route");
-            // The API client is rebuilt only after the discovered route is saved, so later
-            // requests go to that route.
-            Save(); api = new Api(Wire.S(config, "lobby_override")); transport = new Transport(Wire.wsurl(url));
-        }
-        async System.Threading.Tasks.Task Connect()
-        {
-            // The route must be resolved first, because the HELLO below goes through the rebuilt
-            // API client.
-            await ResolveLobbyRoute();
-            if (LoopbackTest())
-            {
-                mapping = new InfiniteNet.Mapping(new System.Net.IPEndPoint(System.Net.IPAddress.Parse("127.0.0.1"), new Uri(url).Port), new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, new Uri(url).Port), "loopback test", 0);
-            }
-            var data = await Request("HELLO", HelloData(false));
-            // A missing protocol field or a protocol below 4 puts the client in host mode. No
-            // router mapping is requested then.
-            hostMode = !data.ContainsKey("protocol") || ((int)data["protocol"]) < 4;
-            if (!hostMode) mapping = InfiniteNet.RouterSetup.Ensure((System.Collections.Generic.Dictionary<string, object>)data["signed"], new Uri(url).Host);
-            ApplyState(data);
-        }
         bool LoopbackTest() { return localHTTP && !hostMode && new Uri(url).IsLoopback; }
-        async void _StartMapping(Transport current, int epoch)
-        {
-            // The mapping is kept only if the transport is still the one this call started with. A
-            // transport dropped meanwhile does not get a mapping.
-            try { var mapped = await System.Threading.Tasks.Task.Run(delegate { return InfiniteNet.RouterSetup.Ensure(null, new Uri(url).Host); }); if (transport == current) mapping = mapped; }
-            catch (Exception error) { Log("router", D("error", error.Message)); }
-        }
 
         void DropTransport()
         {
@@ -269,34 +230,11 @@ namespace Infinite
             Log("game_mode", D("game", variantID, "mode", expected, "restored", true));
         }
 
-        async System.Threading.Tasks.Task SwitchVariant(string id)
-        {
-            var changing = variantID != id; variantID = id;
-            if (_ApplyHandle(IntPtr.Zero)) return;
-            if (changing) { _ApplyHandle(await _LatestHandle()); return; }
-            identityText = username + "  ·  " + region;
-            if (variantID != localVariantID)
-            {
-                status.Text = localVariantID == "" ? "Finishing setup…" : "Only the current version can launch."; status.ForeColor = Theme.Muted;
-            }
-        }
-
         private System.Collections.Generic.Dictionary<string, object> HelloData(bool playing)
         { return D("protocol", 4, "name", username, "region", region, "build", ActiveBuild(), "client_key", clientKey, "playing", playing,
             "games", System.Linq.Enumerable.ToDictionary(Variants(), v => Wire.S(v, "id"), v => Wire.S(v, "build")),
             "wants", System.Linq.Enumerable.ToArray(wantedGames), "preferences", System.Linq.Enumerable.ToArray(matchPreferences),
             "availability", availability, "account", HasAccountCredential()); }
-
-        async System.Threading.Tasks.Task RecoverSession()
-        {
-            var data = await Request("HELLO", HelloData(false));
-            hostMode = !data.ContainsKey("protocol") || ((int)data["protocol"]) < 4;
-            // A new transport and mapping are set up only while no game is running, so a live
-            // match keeps its connection.
-            if (!hostMode && game == null) { DropTransport(); transport = new Transport(Wire.wsurl(url)); mapping = InfiniteNet.RouterSetup.Ensure((System.Collections.Generic.Dictionary<string, object>)data["signed"], new Uri(url).Host); }
-            else if (LoopbackTest()) mapping = new InfiniteNet.Mapping(new System.Net.IPEndPoint(System.Net.IPAddress.Parse("127.0.0.1"), new Uri(url).Port), new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, new Uri(url).Port), "loopback test", 0);
-            ApplyState(data); localPlay.Enabled = Variants().Length > 0 && game == null && launchOverride == null;
-        }
 
         void LobbyFailure(Exception error)
         {
@@ -313,78 +251,10 @@ namespace Infinite
             Failure(error.Message); return;
         }
 
-        async System.Threading.Tasks.Task Poll()
-        {
-            while (!closing && transport != null) try
-            {
-                await transport.Recv();
-                // During a healthy peer-to-peer match without spectating, polling stops entirely.
-                // While spectating, only HEARTBEAT is sent.
-                bool p2p = game != null && transport.PeerHealthy(); if (p2p && viewing == null) return;
-                var data = await Request("HEARTBEAT");
-                if (!p2p) data = await Request("POLL");
-                ApplyState(data); lastLobbyError = "";
-                // A spectated match that is no longer listed by the server is ended locally.
-                if (!p2p) { if (viewing != null && !System.Linq.Enumerable.Any((System.Collections.Generic.Dictionary<string,object>[])data["matches"], m => Wire.S(m, "id") == viewing.ID)) viewing.EndMatch(); else if (game == null) timer.Start(); }
-            }
-            catch (Exception error) { LobbyFailure(error); }
-        }
         void ApplyState(System.Collections.Generic.Dictionary<string, object> next)
         {
             ApplyLobbyState(next);
         }
 
-        async System.Threading.Tasks.Task CreateInvite(string gameID)
-        {
-            if (gameID != localVariantID) { Status("You must set up that game before you invite.", true); return; }
-            if (TrainingChecked())
-            {
-                var expectedTraining = TrainingMode();
-                if (!await LocalLaunch(expectedTraining, "invite_host", delegate { return CreateInvite(gameID); })) return;
-                var existing = Tourney();
-                if (existing.ContainsKey("id"))
-                {
-                    // An existing tournament is kept only when the driver's .cfg file exists.
-                    // Otherwise it is cancelled and re-read before starting a new one.
-                    if (System.IO.File.Exists(System.IO.Path.Combine(GameFolder(), "config", "games", GameDriver() + ".cfg")))
-                        Log("copy_link", D("tournament", existing));
-                    else
-                    {
-                        try { await Request("CANCEL_TOURNAMENT", D("id", Wire.S(existing, "id"))); }
-                        catch (ApiException error) { Apply(error.Data, ""); Status("Your training settings have become busy. Wait for the other match to end before trying again.", true); return; }
-                        Save(); existing = Tourney();
-                    }
-                }
-            }
-            else if (!await LocalLaunch(null, "invite_host", delegate { return CreateInvite(gameID); }))
-                return;
-            System.Collections.Generic.Dictionary<string, object> data;
-            var existingTournament = Tourney();
-            // An existing tournament id is started. Otherwise a new tournament is created for the
-            // active build.
-            try { data = await Request(existingTournament.ContainsKey("id") ? "START_TOURNAMENT" : "CREATE_TOURNAMENT", existingTournament.ContainsKey("id") ? D("id", Wire.S(existingTournament, "id")) : D("build", ActiveBuild())); }
-            catch (ApiException error)
-            {
-                Apply(error.Data);
-                Failure(error.Message, error.Message.Contains("offline") || error.Message.Contains("newer release"));
-                if (viewing != null && !System.Linq.Enumerable.Any((System.Collections.Generic.Dictionary<string,object>[])error.Data["matches"], m => Wire.S(m, "id") == viewing.ID)) viewing.EndMatch();
-                return;
-            }
-            Apply(data);
-            timer.Start();
-        }
-
-        async System.Threading.Tasks.Task JoinCode()
-        {
-            string code;
-            if (!ShowProtocolInput("Join a lobby tournament", "Enter the 6-letter code from the host.", "Join code", "CODE", Wire.S(config, "last_join_code"), out code)) return;
-            // The code must be six characters from A–Z and 2–9. It is checked before any game is
-            // launched.
-            if (!System.Text.RegularExpressions.Regex.IsMatch(code, "^[A-Z2-9]{6}$")) { Status("Enter the host's 6-letter tournament code.", true); return; }
-            if (!await LocalLaunch(null, "invite_join", delegate { return JoinCode(); })) return;
-            System.Collections.Generic.Dictionary<string, object> data;
-            try { data = await Request("CREATE_TOURNAMENT", D("build", ActiveBuild(), "code", code)); } catch (ApiException error) { Failure(error.Message); return; }
-            Apply(data); timer.Start();
-        }
     }
 }

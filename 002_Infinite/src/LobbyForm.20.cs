@@ -181,17 +181,6 @@ namespace Infinite {
         }
 
         /// <summary>
-        /// An exception escaping an async void handler would be rethrown on the UI thread, so it is
-        /// caught here.
-        /// </summary>
-        private async void PreferencesClick(object sender, EventArgs e) {
-            try {
-                await ShowPreferences();
-            } catch (Exception) {
-            }
-        }
-
-        /// <summary>
         /// Lazy depth-first walk: each control is yielded before its own children.
         /// </summary>
         private static IEnumerable<Control> Descendants(Control c) {
@@ -227,7 +216,7 @@ namespace Infinite {
 
             try {
                 try {
-                    UpdateResult result = await Task.Run<UpdateResult>(new Func<UpdateResult>(LobbyForm.tk));
+                    UpdateResult result = await Task.Run<UpdateResult>(new Func<UpdateResult>(LobbyForm.CheckForUpdate));
 
                     // Closing is checked again because the form may have started closing during
                     // the background check.
@@ -245,7 +234,7 @@ namespace Infinite {
                     // The restart button is added only once, even if the prompt is shown again.
                     if (updateNow == null) {
                         updateNow = updateBar.AddAction("Restart now", ButtonKind.Accent);
-                        updateNow.Click += new EventHandler(tl);
+                        updateNow.Click += new EventHandler(UpdateClicked);
                     }
 
                     // Starts a 30-second countdown and switches the timer to one-second ticks to

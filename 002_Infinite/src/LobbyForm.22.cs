@@ -99,7 +99,6 @@ public sealed partial class LobbyForm : ChromeForm {
         timer.Start();
         await Task.FromResult(0);
     }
-    bool trialUploading;
     void PickTrial(object sender, EventArgs e) {
         string selected = TrialView.SelectedItem as string;
         TrialView.Items.Clear();

@@ -176,12 +176,6 @@ public sealed partial class LobbyForm : ChromeForm {
       async delegate { await PlayTrialSuite(true); },true);
     trialPanel.Finish(); return trialPanel;
   }
-  async Task PlayTrialSuite(bool original) {
-    if (!await PlayPermit()) return;
-    sublobby=D("setup",D("source",original?"sample_maker42":"basics"));
-    variantID=original?"thirdstrike_original":Wire.S(manifest,"trials_game");
-    await selectedMenu.FadeInto(TrialsStatusPanel(),delegate{TrialsPlay();return Task.FromResult(0);});
-  }
   async Task TrialsPlay() {
     if (!await PlayPermit()) return;
     StartGame(true, false, true);

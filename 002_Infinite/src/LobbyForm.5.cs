@@ -311,42 +311,6 @@ namespace Infinite {
 			if (changed) RefreshFeed();
 		}
 
-		async Task SendChat()
-		{
-			if (api == null || chatSending || chatDraft.Text.Trim() == "") return;
-			ShowReportingConsent();
-			// chatSending blocks a second send while one is in flight.
-			chatSending = true; sendChat.Enabled = false;
-			try
-			{
-				next = await api.Chat(chatDraft.Text);
-				// The draft is cleared only after the server accepts it. On failure the text
-				// stays.
-				chatDraft.Text = "";
-				LayoutAll();
-				RenderAll();
-			}
-			catch (Exception e) { Failure(e.Message); }
-			finally { chatSending = false; sendChat.Enabled = prepared; }
-		}
-
-		async Task Social(Dictionary<string,object> p, string action)
-		{
-			// && binds tighter than ||. This returns when api or p is null, or when p has neither
-			// a "pending" key nor a profile_id.
-			if (api == null || p == null || p.ContainsKey("pending") == false && Wire.S(p, "profile_id") == "") return;
-			try
-			{
-				next = await api.Social(Wire.S(p, "profile_id"), action);
-				// A player with no username gets the server's "them" entry stored under "base".
-				if (Wire.S(p, "username") == "") p["base"] = next["them"];
-				LayoutAll();
-				RenderAll();
-				if (roster != null) roster.Invalidate();
-			}
-			catch (Exception e) { Failure(e.Message); }
-		}
-
 		Task Social(string action) { return Social(SelectedPlayer(), action); }
 
 		// One popup at a time. A card opening beside another leaves the first one
@@ -425,7 +389,7 @@ namespace Infinite {
 				foreach (int ft in new[] { 2, 3, 5 })
 				{
 					int bound = ft;
-					menu.Add("RANKED FT" + bound, delegate { RankedChallenge(p, bound); }, Free());
+					menu.Add("RANKED FT" + bound, delegate { Rank(p, bound); }, Free());
 				}
 			menu.Add("PROFILE", delegate { ShowProfile(p); });
 			Dictionary<string, object> live = this.live.FirstOrDefault(r => Wire.S(r, "a") == Wire.S(p, "id") || Wire.S(r, "b") == Wire.S(p, "id"));
@@ -439,7 +403,7 @@ namespace Infinite {
 			spectate.Live = watch != "";
 			spectate.Tip = watch == "" ? "Not in a match" : ready ? "" : "The match is starting";
 			MenuItem ignore = menu.Add("IGNORE", null, true);
-			ignore.Check = true; ignore.Checked = Flag(p, "blocked"); ignore.Run = delegate { Social("ignore"); };
+			ignore.Check = true; ignore.Checked = Flag(p, "blocked"); ignore.Run = delegate { SocialAction(p, "ignore"); };
 			menu.Finish();
 			return menu;
 		}
@@ -478,9 +442,7 @@ namespace Infinite {
 				menu.AddSeparator();
 				MenuItem record = menu.Add("Record trial", async delegate
 				{
-					// Settings are prepared for launch only when launchOverride is unset.
-					if (launchOverride == null) PrepareSettingsForLaunch(Settings());
-					await Run(ServiceArgs("--demo-record-trial"));
+					await LaunchRecordingAsync();
 				}, prepared && Free() && TrialRecorderSupported());
 				record.Detail = "Super SF3";
 				menu.Add("Recorded trials", delegate
@@ -530,13 +492,13 @@ namespace Infinite {
 			foreach (string[] status in new[] { new[] { "Looking", "LOOKING TO PLAY" }, new[] { "Available", "AVAILABLE" }, new[] { "Away", "AWAY" } })
 			{
 				string value = status[0];
-				MenuItem row = menu.Add(status[1], delegate { SetAvailability(value); }, accountReady);
+				MenuItem row = menu.Add(status[1], delegate { RunSetAvailability(value); }, accountReady);
 				row.Dot = value == "Looking" ? Theme.Accent : value == "Away" ? Theme.Faint : Theme.Good;
 				if (availability == value) row.Detail = "✓";
 			}
 			menu.AddSeparator();
 			menu.Add("CREATE INVITE CODE", delegate { ShowInviteMenu(); }, accountReady);
-			menu.Add("JOIN WITH A CODE", async delegate { try { Match m = await PromptForm.ShowAccessCode(this); if (m != null) Code(m.Value); } catch (Exception e) { Failure(e.Message); } }, accountReady);
+			menu.Add("JOIN WITH A CODE", delegate { RunJoinCode(); }, accountReady);
 			menu.AddSeparator();
 			// A game's own documentation. Only offered when a published build of the
 			// game actually carries one, so a row that cannot do anything never appears.
@@ -547,12 +509,8 @@ namespace Infinite {
 			foreach (var w in SpecialVariants()) { var special = w; menu.Add(Wire.S(special, "name").ToUpperInvariant(), delegate { try { StartSpecial(special); } catch (Exception e) { Failure(e.Message); } }, prepared && Free() && !demo); }
 			// Enabled only where there is a file to open, and not in the storefront demo.
 			menu.Add("PATCH NOTES", delegate { OpenPatchNotes(); }, PatchNotesPath() != "" && !demo);
-			menu.Add("SETTINGS", async delegate { await BeginSettings(); });
-			if (!demo && prepared) menu.Add("SWITCH ACCOUNT", async delegate
-			{
-				try { EnsureSettings(); await WriteSettings(); ClearCredentials(); Show(false); username = ""; retryPassword = false; ApplyPass(passBox.Text = ""); ApplyUser(userBox.Text = ""); userBox.Focus(); }
-				catch (Exception e) { Failure(e.Message); }
-			}, Free());
+			menu.Add("SETTINGS", async delegate { await OpenSettings(); });
+			if (!demo && prepared) menu.Add("SWITCH ACCOUNT", delegate { RunSwitchAccount(); }, Free());
 			menu.Finish();
 			return menu;
 		}
@@ -564,14 +522,14 @@ namespace Infinite {
 			Dictionary<string,object>[] games = Variants().Where(v => wantedGames.Contains(Wire.S(v, "id"))).ToArray();
 			// With exactly one game the code is created at once, also after the running menu click
 			// has returned.
-			if (games.Length == 1) { BeginInvoke(new Action(async delegate { await Invite(games[0]); })); return; }
+			if (games.Length == 1) { BeginInvoke(new Action(delegate { RunFirstInvite(games); })); return; }
 			MenuPanel menu = new MenuPanel(); menu.MenuWidth = 250;
 			MenuItem head = menu.Add("INVITE CODE FOR", null, false);
 			head.Heading = true;
 			foreach (Dictionary<string,object> v in games)
 			{
 				string id = Wire.S(v, "id");
-				menu.Add(Wire.S(v, "name").ToUpperInvariant(), delegate { BeginInvoke(new Action(async delegate { await Invite(Variants().FirstOrDefault(x => Wire.S(x, "id") == id)); })); }, true);
+				menu.Add(Wire.S(v, "name").ToUpperInvariant(), delegate { BeginInvoke(new Action(delegate { RunCreateInvite(id); })); }, true);
 			}
 			if (games.Length == 0)
 			{
@@ -584,21 +542,6 @@ namespace Infinite {
 			BeginInvoke(new Action(delegate { ShowPopup(menu, null, new Point(Math.Max(0, avatarButton.Left + avatarButton.Width / 2 - menu.Width / 2), avatarButton.Bottom - menu.Height)); }));
 		}
 
-		async Task SetAvailability(string value)
-		{
-			// Nothing happens without a snapshot, with a local snapshot, or with no api outside
-			// the demo.
-			if (next == null || next.ContainsKey("local") || api == null && !demo) return;
-			try
-			{
-				// The demo snapshot is cloned before its status is edited.
-				if (demo) { next = CloneDemo(next); ((Dictionary<string, object>)next["me"])["status"] = value; }
-				else next = await api.Availability(value);
-				LayoutAll();
-				RenderAll();
-			}
-			catch (Exception e) { Failure(e.Message); }
-		}
 		internal void CloseProfile() { ClosePopup(); }
 		internal void ShowFailure(string message) { Failure(message); }
 		internal void ResizePopup(Control content)

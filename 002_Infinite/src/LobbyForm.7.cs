@@ -166,7 +166,7 @@ namespace Infinite {
             rankedBar = new InfoBar(BarKind.Info);
             rankedQueueButton = rankedBar.AddAction("Queue ranked", ButtonKind.Accent);
             rankedFormatButton = rankedBar.AddAction("FT2 / FT3 / FT5", ButtonKind.Outline);
-            Bind(rankedQueueButton, () => ToggleRankedQueue(), e => Failure(e.Message));
+            Bind(rankedQueueButton, () => DropRank(), e => Failure(e.Message));
             rankedFormatButton.Click += (sender, args) => ShowRankedFormats();
             rankedBar.Visible = false;
         }
@@ -239,7 +239,7 @@ namespace Infinite {
                     try {
                         // The identity lookup and the file read run off the UI thread. Demo mode
                         // makes no network call.
-                        if (demo) avatarID = "custom"; else avatarID = Wire.S(Json(await JsonPost(api, "avatar", D("client_key", await Task.Run(() => IdentityCache.Current()), "avatar_id", AvatarArt.Custom, "png", Convert.ToBase64String(await Task.Run(() => File.ReadAllBytes(open.FileName)))))), "id");
+                        if (demo) avatarID = "custom"; else avatarID = Wire.S(Wire.Parse(await JsonPost(api, "avatar", D("client_key", await Task.Run(() => IdentityCache.Current()), "avatar_id", AvatarArt.Custom, "png", Convert.ToBase64String(await Task.Run(() => File.ReadAllBytes(open.FileName)))))), "id");
                         card.Avatar.Avatar = avatarID; SyncAvatar(); Save();
                         // In demo mode the upload button stays disabled after success.
                         BeginInvoke(new Action(() => { card.Status.Text = "Avatar updated"; card.Save.Enabled = false; card.UploadAvatar.Enabled = !demo; accountButton.Invalidate(); avatarClient.Queue(new[] { avatarID }); }));

@@ -12,7 +12,7 @@ namespace Infinite
 {
     public sealed partial class LobbyForm : ChromeForm
     {
-        private async Task<Dictionary<string, object>> Request(string action, Dictionary<string, object> extra)
+        private async Task<Dictionary<string, object>> Request(string action, Dictionary<string, object> extra = null)
         {
             if (this.demo)
             {
@@ -153,8 +153,8 @@ namespace Infinite
                     {
                         return;
                     }
-                    IPAddress[] addresses = await Task.Run(new Func<IPAddress[]>(this.nk));
-                    IPAddress lobby = addresses.FirstOrDefault(LobbyForm.nl);
+                    IPAddress[] addresses = await Task.Run(new Func<IPAddress[]>(this.HostAddresses));
+                    IPAddress lobby = addresses.FirstOrDefault(LobbyForm.Ipv4);
                     if (lobby == null)
                     {
                         throw new Exception("Lobby has no IPv4 address.");
@@ -171,9 +171,9 @@ namespace Infinite
                     // catches and logs its own failures.
                     this._StartMapping(current, epoch);
                     string[] endpoints = NetworkInterface.GetAllNetworkInterfaces()
-                        .Where(LobbyForm.nm)
-                        .SelectMany<NetworkInterface, UnicastIPAddressInformation>(LobbyForm.nn)
-                        .Where(LobbyForm.no)
+                        .Where(LobbyForm.NetworkUp)
+                        .SelectMany<NetworkInterface, UnicastIPAddressInformation>(LobbyForm.Addresses)
+                        .Where(LobbyForm.Unicast)
                         .Select(x => x.Address + ":" + current.ExternalPort)
                         .Take(8)
                         .ToArray();

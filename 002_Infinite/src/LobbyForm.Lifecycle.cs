@@ -14,13 +14,6 @@ using System.Media;
 namespace Infinite {
 public sealed partial class LobbyForm {
     internal Task WatchFromCard(Dictionary<String,Object> p){return WatchRoom(Wire.S(p,"watch_room"));}
-    internal async Task SocialFromCard(Dictionary<String,Object> p,String action){
-        String user=Wire.S(p,"id");
-        if(action=="watch"){await WatchRoom(Wire.S(p,"watch_room"));return;}
-        // Only reports carry a reason and comment. Other actions send empty strings.
-        await api.Social(action,new Dictionary<String,Object>{{"user",user},{"reason",action=="report"?"Reported by player":""},{"comment",action=="report"?"Sent from Infinite's player list":""}});
-        await Refresh();
-    }
     internal String PlayerGames(Dictionary<String,Object> p){
         String[] wants=Strings(p.ContainsKey("wants")?p["wants"]:null),shared=SharedGames(p);
         // Names follow Variants order and include games the player either wants or shares.
@@ -55,8 +48,8 @@ public sealed partial class LobbyForm {
         IncomingCard card=new IncomingCard(Wire.S(room,"peer_name"),GameName(Wire.S(room,"game"))+
             (rankedSet==null?"":" · Ranked FT"+Wire.S(rankedSet,"first_to"))+(host==null?"":" · "+Wire.S(host,"region"))+
             (hp<0?"":" · "+Math.Round(hp)+" ms"),left,DelayPreview(hp));
-        Bind(card.AcceptButton,()=>{CloseModal();return Accept();},e=>Failure(e.Message));
-        Bind(card.DeclineButton,()=>{CloseModal();return LeaveRoom();},e=>Failure(e.Message));
+        Bind(card.AcceptButton,()=>{CloseModal();return Respond();},e=>Failure(e.Message));
+        Bind(card.DeclineButton,()=>{CloseModal();return RefreshPresence();},e=>Failure(e.Message));
         ShowModal(card,360,250,0.6,false);
     }
     /// <summary>
@@ -80,28 +73,6 @@ public sealed partial class LobbyForm {
     /// mismatch and leaves the field alone.
     /// </summary>
     void CloseModal(){ModalLayer modal=openModal;openModal=null;if(modal!=null)modal.Close();}
-    async Task Challenge(Dictionary<String,Object> p,String gameID){
-        // Both checks run before any server call, so no challenge is sent for a player not in a
-        // room or for an offline-only game.
-        if(Wire.S(p,"status")!="room") throw new InvalidOperationException("That player is not waiting in an open room.");
-        GameOption option=FindGame(gameID);
-        if(option.Mode!="online") throw new InvalidOperationException("That game cannot be played online.");
-        Dictionary<String,Object> r=ToDict(await api.Challenge(gameID,Wire.S(p,"id")));
-        await JoinRoom(r);
-    }
-    async Task LaunchLocal(String id,Boolean training){
-        FailBar.Visible=false;
-        try{
-            // First throws for an unknown id, and the catch below reports it as a failure.
-            Dictionary<String,Object> v=Variants().First(x=>Wire.S(x,"id")==id);
-            // The ROM image is verified only for variants that declare a rom_pack.
-            if(!String.IsNullOrEmpty(Wire.S(v,"rom_pack")))Format.VerifyRom(SafeChild(Wire.S(v,"data")));
-            Process launched=(training?Hardware.LaunchTraining(SafeChild(Wire.S(v,"executable"))):Hardware.Launch(SafeChild(Wire.S(v,"executable")),-1,0));
-            // game is set so SyncVariantPicker disables launching. The lobby hides after half a
-            // second and waits here until the game exits, then reappears.
-            game=launched;await Task.Delay(500);Hide();launched.WaitForExit();Show();game=null;
-        }catch(Exception error){Failure(error.Message);}
-    }
 
     void SyncVariantPicker(){
         if(manifest==null||localPlay==null)return;
@@ -115,96 +86,6 @@ public sealed partial class LobbyForm {
     void SyncTrainingButton(){
         if(trainingButton!=null)trainingButton.Enabled=localPlay.Enabled&&
             manifest!=null&&Variants().Any(VariantTrainingSupported);
-    }
-    async Task ShowPreferences(){
-        SettingsCard preferences=new SettingsCard(NintendoAccountSupported(),NintendoSignedIn(),DebugLogging,
-            ChallengeSound,MusicPlaying,SoundVolume,PresenceAllowed,DiscordPresence,folder,BackgroundLive);
-        MenuPanel hardwareMenu=BuildHardwareMenu(preferences);
-        ShowModal(preferences,680,580,0.62,false);
-        try{
-        // Each settings choice is handled in turn. An exception shows in the card and the loop
-        // keeps waiting, and the finally always closes the menu and the card.
-        while(true){
-            SettingsChoice choice=await Settings(preferences);
-            try{
-                if(choice.NeedsProbes){
-                    await ProbeHardware();
-                    preferences.UpdateHardwareExport(HardwareState());
-                    // The menu is rebuilt so its option list matches the current state, for
-                    // example whether deadcart.tab exists.
-                    hardwareMenu.Close();hardwareMenu=BuildHardwareMenu(preferences);continue;
-                }
-                if(!String.IsNullOrEmpty(choice.Hardware)){
-                    await ExportHardware(preferences,choice.Hardware);continue;
-                }
-                if(choice.Action=="account:switch"){
-                    NintendoAccount.RemoveSignIn();
-                    // The client restarts itself in account-selection mode, then sets closing
-                    // before Close so the closing checks elsewhere see it.
-                    Process.Start(new ProcessStartInfo{FileName=Process.GetCurrentProcess().MainModule.FileName,
-                        Arguments="--select-account --account-connected",WorkingDirectory=folder,UseShellExecute=false});
-                    closing=true;Close();return;
-                }
-                if(choice.Action=="account:disconnect"){
-                    NintendoAccount.RemoveSignIn();preferences.SetNintendoSignedIn(false);continue;
-                }
-                if(choice.Action=="debug:change"){
-                    Boolean? enabled=AskDebugScreen();
-                    if(enabled.HasValue){
-                        Log.Enabled=enabled.Value;File.WriteAllText(Path.Combine(folder,"log.verbose"),enabled.Value?"on":"off");
-                        preferences.SetDebugLogging(enabled.Value);
-                        SetInfo(enabled.Value?"Debug screen is on for the next launch.":"Debug screen is off.");
-                    }continue;
-                }
-                if(choice.Action=="presence:allow"){
-                    File.WriteAllText(Path.Combine(SafeChild("profile"),"presence-permission"),"allow");
-                    preferences.SetFriendPresence(true);
-                    await Api.AnnouncePresence(SafeChild("profile"),api,transport,demo,null,null,false);continue;
-                }
-                if(choice.Action=="presence:deny"){
-                    File.WriteAllText(Path.Combine(SafeChild("profile"),"presence-permission"),"deny");
-                    preferences.SetFriendPresence(false);
-                    Api.AnnouncePresence(SafeChild("profile"),api,null,demo,null,null,true);continue;
-                }
-                // When Discord toggling changed nothing, the current RPC status is shown as the
-                // card's error.
-                if(choice.Action=="discord:change" && !choice.Changed) throw new InvalidOperationException(DiscordRpc.Status);
-                if(choice.Changed){
-                    DiscordPresence=choice.DiscordPresence;
-                    Configuration.SaveDiscordPresence(Path.Combine(folder,"config.txt"),DiscordPresence);
-                    DiscordRpc.Enabled=choice.DiscordPresence;
-                    if(transport!=null)transport.DiscordPresenceEnabled=choice.DiscordPresence;
-                    preferences.SetDiscordStatus(DiscordRpc.Active,DiscordRpc.Active?"":DiscordRpc.Status);
-                    SetInfo(choice.DiscordPresence?"Discord status is on.":"Discord status is off.");
-                    continue;
-                }
-                if(choice.Action=="nintendo:toggle" && NintendoAccountSupported()){
-                    Nintendo.PrivacySetting level=NintendoAccount.PresenceLevel(
-                        NintendoAccount.OnlyTheseFriends(DiscordPresence));
-                    Boolean enabling=!NintendoSignedIn();
-                    preferences.SetNintendoRunning(enabling);
-                    if(enabling)NintendoAccount.Connect(level);else NintendoAccount.Disconnect();
-                    preferences.SetNintendoSignedIn(NintendoSignedIn());
-                    continue;
-                }
-                if(choice.Action=="sound:choose"){
-                    challengeSound=!ChallengeSound;
-                    File.WriteAllText(Path.Combine(folder,"challenge.sound"),challengeSound?"on":"off");
-                    preferences.SetChallengeSound(challengeSound);
-                    SetInfo((challengeSound?"Challenge sound is on.":"Challenge sound is off.")+" Saved.");
-                }else if(choice.Action=="sound:test"){
-                    PlayChallengeSound(true,choice.SoundVolume);preferences.SetSoundEnabled(ChallengeSound);
-                }else if(choice.Action=="music:toggle"){
-                    if(MusicPlaying)StopMusic();else StartMusic();
-                    preferences.SetMusicPlaying(MusicPlaying);
-                }else if(choice.Action=="music:volume"){
-                    soundVolume=choice.SoundVolume;
-                    File.WriteAllText(Path.Combine(folder,"sound.volume"),soundVolume.ToString());
-                    preferences.SetSoundVolume(soundVolume);
-                }
-            }catch(Exception e){preferences.Error=e.Message;}
-        }
-        }finally{hardwareMenu.Close();preferences.Close();}
     }
     MenuPanel BuildHardwareMenu(SettingsCard form) {
         MenuPanel menu=new MenuPanel{MenuWidth=360};
@@ -225,15 +106,6 @@ public sealed partial class LobbyForm {
         // Any error resolving the path counts as no table.
         try { return File.Exists(Path.Combine(SafeChild("hardware"),"deadcart.tab")); }
         catch { return false; }
-    }
-    async Task ExportHardware(SettingsCard form,String selected) {
-        form.Error=""; form.Info="Building the ROM package…";
-        String path=null;
-        try{ path=await SaveZip(selected+".zip"); }
-        catch(Exception e) when(!(e is IOException)){ form.Error=e.Message; return; }
-        if(path==null)return;
-        try { ShowHardwareResult(await HardwareExportTask(path,selected,DebugLogging),null); }
-        catch(Exception e){ ShowHardwareResult(null,e.Message); }
     }
     public static Form BuildDebugScreenDialog(Func<String,Int32,Int32,Form> dialog,Action<Boolean> choose) {
         Form ask=dialog("Export ROMs",600,268);
@@ -348,7 +220,6 @@ public sealed partial class LobbyForm {
             notification=new SoundPlayer(soundStream);notification.Play();
         }catch{SystemSounds.Asterisk.Play();}
     }
-    async Task ProbeSelected(){SetBusy(true);SetInfo("Testing the selected hardware profile…");try{await ProbeHardware();SetInfo("Selected-hardware profile complete.");}finally{SetBusy(false);}}
     /// <summary>
     /// Lobby time is the last server timestamp plus local elapsed time, so changes to the PC clock
     /// do not shift it.

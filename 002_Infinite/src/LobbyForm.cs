@@ -81,7 +81,6 @@ namespace Infinite
   ToolTip tips=new ToolTip();
   SoundPlayer notification;
   MemoryStream soundStream;
-  string feedSignature="";
   bool hardwareExporting;
   [DllImport("user32.dll")] static extern bool FlashWindow(IntPtr window,bool invert);
   System.Windows.Forms.Timer localClock=new System.Windows.Forms.Timer();
@@ -176,8 +175,8 @@ namespace Infinite
    BuildUI();StartLocalClock();StartUpdateWatch();
    timer.Interval=1000;
    // While a game process is running, each one-second tick captures before it polls.
-   timer.Tick+=async delegate {if(game!=null)CaptureTick();await PollAsync();};
-   Shown+=async delegate {await StartAsync();};
+   timer.Tick+=async delegate {if(game!=null)CaptureTick();await Poll();};
+   Shown+=Launch;
    FormClosing+=OnClosing;
   }
   Label Label(string text,int x,int y,int w,int h,int size){var l=new Label(){Text=text,Location=new Point(x,y),
@@ -275,58 +274,6 @@ namespace Infinite
    // a single result for Wire.Parse.
    string value=output.Result.Trim();if(value=="")throw new Exception("Setup could not run: "+error.Result.Trim());return Wire.Parse(value);
    }finally{if(process!=null)process.Dispose();}
-  }
-  async Task Prepare(string source)
-  {
-   var first=Setup("Start",source,false);
-   // A setup error stops preparation and points to HostPort.md in the package's network folder.
-   if(first.ContainsKey("error"))throw new Exception(first["error"]+"\n\nRun the exact configure command in "+Path.Combine(folder,"network","HostPort.md")+", then choose Try Again.");
-   username=(string)first["player_name"];
-   // An empty or "Player" name is treated as unset and prompts the user.
-   if(!demo&&(username==""||username=="Player"))
-   {
-    string suggested=Path.GetFileNameWithoutExtension(Application.ExecutablePath);
-    // The executable name is suggested unless it is empty, "Start" or contains "Lobby". In those
-    // cases the Windows user name is used.
-    if(suggested==""||string.Equals(suggested,"Start",StringComparison.OrdinalIgnoreCase)||
-     suggested.IndexOf("Lobby",StringComparison.OrdinalIgnoreCase)>=0)
-     suggested=Environment.UserName;
-    var entered=await AskNameAsync(suggested);
-    if(entered==null)throw new Exception("Choose a player name to continue.");
-    username=entered;region=Setup("SelectRegion","",false).ContainsKey("region")?
-     (string)Setup("SelectRegion","",false)["region"]:"Unspecified";
-    SetupNative.SaveProfile(username,region);
-    // Start runs again after the profile is saved, so the manifest and state below reflect the new
-    // name and region.
-    first=Setup("Start",source,false);
-   }
-   else if(!demo&&(string)first["region"]=="Unspecified")
-   {
-    var entered=await AskRegionAsync(GuessRegion());
-    if(entered==null)throw new Exception("Choose a region to continue.");
-    username=(string)first["player_name"];
-    SetupNative.SaveProfile(username,entered);
-    // Same rerun as above, after only the region was chosen.
-    first=Setup("Start",source,false);
-   }
-   manifest=(Dictionary<string,object>)first["manifest"];state=(Dictionary<string,object>)first["local_state"];
-   InfiniteNet.ConnectionPolicy.ConfigureRemote(state["automatch_url"] as string);
-   clientKey=(string)state["client_key"];username=(string)first["player_name"];
-   // A region in local state takes precedence over the one Start reported.
-   region=state.ContainsKey("region")?(string)state["region"]:(string)first["region"];
-   url=(string)first["automatch_url"];localHTTP=httpListed(url);
-   RefreshGames();
-   Action ready=delegate{
-    accept.Enabled=true;reconnect.Visible=false;BrandIntro(folder!=""?RenderVersion():"");
-   };
-   // Prepare may continue off the UI thread after an await, so control updates are marshalled with
-   // BeginInvoke.
-   if(!InvokeRequired)ready();else BeginInvoke(ready);
-   string version=RenderVersion();
-   // The form may be disposed before a queued update runs.
-   Action setVersion=delegate{if(!IsDisposed)BrandIntro(version);};
-   if(!InvokeRequired)setVersion();else BeginInvoke(setVersion);
-   await ConnectAsync(true);
   }
  }
 }

@@ -19,5 +19,5 @@ namespace Infinite {
 
   public enum BarKind { Watch, Sent, Error, Info }
 
-  public enum ButtonKind { Outline, Accent, Live, Ghost, Soon, Plain }
+  public enum ButtonKind { Outline, Accent, Live, Ghost, Soon, Plain, Primary, Secondary }
 }

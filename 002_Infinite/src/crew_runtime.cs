@@ -67,6 +67,10 @@ public sealed class NativeCrewRuntime {
         Command("commit.bin",0x31575243,epoch,0,0,2,-2);
     }
     public bool PeerLost(int epoch){ var d=Read(Path.Combine(DirectoryPath,"epoch"+epoch+".peer-lost"),8); return d!=null&&BitConverter.ToInt32(d,0)==epoch; }
+    /// <summary>
+    /// A parked emulator stays open between matches and keeps the settings it started with.
+    /// </summary>
+    public bool Persistent { get { return Read(Path.Combine(DirectoryPath,"parked"),8)!=null; } }
     public bool Park(int epoch){ Command("park.bin",0x314B5250,epoch); var d=Read(Path.Combine(DirectoryPath,"parked"),8); return d!=null&&BitConverter.ToInt32(d,0)==epoch; }
     public void Resume(int epoch){ if(PausedCheckpoint(epoch,0)==null)throw new IOException("The replacement emulator has not prepared its checkpoint."); Command("resume.bin",0x31525343,epoch,0); }
     public bool Ready(int epoch, int generation, bool eligible, int remainingMs){

@@ -27,4 +27,19 @@ namespace Infinite {
             return new RankedGameResult(++count, frame, w, v[4], v[5]);
         }
     }
+    /// <summary>
+    /// A sublobby match result read from the native match signals: the frame it was seen at, the
+    /// winning seat and both round counters. Both controllers report it and the digest binds the
+    /// four values, as RankedGameResult does for ranked games.
+    /// </summary>
+    public sealed class NativeMatchResult {
+        public readonly int Frame;
+        public readonly int Winner;
+        public readonly int Score0, Score1;
+        public readonly string Digest;
+        public NativeMatchResult(int frame, int seat, int a, int b) {
+            Frame = frame; Winner = seat; Score0 = a; Score1 = b;
+            Digest = Wire.Mac("native-match-result-v1", frame + ":" + seat + ":" + a + ":" + b);
+        }
+    }
 }

@@ -1,0 +1,49 @@
+using System;
+using System.Drawing;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+
+namespace Infinite {
+
+// a borderless window that draws its own title bar: the form supplies the minimise, maximise
+// and close buttons and lets any control of its bar drag the window, as UpdateWindow does.
+public class ChromeForm : Form {
+    [DllImport("user32.dll")] static extern bool ReleaseCapture();
+    [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr h, int message, IntPtr w, IntPtr l);
+
+    public ChromeForm() {
+        FormBorderStyle = FormBorderStyle.None;
+    }
+
+    /// <summary>
+    /// three equal buttons side by side; the caller docks the panel and sets its width.
+    /// </summary>
+    protected Control WindowControls() {
+        var panel = new Panel { Size = new Size(132, 34), Margin = Padding.Empty };
+        var minimise = new FlatButton("–", ButtonKind.Ghost) { AccessibleName = "Minimize" };
+        var maximise = new FlatButton("□", ButtonKind.Ghost) { AccessibleName = "Maximize" };
+        var close = new FlatButton("✕", ButtonKind.Ghost) { AccessibleName = "Close" };
+        minimise.Click += delegate { WindowState = FormWindowState.Minimized; };
+        maximise.Click += delegate {
+            // without a border a maximised form would cover the taskbar, so it stops at the work area.
+            if (WindowState != FormWindowState.Maximized) MaximizedBounds = Screen.FromControl(this).WorkingArea;
+            WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized;
+        };
+        close.Click += delegate { Close(); };
+        FlatButton[] buttons = { minimise, maximise, close };
+        foreach (var b in buttons) { b.TabStop = false; b.Font = Theme.UI(14); panel.Controls.Add(b); }
+        panel.Layout += delegate {
+            for (int i = 0; i < buttons.Length; i++) buttons[i].SetBounds(i * panel.Width / 3, 0, panel.Width / 3, panel.Height);
+        };
+        return panel;
+    }
+
+    protected void AttachWindowDrag(Control c) {
+        c.MouseDown += delegate(object s, MouseEventArgs e) {
+            if (e.Button != MouseButtons.Left) return;
+            // WM_NCLBUTTONDOWN on the caption (0xA1, HTCAPTION 2): the system moves the window.
+            ReleaseCapture(); SendMessage(Handle, 0xA1, new IntPtr(2), IntPtr.Zero);
+        };
+    }
+}
+}
