@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -44,6 +45,24 @@ public class ChromeForm : Form {
             // WM_NCLBUTTONDOWN on the caption (0xA1, HTCAPTION 2): the system moves the window.
             ReleaseCapture(); SendMessage(Handle, 0xA1, new IntPtr(2), IntPtr.Zero);
         };
+    }
+
+    /// <summary>
+    /// Mono's DrawToBitmap paints a control without its children, so each visible child is painted
+    /// over it at its place, bottom of the z-order first; where the children are already there this
+    /// paints the same pixels again.
+    /// </summary>
+    public new void DrawToBitmap(Bitmap bitmap, Rectangle bounds) {
+        base.DrawToBitmap(bitmap, bounds);
+        using (var g = Graphics.FromImage(bitmap)) PaintChildren(this, g, bounds.Location);
+    }
+
+    static void PaintChildren(Control parent, Graphics g, Point at) {
+        foreach (var c in parent.Controls.Cast<Control>().Reverse().Where(c => c.Visible && c.Width > 0 && c.Height > 0)) {
+            var place = new Point(at.X + c.Left, at.Y + c.Top);
+            using (var image = new Bitmap(c.Width, c.Height)) { c.DrawToBitmap(image, new Rectangle(Point.Empty, c.Size)); g.DrawImage(image, place); }
+            PaintChildren(c, g, place);
+        }
     }
 }
 }

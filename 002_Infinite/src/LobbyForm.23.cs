@@ -33,10 +33,10 @@ namespace Infinite
         // The form itself picks sections: a lobby tab, or "settings" for the settings card.
         LobbyForm section { get { return this; } }
 
-        void SelectSection(string key)
+        async void SelectSection(string key)
         {
-            if (key == "settings") { BeginInvoke(new Action(async delegate { try { await OpenSettings(); } catch (Exception e) { Failure(e.Message); } })); return; }
-            SelectLobbySection(key);
+            if (key != "settings") { SelectLobbySection(key); return; }
+            try { await OpenSettings(); } catch (Exception e) { Failure(e.Message); }
         }
 
         /// <summary>

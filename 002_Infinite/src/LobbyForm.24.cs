@@ -322,16 +322,6 @@ namespace Infinite
             catch (Exception e) { Failure(e.Message); }
         }
 
-        /// <summary>
-        /// Control.Refresh only repaints; the lobby's refresh also polls the server for the
-        /// state the last action changed.
-        /// </summary>
-        new Task Refresh()
-        {
-            base.Refresh();
-            return Poll();
-        }
-
         // The take list, its detail line and buttons that PickTrial, ShowTrialDetail,
         // QueueSelectedTrial and RefreshTrialStatuses work on.
         ListBox TrialView; Label Detail; Button SubmitTrial, RefreshTrials;

@@ -23,7 +23,7 @@ namespace Infinite
         };
         // Icon.ToBitmap makes a new bitmap that the PictureBox does not dispose, so it is released
         // along with the control.
-        brand.Disposed += delegate { brand.Image.Dispose(); };
+        brand.Disposed += delegate { if (brand.Image != null) brand.Image.Dispose(); };
         var title = new Label
         {
             Text = "Infinite Client", Name = "brand_title", Font = Theme.UI(12F), ForeColor = Theme.Title, AutoSize = false, Size = new Size(130, 34),
