@@ -107,12 +107,8 @@ namespace Infinite {
             if (!string.Equals(current, installed, StringComparison.OrdinalIgnoreCase)) return;
             // 300000 ms is five minutes.
             updateTimer.Interval = 300000;
-            updateTimer.Tick += async (sender, args) => {
-                // A failed check is swallowed so the async handler cannot crash the form. The next
-                // tick, five minutes later, tries again.
-                try { await UpdateWatch().ConfigureAwait(true); }
-                catch (Exception) { }
-            };
+            // Once the prompt is up the same ticks drive the restart countdown.
+            updateTimer.Tick += UpdateTimerTick;
             updateTimer.Start();
         }
         void TickUpdateBar() {

@@ -1,0 +1,108 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using Infinite;
+using Xunit;
+
+// Issue 10: the client's own Updater and UpdateFlow against the update stand-in (stubs/UpdateServer, copied beside
+// the tests). The signing key is fixed in the client, so whatever the stand-in publishes is refused.
+public class UpdateTests : IDisposable {
+    static readonly Type Flow = typeof(Updater).Assembly.GetType("Infinite.UpdateFlow");
+    static object Call(string name, params object[] args) { return Flow.GetMethod(name, BindingFlags.Public | BindingFlags.Static).Invoke(null, args); }
+    static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
+    readonly string temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+    Process server;
+
+    static Process StandIn(string args) {
+        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UpdateServer.exe");
+        bool mono = Type.GetType("Mono.Runtime") != null;
+        return Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + args) { UseShellExecute = false, RedirectStandardOutput = true });
+    }
+
+    // Publishes one file as version 2.0 and serves it; returns the platform's update address.
+    string Serve() {
+        Directory.CreateDirectory(Path.Combine(temp, "source", "Infinite"));
+        File.WriteAllText(Path.Combine(temp, "source", "Infinite", "PATCH-NOTES.md"), "2.0");
+        using (var publish = StandIn("--publish \"" + temp + "/source\" \"" + temp + "/site\" --version 2.0 --serial 7")) publish.WaitForExit();
+        int port = FreePort();
+        server = StandIn("\"" + temp + "/site\" " + port);
+        server.StandardOutput.ReadLine();
+        return "http://127.0.0.1:" + port + "/windows/";
+    }
+
+    public void Dispose() {
+        if (server != null) { try { server.Kill(); server.WaitForExit(); } catch (InvalidOperationException) { } server.Dispose(); }
+        Environment.SetEnvironmentVariable("INFINITE_UPDATE_URL", null);
+        if (Directory.Exists(temp)) Directory.Delete(temp, true);
+    }
+
+    [Fact]
+    public void AnnouncementFromTheStandInIsRefusedAtStartupHeadlessAndInTheRunningClient() {
+        string url = Serve(), root = Path.Combine(temp, "client");
+        Directory.CreateDirectory(root);
+        var run = Updater.Run(root, url, false, null);
+        Assert.Equal("refused", run.Status);
+        Assert.Equal("Update announcement is not signed by Infinite", run.Message);
+        Assert.Empty(Directory.GetFileSystemEntries(root));
+        Assert.Equal("refused", Updater.Check(root, url).Status);
+        Environment.SetEnvironmentVariable("INFINITE_UPDATE_URL", url);
+        Assert.Equal(url, Call("Source"));
+        Assert.Equal(30, Call("Headless"));
+    }
+
+    [Fact]
+    public void NothingAnsweringIsOfflineAndTheClientStartsAsInstalled() {
+        string url = "http://127.0.0.1:" + FreePort() + "/windows/";
+        Assert.Equal("offline", Updater.Run(temp, url, false, null).Status);
+        Assert.Equal("offline", Updater.Check(temp, url).Status);
+        Environment.SetEnvironmentVariable("INFINITE_UPDATE_URL", url);
+        Assert.Equal(20, Call("Headless"));
+    }
+
+    [Fact]
+    public void OffDisablesUpdatesAndOnlyALoopbackAddressReplacesTheProductionOne() {
+        Environment.SetEnvironmentVariable("INFINITE_UPDATE_URL", "OFF");
+        Assert.Equal("", Call("Source"));
+        Assert.False((bool)Call("Applies", new object[] { new string[0] }));
+        Environment.SetEnvironmentVariable("INFINITE_UPDATE_URL", "http://updates.example.org/");
+        Assert.Equal(Updater.ProductionUrl, Call("Source"));
+        Assert.False(Updater.Loopback("http://updates.example.org/"));
+    }
+
+    [Fact]
+    public void AfterUpdateWaitsForThePreviousProcess() {
+        using (var previous = Process.Start(new ProcessStartInfo("sleep", "1") { UseShellExecute = false })) {
+            Call("WaitForPrevious", new object[] { new[] { "--after-update", previous.Id.ToString() } });
+            Assert.True(previous.HasExited);
+        }
+    }
+}
+
+// The managed verifier the updater falls back to, on RFC 6979 A.2.5 (P-256, SHA-256, message "sample").
+public class EcdsaP256Tests {
+    static readonly byte[] X = Hex("60fed4ba255a9d31c961eb74c6356d68c049b8923b61fa6ce669622e60f29fb6"),
+        Y = Hex("7903fe1008b8bc99a41ae9e95628bc64f2f1b20c2d7e9f5177a3c294d4462299"),
+        Signature = Hex("efd48b2aacb6a8fd1140dd9cd45e81d69d2c877b56aaf991c34d0ea84eaf3716" +
+            "f7cb1c942d657c41d436c7a1b6e29f65f3e900dbb9aff4064dc4ab2f843acda8"),
+        Message = Encoding.ASCII.GetBytes("sample");
+    static byte[] Hex(string s) { return Enumerable.Range(0, s.Length / 2).Select(i => Convert.ToByte(s.Substring(i * 2, 2), 16)).ToArray(); }
+    static byte[] Flip(byte[] b, int i) { var c = (byte[])b.Clone(); c[i] ^= 1; return c; }
+
+    [Fact]
+    public void PublishedVectorVerifies() { Assert.True(EcdsaP256.Verify(X, Y, Message, Signature)); }
+
+    [Fact]
+    public void AChangedByteFails() {
+        Assert.False(EcdsaP256.Verify(X, Y, Flip(Message, 0), Signature));
+        Assert.False(EcdsaP256.Verify(X, Y, Message, Flip(Signature, 5)));
+        Assert.False(EcdsaP256.Verify(X, Y, Message, Flip(Signature, 40)));
+    }
+
+    [Fact]
+    public void AKeyOffTheCurveFails() { Assert.False(EcdsaP256.Verify(X, Flip(Y, 31), Message, Signature)); }
+}
