@@ -65,7 +65,10 @@ namespace Infinite
             string picked = null;
             if (!String.IsNullOrEmpty(problem)) Log("setup", D("status", "needs_source", "folder", examined, "problem", problem));
             using (var f = BuildRomSourceDialog(Dialog, examined, problem, delegate(string path) { picked = path; }))
-                return f.ShowDialog(this) == DialogResult.OK ? picked : null;
+                if (f.ShowDialog(this) != DialogResult.OK) return null;
+            // "folder" picks the folder itself; "" picks one of the ROM files, whose folder (RomFolder) is the source.
+            if (picked == "folder") using (var pick = new FolderBrowserDialog()) return pick.ShowDialog(this) == DialogResult.OK ? pick.SelectedPath : null;
+            using (var pick = new OpenFileDialog { Filter = "sfiii3.zip, sfiii3nr1.zip|*.zip" }) return pick.ShowDialog(this) == DialogResult.OK ? RomFolder(pick.FileName) : null;
         }
 
         private bool NameDialog()
