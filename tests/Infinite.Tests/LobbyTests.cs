@@ -2,13 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Windows.Forms;
 using Infinite;
 using Xunit;
 
 public class LobbyTests {
-    static IEnumerable<Control> All(Control c) { foreach (Control child in c.Controls) { yield return child; foreach (var inner in All(child)) yield return inner; } }
+    internal static IEnumerable<Control> All(Control c) { foreach (Control child in c.Controls) { yield return child; foreach (var inner in All(child)) yield return inner; } }
 
     [Fact]
     public void DemoModeReachesTheLobbyAndSavesItsScreenshot() {
@@ -31,4 +32,228 @@ public class LobbyTests {
             Assert.True(new FileInfo(png).Length > 0);
         } finally { File.Delete(png); }
     }
+}
+
+// The lobby jobs of issue 7: two clients' own Api, Transport and AvatarClient against the lobby stand-in
+// (stubs/LobbyServer, copied beside the tests), started fresh on free loopback ports for each test.
+public class LobbyServerTests : IDisposable {
+    const string Game = "thirdstrike_original", Build = "ts-build-0001";
+    readonly int port = ConnectionPorts.Tcp(), udp = ConnectionPorts.Udp();
+    System.Diagnostics.Process server; readonly string url, notices = Path.GetTempFileName();
+    sealed class Player { public Api Api; public string Id, Credential; public Dictionary<string, object> State; }
+
+    public LobbyServerTests() { url = "http://127.0.0.1:" + port + "/"; Start(); }
+    void Start() {
+        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LobbyServer.exe"), args = port + " --udp " + udp + " --notices \"" + notices + "\"";
+        bool mono = Type.GetType("Mono.Runtime") != null;
+        server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + args) { UseShellExecute = false, RedirectStandardOutput = true });
+        server.BeginOutputReadLine(); Until(() => Api.LocalHostAvailable(url), 15000);
+    }
+    void Stop() { try { server.Kill(); server.WaitForExit(); } catch (InvalidOperationException) { } server.Dispose(); }
+    public void Dispose() { Stop(); File.Delete(notices); }
+
+    static void Until(Func<bool> done, int ms = 10000) { var w = System.Diagnostics.Stopwatch.StartNew(); while (!done()) { Assert.True(w.ElapsedMilliseconds < ms, "timed out"); Thread.Sleep(50); } }
+    static Dictionary<string, object>[] List(Dictionary<string, object> d, string key) { return d.ContainsKey(key) && d[key] != null ? ((System.Collections.IEnumerable)d[key]).Cast<Dictionary<string, object>>().ToArray() : new Dictionary<string, object>[0]; }
+    static string[] Strings(Dictionary<string, object> d, string key) { return ((System.Collections.IEnumerable)d[key]).Cast<object>().Select(Convert.ToString).ToArray(); }
+    static Dictionary<string, object> Room(Dictionary<string, object> state) { return state.ContainsKey("room") ? state["room"] as Dictionary<string, object> : null; }
+    static Dictionary<string, object> Seen(Player viewer, Player other) { return List(viewer.Api.Call("poll", null), "players").Single(p => Wire.S(p, "id") == other.Id); }
+    // The body LobbyForm.HelloData sends with hello and presence.
+    static Dictionary<string, object> Hello(string name, string key, string availability = "Available", string region = "Europe", string build = Build) {
+        return Wire.D("protocol", 4, "name", name, "region", region, "build", build, "client_key", key, "playing", false, "games", Wire.D(Game, build),
+            "wants", new[] { Game }, "preferences", new[] { "Casual" }, "availability", availability, "account", true);
+    }
+    string Credential(string user) {
+        var service = new Api(url, true);
+        service.Request("register", Wire.D("username", user, "password", "secret-" + user, "email", user + "@example.org", "device", "0a:1b:2c:3d:4e:5f", "legacy_credential", ""), null);
+        return Wire.S(service.Request("login", Wire.D("username", user, "password", "secret-" + user), null), "credential");
+    }
+    Player Join(string name, string build = Build) {
+        var p = new Player { Api = new Api(url, true), Credential = Credential(name.ToLowerInvariant()) };
+        p.State = p.Api.Call("hello", Hello(name, p.Credential, build: build)); p.Id = Wire.S(p.State, "me"); return p;
+    }
+    static Transport Link(Player p) {
+        var t = new Transport(new IPEndPoint(IPAddress.Loopback, Convert.ToInt32(p.State["udp_port"])), p.Api.ID, p.Api.Token, true, 35);
+        Until(() => t.Registered); return t;
+    }
+
+    [Fact]
+    public void AccountIsCreatedAndSignsInAndAWrongPasswordGetsTheServersText() {
+        var service = new Api(url, true);
+        string credential = Credential("ryu");
+        Assert.Matches("^[0-9a-f]{64}$", credential);
+        var wrong = Assert.Throws<ApiException>(() => service.Request("login", Wire.D("username", "ryu", "password", "nope-nope"), null));
+        Assert.Equal(401, wrong.StatusCode); Assert.Equal("Wrong username or password.", wrong.Message);
+        var api = new Api(url, true);
+        Assert.Equal(Wire.S(api.Call("hello", Hello("Ryu", credential)), "me"), api.ID);
+        Assert.Equal("Ryu", Wire.S(service.Request("login", Wire.D("username", "ryu", "password", "secret-ryu"), null), "name"));
+    }
+
+    [Fact]
+    public void NameAndRegionReachTheOtherClient() {
+        Player a = Join("Alice"), b = Join("Bob");
+        Assert.Equal("Europe", Wire.S(Seen(b, a), "region"));
+        a.Api.Call("presence", Hello("Alicia", a.Credential, region: "Asia"));
+        var seen = Seen(b, a); Assert.Equal("Alicia", Wire.S(seen, "name")); Assert.Equal("Asia", Wire.S(seen, "region"));
+    }
+
+    [Fact]
+    public void ThePackagedClientConnectsAndReconnectsWhenTheLobbyRestarts() {
+        // A copy of the package whose server.json points at the stand-in; the launch hook puts the form in test mode.
+        string package = Path.Combine(Path.GetTempPath(), "infinite-" + Guid.NewGuid().ToString("N")), profile = package + "-profile";
+        foreach (var file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Infinite"), "*", SearchOption.AllDirectories)) {
+            string to = package + file.Substring(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Infinite").Length);
+            Directory.CreateDirectory(Path.GetDirectoryName(to)); File.Copy(file, to);
+        }
+        File.WriteAllText(Path.Combine(package, "server.json"), Wire.Json(Wire.D("url", url, "allow_loopback_http", true)));
+        File.WriteAllText(Path.Combine(package, "config", "lobby.json"), Wire.Json(Wire.D("name", "Alice", "region", "Europe")));
+        var domain = AppDomain.CreateDomain("client", null, AppDomain.CurrentDomain.SetupInformation); var client = ClientDomain.In(domain);
+        try {
+            client.Start(package, profile);
+            Func<Player, bool> seesAlice = p => List(p.Api.Call("poll", null), "players").Any(x => Wire.S(x, "name") == "Alice" && Wire.S(x, "region") == "Europe");
+            var bob = Join("Bob"); Until(() => seesAlice(bob), 20000);
+            Until(() => client.Status().StartsWith("Connected · "));
+            // After a restart the lobby no longer knows the session: the client's next poll gets 401 and it connects again.
+            Stop(); Start();
+            var carl = Join("Carl"); Until(() => seesAlice(carl), 20000);
+        } finally {
+            client.Close(); AppDomain.Unload(domain);
+            foreach (var dir in new[] { package, profile }) if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public void RosterListsThePlayerWithTheSharedGameAndProfileId() {
+        Player a = Join("Alice"), b = Join("Bob"), c = Join("Carl", "ts-build-0002");
+        var seen = Seen(b, a);
+        Assert.Equal(new[] { Game }, Strings(seen, "shared_games")); Assert.Equal("Available", Wire.S(seen, "status")); Assert.Equal("available", Wire.S(seen, "state"));
+        Assert.Equal(Wire.S((Dictionary<string, object>)a.State["profile"], "profile_id"), Wire.S(seen, "profile_id"));
+        Assert.Empty(Strings(Seen(b, c), "shared_games"));
+    }
+
+    [Fact]
+    public void ChatFromOneClientReachesTheOther() {
+        Player a = Join("Alice"), b = Join("Bob");
+        a.Api.Call("chat", Wire.D("text", "good games"));
+        var state = b.Api.Call("poll", Wire.D("playing", false, "chat_cursor", 0, "chat_revision", -1, "roster_cursor", 0));
+        var line = List(state, "chat").Single();
+        Assert.Equal("Alice", Wire.S(line, "name")); Assert.Equal("good games", Wire.S(line, "text")); Assert.Equal(Wire.S(line, "id"), Wire.S(state, "chat_cursor"));
+    }
+
+    [Fact]
+    public void LikeFavouriteAndIgnoreAreKeptPerViewer() {
+        Player a = Join("Alice"), b = Join("Bob"); string profile = Wire.S(Seen(b, a), "profile_id");
+        b.Api.Call("like", Wire.D("profile", profile)); b.Api.Call("like", Wire.D("profile", profile));
+        b.Api.Call("favourite", Wire.D("profile", profile, "enabled", true));
+        var seen = Seen(b, a);
+        Assert.Equal(1, Wire.I(seen, "likes")); Assert.Equal("False", Wire.S(seen, "can_like")); Assert.Equal("True", Wire.S(seen, "favourite"));
+        a.Api.Call("chat", Wire.D("text", "hi"));
+        b.Api.Call("block", Wire.D("profile", profile, "enabled", true));
+        var state = b.Api.Call("poll", null);
+        Assert.Empty(List(state, "chat")); Assert.Equal("True", Wire.S(List(state, "players").Single(), "blocked"));
+        Assert.Equal("False", Wire.S(Seen(a, b), "favourite"));
+    }
+
+    [Fact]
+    public void AvailabilityReachesTheOtherClient() {
+        Player a = Join("Alice"), b = Join("Bob");
+        a.Api.Call("presence", Hello("Alice", a.Credential, "Away"));
+        Assert.Equal("Away", Wire.S(Seen(b, a), "status"));
+    }
+
+    [Fact]
+    public void ChallengeShowsTheIncomingCardThenDeclineOrAcceptConnectsTheTransports() {
+        Player a = Join("Alice"), b = Join("Bob");
+        using (var ta = Link(a)) using (var tb = Link(b)) {
+            a.Api.Call("challenge", Wire.D("target", b.Id, "game", Game));
+            var incoming = Room(b.Api.Call("poll", null));
+            Assert.Equal(b.Id, Wire.S(incoming, "b")); Assert.Equal("pending", Wire.S(incoming, "phase")); Assert.InRange(Wire.I(incoming, "expires_in"), 50, 60);
+            b.Api.Call("leave", Wire.D("room", Wire.S(incoming, "id")));
+            Assert.Null(Room(a.Api.Call("poll", null)));
+            string id = Wire.S(Room(a.Api.Call("challenge", Wire.D("target", b.Id, "game", Game))), "id");
+            b.Api.Call("accept", Wire.D("room", id));
+            foreach (var side in new[] { Tuple.Create(a, ta), Tuple.Create(b, tb) }) {
+                var room = Room(side.Item1.Api.Call("poll", null));
+                Assert.Equal("connecting", Wire.S(room, "phase"));
+                side.Item2.SetRoom(id, Wire.S(room, "key"), Wire.I(room, "side")); side.Item2.SetCandidates(Strings(room, "candidates"));
+            }
+            Until(() => ta.Ready && tb.Ready);
+            Assert.Equal("127.0.0.1:" + tb.ExternalPort, ta.Peer);
+        }
+    }
+
+    [Fact]
+    public void InviteCodeIsCreatedAndJoined() {
+        Player a = Join("Alice"), b = Join("Bob");
+        var invite = Room(a.Api.Call("invite", Wire.D("game", Game)));
+        string code = Wire.S(invite, "code"); Assert.Equal("", Wire.S(invite, "b")); Assert.Equal(6, code.Length);
+        var joined = Room(b.Api.Call("join", Wire.D("code", code.ToLowerInvariant())));
+        Assert.Equal("connecting", Wire.S(joined, "phase")); Assert.Equal(1, Wire.I(joined, "side"));
+        Assert.Equal(b.Id, Wire.S(Room(a.Api.Call("poll", null)), "b"));
+    }
+
+    [Fact]
+    public void NoticesFromTheServersFileReachTheStrip() {
+        Player a = Join("Alice");
+        Assert.Empty(List(a.State, "announcements"));
+        File.WriteAllText(notices, "Maintenance | The lobby restarts at 23:00 UTC.\n");
+        var notice = List(a.Api.Call("poll", null), "announcements").Single();
+        Assert.Equal("Maintenance", Wire.S(notice, "title")); Assert.Equal("The lobby restarts at 23:00 UTC.", Wire.S(notice, "text")); Assert.NotEqual("", Wire.S(notice, "id"));
+    }
+
+    [Fact]
+    public void AvatarUploadedByOneClientLoadsOnTheOther() {
+        Player a = Join("Alice"), b = Join("Bob");
+        string picture = Path.GetTempFileName(), cache = Path.Combine(Path.GetTempPath(), "avatars-" + Guid.NewGuid().ToString("N"));
+        try {
+            using (var image = new System.Drawing.Bitmap(200, 150)) { using (var g = System.Drawing.Graphics.FromImage(image)) g.Clear(System.Drawing.Color.FromArgb(200, 40, Environment.TickCount & 255)); image.Save(picture, System.Drawing.Imaging.ImageFormat.Png); }
+            string hash = Wire.S(AvatarClient.Upload(a.Api, AvatarArt.Prepare(picture)), "avatar");
+            Assert.Equal(hash, Wire.S(Seen(b, a), "avatar"));
+            var domain = AppDomain.CreateDomain("client", null, AppDomain.CurrentDomain.SetupInformation);
+            try { Assert.True(ClientDomain.In(domain).LoadAvatar(url, hash, cache)); } finally { AppDomain.Unload(domain); }
+        } finally { File.Delete(picture); if (Directory.Exists(cache)) Directory.Delete(cache, true); }
+    }
+
+    [Fact]
+    public void RankedQueueProbesBothPlayersAndOffersAMatch() {
+        Player a = Join("Alice"), b = Join("Bob");
+        using (var ta = Link(a)) using (var tb = Link(b)) {
+            Assert.Equal(Build, Wire.S((Dictionary<string, object>)a.State["ranked_builds"], Game));
+            a.Api.Call("rank_queue", Wire.D("formats", new[] { 2, 3 })); b.Api.Call("rank_queue", Wire.D("formats", new[] { 2 }));
+            var links = new[] { Tuple.Create(a, ta), Tuple.Create(b, tb) };
+            var probes = links.Select(l => List(l.Item1.Api.Call("poll", null), "probes").Single()).ToArray();
+            for (int i = 0; i < 2; i++) links[i].Item2.SetLobbyProbes(new[] { probes[i] });
+            Until(() => links.Select((l, i) => l.Item2.LobbyRankedPing(Wire.S(probes[i], "peer"), Wire.S(probes[i], "id"))).All(ms => ms >= 0));
+            for (int i = 0; i < 2; i++) links[i].Item1.Api.Call("rank_ping", Wire.D("probe", Wire.S(probes[i], "id"), "target", Wire.S(probes[i], "peer"), "ms", links[i].Item2.LobbyRankedPing(Wire.S(probes[i], "peer"), Wire.S(probes[i], "id"))));
+            var state = b.Api.Call("poll", null); var offer = Room(state);
+            Assert.Equal(b.Id, Wire.S(offer, "b")); Assert.Equal("pending", Wire.S(offer, "phase"));
+            Assert.Equal(2, Wire.I((Dictionary<string, object>)offer["ranked"], "first_to")); Assert.False(state.ContainsKey("rank_queue"));
+        }
+    }
+}
+
+// Client windows run in an AppDomain of their own: Mono sends every WinForms continuation to the first thread that
+// used WinForms in a domain, and a test thread that does not pump would stall every window after it.
+public sealed class ClientDomain : MarshalByRefObject {
+    LobbyForm form; Thread ui;
+    public static ClientDomain In(AppDomain domain) { return (ClientDomain)domain.CreateInstanceAndUnwrap(typeof(ClientDomain).Assembly.FullName, typeof(ClientDomain).FullName); }
+    public void Start(string package, string profile) {
+        var shown = new ManualResetEvent(false);
+        ui = new Thread(() => { form = new LobbyForm(package, null, _ => { }, profile); form.Shown += delegate { shown.Set(); }; Application.Run(form); });
+        ui.SetApartmentState(ApartmentState.STA); ui.Start();
+        if (!shown.WaitOne(30000)) throw new TimeoutException("The client window did not open.");
+    }
+    public string Status() { return (string)form.Invoke(new Func<string>(() => string.Join(" / ", LobbyTests.All(form).OfType<Label>().Select(l => l.Text).Where(t => t.StartsWith("Connected"))))); }
+    public void Close() { if (form != null) form.BeginInvoke(new Action(form.Close)); ui.Join(15000); }
+    public bool LoadAvatar(string url, string hash, string cache) {
+        using (var owner = new Control()) using (var client = new AvatarClient(owner)) {
+            client.Configure(new Api(url, true), cache); client.Queue(new[] { hash });
+            for (var w = System.Diagnostics.Stopwatch.StartNew(); w.ElapsedMilliseconds < 10000; Thread.Sleep(50)) { Application.DoEvents(); if (AvatarArt.Get(hash) != null) return true; }
+            return false;
+        }
+    }
+}
+
+static class ConnectionPorts {
+    public static int Tcp() { var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
+    public static int Udp() { using (var u = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) return ((IPEndPoint)u.Client.LocalEndPoint).Port; }
 }
