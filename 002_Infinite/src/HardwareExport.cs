@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
 
 namespace Infinite {
   /// <summary>
@@ -22,7 +21,7 @@ namespace Infinite {
       if (formats == null || !formats.ContainsKey(format ?? "")) throw new InvalidDataException("Unknown hardware format: " + format);
       var roms = new Dictionary<string, Dictionary<string, byte[]>>();
       foreach (string name in new[] { "sfiii3.zip", "sfiii3nr1.zip" }) roms[name] = Load(Path.Combine(source, "roms", name));
-      if (ProgramHash(roms) != HardwareBuild.ProgramHash)
+      if (RomPreparation.ProgramHash(roms) != HardwareBuild.ProgramHash)
         throw new InvalidDataException("These ROMs are not the approved hardware build. Run setup again, then export.");
       if (debugScreen && spec.ContainsKey("debug_screen"))
         foreach (Dictionary<string, object> edit in (IEnumerable)spec["debug_screen"]) {
@@ -87,28 +86,6 @@ namespace Infinite {
       byte[] result = new byte[parts.Length * parts[0].Length];
       for (int k = 0; k < parts.Length; k++) for (int i = 0; i < parts[k].Length; i++) result[i * parts.Length + k] = parts[k][i];
       return result;
-    }
-
-    static int Rol(int v, int n) { return ((v << n) | (v >> (16 - n))) & 0xffff; }
-    static int RotXor(int v, int key) { int t = (v + Rol(v, 2)) & 0xffff; return Rol(t, 4) ^ (t & (v ^ key)); }
-    static int Mask(uint a) {
-      a ^= 0xA55432B4U; int m = RotXor((int)(a & 0xffff) ^ 0xffff, 0x9981); m ^= (int)(((a >> 16) ^ 0xffff) & 0xffff); m = RotXor(m, 0x0c12); return m ^ (int)(a & 0xffff) ^ 0x9981;
-    }
-    /// <summary>
-    /// The program as the board runs it: the lanes of SIMM 1 (sfiii3nr1.zip) and SIMM 2
-    /// (sfiii3.zip) interleaved, then unmasked per word, hashed as RomPreparation does.
-    /// </summary>
-    static string ProgramHash(Dictionary<string, Dictionary<string, byte[]>> roms) {
-      byte[] expanded = new byte[16 * 1024 * 1024];
-      for (int module = 1; module <= 2; module++)
-        for (int lane = 0; lane < 4; lane++) {
-          byte[] part;
-          if (!roms[module == 1 ? "sfiii3nr1.zip" : "sfiii3.zip"].TryGetValue("sfiii3-simm" + module + "." + lane, out part) || part.Length != 2097152)
-            throw new InvalidDataException("Invalid program ROM lane.");
-          for (int i = 0; i < part.Length; i++) expanded[(module - 1) * 8 * 1024 * 1024 + 4 * i + lane] = part[i];
-        }
-      for (int i = 0; i < expanded.Length; i += 4) { int m = Mask(0x06000000U + (uint)i); expanded[i] ^= (byte)(m >> 8); expanded[i + 1] ^= (byte)m; expanded[i + 2] ^= (byte)(m >> 8); expanded[i + 3] ^= (byte)m; }
-      using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(expanded)).Replace("-", "").ToLowerInvariant();
     }
   }
 }

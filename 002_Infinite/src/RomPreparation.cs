@@ -202,7 +202,7 @@ namespace Infinite {
 		static int Mask(uint a) {
 			a ^= 0xA55432B4U; int m = RotXor((int)(a & 0xffff) ^ 0xffff, 0x9981); m ^= (int)(((a >> 16) ^ 0xffff) & 0xffff); m = RotXor(m, 0x0c12); return m ^ (int)(a & 0xffff) ^ 0x9981;
 		}
-		static string ProgramHash(Dictionary<string, Dictionary<string, byte[]>> archives) {
+		internal static string ProgramHash(Dictionary<string, Dictionary<string, byte[]>> archives) {
 			byte[] expanded = new byte[16 * 1024 * 1024];
 			for (int module = 1; module <= 2; module++)
 				for (int lane = 0; lane < 4; lane++) {
