@@ -57,12 +57,21 @@ public class ChromeForm : Form {
         using (var g = Graphics.FromImage(bitmap)) PaintChildren(this, g, bounds.Location);
     }
 
+    // The same for a control outside the form's tree (an open popup's content or a modal).
+    protected static void Capture(Control c, Bitmap bitmap) {
+        c.DrawToBitmap(bitmap, new Rectangle(Point.Empty, c.Size));
+        using (var g = Graphics.FromImage(bitmap)) PaintChildren(c, g, Point.Empty);
+    }
+
     static void PaintChildren(Control parent, Graphics g, Point at) {
+        // Children are clipped to their parent, so what a scrolling panel hides stays hidden.
+        var outer = g.Clip; g.IntersectClip(new Rectangle(at, parent.ClientSize));
         foreach (var c in parent.Controls.Cast<Control>().Reverse().Where(c => c.Visible && c.Width > 0 && c.Height > 0)) {
             var place = new Point(at.X + c.Left, at.Y + c.Top);
             using (var image = new Bitmap(c.Width, c.Height)) { c.DrawToBitmap(image, new Rectangle(Point.Empty, c.Size)); g.DrawImage(image, place); }
             PaintChildren(c, g, place);
         }
+        g.Clip = outer;
     }
 }
 }

@@ -300,7 +300,8 @@ public class TextField : Control {
     protected override void OnLayout(LayoutEventArgs e) {
         base.OnLayout(e);
         int right = Width - 12;
-        if (trailing != null && trailing.Visible) {
+        // Visible is false while the form is not yet shown, so it cannot tell a hidden trailing control.
+        if (trailing != null) {
             trailing.Location = new Point(Width - 4 - trailing.Width, (Height - trailing.Height) / 2);
             right = trailing.Left - 8;
         }

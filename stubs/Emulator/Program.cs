@@ -49,7 +49,12 @@ namespace EmulatorStandIn {
     readonly UdpClient link;
     readonly IPEndPoint remote;
     readonly Dictionary<int, ushort> local = new Dictionary<int, ushort>(), peer = new Dictionary<int, ushort>();
-    int localNext, packets;
+    int localNext, packets, checkFrame = -1, checkSum, desyncAt = -1;
+    readonly Dictionary<int, int> sums = new Dictionary<int, int>();
+    readonly bool desyncEvents = Environment.GetEnvironmentVariable("INFINITE_DESYNC_EVENTS") == "1",
+      rankedSignals = Environment.GetEnvironmentVariable("INFINITE_RANKED_SIGNALS") == "1";
+    readonly int[] rounds = new int[2];
+    bool armed;
     readonly FileStream journal;
     readonly string statusPath = Environment.GetEnvironmentVariable("INFINITE_PLAYBACK_STATUS_PATH") ?? "",
       desyncLog = Environment.GetEnvironmentVariable("INFINITE_DESYNC_LOG") ?? "";
@@ -186,9 +191,12 @@ namespace EmulatorStandIn {
       packet.AddRange(BitConverter.GetBytes(first)); packet.Add((byte)(localNext - first));
       for (int f = first; f < localNext; f++) packet.AddRange(BitConverter.GetBytes(local[f]));
       link.Send(packet.ToArray(), packet.Count, remote);
+      // The last state check goes beside the inputs: "QKS1", frame, checksum.
+      if (checkFrame >= 0) link.Send(Encoding.ASCII.GetBytes("QKS1").Concat(BitConverter.GetBytes(checkFrame)).Concat(BitConverter.GetBytes(checkSum)).ToArray(), 12, remote);
       while (link.Available > 0) {
         IPEndPoint from = null; byte[] data;
         try { data = link.Receive(ref from); } catch (SocketException) { continue; }
+        if (data.Length == 12 && Encoding.ASCII.GetString(data, 0, 4) == "QKS1") { Check(BitConverter.ToInt32(data, 4), BitConverter.ToInt32(data, 8)); continue; }
         if (data.Length < 9 || Encoding.ASCII.GetString(data, 0, 4) != "QKF1" || data.Length != 9 + data[8] * 2) continue;
         packets++;
         int start = BitConverter.ToInt32(data, 4);
@@ -209,6 +217,27 @@ namespace EmulatorStandIn {
         if (Frame % StatsEvery == 0) Record(7, Frame, new[] { 0, Delay, peer.Count, local.Count, packets, 0, 0 }.SelectMany(BitConverter.GetBytes).ToArray());
       }
       Frame++;
+      if (Network && journal != null && rankedSignals && Frame % 90 == 0) RankedSignal();
+      // Every second the state (positions and the session's starting hash) is checked against the peer's.
+      if (Network && Frame % 60 == 0) { checkFrame = Frame; checkSum = BitConverter.ToInt32(SHA256.Create().ComputeHash(initial.Concat(new[] { X0, Y0, X1, Y1 }.SelectMany(BitConverter.GetBytes)).ToArray()), 0); sums[Frame] = checkSum; }
+    }
+
+    // Ranked observations (type 11, eight int32): a game is two won rounds of 90 frames, each round going to the player
+    // nearer the middle; the first record arms a game, the last gives the winner and both round counts.
+    void RankedSignal() {
+      if (!armed) { armed = true; Record(11, Frame, new[] { 2, 2, 1, 1, 0, 0, 0, 0 }.SelectMany(BitConverter.GetBytes).ToArray()); return; }
+      int w = Math.Abs(X0 - 160) <= Math.Abs(X1 - 160) ? 0 : 1;
+      if (++rounds[w] < 2) return;
+      Record(11, Frame, new[] { 2, 6, 1, 0, rounds[0], rounds[1], w, 1 - w }.SelectMany(BitConverter.GetBytes).ToArray());
+      rounds[0] = rounds[1] = 0; armed = false;
+    }
+
+    // The first frame whose checks differ is the desync: a type 13 report (frame, ..., exact flag at 24) when asked for, and a line in the bridge log.
+    void Check(int frame, int sum) {
+      int mine;
+      if (desyncAt >= 0 || !sums.TryGetValue(frame, out mine) || mine == sum) return;
+      desyncAt = frame; Log("desync frame " + frame + " local " + mine.ToString("x8") + " peer " + sum.ToString("x8"));
+      if (journal != null && desyncEvents) Record(13, frame, new[] { frame, 0, 0, 0, 0, 0, 1 }.SelectMany(BitConverter.GetBytes).ToArray());
     }
 
     static void Move(ushort input, ref int x, ref int y) {

@@ -96,29 +96,32 @@ public class LobbyServerTests : IDisposable {
         var seen = Seen(b, a); Assert.Equal("Alicia", Wire.S(seen, "name")); Assert.Equal("Asia", Wire.S(seen, "region"));
     }
 
-    [Fact]
-    public void ThePackagedClientConnectsAndReconnectsWhenTheLobbyRestarts() {
-        // A copy of the package whose server.json points at the stand-in; the launch hook puts the form in test mode.
+    // A copy of the package whose server.json points at the stand-in; the launch hook puts the form in test mode.
+    void WithClient(Dictionary<string, object> lobby, Action<ClientDomain> run) {
         string package = Path.Combine(Path.GetTempPath(), "infinite-" + Guid.NewGuid().ToString("N")), profile = package + "-profile";
         foreach (var file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Infinite"), "*", SearchOption.AllDirectories)) {
             string to = package + file.Substring(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Infinite").Length);
             Directory.CreateDirectory(Path.GetDirectoryName(to)); File.Copy(file, to);
         }
         File.WriteAllText(Path.Combine(package, "server.json"), Wire.Json(Wire.D("url", url, "allow_loopback_http", true)));
-        File.WriteAllText(Path.Combine(package, "config", "lobby.json"), Wire.Json(Wire.D("name", "Alice", "region", "Europe")));
+        File.WriteAllText(Path.Combine(package, "config", "lobby.json"), Wire.Json(lobby));
         var domain = AppDomain.CreateDomain("client", null, AppDomain.CurrentDomain.SetupInformation); var client = ClientDomain.In(domain);
-        try {
-            client.Start(package, profile);
+        try { client.Start(package, profile); run(client); } finally {
+            client.Close(); AppDomain.Unload(domain);
+            foreach (var dir in new[] { package, profile }) if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public void ThePackagedClientConnectsAndReconnectsWhenTheLobbyRestarts() {
+        WithClient(Wire.D("name", "Alice", "region", "Europe"), client => {
             Func<Player, bool> seesAlice = p => List(p.Api.Call("poll", null), "players").Any(x => Wire.S(x, "name") == "Alice" && Wire.S(x, "region") == "Europe");
             var bob = Join("Bob"); Until(() => seesAlice(bob), 20000);
             Until(() => client.Status().StartsWith("Connected · "));
             // After a restart the lobby no longer knows the session: the client's next poll gets 401 and it connects again.
             Stop(); Start();
             var carl = Join("Carl"); Until(() => seesAlice(carl), 20000);
-        } finally {
-            client.Close(); AppDomain.Unload(domain);
-            foreach (var dir in new[] { package, profile }) if (Directory.Exists(dir)) Directory.Delete(dir, true);
-        }
+        });
     }
 
     [Fact]
@@ -229,6 +232,85 @@ public class LobbyServerTests : IDisposable {
             Assert.Equal(2, Wire.I((Dictionary<string, object>)offer["ranked"], "first_to")); Assert.False(state.ContainsKey("rank_queue"));
         }
     }
+    // The UI side of the jobs: the packaged client (as Alice) driven through its own handlers.
+    static readonly Dictionary<string, object> Alice = Wire.D("name", "Alice", "region", "Europe");
+    string AliceId(Player viewer) { string id = null; Until(() => (id = List(viewer.Api.Call("poll", null), "players").Select(p => Wire.S(p, "name") == "Alice" ? Wire.S(p, "id") : null).FirstOrDefault(x => x != null)) != null, 20000); return id; }
+
+    [Fact]
+    public void ClientChatSendsTheMessageButNothingForAnEmptyOne() {
+        WithClient(Alice, client => {
+            var bob = Join("Bob"); AliceId(bob);
+            client.On(f => { ((TextBox)ClientDomain.Get(f, "chatInput")).Text = "   "; ClientDomain.Call(f, "SendChat"); return ""; });
+            client.On(f => { ((TextBox)ClientDomain.Get(f, "chatInput")).Text = "good games"; ClientDomain.Call(f, "SendChat"); return ""; });
+            Until(() => List(bob.Api.Call("poll", null), "chat").Any());
+            Assert.Equal("Alice: good games", string.Join("|", List(bob.Api.Call("poll", null), "chat").Select(l => Wire.S(l, "name") + ": " + Wire.S(l, "text"))));
+            Until(() => client.On(f => ((TextBox)ClientDomain.Get(f, "chatInput")).Text) == "");
+        });
+    }
+
+    [Fact]
+    public void ClientAvailabilityFromTheAvatarMenuReachesTheOtherClient() {
+        WithClient(Alice, client => {
+            var bob = Join("Bob"); string alice = AliceId(bob);
+            client.On(f => { using (var menu = (MenuPanel)ClientDomain.Call(f, "BuildAvatarMenu")) menu.Activate("AWAY"); return ""; });
+            Until(() => Wire.S(List(bob.Api.Call("poll", null), "players").Single(p => Wire.S(p, "id") == alice), "status") == "Away");
+        });
+    }
+
+    [Fact]
+    public void ClientRosterSearchesFiltersAndOpensTheProfileCardWithCopyableId() {
+        WithClient(Alice, client => {
+            var bob = Join("Bob"); var carl = Join("Carl"); AliceId(carl);
+            Func<string> roster = () => client.On(f => string.Join(",", ((PlayerList)ClientDomain.Get(f, "roster")).Players.Select(p => Wire.S(p, "name")).OrderBy(n => n)));
+            // Bob and Carl share no game with the package: "compatible only" (on by default) hides them.
+            Until(() => client.On(f => ((Dictionary<string, object>[])ClientDomain.Get(f, "players")).Length.ToString()) == "2"); Assert.Equal("", roster());
+            client.On(f => { ClientDomain.Call(f, "ShowFilterMenu"); ((MenuPanel)((Popup)ClientDomain.Get(f, "openPopup")).Content).Activate("COMPATIBLE ONLY"); return ""; });
+            Assert.Equal("Bob,Carl", roster());
+            client.On(f => { ((TextField)ClientDomain.Get(f, "search")).Box.Text = "cAR"; return ""; });
+            Assert.Equal("Carl", roster());
+            client.On(f => { ((TextField)ClientDomain.Get(f, "search")).Box.Text = ""; ClientDomain.Call(f, "ShowFilterMenu"); ((MenuPanel)((Popup)ClientDomain.Get(f, "openPopup")).Content).Activate("FAVOURITES"); return ""; });
+            Assert.Equal("", roster()); Assert.StartsWith("No favourites", client.On(f => ((PlayerList)ClientDomain.Get(f, "roster")).Empty));
+            // Carl's profile card: Favourite marks him (he now passes the filter), the ID line copies his profile id.
+            client.On(f => { ClientDomain.Call(f, "ShowProfile", ((Dictionary<string, object>[])ClientDomain.Get(f, "players")).Single(p => Wire.S(p, "name") == "Carl")); return ""; });
+            client.On(f => { LobbyTests.All((Control)((Popup)ClientDomain.Get(f, "openPopup")).Content).OfType<Button>().Single(b => b.Text == "Favourite").PerformClick(); return ""; });
+            Until(() => roster() == "Carl");
+            Assert.Equal("★ Favourite", client.On(f => LobbyTests.All((Control)((Popup)ClientDomain.Get(f, "openPopup")).Content).OfType<Button>().First(b => b.Text.EndsWith("Favourite")).Text));
+            Assert.Equal(Wire.S(carl.State["profile"] as Dictionary<string, object>, "profile_id"), client.On(f => { ClientDomain.Call(f, "CopyProfileID", ClientDomain.Get(((Popup)ClientDomain.Get(f, "openPopup")).Content, "Player")); var id = Clipboard.GetText(); ClientDomain.Call(f, "ClosePopup"); return id; }));
+        });
+    }
+    [Fact]
+    public void ClientNameDialogStaysOpenForAnEmptyNameThenSendsTheNameAndRegion() {
+        WithClient(Wire.D("region", "Europe"), client => {
+            Func<string> dialogs = () => client.On(f => string.Join(",", Application.OpenForms.Cast<Form>().Where(x => x != f).Select(x => x.Text)));
+            Until(() => dialogs() == "Welcome to Infinite", 20000);
+            client.On(f => { var d = Application.OpenForms.Cast<Form>().Single(x => x != f); LobbyTests.All(d).OfType<TextBox>().Single().Text = "  "; LobbyTests.All(d).OfType<Button>().Single().PerformClick(); return ""; });
+            Assert.Equal("Welcome to Infinite", dialogs());
+            client.On(f => { var d = Application.OpenForms.Cast<Form>().Single(x => x != f); LobbyTests.All(d).OfType<TextBox>().Single().Text = "Alice"; LobbyTests.All(d).OfType<ComboBox>().Single().SelectedItem = "Asia"; LobbyTests.All(d).OfType<Button>().Single().PerformClick(); return ""; });
+            var bob = Join("Bob"); string alice = AliceId(bob);
+            Assert.Equal("Asia", Wire.S(List(bob.Api.Call("poll", null), "players").Single(p => Wire.S(p, "id") == alice), "region"));
+        });
+    }
+    [Fact]
+    public void ClientShowsTheIncomingCardWithItsCountdownThenDeclinesOrAccepts() {
+        WithClient(Alice, client => {
+            var bob = Join("Bob"); var hello = Hello("Bob", bob.Credential); string alice = AliceId(bob);
+            hello["games"] = Wire.D("thirdstrike", "thirdstrike-1.04"); hello["wants"] = new[] { "thirdstrike" }; bob.Api.Call("presence", hello);
+            Func<string> card = () => client.On(f => { var m = (ModalLayer)ClientDomain.Get(f, "openModal"); var c = m == null ? null : m.Card.Controls[0]; return c != null && c.GetType().Name == "IncomingCard" ? ClientDomain.Get(c, "who") + " " + ClientDomain.Get(c, "total") : ""; });
+            foreach (var accept in new[] { false, true }) {
+                bob.Api.Call("challenge", Wire.D("target", alice, "game", "thirdstrike"));
+                Until(() => card() != ""); Assert.Matches("^Bob (5[0-9]|60)$", card());
+                client.On(accept ? (Func<LobbyForm, string>)(f => ClientDomain.Press(f, "Accept")) : f => ClientDomain.Press(f, "Decline"));
+                Until(() => Wire.S(Room(bob.Api.Call("poll", null)), "phase") == (accept ? "connecting" : ""));
+            }
+        });
+    }
+    [Fact]
+    public void ClientShowsTheServersNoticeInTheStrip() {
+        WithClient(Alice, client => {
+            AliceId(Join("Bob")); File.WriteAllText(notices, "Maintenance | The lobby restarts at 23:00 UTC.\n");
+            Until(() => client.On(f => ClientDomain.Get(f, "noticeLine") + " " + ((Control)ClientDomain.Get(f, "noticeStrip")).Visible) == "Maintenance · The lobby restarts at 23:00 UTC. True", 20000);
+        });
+    }
 }
 
 // Client windows run in an AppDomain of their own: Mono sends every WinForms continuation to the first thread that
@@ -240,8 +322,15 @@ public sealed class ClientDomain : MarshalByRefObject {
         var shown = new ManualResetEvent(false);
         ui = new Thread(() => { form = new LobbyForm(package, null, _ => { }, profile); form.Shown += delegate { shown.Set(); }; Application.Run(form); });
         ui.SetApartmentState(ApartmentState.STA); ui.Start();
-        if (!shown.WaitOne(30000)) throw new TimeoutException("The client window did not open.");
+        // A dialog the form opens from its own Shown handler (the name dialog) also counts as open.
+        if (!SpinWait.SpinUntil(() => shown.WaitOne(50) || Application.OpenForms.Count > 1, 30000)) throw new TimeoutException("The client window did not open.");
     }
+    // Runs a static (serializable) lambda on the client's UI thread.
+    public string On(Func<LobbyForm, string> f) { return (string)form.Invoke(new Func<string>(() => f(form))); }
+    const System.Reflection.BindingFlags Any = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+    public static object Get(object o, string name) { return o.GetType().GetField(name, Any).GetValue(o); }
+    public static object Call(object o, string name, params object[] args) { return o.GetType().GetMethod(name, Any).Invoke(o, args); }
+    public static string Press(LobbyForm f, string text) { LobbyTests.All(((ModalLayer)Get(f, "openModal")).Card).OfType<Button>().Single(b => b.Text == text).PerformClick(); return ""; }
     public string Status() { return (string)form.Invoke(new Func<string>(() => string.Join(" / ", LobbyTests.All(form).OfType<Label>().Select(l => l.Text).Where(t => t.StartsWith("Connected"))))); }
     public void Close() { if (form != null) form.BeginInvoke(new Action(form.Close)); ui.Join(15000); }
     public bool LoadAvatar(string url, string hash, string cache) {

@@ -81,6 +81,54 @@ public class UpdateTests : IDisposable {
             Assert.True(previous.HasExited);
         }
     }
+
+    // The running client (ClientDomain; its launch hook keeps the watch off until it is cleared).
+    static void Set(LobbyForm f, string name, object value) { typeof(LobbyForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(f, value); }
+    static System.Windows.Forms.Timer Watch(LobbyForm f) { return (System.Windows.Forms.Timer)ClientDomain.Get(f, "updateTimer"); }
+    // The update bar's title and detail, and whether Restart now is enabled ("-" when there is none).
+    static string Bar(LobbyForm f) {
+        var bar = ClientDomain.Get(f, "updateBar"); var now = (System.Windows.Forms.Control)ClientDomain.Get(f, "updateNow");
+        return ClientDomain.Get(bar, "title") + " · " + ClientDomain.Get(bar, "detail") + " · " + (now == null ? "-" : now.Enabled.ToString());
+    }
+    void WithClient(Action<ClientDomain> run) {
+        var domain = AppDomain.CreateDomain("update", null, AppDomain.CurrentDomain.SetupInformation); var client = ClientDomain.In(domain);
+        // A named profile, so no name dialog holds the start.
+        Directory.CreateDirectory(Path.Combine(temp, "profile")); File.WriteAllText(Path.Combine(temp, "profile", "profile.json"), Wire.Json(Wire.D("name", "Alice", "region", "Europe")));
+        try { client.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Infinite"), Path.Combine(temp, "profile")); run(client); }
+        finally { client.Close(); AppDomain.Unload(domain); }
+    }
+
+    [Fact]
+    public void TheRunningClientWatchesOnlyFromItsInstalledFolderAndPromptsNothingOnARefusal() {
+        Environment.SetEnvironmentVariable("INFINITE_UPDATE_URL", Serve());
+        WithClient(client => {
+            Assert.Equal("False True 300000", client.On(f => {
+                Set(f, "launchOverride", null); var installed = ClientDomain.Get(f, "folder");
+                Set(f, "folder", Path.GetTempPath()); ClientDomain.Call(f, "StartUpdateWatch"); var elsewhere = Watch(f).Enabled;
+                Set(f, "folder", installed); ClientDomain.Call(f, "StartUpdateWatch");
+                // Five minutes are shortened so the watch's own tick comes now.
+                var interval = Watch(f).Interval; Watch(f).Interval = 200; return elsewhere + " " + Watch(f).Enabled + " " + interval;
+            }));
+            var hit = server.StandardOutput.ReadLineAsync();
+            Assert.True(hit.Wait(30000)); Assert.Equal("200 GET /windows/current.json", hit.Result);
+            client.On(f => { Watch(f).Stop(); return ""; });
+            for (var w = Stopwatch.StartNew(); client.On(f => ClientDomain.Get(f, "updateChecking").ToString()) == "True" && w.ElapsedMilliseconds < 10000;) System.Threading.Thread.Sleep(50);
+            Assert.Equal("False ·  · -", client.On(f => ClientDomain.Get(f, "updatePrompted") + Bar(f)));
+        });
+    }
+
+    [Fact]
+    public void TheUpdateBarCountsDownAndWaitsWhileThePlayerIsBusy() {
+        WithClient(client => {
+            client.On(f => { ClientDomain.Call(f, "ApplyScenario", "Update ready"); return ""; });
+            Assert.Equal("Infinite 1.04.1 is out · Restarting in 30 s to update · True", client.On(Bar));
+            // Ten seconds left, but a room starting holds the restart and pushes the deadline back to 30 s.
+            client.On(f => { Set(f, "watchStarting", true); Set(f, "updateRestartAt", DateTime.UtcNow.AddSeconds(10)); ClientDomain.Call(f, "UpdateTimerTick", null, EventArgs.Empty); return ""; });
+            Assert.Equal("Infinite 1.04.1 is out · Infinite restarts to install it when you are back in the lobby · False", client.On(Bar));
+            client.On(f => { Set(f, "watchStarting", false); ClientDomain.Call(f, "UpdateTimerTick", null, EventArgs.Empty); return ""; });
+            Assert.Equal("Infinite 1.04.1 is out · Restarting in 30 s to update · True", client.On(Bar));
+        });
+    }
 }
 
 // The managed verifier the updater falls back to, on RFC 6979 A.2.5 (P-256, SHA-256, message "sample").
