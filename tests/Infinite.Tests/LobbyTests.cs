@@ -14,23 +14,31 @@ public class LobbyTests {
     [Fact]
     public void DemoModeReachesTheLobbyAndSavesItsScreenshot() {
         string png = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
+        // Its own domain, as the other client tests: Mono sends WinForms continuations to the first UI thread of a domain.
+        var domain = AppDomain.CreateDomain("demo", null, AppDomain.CurrentDomain.SetupInformation);
+        try {
+            var demo = (DemoRun)domain.CreateInstanceAndUnwrap(typeof(DemoRun).Assembly.FullName, typeof(DemoRun).FullName);
+            Assert.Equal("Connected · 12 online · 3 looking to play", demo.Run(png));
+            Assert.True(new FileInfo(png).Length > 0);
+        } finally { AppDomain.Unload(domain); File.Delete(png); }
+    }
+}
+
+public sealed class DemoRun : MarshalByRefObject {
+    public string Run(string png) {
         string status = null;
         var thread = new Thread(() => {
             var form = new LobbyForm(null, png);
             // Runs after the form's own Shown handler, which builds the demo lobby and saves the
             // screenshot before the close it queues.
             form.Shown += delegate {
-                status = All(form).OfType<Label>().Select(l => l.Text).FirstOrDefault(t => t.StartsWith("Connected"));
+                status = LobbyTests.All(form).OfType<Label>().Select(l => l.Text).FirstOrDefault(t => t.StartsWith("Connected"));
             };
             Application.Run(form);
         });
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        Assert.True(thread.Join(60000));
-        try {
-            Assert.Equal("Connected · 12 online · 3 looking to play", status);
-            Assert.True(new FileInfo(png).Length > 0);
-        } finally { File.Delete(png); }
+        return thread.Join(60000) ? status : "timed out";
     }
 }
 

@@ -75,7 +75,7 @@ public class OfflineJobsTests : IDisposable {
         Assert.Contains("Find your 3rd Strike and 2nd Impact ROMs", c.Texts());
         c.Click("Not now");
         Until(() => !c.Windows().Contains("Infinite setup"));
-        Assert.Equal("Choose your 3rd Strike ROMs to finish setup. Press Retry setup.", c.Text("status"));
+        Until(() => c.Text("status") == "Choose your 3rd Strike ROMs to finish setup. Press Retry setup.");
         string roms = Roms();
         c.Click("Retry setup");
         // Setup reaches ready; the lobby then asks for the account.
