@@ -19,7 +19,7 @@ public class OfflineJobsTests : IDisposable {
     readonly string dir = Path.Combine(keep ?? Path.GetTempPath(), "offline " + Guid.NewGuid().ToString("N"));
     string Root => Path.Combine(dir, "Infinite");
     string Game => Path.Combine(Root, "games", "thirdstrike");
-    AppDomain domain; OfflineClient client;
+    AppDomain domain; OfflineClient client; Process lobby;
 
     public OfflineJobsTests() {
         foreach (var f in Directory.GetFiles(Path.Combine(Bin, "Infinite"), "*", SearchOption.AllDirectories)) Copy(f, Root + f.Substring(Path.Combine(Bin, "Infinite").Length));
@@ -33,6 +33,7 @@ public class OfflineJobsTests : IDisposable {
     public void Dispose() {
         Environment.SetEnvironmentVariable("INFINITE_PAYLOAD", null); Environment.SetEnvironmentVariable("INFINITE_HOST_HOME", null);
         if (client != null) { client.Close(); AppDomain.Unload(domain); }
+        if (lobby != null) try { lobby.Kill(); lobby.WaitForExit(); } catch (InvalidOperationException) { }
         if (keep == null) try { Directory.Delete(dir, true); } catch (IOException) { }
     }
     static void Copy(string from, string to) { Directory.CreateDirectory(Path.GetDirectoryName(to)); File.Copy(from, to, true); }
@@ -145,6 +146,26 @@ public class OfflineJobsTests : IDisposable {
         string take = Directory.GetFiles(Path.Combine(Root, "config", "trials", "recordings"), "*.ggpr").Single().Replace(".ggpr", "");
         Until(() => File.Exists(take + ".error.txt"));
         Assert.Equal("Not submitted. Saved locally; retry from Recorded trials.", File.ReadAllText(take + ".status"));
+    }
+
+    [Fact]
+    public void ARecordedTakeIsSubmittedToTheLobbyAndItsReviewIsListed() {
+        string url = Wire.S(Wire.Parse(File.ReadAllText(Path.Combine(Root, "server.json"))), "url"), exe = Path.Combine(Bin, "LobbyServer.exe");
+        bool mono = Type.GetType("Mono.Runtime") != null;
+        lobby = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + new Uri(url).Port + " --udp " + ConnectionPorts.Udp()) { UseShellExecute = false, RedirectStandardOutput = true });
+        lobby.BeginOutputReadLine(); for (var w = Stopwatch.StartNew(); !Api.LocalHostAvailable(url) && w.ElapsedMilliseconds < 15000;) Thread.Sleep(100);
+        var c = Open(live: true);
+        Until(() => c.Text("status").StartsWith("Connected · "));
+        c.Pick("BuildGameMenu", "Record trial", true);
+        Until(() => c.Playing()); c.EndGame(); Until(() => !c.Playing());
+        c.Pick("BuildGameMenu", "Recorded trials", true);
+        Until(() => c.Texts().Contains("Your recorded trials"));
+        c.Select(0); c.Click("Submit for review");
+        string take = Directory.GetFiles(Path.Combine(Root, "config", "trials", "recordings"), "*.ggpr").Single().Replace(".ggpr", "");
+        Until(() => File.ReadAllText(take + ".status") == "Submitted: pending review.");
+        Assert.Equal("pending", Wire.S(Wire.Parse(File.ReadAllText(take + ".receipt.json")), "status"));
+        c.Click("Refresh status");
+        Until(() => File.ReadAllText(take + ".status") == "Review: pending");
     }
 
     [Fact]
