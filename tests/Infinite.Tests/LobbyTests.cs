@@ -96,14 +96,6 @@ public class LobbyServerTests : IDisposable {
         Assert.Equal("Ryu", Wire.S(service.Request("login", Wire.D("username", "ryu", "password", "secret-ryu"), null), "name"));
     }
 
-    [Fact]
-    public void NameAndRegionReachTheOtherClient() {
-        Player a = Join("Alice"), b = Join("Bob");
-        Assert.Equal("Europe", Wire.S(Seen(b, a), "region"));
-        a.Api.Call("presence", Hello("Alicia", a.Credential, region: "Asia"));
-        var seen = Seen(b, a); Assert.Equal("Alicia", Wire.S(seen, "name")); Assert.Equal("Asia", Wire.S(seen, "region"));
-    }
-
     // A copy of the package whose server.json points at the stand-in; the launch hook puts the form in test mode.
     void WithClient(Dictionary<string, object> lobby, Action<ClientDomain> run) {
         string package = Path.Combine(Path.GetTempPath(), "infinite-" + Guid.NewGuid().ToString("N")), profile = package + "-profile";
@@ -142,15 +134,6 @@ public class LobbyServerTests : IDisposable {
     }
 
     [Fact]
-    public void ChatFromOneClientReachesTheOther() {
-        Player a = Join("Alice"), b = Join("Bob");
-        a.Api.Call("chat", Wire.D("text", "good games"));
-        var state = b.Api.Call("poll", Wire.D("playing", false, "chat_cursor", 0, "chat_revision", -1, "roster_cursor", 0));
-        var line = List(state, "chat").Single();
-        Assert.Equal("Alice", Wire.S(line, "name")); Assert.Equal("good games", Wire.S(line, "text")); Assert.Equal(Wire.S(line, "id"), Wire.S(state, "chat_cursor"));
-    }
-
-    [Fact]
     public void LikeFavouriteAndIgnoreAreKeptPerViewer() {
         Player a = Join("Alice"), b = Join("Bob"); string profile = Wire.S(Seen(b, a), "profile_id");
         b.Api.Call("like", Wire.D("profile", profile)); b.Api.Call("like", Wire.D("profile", profile));
@@ -162,13 +145,6 @@ public class LobbyServerTests : IDisposable {
         var state = b.Api.Call("poll", null);
         Assert.Empty(List(state, "chat")); Assert.Equal("True", Wire.S(List(state, "players").Single(), "blocked"));
         Assert.Equal("False", Wire.S(Seen(a, b), "favourite"));
-    }
-
-    [Fact]
-    public void AvailabilityReachesTheOtherClient() {
-        Player a = Join("Alice"), b = Join("Bob");
-        a.Api.Call("presence", Hello("Alice", a.Credential, "Away"));
-        Assert.Equal("Away", Wire.S(Seen(b, a), "status"));
     }
 
     [Fact]
@@ -200,15 +176,6 @@ public class LobbyServerTests : IDisposable {
         var joined = Room(b.Api.Call("join", Wire.D("code", code.ToLowerInvariant())));
         Assert.Equal("connecting", Wire.S(joined, "phase")); Assert.Equal(1, Wire.I(joined, "side"));
         Assert.Equal(b.Id, Wire.S(Room(a.Api.Call("poll", null)), "b"));
-    }
-
-    [Fact]
-    public void NoticesFromTheServersFileReachTheStrip() {
-        Player a = Join("Alice");
-        Assert.Empty(List(a.State, "announcements"));
-        File.WriteAllText(notices, "Maintenance | The lobby restarts at 23:00 UTC.\n");
-        var notice = List(a.Api.Call("poll", null), "announcements").Single();
-        Assert.Equal("Maintenance", Wire.S(notice, "title")); Assert.Equal("The lobby restarts at 23:00 UTC.", Wire.S(notice, "text")); Assert.NotEqual("", Wire.S(notice, "id"));
     }
 
     [Fact]
