@@ -58,7 +58,7 @@ public class ChromeForm : Form {
     }
 
     // The same for a control outside the form's tree (an open popup's content or a modal).
-    protected static void Capture(Control c, Bitmap bitmap) {
+    protected static void DrawWhole(Control c, Bitmap bitmap) {
         c.DrawToBitmap(bitmap, new Rectangle(Point.Empty, c.Size));
         using (var g = Graphics.FromImage(bitmap)) PaintChildren(c, g, Point.Empty);
     }

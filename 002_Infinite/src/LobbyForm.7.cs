@@ -90,10 +90,10 @@ namespace Infinite {
                 var popup = openPopup;
                 // The popup is not captured with the form, so it is drawn in afterwards. Its
                 // Bounds are taken as screen coordinates, and a 1 px border is added around it.
-                if (popup != null && popup.Visible) using (var g = Graphics.FromImage(bitmap)) using (var content = new Bitmap(popup.Width, popup.Height)) { Capture(popup.Content, content); var location = PointToClient(popup.Bounds.Location); g.DrawImage(content, location.X, location.Y); using (var border = new Pen(Theme.White(Theme.Panel, 0.08))) g.DrawRectangle(border, location.X, location.Y, popup.Width - 1, popup.Height - 1); }
+                if (popup != null && popup.Visible) using (var g = Graphics.FromImage(bitmap)) using (var content = new Bitmap(popup.Width, popup.Height)) { DrawWhole(popup.Content, content); var location = PointToClient(popup.Bounds.Location); g.DrawImage(content, location.X, location.Y); using (var border = new Pen(Theme.White(Theme.Panel, 0.08))) g.DrawRectangle(border, location.X, location.Y, popup.Width - 1, popup.Height - 1); }
                 var modal = openModal;
                 // The modal is drawn last so that it covers the hints and the popup.
-                if (modal != null && modal.Visible) using (var g = Graphics.FromImage(bitmap)) using (var content = new Bitmap(modal.Width, modal.Height)) { Capture(modal, content); var location = PointToClient(modal.PointToScreen(Point.Empty)); g.DrawImage(content, location.X, location.Y); }
+                if (modal != null && modal.Visible) using (var g = Graphics.FromImage(bitmap)) using (var content = new Bitmap(modal.Width, modal.Height)) { DrawWhole(modal, content); var location = PointToClient(modal.PointToScreen(Point.Empty)); g.DrawImage(content, location.X, location.Y); }
                 bitmap.Save(path);
             }
         }
