@@ -438,7 +438,7 @@ internal class SetupCompat {
                 // Without a given source, a discovered install is used only when exactly one of
                 // them holds both archives. Otherwise the user is asked to choose.
                 var archive = FindRoms(source); if (archive == null && source == "") { var ready = found.Select(x => S(x, "root")).Where(x => FindRoms(x) != null).ToArray(); if (ready.Length == 1) { source = ready[0]; archive = FindRoms(source); } }
-                if (archive == null) return D("status", "needs_source", "message", "Choose your Fightcade folder or the folder containing original sfiii3.zip and sfiii3nr1.zip. On Mac, you can choose FightCade2.app.");
+                if (archive == null) return D("status", "needs_source", "message", "Choose your Fightcade folder or the folder containing original sfiii3.zip and sfiii3nr1.zip. On Mac, you can choose FightCade2.app.", "folder", source, "problem", source == "" ? "" : "sfiii3.zip and sfiii3nr1.zip were not found. Both files must be in the folder, under exactly those names.");
                 PrepareRom(archive, d, v, Obj(patches[S(v, "id")]));
             }
             runtime.Add(D("name", S(v, "name"), "preferences", Import(d, source, false, S(v, "driver") == "" ? "sfiii3nr1" : S(v, "driver")), "rom_sha256", S(v, "rom_sha256")));

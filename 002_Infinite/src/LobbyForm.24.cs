@@ -274,41 +274,6 @@ namespace Infinite
             return card;
         }
 
-        /// <summary>
-        /// The game picker behind "Play offline": picking a name starts that game offline and
-        /// remembers it as the last one played. Its list follows the current catalogue.
-        /// </summary>
-        ComboBox boot
-        {
-            get
-            {
-                if (bootPicker == null)
-                {
-                    bootPicker = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
-                    bootPicker.SelectedIndexChanged += delegate
-                    {
-                        int index = bootPicker.SelectedIndex;
-                        if (index < 0) return;
-                        bootPicker.SelectedIndex = -1;
-                        try { PlayOffline(Wire.S(Variants()[index], "id")); } catch (Exception e) { Failure(e.Message); }
-                    };
-                }
-                string[] names = Variants().Select(v => Wire.S(v, "name")).ToArray();
-                if (!bootPicker.Items.Cast<string>().SequenceEqual(names)) { bootPicker.Items.Clear(); bootPicker.Items.AddRange(names); }
-                return bootPicker;
-            }
-        }
-        ComboBox bootPicker;
-
-        void PlayOffline(string id)
-        {
-            if (!prepared || !Free()) throw new InvalidOperationException("Finish your current session first.");
-            variantID = localVariantID = id; Save();
-            StartGame(true);
-            timer.Start();
-            if (game != null || demo) launchBar.Show("Playing offline · " + GameName(id), "opening the game window");
-        }
-
         // Training from the game menu starts the chosen game, which becomes the last one played.
         async void StartTraining(string id)
         {
@@ -325,47 +290,6 @@ namespace Infinite
         // The take list, its detail line and buttons that PickTrial, ShowTrialDetail,
         // QueueSelectedTrial and RefreshTrialStatuses work on.
         ListBox TrialView; Label Detail; Button SubmitTrial, RefreshTrials;
-
-        /// <summary>
-        /// Queues a recorded take (take_&lt;id&gt;.ggpr) for review; Poll's pump uploads it once
-        /// connected.
-        /// </summary>
-        Task QueueTrial(string attachment)
-        {
-            try
-            {
-                TrialSubmissionClient.Queue(TrialRecordings(), attachment);
-                status.Text = "Queued. It will submit when you are connected."; PumpTrialSubmissions();
-            }
-            catch (Exception ex) { Failure(ex.Message); }
-            return Task.FromResult(0);
-        }
-
-        /// <summary>
-        /// Fetches the review of every submitted take and stores it beside the take: the status
-        /// line, and the review status in its receipt, which the take list reads.
-        /// </summary>
-        async Task Check()
-        {
-            if (api == null) return;
-            Api current = api; string recordings = TrialRecordings();
-            try
-            {
-                Dictionary<string, object> response = await Task.Run(() => TrialSubmissionClient.Request(current, null));
-                foreach (Dictionary<string, object> review in Objects(response.ContainsKey("submissions") ? response["submissions"] : null))
-                {
-                    string take = Wire.S(Map(review, "manifest"), "take");
-                    if (!TrialSubmissionClient.ValidTake(take) || !File.Exists(Path.Combine(recordings, take + "_submission.json"))) continue;
-                    string stem = Path.Combine(recordings, take);
-                    File.WriteAllText(stem + ".status", "Review: " + Wire.S(review, "status") + (Wire.S(review, "reason") == "" ? "" : " — " + Wire.S(review, "reason")));
-                    if (!File.Exists(stem + ".receipt.json") || new FileInfo(stem + ".receipt.json").Length > 16384) continue;
-                    Dictionary<string, object> receipt = Wire.Parse(File.ReadAllText(stem + ".receipt.json"));
-                    receipt["status"] = Wire.S(review, "status");
-                    File.WriteAllText(stem + ".receipt.json", Wire.Json(receipt), new UTF8Encoding(false));
-                }
-            }
-            catch (Exception ex) { Failure(ex.Message); }
-        }
 
         /// <summary>
         /// Posts body as JSON to path under the lobby, with this session's credentials, off the UI

@@ -432,8 +432,12 @@ namespace Infinite {
 			{
 				string id = Wire.S(v, "id");
 				bool ok = prepared && Free() && (!training || VariantTrainingSupported(v));
-				MenuItem row = menu.Add(Wire.S(v, "name").ToUpperInvariant(),
-					delegate { if (training) StartTraining(id); else boot.SelectedIndex = boot.FindString(Wire.S(v, "name")); }, ok);
+				MenuItem row = menu.Add(Wire.S(v, "name").ToUpperInvariant(), async delegate
+				{
+					if (training) { StartTraining(id); return; }
+					try { await switchGame(id); await StartLocalStrikesAsync(); }
+					catch (Exception e) { Failure(e.Message); }
+				}, ok);
 				if (!ok) row.Tip = training && !VariantTrainingSupported(v) ? "No training for this game" : "Finish your current session first";
 				if (id == localVariantID) row.Detail = "last played";
 			}

@@ -21,12 +21,16 @@ namespace Infinite
             var heading = new Label { Text = "Your recorded trials", ForeColor = Theme.Ink,
                 Font = Theme.UI(18f, FontStyle.Bold), Bounds = new Rectangle(20, 16, 560, 30) };
             var list = new ListBox { Bounds = new Rectangle(20, 56, 560, 220), BackColor = Theme.Main,
-                ForeColor = Theme.Ink, Font = Theme.UI(12f, FontStyle.Regular), BorderStyle = BorderStyle.FixedSingle };
+                ForeColor = Theme.Ink, Font = Theme.UI(12f, FontStyle.Regular), BorderStyle = BorderStyle.FixedSingle, FormattingEnabled = true };
             var detail = new Label { Bounds = new Rectangle(20, 282, 560, 50), ForeColor = Theme.Ink2,
                 Font = Theme.UI(12f, FontStyle.Regular) };
             var send = new FlatButton("Submit for review", ButtonKind.Outline) { Bounds = new Rectangle(20, 344, 170, 34) };
             var refresh = new FlatButton("Refresh status", ButtonKind.Outline) { Bounds = new Rectangle(202, 344, 150, 34) };
             var close = new FlatButton("Close", ButtonKind.Outline) { Bounds = new Rectangle(460, 344, 120, 34) };
+            // The list holds take names, as PickTrial fills it, and shows each by its text.
+            TrialView = list; Detail = detail; SubmitTrial = send; RefreshTrials = refresh;
+            var texts = new Dictionary<string, string>();
+            list.Format += (s, e) => { string text; if (texts.TryGetValue((string)e.ListItem, out text)) e.Value = text; };
             Action fill = () =>
             {
                 try
@@ -34,7 +38,7 @@ namespace Infinite
                     list.Items.Clear();
                     foreach (var name in Directory.GetFiles(directory, "*.ggpr"))
                     {
-                        var row = new Dictionary<string, object> { ["attachment"] = name };
+                        string take = Path.GetFileNameWithoutExtension(name);
                         // Each file is read on its own, so one unreadable recording is still
                         // listed, by file name, rather than emptying the list.
                         try
@@ -46,14 +50,14 @@ namespace Infinite
                             // currently held.
                             string ourTurn = game == CaptureGame(Wire.S(room, "game")) && Wire.I(meta, "room") == Wire.I(room, "room")
                                 ? "  (current room)" : "";
-                            row["text"] = File.GetCreationTime(name).ToString("yyyy-MM-dd HH:mm")
+                            texts[take] = File.GetCreationTime(name).ToString("yyyy-MM-dd HH:mm")
                                 + "   ·   " + game + "   ·   room " + Wire.I(meta, "room") + ourTurn;
                         }
                         catch
                         {
-                            row["text"] = Path.GetFileName(name) + "   (unreadable)";
+                            texts[take] = Path.GetFileName(name) + "   (unreadable)";
                         }
-                        list.Items.Add(row);
+                        list.Items.Add(take);
                     }
                     detail.Text = list.Items.Count == 0 ? "No trial recordings yet." : "";
                     // Refilling clears the selection, so Submit stays disabled until a row is
@@ -74,7 +78,7 @@ namespace Infinite
                 {
                     return;
                 }
-                string name = (string)((Dictionary<string, object>)list.Items[list.SelectedIndex])["attachment"];
+                string name = Path.Combine(directory, (string)list.Items[list.SelectedIndex] + ".ggpr");
                 string why = TrialUploads.RemovalReason(directory, name);
                 bool submitting = why == null && TrialUploads.State(directory, name,
                     Trials.StateFileName(name),
@@ -99,9 +103,8 @@ namespace Infinite
                     detail.Text = "Keep this file. Press Submit — it is also retried automatically.";
                 }
             };
-            // Submit is only enabled by a selection, so SelectedItem is expected to be a row here.
-            send.Click += async (s, e) => await QueueTrial((string)((Dictionary<string, object>)list.SelectedItem)["attachment"]);
-            refresh.Click += async (s, e) => { await Check(); fill(); };
+            send.Click += QueueSelectedTrial;
+            refresh.Click += RefreshTrialStatuses;
             close.Click += (s, e) => CloseModal();
             panel.Controls.AddRange(new Control[] { heading, list, detail, send, refresh, close });
             fill();

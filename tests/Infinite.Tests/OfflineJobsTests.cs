@@ -108,10 +108,10 @@ public class OfflineJobsTests : IDisposable {
         c.Pick("BuildGameMenu", "3RD STRIKE", false);
         Until(() => c.Playing());
         Assert.Equal(new[] { "sfiii3nr1 savestates/entry.fs" }, c.Launched());
-        Assert.Equal("Playing offline · 3rd Strike · opening the game window", c.Bar("launchBar"));
         Assert.Contains("3RD STRIKE (off)", c.Rows("BuildGameMenu", false));
         c.EndGame();
         Until(() => !c.Playing() && c.Rows("BuildGameMenu", false).Contains("3RD STRIKE"));
+        Assert.False(((Control)c.Get("launchBar")).Visible);
     }
 
     [Fact]
@@ -165,7 +165,7 @@ public class OfflineJobsTests : IDisposable {
         Until(() => File.ReadAllText(take + ".status") == "Submitted: pending review.");
         Assert.Equal("pending", Wire.S(Wire.Parse(File.ReadAllText(take + ".receipt.json")), "status"));
         c.Click("Refresh status");
-        Until(() => File.ReadAllText(take + ".status") == "Review: pending");
+        Until(() => File.ReadAllText(take + ".status") == "Review: pending" && c.Texts().Contains("Submitted. It is waiting for review."));
     }
 
     [Fact]
@@ -264,7 +264,7 @@ public sealed class OfflineClient : MarshalByRefObject {
     object Arg(object a) { return a as string == "card" ? Activator.CreateInstance(typeof(LobbyForm).Assembly.GetType("Infinite.SettingsCard"), form) : a; }
     public void Wait(Func<bool> done) { var w = Stopwatch.StartNew(); while (!done()) { if (w.ElapsedMilliseconds > 30000) throw new TimeoutException(); Thread.Sleep(100); } }
     // The texts of every control in the open windows: the lobby, its cards and any dialog on top.
-    public string[] Texts() { return On(() => Application.OpenForms.Cast<Form>().SelectMany(f => All(f)).Select(c => c is ListBox l ? string.Join("|", l.Items.Cast<object>().Select(i => i is Dictionary<string, object> d ? Wire.S(d, "text") : i.ToString())) : c.Text).ToArray()); }
+    public string[] Texts() { return On(() => Application.OpenForms.Cast<Form>().SelectMany(f => All(f)).Select(c => c is ListBox l ? string.Join("|", l.Items.Cast<object>().Select(l.GetItemText)) : c.Text).ToArray()); }
     public string[] Windows() { return On(() => Application.OpenForms.Cast<Form>().Select(f => f.Text).ToArray()); }
     // Clicks the first visible button with this text in the topmost window that has one.
     public void Click(string text) {

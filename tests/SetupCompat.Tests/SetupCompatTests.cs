@@ -109,7 +109,8 @@ public class SetupCompatTests : IDisposable {
         var empty = Path.Combine(dir, "empty"); Directory.CreateDirectory(empty);
         File.Copy(Path.Combine(Roms, "sfiii3.zip"), Path.Combine(empty, "sfiii3.zip"));
         var r = Run(Request("Prepare", empty));
-        Assert.Equal(0, r.Item1); Assert.Equal("needs_source", r.Item2["status"]);
+        Assert.Equal(0, r.Item1); Assert.Equal("needs_source", r.Item2["status"]); Assert.Equal(empty, r.Item2["folder"]);
+        Assert.Equal("sfiii3.zip and sfiii3nr1.zip were not found. Both files must be in the folder, under exactly those names.", r.Item2["problem"]);
         var tampered = lanes.ToDictionary(x => x.Key, x => (byte[])x.Value.Clone()); tampered["sfiii3-simm2.3"][5] ^= 1;
         WriteRoms(tampered);
         Assert.Equal(Error("Wrong original ROM member: sfiii3.zip/sfiii3-simm2.3"), Run(Request("Prepare", Fightcade)));
