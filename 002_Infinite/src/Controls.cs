@@ -596,6 +596,10 @@ public class Popup : ToolStripDropDown {
 
     protected override void OnClosed(ToolStripDropDownClosedEventArgs e) {
         base.OnClosed(e);
+        // Mono's message loop keeps sending keys and clicks to a drop-down until it is dismissed
+        // or one of its items is clicked; a Close from code (a picked row, ClosePopup) is neither,
+        // so it counts as a click on the content, which lets go of the keyboard.
+        if (e.CloseReason == ToolStripDropDownCloseReason.CloseCalled) OnItemClicked(new ToolStripItemClickedEventArgs(Items[0]));
         // a popup is never shown twice, so one dismissed by a click elsewhere is disposed too, once
         // the click that closed it has run; left to the finalizer, Mono fails on it at exit.
         EventHandler idle = null;
