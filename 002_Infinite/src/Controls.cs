@@ -583,10 +583,14 @@ public class Popup : ToolStripDropDown {
     /// at is in owner's coordinates; with no owner it is in the active form's client area.
     /// </summary>
     public void ShowAt(Control owner, Point at) {
+        OwnerForm = owner != null ? owner.FindForm() : Form.ActiveForm ?? Application.OpenForms.Cast<Form>().FirstOrDefault();
         if (owner != null) { Show(owner, at); return; }
-        Form form = Form.ActiveForm ?? Application.OpenForms.Cast<Form>().FirstOrDefault();
-        Show(form != null ? form.PointToScreen(at) : at);
+        Show(OwnerForm != null ? OwnerForm.PointToScreen(at) : at);
     }
+
+    // the form the popup opens over. Mono shows a ToolTip only for a window on a form, and the
+    // content's top level is this drop-down, so the content's tooltips are shown on this form.
+    public Form OwnerForm;
 
     protected override void OnOpened(EventArgs e) {
         base.OnOpened(e);

@@ -117,7 +117,7 @@ public sealed class MenuPanel : Control {
             hover = h;
             Invalidate();
             string t = h >= 0 ? Items[h].Tip : "";
-            if (t != "") tip.Show(t, this, e.X + 12, e.Y + 18, 2500); else tip.Hide(this);
+            if (t != "") tip.Show(t, Owner.OwnerForm, Owner.OwnerForm.PointToClient(PointToScreen(new Point(e.X + 12, e.Y + 18))), 2500); else tip.Hide(this);
             Cursor = h >= 0 && Items[h].Enabled ? Cursors.Hand : Cursors.Default;
         }
         base.OnMouseMove(e);
