@@ -59,12 +59,16 @@ namespace Infinite {
             /// <summary>
             /// Expects "--after-update &lt;pid&gt;"; a missing or non-numeric id skips the wait. A
             /// process that has already exited throws, which is ignored. The wait gives up after 30
-            /// s.
+            /// s. It polls HasExited, because under Mono WaitForExit returns at once for a process
+            /// that is not this one's child.
             /// </summary>
             public static void WaitForPrevious(string[] args) {
                   var index = Array.IndexOf(args, "--after-update");
                   if (index < 0 || index + 1 >= args.Length || !int.TryParse(args[index + 1], out var id)) return;
-                  try { Process.GetProcessById(id).WaitForExit(30000); } catch { }
+                  try {
+                        var previous = Process.GetProcessById(id);
+                        for (var until = DateTime.UtcNow.AddSeconds(30); !previous.HasExited && DateTime.UtcNow < until;) System.Threading.Thread.Sleep(100);
+                  } catch { }
             }
 
             public static void Restart() {

@@ -18,10 +18,18 @@ public class UpdateTests : IDisposable {
     readonly string temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
     Process server;
 
-    static Process StandIn(string args) {
-        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UpdateServer.exe");
+    static Process StandIn(string args, string name = "UpdateServer.exe") {
+        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
         bool mono = Type.GetType("Mono.Runtime") != null;
         return Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + args) { UseShellExecute = false, RedirectStandardOutput = true });
+    }
+
+    // The client started as `Infinite.exe --headless`; its exit code, or -1 when it has not exited within a minute.
+    static int Headless() {
+        using (var client = StandIn("--headless", "Infinite.exe")) {
+            if (client.WaitForExit(60000)) return client.ExitCode;
+            client.Kill(); return -1;
+        }
     }
 
     // Publishes one file as version 2.0 and serves it; returns the platform's update address.
@@ -52,7 +60,7 @@ public class UpdateTests : IDisposable {
         Assert.Equal("refused", Updater.Check(root, url).Status);
         Environment.SetEnvironmentVariable("INFINITE_UPDATE_URL", url);
         Assert.Equal(url, Call("Source"));
-        Assert.Equal(30, Call("Headless"));
+        Assert.Equal(30, Headless());
     }
 
     [Fact]
@@ -61,7 +69,7 @@ public class UpdateTests : IDisposable {
         Assert.Equal("offline", Updater.Run(temp, url, false, null).Status);
         Assert.Equal("offline", Updater.Check(temp, url).Status);
         Environment.SetEnvironmentVariable("INFINITE_UPDATE_URL", url);
-        Assert.Equal(20, Call("Headless"));
+        Assert.Equal(20, Headless());
     }
 
     [Fact]
@@ -76,9 +84,11 @@ public class UpdateTests : IDisposable {
 
     [Fact]
     public void AfterUpdateWaitsForThePreviousProcess() {
-        using (var previous = Process.Start(new ProcessStartInfo("sleep", "1") { UseShellExecute = false })) {
-            Call("WaitForPrevious", new object[] { new[] { "--after-update", previous.Id.ToString() } });
-            Assert.True(previous.HasExited);
+        // The previous client is not this process's child: a shell's child that the shell reaps.
+        using (var shell = Process.Start(new ProcessStartInfo("sh", "-c 'sleep 1 & echo $!; wait'") { UseShellExecute = false, RedirectStandardOutput = true })) {
+            int previous = int.Parse(shell.StandardOutput.ReadLine());
+            Call("WaitForPrevious", new object[] { new[] { "--after-update", previous.ToString() } });
+            Assert.Throws<ArgumentException>(() => Process.GetProcessById(previous));
         }
     }
 
