@@ -15,19 +15,15 @@ namespace InfiniteNet {
   /// <summary>A UDP port mapping on the router: external address and port to the local port.</summary>
   public sealed class Mapping {
     public readonly IPEndPoint External, Local;
-    public readonly string Description;
-    public readonly int Lease;
     internal IPEndPoint Router;
-    public Mapping(IPEndPoint external, IPEndPoint local, string description, int lease) {
-      External = external; Local = local; Description = description; Lease = lease;
-    }
+    public Mapping(IPEndPoint external, IPEndPoint local) { External = external; Local = local; }
     public int Port { get { return External.Port; } }
-    public IPAddress ExternalAddress { get { return External.Address; } }
+    public string ExternalAddress { get { return External.Address.ToString(); } }
   }
 
   /// <summary>
   /// Port mapping through NAT-PMP (RFC 6886). The router is the default gateway on port 5351, or
-  /// the host[:port] in the INFINITE_ROUTER environment variable.
+  /// the IP address[:port] in the INFINITE_ROUTER environment variable.
   /// </summary>
   public static class RouterSetup {
     const int NatPmpPort = 5351, LeaseSeconds = 7200;
@@ -38,13 +34,16 @@ namespace InfiniteNet {
       return new Router(at, new IPAddress(new[] { reply[8], reply[9], reply[10], reply[11] }));
     }
 
-    /// <summary>Maps the router's UDP port (the same number when free) to this machine's port.</summary>
+    /// <summary>
+    /// Maps the router's UDP port (the same number when free) to this machine's port. NAT-PMP
+    /// carries no description, so the caller's is not sent.
+    /// </summary>
     public static Mapping Prepare(Router router, int port, string description) {
       if (router == null) throw new InvalidOperationException("No router found.");
       byte[] reply = Exchange(router.Endpoint, Request(port, port, LeaseSeconds), 129, 16);
-      int external = reply[10] << 8 | reply[11], lease = (int)Read32(reply, 12);
+      int external = reply[10] << 8 | reply[11];
       var local = new IPEndPoint(LocalAddressTowards(router.Endpoint), port);
-      return new Mapping(new IPEndPoint(router.ExternalAddress, external), local, description, lease) { Router = router.Endpoint };
+      return new Mapping(new IPEndPoint(router.ExternalAddress, external), local) { Router = router.Endpoint };
     }
 
     /// <summary>A lifetime of 0 deletes the mapping. A mapping made without a router has nothing to remove.</summary>
@@ -72,8 +71,6 @@ namespace InfiniteNet {
       return new byte[] { 0, 1, 0, 0, (byte)(local >> 8), (byte)local, (byte)(external >> 8), (byte)external,
         (byte)(lifetime >> 24), (byte)(lifetime >> 16), (byte)(lifetime >> 8), (byte)lifetime };
     }
-
-    static uint Read32(byte[] b, int i) { return (uint)(b[i] << 24 | b[i + 1] << 16 | b[i + 2] << 8 | b[i + 3]); }
 
     /// <summary>
     /// Sends the request, retrying with the RFC's doubling wait from 250 ms (four tries), and

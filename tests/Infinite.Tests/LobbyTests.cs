@@ -52,10 +52,13 @@ public class LobbyServerTests : IDisposable {
 
     public LobbyServerTests() { url = "http://127.0.0.1:" + port + "/"; Start(); }
     void Start() {
-        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LobbyServer.exe"), args = port + " --udp " + udp + " --notices \"" + notices + "\"";
-        bool mono = Type.GetType("Mono.Runtime") != null;
-        server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + args) { UseShellExecute = false, RedirectStandardOutput = true });
+        server = StandIn("LobbyServer.exe", port + " --udp " + udp + " --notices \"" + notices + "\"");
         server.BeginOutputReadLine(); Until(() => Api.LocalHostAvailable(url), 15000);
+    }
+    static System.Diagnostics.Process StandIn(string name, string args) {
+        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
+        bool mono = Type.GetType("Mono.Runtime") != null;
+        return System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + args) { UseShellExecute = false, RedirectStandardOutput = true });
     }
     void Stop() { try { server.Kill(); server.WaitForExit(); } catch (InvalidOperationException) { } server.Dispose(); }
     public void Dispose() { Stop(); File.Delete(notices); }
@@ -285,6 +288,27 @@ public class LobbyServerTests : IDisposable {
             AliceId(Join("Bob")); File.WriteAllText(notices, "Maintenance | The lobby restarts at 23:00 UTC.\n");
             Until(() => client.On(f => ClientDomain.Get(f, "noticeLine") + " " + ((Control)ClientDomain.Get(f, "noticeStrip")).Visible) == "Maintenance · The lobby restarts at 23:00 UTC. True", 20000);
         });
+    }
+    // Router setup, which a plain-http loopback lobby skips, taken as for an https lobby against the router stand-in.
+    [Fact]
+    public void ClientMapsItsPortOnTheRouterAndLogsTheMapping() {
+        int at = ConnectionPorts.Udp();
+        using (var router = StandIn("Router.exe", "127.0.0.1:" + at)) {
+            router.StandardOutput.ReadLine(); Environment.SetEnvironmentVariable("INFINITE_ROUTER", "127.0.0.1:" + at);
+            try {
+                WithClient(Alice, client => {
+                    Until(() => client.Status().StartsWith("Connected · "), 20000);
+                    string log = client.On(f => {
+                        // Both flags are read before the mapping's first await, and put back after it starts.
+                        Action<bool> flags = on => { foreach (var flag in new[] { "testMode", "localHTTP" }) typeof(LobbyForm).GetField(flag, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(f, on); };
+                        flags(false); ClientDomain.Call(f, "_StartMapping", ClientDomain.Get(f, "transport"), ClientDomain.Get(f, "generation")); flags(true);
+                        return Path.Combine((string)ClientDomain.Get(f, "profileDirectory"), "logs", "lobby.jsonl");
+                    });
+                    Until(() => File.Exists(log) && File.ReadAllText(log).Contains("\"kind\":\"router\",\"data\":{\"status\":\"mapped\""));
+                    Assert.Contains("\"address\":\"127.0.0.1\"", File.ReadAllText(log));
+                });
+            } finally { Environment.SetEnvironmentVariable("INFINITE_ROUTER", null); router.Kill(); }
+        }
     }
 }
 
