@@ -12,16 +12,16 @@ namespace Infinite
         /// folder); --smoke &lt;png&gt; saves a screenshot of the scenario (--scenario &lt;name&gt;,
         /// default "Lobby") and exits, or without --demo and --payload renders the update window
         /// instead. --after-update &lt;pid&gt; waits for the instance that restarted this one.
-        /// --headless runs the update check without a window and exits with its code.
+        /// --headless runs the update check without a window (nor a display) and exits with its code.
         /// Without --payload the package folder is the installed Infinite folder beside the exe.
         /// </summary>
         [STAThread]
         static void Main(string[] args)
         {
+            if (args.Contains("--headless")) Environment.Exit(UpdateFlow.Headless());
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             UpdateFlow.WaitForPrevious(args);
-            if (args.Contains("--headless")) Environment.Exit(UpdateFlow.Headless());
             string smoke = Value(args, "--smoke");
             bool demo = args.Contains("--demo");
             if (smoke != null && !demo && !args.Contains("--payload")) { UpdateWindow.Smoke(smoke); return; }
