@@ -52,13 +52,8 @@ public class LobbyServerTests : IDisposable {
 
     public LobbyServerTests() { url = "http://127.0.0.1:" + port + "/"; Start(); }
     void Start() {
-        server = StandIn("LobbyServer.exe", port + " --udp " + udp + " --notices \"" + notices + "\"");
+        server = UpdateTests.StandIn(port + " --udp " + udp + " --notices \"" + notices + "\"", "LobbyServer.exe");
         server.BeginOutputReadLine(); Until(() => Api.LocalHostAvailable(url), 15000);
-    }
-    static System.Diagnostics.Process StandIn(string name, string args) {
-        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
-        bool mono = Type.GetType("Mono.Runtime") != null;
-        return System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + args) { UseShellExecute = false, RedirectStandardOutput = true });
     }
     void Stop() { try { server.Kill(); server.WaitForExit(); } catch (InvalidOperationException) { } server.Dispose(); }
     public void Dispose() { Stop(); File.Delete(notices); }
@@ -293,7 +288,7 @@ public class LobbyServerTests : IDisposable {
     [Fact]
     public void ClientMapsItsPortOnTheRouterAndLogsTheMapping() {
         int at = ConnectionPorts.Udp();
-        using (var router = StandIn("Router.exe", "127.0.0.1:" + at)) {
+        using (var router = UpdateTests.StandIn("127.0.0.1:" + at, "Router.exe")) {
             router.StandardOutput.ReadLine(); Environment.SetEnvironmentVariable("INFINITE_ROUTER", "127.0.0.1:" + at);
             try {
                 WithClient(Alice, client => {

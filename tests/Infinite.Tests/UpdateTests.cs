@@ -18,7 +18,8 @@ public class UpdateTests : IDisposable {
     readonly string temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
     Process server;
 
-    static Process StandIn(string args, string name = "UpdateServer.exe") {
+    // A stand-in (or the client) beside the tests, under mono when the tests run under it.
+    internal static Process StandIn(string args, string name = "UpdateServer.exe") {
         string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
         bool mono = Type.GetType("Mono.Runtime") != null;
         return Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + args) { UseShellExecute = false, RedirectStandardOutput = true });
