@@ -584,6 +584,7 @@ public class Popup : ToolStripDropDown {
     /// </summary>
     public void ShowAt(Control owner, Point at) {
         OwnerForm = owner != null ? owner.FindForm() : Form.ActiveForm ?? Application.OpenForms.Cast<Form>().FirstOrDefault();
+        if (OwnerForm != null) OwnerForm.Disposed += DisposeWithForm;
         if (owner != null) { Show(owner, at); return; }
         Show(OwnerForm != null ? OwnerForm.PointToScreen(at) : at);
     }
@@ -609,6 +610,14 @@ public class Popup : ToolStripDropDown {
         EventHandler idle = null;
         idle = delegate { Application.Idle -= idle; if (!IsDisposed) Dispose(); };
         Application.Idle += idle;
+    }
+
+    // one still open when its form is disposed goes with the form, for the same reason.
+    void DisposeWithForm(object sender, EventArgs e) { Dispose(); }
+
+    protected override void Dispose(bool disposing) {
+        if (disposing && OwnerForm != null) OwnerForm.Disposed -= DisposeWithForm;
+        base.Dispose(disposing);
     }
 }
 
