@@ -22,6 +22,35 @@ public class LobbyTests {
             Assert.True(new FileInfo(png).Length > 0);
         } finally { AppDomain.Unload(domain); File.Delete(png); }
     }
+
+    // Issue 13: a menu row picked with the real mouse, then the next click and key press, as a user gives them (xdotool on
+    // the test's display) to the demo client in its own process: under Mono the closed popup kept the keyboard and the click killed it.
+    [Fact]
+    public void DemoFilterMenuTakesAPickByMouseAndTheClientSurvivesTheNextClickAndKey() {
+        var errors = new System.Text.StringBuilder();
+        var client = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Infinite.exe") + "\" --demo") { UseShellExecute = false, RedirectStandardError = true });
+        client.ErrorDataReceived += (s, e) => errors.AppendLine(e.Data); client.BeginErrorReadLine();
+        try {
+            string window = null;
+            LobbyServerTests.Until(() => (window = X("search --onlyvisible --name \"^Infinite Client$\"").Split('\n')[0]) != "", 30000);
+            var size = X("getwindowgeometry --shell " + window).Split('\n').Select(l => l.Split('=')).ToDictionary(l => l[0], l => int.Parse(l[1]));
+            Func<int> shown = () => X("search --maxdepth 1 --onlyvisible --name \"\"").Split('\n').Length;
+            int windows = shown();
+            // The filter button, then its FAVOURITES row (the second, 30 px rows from y 10 of a menu 6 px below the button).
+            LobbyServerTests.Until(() => { X("mousemove --window " + window + " " + (size["WIDTH"] - 30) + " 66 click 1"); Thread.Sleep(500); return shown() > windows; }, 30000);
+            X("mousemove --window " + window + " " + (size["WIDTH"] - 120) + " 146 click 1");
+            LobbyServerTests.Until(() => shown() == windows);
+            // A click in the chat box and a key press.
+            X("mousemove --window " + window + " 300 " + (size["HEIGHT"] - 40) + " click 1");
+            X("key x");
+            Assert.False(client.WaitForExit(3000), errors.ToString());
+        } finally { if (!client.HasExited) client.Kill(); client.Dispose(); }
+    }
+    static string X(string args) {
+        using (var x = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true })) {
+            string output = x.StandardOutput.ReadToEnd().Trim(); x.WaitForExit(); return output;
+        }
+    }
 }
 
 public sealed class DemoRun : MarshalByRefObject {
@@ -60,7 +89,7 @@ public class LobbyServerTests : IDisposable {
     void Stop() { try { server.Kill(); server.WaitForExit(); } catch (InvalidOperationException) { } server.Dispose(); }
     public void Dispose() { Stop(); File.Delete(notices); }
 
-    static void Until(Func<bool> done, int ms = 10000) { var w = System.Diagnostics.Stopwatch.StartNew(); while (!done()) { Assert.True(w.ElapsedMilliseconds < ms, "timed out"); Thread.Sleep(50); } }
+    internal static void Until(Func<bool> done, int ms = 10000) { var w = System.Diagnostics.Stopwatch.StartNew(); while (!done()) { Assert.True(w.ElapsedMilliseconds < ms, "timed out"); Thread.Sleep(50); } }
     static Dictionary<string, object>[] List(Dictionary<string, object> d, string key) { return d.ContainsKey(key) && d[key] != null ? ((System.Collections.IEnumerable)d[key]).Cast<Dictionary<string, object>>().ToArray() : new Dictionary<string, object>[0]; }
     static string[] Strings(Dictionary<string, object> d, string key) { return ((System.Collections.IEnumerable)d[key]).Cast<object>().Select(Convert.ToString).ToArray(); }
     static Dictionary<string, object> Room(Dictionary<string, object> state) { return state.ContainsKey("room") ? state["room"] as Dictionary<string, object> : null; }
