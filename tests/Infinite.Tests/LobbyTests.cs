@@ -28,19 +28,22 @@ public class LobbyTests {
     [Fact]
     public void DemoFilterMenuTakesAPickByMouseAndTheClientSurvivesTheNextClickAndKey() {
         var errors = new System.Text.StringBuilder();
+        Func<string[]> clients = () => X("search --maxdepth 1 --onlyvisible --name \"^Infinite Client$\"").Split('\n');
+        var others = clients();
         var client = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Infinite.exe") + "\" --demo") { UseShellExecute = false, RedirectStandardError = true });
         client.ErrorDataReceived += (s, e) => errors.AppendLine(e.Data); client.BeginErrorReadLine();
         try {
             string window = null;
-            LobbyServerTests.Until(() => (window = X("search --onlyvisible --name \"^Infinite Client$\"").Split('\n')[0]) != "", 30000);
+            LobbyServerTests.Until(() => (window = clients().Except(others).FirstOrDefault()) != null, 30000);
             var size = X("getwindowgeometry --shell " + window).Split('\n').Select(l => l.Split('=')).ToDictionary(l => l[0], l => int.Parse(l[1]));
-            Func<int> shown = () => X("search --maxdepth 1 --onlyvisible --name \"\"").Split('\n').Length;
-            int windows = shown();
+            // The filter menu's own window, 220 px wide.
+            Func<bool> menu = () => X("search --maxdepth 1 --onlyvisible --name \"\"").Split('\n').Any(w => X("getwindowgeometry --shell " + w).Contains("WIDTH=220\n"));
             // The filter button, then its FAVOURITES row (the second, 30 px rows from y 10 of a menu 6 px below the button).
-            LobbyServerTests.Until(() => { X("mousemove --window " + window + " " + (size["WIDTH"] - 30) + " 66 click 1"); Thread.Sleep(500); return shown() > windows; }, 30000);
+            LobbyServerTests.Until(() => { X("mousemove --window " + window + " " + (size["WIDTH"] - 30) + " 66 click 1"); Thread.Sleep(500); return menu(); }, 30000);
             X("mousemove --window " + window + " " + (size["WIDTH"] - 120) + " 146 click 1");
-            LobbyServerTests.Until(() => shown() == windows);
-            // A click in the chat box and a key press.
+            LobbyServerTests.Until(() => !menu());
+            // A user's pause, in which the closed popup is disposed, then a click in the chat box and a key press.
+            Thread.Sleep(1000);
             X("mousemove --window " + window + " 300 " + (size["HEIGHT"] - 40) + " click 1");
             X("key x");
             Assert.False(client.WaitForExit(3000), errors.ToString());
