@@ -567,6 +567,9 @@ public class TabStrip : Control {
 // when the user clicks elsewhere or presses Escape, and Closed then fires.
 public class Popup : ToolStripDropDown {
     public readonly Control Content;
+    // the form the popup opens over. Mono shows a ToolTip only for a window on a form, and the
+    // content's top level is this drop-down, so the content's tooltips are shown on this form.
+    public Form OwnerForm;
 
     public Popup(Control content) {
         Content = content;
@@ -588,10 +591,6 @@ public class Popup : ToolStripDropDown {
         if (owner != null) { Show(owner, at); return; }
         Show(OwnerForm != null ? OwnerForm.PointToScreen(at) : at);
     }
-
-    // the form the popup opens over. Mono shows a ToolTip only for a window on a form, and the
-    // content's top level is this drop-down, so the content's tooltips are shown on this form.
-    public Form OwnerForm;
 
     protected override void OnOpened(EventArgs e) {
         base.OnOpened(e);
