@@ -567,6 +567,9 @@ public class TabStrip : Control {
 // when the user clicks elsewhere or presses Escape, and Closed then fires.
 public class Popup : ToolStripDropDown {
     public readonly Control Content;
+    // the form the popup opens over. Mono shows a ToolTip only for a window on a form, and the
+    // content's top level is this drop-down, so the content's tooltips are shown on this form.
+    public Form OwnerForm;
 
     public Popup(Control content) {
         Content = content;
@@ -584,13 +587,10 @@ public class Popup : ToolStripDropDown {
     /// </summary>
     public void ShowAt(Control owner, Point at) {
         OwnerForm = owner != null ? owner.FindForm() : Form.ActiveForm ?? Application.OpenForms.Cast<Form>().FirstOrDefault();
+        if (OwnerForm != null) OwnerForm.Disposed += DisposeWithForm;
         if (owner != null) { Show(owner, at); return; }
         Show(OwnerForm != null ? OwnerForm.PointToScreen(at) : at);
     }
-
-    // the form the popup opens over. Mono shows a ToolTip only for a window on a form, and the
-    // content's top level is this drop-down, so the content's tooltips are shown on this form.
-    public Form OwnerForm;
 
     protected override void OnOpened(EventArgs e) {
         base.OnOpened(e);
@@ -609,6 +609,14 @@ public class Popup : ToolStripDropDown {
         EventHandler idle = null;
         idle = delegate { Application.Idle -= idle; if (!IsDisposed) Dispose(); };
         Application.Idle += idle;
+    }
+
+    // one still open when its form is disposed goes with the form, for the same reason.
+    void DisposeWithForm(object sender, EventArgs e) { Dispose(); }
+
+    protected override void Dispose(bool disposing) {
+        if (disposing && OwnerForm != null) OwnerForm.Disposed -= DisposeWithForm;
+        base.Dispose(disposing);
     }
 }
 
