@@ -41,6 +41,14 @@ namespace Infinite {
         }
 
         /// <summary>
+        /// Runs an action for an async void handler: an error goes to Failure, as in RunSettings,
+        /// and the handler gets false.
+        /// </summary>
+        async Task<bool> SafeAsync(Func<Task> action) {
+            try { await action(); return true; } catch (Exception e) { Failure(e.Message); return false; }
+        }
+
+        /// <summary>
         /// Sets availability optimistically so the avatar updates at once, then restores the old
         /// value and rethrows if the server call or save fails.
         /// </summary>

@@ -42,7 +42,7 @@ namespace Infinite
             // never during a game.
             if (reconnect != null && reconnect.Enabled)
             {
-                try { await Connect(); } catch (Exception) { status.Text = "Could not reconnect."; }
+                if (!await SafeAsync(Connect)) status.Text = "Could not reconnect.";
             }
         };
         var controls = WindowControls();
@@ -66,7 +66,10 @@ namespace Infinite
         searchButton.Click += delegate { search.Box.Focus(); };
         tips.SetToolTip(searchButton, "Find a player");
         settingsButton = new IconButton(IconKind.Settings, "Settings");
-        Bind(settingsButton, delegate { return Settings(); }, delegate(Exception e) { });
+        settingsButton.Click += async delegate
+        {
+            if (!await SafeAsync(Settings)) return;
+        };
         tips.SetToolTip(settingsButton, "Settings"); settings = settingsButton;
         avatarButton = new AvatarButton();
         avatarButton.Click += delegate { ShowAvatarMenu(); };
@@ -84,7 +87,7 @@ namespace Infinite
         sideTop.Controls.Add(filterButton);
         roster = new PlayerList { Dock = DockStyle.Fill };
         roster.MenuRequested += delegate(Dictionary<string, object> p, Point at) { ShowPlayerMenu(p, at, false); };
-        roster.WatchRequested += async delegate(Dictionary<string, object> p) { try { await WatchPlayer(p); } catch (Exception) { Failure("Could not watch that player."); } };
+        roster.WatchRequested += async delegate(Dictionary<string, object> p) { if (!await SafeAsync(delegate { return WatchPlayer(p); })) Failure("Could not watch that player."); };
         // Both ping callbacks report -1 when there is no transport.
         roster.Ping = delegate(string id) { return transport == null ? -1 : transport.LobbyRosterPing(id); };
         roster.PingAge = delegate(string id) { return transport == null ? -1 : transport.LobbyRosterPingAge(id); };
@@ -143,7 +146,7 @@ namespace Infinite
         chatText=new ChatFeed { Dock=DockStyle.Fill };
         chatText.WatchRequested += async delegate(string id)
         {
-            try { await Whisper(id, false); } catch (Exception) { Failure("Could not whisper that player."); }
+            if (!await SafeAsync(delegate { return Whisper(id, false); })) Failure("Could not whisper that player.");
         };
         chatText.LinkRequested += delegate { OpenPatchNotes(); };
         chatText.NameClicked += delegate(string who, Point at)
@@ -164,7 +167,7 @@ namespace Infinite
             // Only Tab is handled. Suppressing it keeps focus in the box so it can complete the
             // nick.
             if (e.KeyCode != Keys.Tab) return; e.SuppressKeyPress=true;
-            try { await CompleteTypedNick(); } catch (Exception) { Failure("Finish typing that name first."); }
+            if (!await SafeAsync(CompleteTypedNick)) Failure("Finish typing that name first.");
         };
         composerRow.Controls.Add(composer);
         BuildAnnouncementStrip(chatPage);
@@ -175,7 +178,7 @@ namespace Infinite
         noticeStrip.BringToFront(); chatText.BringToFront();
         livePage=new Panel { Dock=DockStyle.Fill, BackColor=Theme.Main, Visible=false };
         liveList=new LiveList { Dock=DockStyle.Fill };
-        liveList.WatchRequested += async delegate(string id) { try { await WatchLive(id); } catch (Exception) { Failure("Could not watch that match."); } };
+        liveList.WatchRequested += async delegate(string id) { if (!await SafeAsync(delegate { return WatchLive(id); })) Failure("Could not watch that match."); };
         livePage.Controls.Add(liveList);
         replaysPage=new Panel { Dock=DockStyle.Fill, BackColor=Theme.Main, Visible=false };
         BuildReplaysPage(replaysPage);
