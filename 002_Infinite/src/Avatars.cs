@@ -23,9 +23,6 @@ namespace Infinite {
     public static readonly string[] Choices =
       new string[] { "", "builtin:star", "builtin:bolt", "builtin:wave", "builtin:orbit", "builtin:pixel", "builtin:comet" };
 
-    /// <summary>The avatar id that asks the lobby to store an uploaded image.</summary>
-    public const string Custom = "custom";
-
     public static readonly string[] Names =
       new string[] { "Initials", "Star", "Bolt", "Wave", "Orbit", "Pixel", "Comet" };
 

@@ -198,8 +198,6 @@ internal sealed class SettingsCard : Panel {
  public readonly NumericUpDown Delay;
  public readonly FlatButton Save, Cancel, TestSound, Export;
  public readonly Label Error;
- /// <summary>The card's one message line; avatar progress shares it with errors.</summary>
- public Label Status { get { return Error; } }
  public readonly List<Toggle> Here=new List<Toggle>();
  public readonly Dictionary<string, Toggle> Games=new Dictionary<string, Toggle>();
  readonly FlowLayoutPanel games;
@@ -212,6 +210,9 @@ internal sealed class SettingsCard : Panel {
   // The scrolling page ends at y 492. Export, the error label and the Save and Cancel buttons are
   // added to the card itself, so they stay put while the page scrolls.
   Panel page=new Panel { Bounds=new Rectangle(0,54,560,438), BackColor=Theme.Card, AutoScroll=true };
+  // Mono sizes the scroll range only in a layout after the handle exists; a card opened on a
+  // shown form gets none, so the page is laid out again then.
+  page.HandleCreated += delegate { page.PerformLayout(); };
   Controls.Add(page);
   page.Controls.Add(Heading("AVATAR", 4));
   Avatar=new AvatarPicker { Bounds=new Rectangle(24,24,412,56), BackColor=Theme.Card };

@@ -22,11 +22,11 @@ namespace Infinite {
    form.Export.Click += (s, e) => ShowHardwareMenu(form);
    bool busy = game != null || room != null;
    form.AutoDelay.Enabled = !busy; form.Delay.Enabled = !busy && !autoDelay;
-   form.AutoDelay.CheckedChanged += (s, e) => form.Delay.Enabled = !busy && !form.AutoDelay.Checked;
+   form.AutoDelay.CheckedChanged += (s, e) => SyncDelay(form, busy);
    form.NameBox.Enabled = form.RegionBox.Enabled = !busy; foreach(var g in form.Games.Values) g.Enabled = !busy;
    TaskCompletionSource<bool> done = new TaskCompletionSource<bool>();
-   form.Cancel.Click += (s, e) => done.TrySetResult(false);
-   form.Save.Click += (s, e) => done.TrySetResult(true);
+   form.Cancel.Click += (s, e) => CancelSettings(done);
+   form.Save.Click += (s, e) => SaveSettings(form, done);
    ShowModal(form, 560, 624, 0.6, true);
    // Save, Cancel and dismissal all settle the same task, and TrySetResult keeps only the first,
    // so a dismissal after Save is ignored.

@@ -368,38 +368,6 @@ namespace Infinite
         }
 
         /// <summary>
-        /// Posts body as JSON to path under the lobby, with this session's credentials, off the UI
-        /// thread, and returns the reply text. An error status throws the server's error text.
-        /// </summary>
-        static Task<string> JsonPost(Api api, string path, Dictionary<string, object> body)
-        {
-            if (api == null) throw new InvalidOperationException("Connect to the lobby first.");
-            return Task.Run(() =>
-            {
-                var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(new Uri(api.Base, path));
-                request.Method = "POST"; request.Proxy = null; request.Timeout = 20000; request.ReadWriteTimeout = 20000; request.AllowAutoRedirect = false;
-                request.ContentType = "application/json; charset=utf-8"; request.Accept = "application/json";
-                request.Headers["X-Infinite-Id"] = api.ID; request.Headers["Authorization"] = "Bearer " + api.Token;
-                byte[] data = Encoding.UTF8.GetBytes(Wire.Json(body));
-                request.ContentLength = data.Length;
-                using (var stream = request.GetRequestStream()) stream.Write(data, 0, data.Length);
-                System.Net.HttpWebResponse response;
-                try { response = (System.Net.HttpWebResponse)request.GetResponse(); }
-                catch (System.Net.WebException e) when (e.Response is System.Net.HttpWebResponse) { response = (System.Net.HttpWebResponse)e.Response; }
-                using (response)
-                using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-                {
-                    string text = reader.ReadToEnd();
-                    int code = (int)response.StatusCode;
-                    if (code >= 200 && code <= 299) return text;
-                    string message = "";
-                    try { message = Wire.S(Wire.Parse(text), "error"); } catch (ArgumentException) { } catch (InvalidOperationException) { }
-                    throw new InvalidOperationException(message != "" ? message : "The lobby answered " + code + ".");
-                }
-            });
-        }
-
-        /// <summary>
         /// The room setup dialog's controls. The team settings apply to 3v3 rooms (kind 1) and the
         /// challenger settings to winner-stays rooms (kind 0); sync enables only the ones that
         /// apply to the chosen kind.

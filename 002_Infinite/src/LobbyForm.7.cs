@@ -224,24 +224,9 @@ namespace Infinite {
         }
         void ConfigureAvatarSettings(SettingsCard card) {
             card.Avatar.Avatar = avatarID; card.Avatar.Person = username; card.Avatar.Enabled = card.UploadAvatar.Enabled = demo || api != null;
-            // Save is enabled only with an API and when the choice differs from the stored
-            // avatar_id.
-            card.Avatar.Changed += () => { avatarID = card.Avatar.Avatar; card.Save.Enabled = api != null && avatarID != (config.ContainsKey("avatar_id") ? Wire.S(config, "avatar_id") : ""); RefreshAvatars(state); accountButton.Invalidate(); };
-            card.UploadAvatar.Click += async (a, b) => {
-                using (var open = new OpenFileDialog()) {
-                    open.Filter = "PNG avatar (156 x 156)|*.png"; if (open.ShowDialog(this) != DialogResult.OK) return;
-                    // Both buttons are disabled during the upload so it cannot be sent twice.
-                    card.Status.Text = "Reading avatar…"; card.Save.Enabled = card.UploadAvatar.Enabled = false;
-                    try {
-                        // The identity lookup and the file read run off the UI thread. Demo mode
-                        // makes no network call.
-                        if (demo) avatarID = "custom"; else avatarID = Wire.S(Wire.Parse(await JsonPost(api, "avatar", D("client_key", await Task.Run(() => IdentityCache.Current()), "avatar_id", AvatarArt.Custom, "png", Convert.ToBase64String(await Task.Run(() => File.ReadAllBytes(open.FileName)))))), "id");
-                        card.Avatar.Avatar = avatarID; SyncAvatar(); Save();
-                        // In demo mode the upload button stays disabled after success.
-                        BeginInvoke(new Action(() => { card.Status.Text = "Avatar updated"; card.Save.Enabled = false; card.UploadAvatar.Enabled = !demo; accountButton.Invalidate(); avatarClient.Queue(new[] { avatarID }); }));
-                    } catch (Exception e) { BeginInvoke(new Action(() => { card.Status.Text = e.Message; card.Save.Enabled = card.UploadAvatar.Enabled = !demo; })); }
-                }
-            };
+            // A built-in pick drops a staged image; Save sends the one chosen (AvatarChanged).
+            card.Avatar.Changed += () => ResetAvatarUpload(card);
+            card.UploadAvatar.Click += (a, b) => ChooseAvatar(card);
         }
         bool TrialRecorderSupported() {
             // Recording also needs trials/record_entry.lua to be present.
