@@ -180,15 +180,23 @@ public class LobbyServerTests : IDisposable {
 
     [Fact]
     public void AvatarUploadedByOneClientLoadsOnTheOther() {
-        Player a = Join("Alice"), b = Join("Bob");
-        string picture = Path.GetTempFileName(), cache = Path.Combine(Path.GetTempPath(), "avatars-" + Guid.NewGuid().ToString("N"));
-        try {
-            using (var image = new System.Drawing.Bitmap(200, 150)) { using (var g = System.Drawing.Graphics.FromImage(image)) g.Clear(System.Drawing.Color.FromArgb(200, 40, Environment.TickCount & 255)); image.Save(picture, System.Drawing.Imaging.ImageFormat.Png); }
-            string hash = Wire.S(AvatarClient.Upload(a.Api, AvatarArt.Prepare(picture)), "avatar");
-            Assert.Equal(hash, Wire.S(Seen(b, a), "avatar"));
-            var domain = AppDomain.CreateDomain("client", null, AppDomain.CurrentDomain.SetupInformation);
-            try { Assert.True(ClientDomain.In(domain).LoadAvatar(url, hash, cache)); } finally { AppDomain.Unload(domain); }
-        } finally { File.Delete(picture); if (Directory.Exists(cache)) Directory.Delete(cache, true); }
+        WithClient(Alice, client => {
+            var bob = Join("Bob"); string alice = AliceId(bob);
+            string picture = Path.GetTempFileName(), cache = Path.Combine(Path.GetTempPath(), "avatars-" + Guid.NewGuid().ToString("N"));
+            try {
+                using (var image = new System.Drawing.Bitmap(200, 150)) { using (var g = System.Drawing.Graphics.FromImage(image)) g.Clear(System.Drawing.Color.FromArgb(200, 40, Environment.TickCount & 255)); image.Save(picture, System.Drawing.Imaging.ImageFormat.Png); }
+                // The settings card from the avatar menu: an empty name is refused with the card's text, then an image is picked and saved.
+                client.On(f => { ClientDomain.Call(f, "OpenSettings"); ((TextBox)ClientDomain.Get(ClientDomain.Card(f), "NameBox")).Text = ""; return ClientDomain.Press(f, "Save"); });
+                Assert.Equal("Choose a display name of 1 to 24 characters.", client.On(f => ((Label)ClientDomain.Get(ClientDomain.Card(f), "Error")).Text));
+                client.On(f => { ((TextBox)ClientDomain.Get(ClientDomain.Card(f), "NameBox")).Text = "Alice"; return ""; });
+                client.Choose(picture);
+                Until(() => client.On(f => ((Label)ClientDomain.Get(ClientDomain.Card(f), "Error")).Text) == "Image ready. Save to upload your avatar.");
+                string hash = client.On(f => { var picker = ClientDomain.Get(ClientDomain.Card(f), "Avatar"); ClientDomain.Press(f, "Save"); return (string)ClientDomain.Get(picker, "Avatar"); });
+                Until(() => Wire.S(List(bob.Api.Call("poll", null), "players").Single(p => Wire.S(p, "id") == alice), "avatar") == hash);
+                var domain = AppDomain.CreateDomain("client", null, AppDomain.CurrentDomain.SetupInformation);
+                try { Assert.True(ClientDomain.In(domain).LoadAvatar(url, hash, cache)); } finally { AppDomain.Unload(domain); }
+            } finally { File.Delete(picture); if (Directory.Exists(cache)) Directory.Delete(cache, true); }
+        });
     }
 
     [Fact]
@@ -306,6 +314,14 @@ public sealed class ClientDomain : MarshalByRefObject {
     public static object Get(object o, string name) { return o.GetType().GetField(name, Any).GetValue(o); }
     public static object Call(object o, string name, params object[] args) { return o.GetType().GetMethod(name, Any).Invoke(o, args); }
     public static string Press(LobbyForm f, string text) { LobbyTests.All(((ModalLayer)Get(f, "openModal")).Card).OfType<Button>().Single(b => b.Text == text).PerformClick(); return ""; }
+    public static Control Card(LobbyForm f) { return ((ModalLayer)Get(f, "openModal")).Card.Controls[0]; }
+    // Presses the open card's Upload… and picks this file in the dialog it opens.
+    public void Choose(string file) {
+        form.BeginInvoke(new Action(() => Press(form, "Upload…")));
+        Form dialog = null;
+        if (!SpinWait.SpinUntil(() => (dialog = (Form)form.Invoke(new Func<Form>(() => Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == "Choose avatar")))) != null, 10000)) throw new TimeoutException("No file dialog.");
+        form.Invoke(new Action(() => { LobbyTests.All(dialog).OfType<ComboBox>().Single(c => c.GetType() == typeof(ComboBox) && c.Text == "").Text = file; LobbyTests.All(dialog).OfType<Button>().Single(b => b.Text == "Open").PerformClick(); }));
+    }
     public string Status() { return (string)form.Invoke(new Func<string>(() => string.Join(" / ", LobbyTests.All(form).OfType<Label>().Select(l => l.Text).Where(t => t.StartsWith("Connected"))))); }
     public void Close() { if (form != null) form.BeginInvoke(new Action(form.Close)); ui.Join(15000); }
     public bool LoadAvatar(string url, string hash, string cache) {
