@@ -583,10 +583,15 @@ public class Popup : ToolStripDropDown {
     /// at is in owner's coordinates; with no owner it is in the active form's client area.
     /// </summary>
     public void ShowAt(Control owner, Point at) {
+        OwnerForm = owner != null ? owner.FindForm() : Form.ActiveForm ?? Application.OpenForms.Cast<Form>().FirstOrDefault();
+        if (OwnerForm != null) OwnerForm.Disposed += DisposeWithForm;
         if (owner != null) { Show(owner, at); return; }
-        Form form = Form.ActiveForm ?? Application.OpenForms.Cast<Form>().FirstOrDefault();
-        Show(form != null ? form.PointToScreen(at) : at);
+        Show(OwnerForm != null ? OwnerForm.PointToScreen(at) : at);
     }
+
+    // the form the popup opens over. Mono shows a ToolTip only for a window on a form, and the
+    // content's top level is this drop-down, so the content's tooltips are shown on this form.
+    public Form OwnerForm;
 
     protected override void OnOpened(EventArgs e) {
         base.OnOpened(e);
@@ -596,11 +601,23 @@ public class Popup : ToolStripDropDown {
 
     protected override void OnClosed(ToolStripDropDownClosedEventArgs e) {
         base.OnClosed(e);
+        // Mono's message loop keeps sending keys and clicks to a drop-down until it is dismissed
+        // or one of its items is clicked; a Close from code (a picked row, ClosePopup) is neither,
+        // so it counts as a click on the content, which lets go of the keyboard.
+        if (e.CloseReason == ToolStripDropDownCloseReason.CloseCalled) OnItemClicked(new ToolStripItemClickedEventArgs(Items[0]));
         // a popup is never shown twice, so one dismissed by a click elsewhere is disposed too, once
         // the click that closed it has run; left to the finalizer, Mono fails on it at exit.
         EventHandler idle = null;
         idle = delegate { Application.Idle -= idle; if (!IsDisposed) Dispose(); };
         Application.Idle += idle;
+    }
+
+    // one still open when its form is disposed goes with the form, for the same reason.
+    void DisposeWithForm(object sender, EventArgs e) { Dispose(); }
+
+    protected override void Dispose(bool disposing) {
+        if (disposing && OwnerForm != null) OwnerForm.Disposed -= DisposeWithForm;
+        base.Dispose(disposing);
     }
 }
 
