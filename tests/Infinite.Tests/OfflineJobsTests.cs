@@ -185,6 +185,17 @@ public class OfflineJobsTests : IDisposable {
     }
 
     [Fact]
+    public void AFailureInTheGearsSettingsShowsItsMessage() {
+        // The shared store's folder without its marker, as an interrupted migration leaves it.
+        Directory.CreateDirectory(Path.Combine(Root, "config", "universal"));
+        var c = Open();
+        // Nothing answers at the package's lobby: its connection error comes first.
+        Until(() => c.Bar("errorBar") != " · ");
+        c.Click("Settings");
+        Until(() => c.Text("status") == "Unfinished shared settings migration; preserve config/universal before retrying.");
+    }
+
+    [Fact]
     public void ExportRomsIsRefusedWithoutTheApprovedProgram() {
         Roms(); var c = Open();
         Until(() => (bool)c.Get("prepared"));
@@ -266,9 +277,9 @@ public sealed class OfflineClient : MarshalByRefObject {
     // The texts of every control in the open windows: the lobby, its cards and any dialog on top.
     public string[] Texts() { return On(() => Application.OpenForms.Cast<Form>().SelectMany(f => All(f)).Select(c => c is ListBox l ? string.Join("|", l.Items.Cast<object>().Select(i => i is Dictionary<string, object> d ? Wire.S(d, "text") : i.ToString())) : c.Text).ToArray()); }
     public string[] Windows() { return On(() => Application.OpenForms.Cast<Form>().Select(f => f.Text).ToArray()); }
-    // Clicks the first visible button with this text in the topmost window that has one.
+    // Clicks the first visible button with this text (or, for an icon, name) in the topmost window that has one.
     public void Click(string text) {
-        On(() => Application.OpenForms.Cast<Form>().Reverse().SelectMany(f => All(f)).OfType<Button>().First(b => b.Text == text && b.Visible).PerformClick());
+        On(() => Application.OpenForms.Cast<Form>().Reverse().SelectMany(f => All(f)).OfType<Button>().First(b => (b.Text == text || b.AccessibleName == text) && b.Visible).PerformClick());
     }
     public void Type(string window, int box, string text) { On(() => All(Application.OpenForms.Cast<Form>().First(f => f.Text == window)).OfType<TextBox>().ElementAt(box).AppendText(text)); }
     public void Select(int row) { On(() => All(form).OfType<ListBox>().First().SelectedIndex = row); }
