@@ -75,7 +75,8 @@ namespace EmulatorStandIn {
         Driver = q[0];
         int port = int.Parse(q[1]), remotePort = int.Parse(q[3]);
         Side = int.Parse(q[4]); Delay = int.Parse(q[5]);
-        Spectate = Environment.GetEnvironmentVariable("INFINITE_SPECTATE") == "1";
+        // A stream to play back (a spectated match or a saved replay) takes the place of the peer.
+        Spectate = (Environment.GetEnvironmentVariable("INFINITE_PLAYBACK_PATH") ?? "") != "";
         Network = port != 0 && !Spectate;
         if (Network) {
           link = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
@@ -307,7 +308,7 @@ namespace EmulatorStandIn {
 
     public GameForm(Game game) {
       this.game = game;
-      Text = game.Driver + (game.Spectate ? " - spectating" : game.Network ? " - netplay" : "");
+      Text = game.Driver + (game.Spectate ? Environment.GetEnvironmentVariable("INFINITE_SPECTATE") == "1" ? " - spectating" : " - replay" : game.Network ? " - netplay" : "");
       ClientSize = new Size(320, 240);
       DoubleBuffered = true; KeyPreview = true;
       if (game.Fullscreen) WindowState = FormWindowState.Maximized;

@@ -89,11 +89,15 @@ public class MatchTests : IDisposable {
         Until(() => probe.Replays().Length == 1);
         Assert.Matches("^.* \\| 3rd Strike \\| Alice / Bob \\| Saved$", probe.Replays()[0]);
         a.Click("Back to lobby"); Until(() => Room(a) == null);
-        probe.PlayReplay(0);
-        Until(() => a.Playing());
+        // The stand-in writes how many frames of the stream it has shown to the status file it is given.
+        string status = Path.Combine(dir, "replay.status");
+        Environment.SetEnvironmentVariable("INFINITE_PLAYBACK_STATUS_PATH", status);
+        try { probe.PlayReplay(0); Until(() => a.Playing()); } finally { Environment.SetEnvironmentVariable("INFINITE_PLAYBACK_STATUS_PATH", null); }
         Assert.Equal("quark:direct,sfiii3nr1,0,127.0.0.1,0,0,0,0", a.Launched().Last());
         Assert.Contains(a.Environment(), e => e.StartsWith("INFINITE_PLAYBACK_PATH=") && e.EndsWith(".infr"));
-        Thread.Sleep(1000); Assert.Equal(0, a.EndGame());
+        int frames = Wire.I(Wire.Parse(Read(Directory.GetFiles(Path.Combine(dir, "Alice", "profile", "replays"), "*.json").Single())), "frames");
+        Until(() => File.Exists(status) && BitConverter.ToInt32(File.ReadAllBytes(status), 0) == frames);
+        Assert.Equal(0, a.EndGame());
     }
 
     [Fact]
