@@ -30,7 +30,8 @@ namespace EmulatorStandIn {
       if (signal == null || signum == null) return;
       var term = (WaitHandle)Activator.CreateInstance(signal, Enum.Parse(signum, "SIGTERM"));
       form.HandleCreated += delegate {
-        new Thread(() => { term.WaitOne(); form.BeginInvoke((Action)form.Close); }) { IsBackground = true }.Start();
+        // A window already closing (its peer left) has nothing more to close.
+        new Thread(() => { term.WaitOne(); try { form.BeginInvoke((Action)form.Close); } catch (InvalidOperationException) { } }) { IsBackground = true }.Start();
       };
     }
   }
@@ -45,7 +46,7 @@ namespace EmulatorStandIn {
     public int Frame, X0 = 80, X1 = 240, Y0 = 160, Y1 = 160;
     public string Notice = "";
     public ushort Keys;
-    public bool Ended;
+    public bool Ended, PeerLeft;
     readonly UdpClient link;
     readonly IPEndPoint remote;
     readonly Dictionary<int, ushort> local = new Dictionary<int, ushort>(), peer = new Dictionary<int, ushort>();
@@ -198,6 +199,7 @@ namespace EmulatorStandIn {
         IPEndPoint from = null; byte[] data;
         try { data = link.Receive(ref from); } catch (SocketException) { continue; }
         if (data.Length == 12 && Encoding.ASCII.GetString(data, 0, 4) == "QKS1") { Check(BitConverter.ToInt32(data, 4), BitConverter.ToInt32(data, 8)); continue; }
+        if (data.Length == 4 && Encoding.ASCII.GetString(data) == "QKB1") { PeerLeft = true; continue; }
         if (data.Length < 9 || Encoding.ASCII.GetString(data, 0, 4) != "QKF1" || data.Length != 9 + data[8] * 2) continue;
         packets++;
         int start = BitConverter.ToInt32(data, 4);
@@ -278,7 +280,8 @@ namespace EmulatorStandIn {
       if (Path.GetFileName(Script) == "record_entry.lua") SaveTake();
       if (journal != null) journal.Dispose();
       if (playback != null) playback.Dispose();
-      if (link != null) link.Close();
+      // "QKB1" tells the peer this side has left, so its game ends too.
+      if (link != null) { link.Send(Encoding.ASCII.GetBytes("QKB1"), 4, remote); link.Close(); }
       return 0;
     }
   }
@@ -314,7 +317,7 @@ namespace EmulatorStandIn {
       if (game.Fullscreen) WindowState = FormWindowState.Maximized;
       KeyDown += (s, e) => game.Keys |= Bit(e.KeyCode);
       KeyUp += (s, e) => game.Keys &= (ushort)~Bit(e.KeyCode);
-      timer.Tick += (s, e) => { game.Tick(ActiveForm == this); Invalidate(); };
+      timer.Tick += (s, e) => { game.Tick(ActiveForm == this); Invalidate(); if (game.PeerLeft) Close(); };
       timer.Start();
     }
 

@@ -49,7 +49,9 @@ public class EmulatorTests : IDisposable {
             Assert.False(host.HasExited || guest.HasExited, "the emulator stopped early");
             Assert.True(wait.Elapsed.TotalSeconds < 30, capture.Error ?? "no frames recorded"); Thread.Sleep(100);
         }
-        foreach (var p in new[] { host, guest }) { p.CloseMainWindow(); Assert.True(p.WaitForExit(10000)); Assert.Equal(0, p.ExitCode); }
+        // Closing the host's window ends the guest's game too.
+        host.CloseMainWindow();
+        foreach (var p in new[] { host, guest }) { Assert.True(p.WaitForExit(10000)); Assert.Equal(0, p.ExitCode); }
         capture.FinishAsync(host.ExitCode == 0).Wait();
         Assert.Null(capture.Error);
         var saved = ReplayCapture.Validate(capture.Metadata, new[] { variant });

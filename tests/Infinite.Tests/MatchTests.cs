@@ -71,7 +71,8 @@ public class MatchTests : IDisposable {
         Play(a, b);
         var args = a.Launched().Single().Split(',');
         Assert.Equal(new[] { "quark:direct", "sfiii3nr1", "127.0.0.1", "0" }, new[] { args[0], args[1], args[3], args[5] });
-        a.EndGame(); b.EndGame();
+        // Alice closes her game window; Bob's game ends with hers.
+        a.EndGame();
         // Lockstep moves on only with the peer's inputs, relayed by the two transports.
         Assert.Matches("stop frame [1-9][0-9]+ packets [1-9]", Read(Directory.GetFiles(Path.Combine(dir, "Alice", "profile", "logs", "desync")).Single()));
         Until(() => !a.Playing() && !b.Playing() && Phase(a) == "finished" && Phase(b) == "finished");
@@ -83,7 +84,7 @@ public class MatchTests : IDisposable {
     [Fact]
     public void TheRecordedMatchIsListedInReplaysAndPlays() {
         OfflineClient a = Client("Alice"), b = Client("Bob");
-        Play(a, b); a.EndGame(); b.EndGame();
+        Play(a, b); a.EndGame();
         Until(() => Phase(a) == "finished" && !a.Playing());
         var probe = Probe(a); probe.Tab("replays");
         Until(() => probe.Replays().Length == 1);
@@ -136,10 +137,10 @@ public class MatchTests : IDisposable {
         Directory.CreateDirectory(roms); File.WriteAllText(Path.Combine(roms, "sfiii3nr1.zip"), "another ROM set");
         Play(a, b);
         Until(() => Read(Path.Combine(profile, "logs", "lobby.jsonl")).Contains("\"kind\":\"desync\",\"data\":{\"frame\":60,\"exact\":true,"));
-        a.EndGame(); b.EndGame();
+        a.EndGame();
         Until(() => !a.Playing() && Read(Path.Combine(profile, "logs", "lobby.jsonl")).Contains("\"kind\":\"desync_log\""));
         Assert.Contains("desync frame 60 ", Read(Directory.GetFiles(Path.Combine(profile, "logs", "desync")).Single()));
-        Assert.Equal(60, Wire.I(Wire.Parse(Read(Directory.GetFiles(Path.Combine(profile, "replays"), "*.json").Single())), "desync_frame"));
+        Until(() => Wire.I(Wire.Parse(Read(Directory.GetFiles(Path.Combine(profile, "replays"), "*.json").Single())), "desync_frame") == 60);
     }
     [Fact]
     public void ARankedSetReportsEachGameWithBothDigestsAndShowsTheResult() {
