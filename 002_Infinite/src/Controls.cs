@@ -433,12 +433,17 @@ public class InfoBar : Control {
         return b;
     }
 
+    /// <summary>
+    /// Set for a bar whose owner shows and hides it itself (the ranked bar): Show then only sets the text.
+    /// </summary>
+    public bool OwnerSetsVisible;
+
     public void Show(string title, string detail) {
         this.title = title ?? "";
         this.detail = detail ?? "";
         AccessibleName = this.title;
         AccessibleDescription = this.detail;
-        Visible = true;
+        if (!OwnerSetsVisible) Visible = true;
         Invalidate();
     }
 

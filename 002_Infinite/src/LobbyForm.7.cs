@@ -159,7 +159,7 @@ namespace Infinite {
             return string.Join(":", network[0].GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("x2")));
         }
         void BuildRankedBar() {
-            rankedBar = new InfoBar(BarKind.Info);
+            rankedBar = new InfoBar(BarKind.Info) { OwnerSetsVisible = true };
             rankedQueueButton = rankedBar.AddAction("Queue ranked", ButtonKind.Accent);
             rankedFormatButton = rankedBar.AddAction("FT2 / FT3 / FT5", ButtonKind.Outline);
             Bind(rankedQueueButton, () => DropRank(), e => Failure(e.Message));

@@ -30,8 +30,8 @@ public class MatchTests : IDisposable {
     static void Copy(string from, string to) { Directory.CreateDirectory(Path.GetDirectoryName(to)); File.Copy(from, to, true); }
 
     // A copy of the package with the emulator stand-in, pointed at the lobby stand-in; setup is skipped, games start for real.
-    // ranked: the package also holds the ranked game and the profile a signed-in account.
-    OfflineClient Client(string name, bool ranked = false) {
+    // ranked: the package also holds the ranked game; ranked or signedIn: the profile holds a signed-in account.
+    OfflineClient Client(string name, bool ranked = false, bool signedIn = false) {
         string root = Path.Combine(dir, name, "Infinite"), from = Path.Combine(Bin, "Infinite"), user = name.ToLowerInvariant();
         foreach (var f in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) Copy(f, root + f.Substring(from.Length));
         Copy(Path.Combine(Bin, "fcadefbneo.exe"), Path.Combine(root, "games", "thirdstrike", "fcadefbneo.exe"));
@@ -41,6 +41,8 @@ public class MatchTests : IDisposable {
             var manifest = Wire.Parse(File.ReadAllText(Path.Combine(root, "app-manifest.json")));
             ((System.Collections.IList)manifest["variants"]).Add(Wire.D("id", "thirdstrike_original", "name", "3rd Strike Original", "build", "ts-original-0001", "path", "games/thirdstrike", "replays", true));
             File.WriteAllText(Path.Combine(root, "app-manifest.json"), Wire.Json(manifest));
+        }
+        if (ranked || signedIn) {
             var service = new Api(url, true);
             service.Request("register", Wire.D("username", user, "password", "secret-" + user, "email", "", "device", "0a:1b:2c:3d:4e:5f", "legacy_credential", ""), null);
             config["account_tokens"] = Wire.D(Wire.Mac("Infinite account scope", url), Wire.S(service.Request("login", Wire.D("username", user, "password", "secret-" + user), null), "credential"));
@@ -154,6 +156,12 @@ public class MatchTests : IDisposable {
         Assert.Equal("2 0", string.Join(" ", ((System.Collections.IEnumerable)ranked["scores"]).Cast<object>())); Assert.True((bool)ranked["complete"]);
         Assert.Equal("Ranked set ended · " + Wire.S(ranked, "notice"), a.Bar("roomBar"));
     }
+    [Fact]
+    public void TheShippedPackageHasNoRankedGameSoASignedInPlayerSeesNoRankedBar() {
+        var a = Client("Alice", signedIn: true);
+        Until(() => ((Dictionary<string, object>)a.Get("state"))?.ContainsKey("account") == true);
+        Assert.False(Probe(a).Visible("rankedBar"));
+    }
     static string Read(string path) { using (var r = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))) return r.ReadToEnd(); }
 }
 
@@ -163,6 +171,7 @@ public sealed class MatchProbe : MarshalByRefObject {
     static T On<T>(Func<LobbyForm, T> f) { var form = Form; return (T)form.Invoke(new Func<T>(() => f(form))); }
     static object Field(LobbyForm f, string name) { return typeof(LobbyForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f); }
     public bool Enabled(string button) { return On(f => ((System.Windows.Forms.Control)Field(f, button)).Enabled); }
+    public bool Visible(string control) { return On(f => ((System.Windows.Forms.Control)Field(f, control)).Visible); }
     public void Tab(string key) { On(f => { ((TabStrip)Field(f, "tabs")).Selected = key; return 0; }); }
     public string[] Replays() { return On(f => ((System.Windows.Forms.ListView)Field(f, "replaysList")).Items.Cast<System.Windows.Forms.ListViewItem>().Select(i => string.Join(" | ", i.SubItems.Cast<System.Windows.Forms.ListViewItem.ListViewSubItem>().Select(x => x.Text))).ToArray()); }
     public void PlayReplay(int row) { On(f => { var list = (System.Windows.Forms.ListView)Field(f, "replaysList"); list.Items[row].Selected = true; ((System.Windows.Forms.Button)Field(f, "replayPlay")).PerformClick(); return 0; }); }
