@@ -199,8 +199,9 @@ namespace Infinite
                         this.AccountTokens().Remove(this.AccountScope);
                         this.Save();
                     }
-                    // Discards a half-built transport so no UDP endpoint survives a failed
-                    // handshake.
+                    // Discards the half-built session and transport, so no UDP endpoint survives a
+                    // failed handshake and the error bar offers Retry connection.
+                    this.api = null;
                     this.DropTransport();
                     this.Failure(exception.Message);
                     this.reconnect.Text = "Retry connection";
