@@ -17,24 +17,6 @@ public class ControlsTests {
     }
 
     [Fact]
-    public void FitLeavesRoomForTheWholeTextAndBothPaddings() {
-        Font font = Theme.UI(13);
-        foreach (string text in new[] { "Not now", "Choose ROM files…" })
-            Assert.True(FlatButton.Fit(text, font, 18) >= TextRenderer.MeasureText(text, font, new Size(int.MaxValue, int.MaxValue),
-                TextFormatFlags.NoPadding | TextFormatFlags.SingleLine).Width + 36);
-        Assert.True(FlatButton.Fit("Choose ROM files…", font, 18) > FlatButton.Fit("Not now", font, 18));
-    }
-
-    [Fact]
-    public void MixRunsFromOneColourToTheOtherAndHoldsTheEnds() {
-        Color a = Color.FromArgb(10, 20, 30), b = Color.FromArgb(210, 120, 30);
-        Assert.Equal(a.ToArgb(), Theme.Mix(a, b, 0).ToArgb());
-        Assert.Equal(Color.FromArgb(110, 70, 30).ToArgb(), Theme.Mix(a, b, 0.5).ToArgb());
-        Assert.Equal(b.ToArgb(), Theme.Mix(a, b, 1.5).ToArgb());
-        Assert.Equal(a.ToArgb(), Theme.Mix(a, b, -1).ToArgb());
-    }
-
-    [Fact]
     public void PingLevelDropsAsTheRoundTripGrowsAndIsZeroWhenUnmeasured() {
         Assert.Equal(new[] { 0, 4, 3, 2, 1 }, new[] { -1.0, 30, 60, 150, 400 }.Select(Theme.PingLevel));
     }

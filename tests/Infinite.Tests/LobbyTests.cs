@@ -71,27 +71,26 @@ public sealed class DemoRun : MarshalByRefObject {
     }
 }
 
-// The lobby jobs of issue 7: two clients' own Api, Transport and AvatarClient against the lobby stand-in
-// (stubs/LobbyServer, copied beside the tests), started fresh on free loopback ports for each test.
+// The lobby jobs: the packaged client against the lobby stand-in (stubs/LobbyServer, copied beside the tests), started
+// fresh on free loopback ports for each test, with other players joining through the client's own Api.
 public class LobbyServerTests : IDisposable {
     const string Game = "thirdstrike_original", Build = "ts-build-0001";
     readonly int port = ConnectionPorts.Tcp(), udp = ConnectionPorts.Udp();
-    System.Diagnostics.Process server; readonly string url, notices = Path.GetTempFileName();
+    System.Diagnostics.Process server; readonly string url, notices = Path.GetTempFileName(), accounts = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
     sealed class Player { public Api Api; public string Id, Credential; public Dictionary<string, object> State; }
 
     public LobbyServerTests() { url = "http://127.0.0.1:" + port + "/"; Start(); }
     void Start() {
-        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LobbyServer.exe"), args = port + " --udp " + udp + " --notices \"" + notices + "\"";
+        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LobbyServer.exe"), args = port + " --udp " + udp + " --notices \"" + notices + "\" --accounts \"" + accounts + "\"";
         bool mono = Type.GetType("Mono.Runtime") != null;
         server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + args) { UseShellExecute = false, RedirectStandardOutput = true });
         server.BeginOutputReadLine(); Until(() => Api.LocalHostAvailable(url), 15000);
     }
     void Stop() { try { server.Kill(); server.WaitForExit(); } catch (InvalidOperationException) { } server.Dispose(); }
-    public void Dispose() { Stop(); File.Delete(notices); }
+    public void Dispose() { Stop(); File.Delete(notices); File.Delete(accounts); }
 
     internal static void Until(Func<bool> done, int ms = 10000) { var w = System.Diagnostics.Stopwatch.StartNew(); while (!done()) { Assert.True(w.ElapsedMilliseconds < ms, "timed out"); Thread.Sleep(50); } }
     static Dictionary<string, object>[] List(Dictionary<string, object> d, string key) { return d.ContainsKey(key) && d[key] != null ? ((System.Collections.IEnumerable)d[key]).Cast<Dictionary<string, object>>().ToArray() : new Dictionary<string, object>[0]; }
-    static string[] Strings(Dictionary<string, object> d, string key) { return ((System.Collections.IEnumerable)d[key]).Cast<object>().Select(Convert.ToString).ToArray(); }
     static Dictionary<string, object> Room(Dictionary<string, object> state) { return state.ContainsKey("room") ? state["room"] as Dictionary<string, object> : null; }
     static Dictionary<string, object> Seen(Player viewer, Player other) { return List(viewer.Api.Call("poll", null), "players").Single(p => Wire.S(p, "id") == other.Id); }
     // The body LobbyForm.HelloData sends with hello and presence.
@@ -107,22 +106,6 @@ public class LobbyServerTests : IDisposable {
     Player Join(string name, string build = Build) {
         var p = new Player { Api = new Api(url, true), Credential = Credential(name.ToLowerInvariant()) };
         p.State = p.Api.Call("hello", Hello(name, p.Credential, build: build)); p.Id = Wire.S(p.State, "me"); return p;
-    }
-    static Transport Link(Player p) {
-        var t = new Transport(new IPEndPoint(IPAddress.Loopback, Convert.ToInt32(p.State["udp_port"])), p.Api.ID, p.Api.Token, true, 35);
-        Until(() => t.Registered); return t;
-    }
-
-    [Fact]
-    public void AccountIsCreatedAndSignsInAndAWrongPasswordGetsTheServersText() {
-        var service = new Api(url, true);
-        string credential = Credential("ryu");
-        Assert.Matches("^[0-9a-f]{64}$", credential);
-        var wrong = Assert.Throws<ApiException>(() => service.Request("login", Wire.D("username", "ryu", "password", "nope-nope"), null));
-        Assert.Equal(401, wrong.StatusCode); Assert.Equal("Wrong username or password.", wrong.Message);
-        var api = new Api(url, true);
-        Assert.Equal(Wire.S(api.Call("hello", Hello("Ryu", credential)), "me"), api.ID);
-        Assert.Equal("Ryu", Wire.S(service.Request("login", Wire.D("username", "ryu", "password", "secret-ryu"), null), "name"));
     }
 
     // A copy of the package whose server.json points at the stand-in; the launch hook puts the form in test mode.
@@ -142,72 +125,6 @@ public class LobbyServerTests : IDisposable {
     }
 
     [Fact]
-    public void ThePackagedClientConnectsAndReconnectsWhenTheLobbyRestarts() {
-        WithClient(Wire.D("name", "Alice", "region", "Europe"), client => {
-            Func<Player, bool> seesAlice = p => List(p.Api.Call("poll", null), "players").Any(x => Wire.S(x, "name") == "Alice" && Wire.S(x, "region") == "Europe");
-            var bob = Join("Bob"); Until(() => seesAlice(bob), 20000);
-            Until(() => client.Status().StartsWith("Connected · "));
-            // After a restart the lobby no longer knows the session: the client's next poll gets 401 and it connects again.
-            Stop(); Start();
-            var carl = Join("Carl"); Until(() => seesAlice(carl), 20000);
-        });
-    }
-
-    [Fact]
-    public void RosterListsThePlayerWithTheSharedGameAndProfileId() {
-        Player a = Join("Alice"), b = Join("Bob"), c = Join("Carl", "ts-build-0002");
-        var seen = Seen(b, a);
-        Assert.Equal(new[] { Game }, Strings(seen, "shared_games")); Assert.Equal("Available", Wire.S(seen, "status")); Assert.Equal("available", Wire.S(seen, "state"));
-        Assert.Equal(Wire.S((Dictionary<string, object>)a.State["profile"], "profile_id"), Wire.S(seen, "profile_id"));
-        Assert.Empty(Strings(Seen(b, c), "shared_games"));
-    }
-
-    [Fact]
-    public void LikeFavouriteAndIgnoreAreKeptPerViewer() {
-        Player a = Join("Alice"), b = Join("Bob"); string profile = Wire.S(Seen(b, a), "profile_id");
-        b.Api.Call("like", Wire.D("profile", profile)); b.Api.Call("like", Wire.D("profile", profile));
-        b.Api.Call("favourite", Wire.D("profile", profile, "enabled", true));
-        var seen = Seen(b, a);
-        Assert.Equal(1, Wire.I(seen, "likes")); Assert.Equal("False", Wire.S(seen, "can_like")); Assert.Equal("True", Wire.S(seen, "favourite"));
-        a.Api.Call("chat", Wire.D("text", "hi"));
-        b.Api.Call("block", Wire.D("profile", profile, "enabled", true));
-        var state = b.Api.Call("poll", null);
-        Assert.Empty(List(state, "chat")); Assert.Equal("True", Wire.S(List(state, "players").Single(), "blocked"));
-        Assert.Equal("False", Wire.S(Seen(a, b), "favourite"));
-    }
-
-    [Fact]
-    public void ChallengeShowsTheIncomingCardThenDeclineOrAcceptConnectsTheTransports() {
-        Player a = Join("Alice"), b = Join("Bob");
-        using (var ta = Link(a)) using (var tb = Link(b)) {
-            a.Api.Call("challenge", Wire.D("target", b.Id, "game", Game));
-            var incoming = Room(b.Api.Call("poll", null));
-            Assert.Equal(b.Id, Wire.S(incoming, "b")); Assert.Equal("pending", Wire.S(incoming, "phase")); Assert.InRange(Wire.I(incoming, "expires_in"), 50, 60);
-            b.Api.Call("leave", Wire.D("room", Wire.S(incoming, "id")));
-            Assert.Null(Room(a.Api.Call("poll", null)));
-            string id = Wire.S(Room(a.Api.Call("challenge", Wire.D("target", b.Id, "game", Game))), "id");
-            b.Api.Call("accept", Wire.D("room", id));
-            foreach (var side in new[] { Tuple.Create(a, ta), Tuple.Create(b, tb) }) {
-                var room = Room(side.Item1.Api.Call("poll", null));
-                Assert.Equal("connecting", Wire.S(room, "phase"));
-                side.Item2.SetRoom(id, Wire.S(room, "key"), Wire.I(room, "side")); side.Item2.SetCandidates(Strings(room, "candidates"));
-            }
-            Until(() => ta.Ready && tb.Ready);
-            Assert.Equal("127.0.0.1:" + tb.ExternalPort, ta.Peer);
-        }
-    }
-
-    [Fact]
-    public void InviteCodeIsCreatedAndJoined() {
-        Player a = Join("Alice"), b = Join("Bob");
-        var invite = Room(a.Api.Call("invite", Wire.D("game", Game)));
-        string code = Wire.S(invite, "code"); Assert.Equal("", Wire.S(invite, "b")); Assert.Equal(6, code.Length);
-        var joined = Room(b.Api.Call("join", Wire.D("code", code.ToLowerInvariant())));
-        Assert.Equal("connecting", Wire.S(joined, "phase")); Assert.Equal(1, Wire.I(joined, "side"));
-        Assert.Equal(b.Id, Wire.S(Room(a.Api.Call("poll", null)), "b"));
-    }
-
-    [Fact]
     public void AvatarUploadedByOneClientLoadsOnTheOther() {
         Player a = Join("Alice"), b = Join("Bob");
         string picture = Path.GetTempFileName(), cache = Path.Combine(Path.GetTempPath(), "avatars-" + Guid.NewGuid().ToString("N"));
@@ -220,22 +137,6 @@ public class LobbyServerTests : IDisposable {
         } finally { File.Delete(picture); if (Directory.Exists(cache)) Directory.Delete(cache, true); }
     }
 
-    [Fact]
-    public void RankedQueueProbesBothPlayersAndOffersAMatch() {
-        Player a = Join("Alice"), b = Join("Bob");
-        using (var ta = Link(a)) using (var tb = Link(b)) {
-            Assert.Equal(Build, Wire.S((Dictionary<string, object>)a.State["ranked_builds"], Game));
-            a.Api.Call("rank_queue", Wire.D("formats", new[] { 2, 3 })); b.Api.Call("rank_queue", Wire.D("formats", new[] { 2 }));
-            var links = new[] { Tuple.Create(a, ta), Tuple.Create(b, tb) };
-            var probes = links.Select(l => List(l.Item1.Api.Call("poll", null), "probes").Single()).ToArray();
-            for (int i = 0; i < 2; i++) links[i].Item2.SetLobbyProbes(new[] { probes[i] });
-            Until(() => links.Select((l, i) => l.Item2.LobbyRankedPing(Wire.S(probes[i], "peer"), Wire.S(probes[i], "id"))).All(ms => ms >= 0));
-            for (int i = 0; i < 2; i++) links[i].Item1.Api.Call("rank_ping", Wire.D("probe", Wire.S(probes[i], "id"), "target", Wire.S(probes[i], "peer"), "ms", links[i].Item2.LobbyRankedPing(Wire.S(probes[i], "peer"), Wire.S(probes[i], "id"))));
-            var state = b.Api.Call("poll", null); var offer = Room(state);
-            Assert.Equal(b.Id, Wire.S(offer, "b")); Assert.Equal("pending", Wire.S(offer, "phase"));
-            Assert.Equal(2, Wire.I((Dictionary<string, object>)offer["ranked"], "first_to")); Assert.False(state.ContainsKey("rank_queue"));
-        }
-    }
     // The UI side of the jobs: the packaged client (as Alice) driven through its own handlers.
     static readonly Dictionary<string, object> Alice = Wire.D("name", "Alice", "region", "Europe");
     string AliceId(Player viewer) { string id = null; Until(() => (id = List(viewer.Api.Call("poll", null), "players").Select(p => Wire.S(p, "name") == "Alice" ? Wire.S(p, "id") : null).FirstOrDefault(x => x != null)) != null, 20000); return id; }
@@ -315,6 +216,61 @@ public class LobbyServerTests : IDisposable {
             Until(() => client.On(f => ClientDomain.Get(f, "noticeLine") + " " + ((Control)ClientDomain.Get(f, "noticeStrip")).Visible) == "Maintenance · The lobby restarts at 23:00 UTC. True", 20000);
         });
     }
+    [Fact]
+    public void ClientCreatesAnAccountLogsInAgainWithItsNameAndStaysSignedInAcrossALobbyRestart() {
+        WithClient(Alice, client => {
+            var bob = Join("Bob"); AliceId(bob);
+            Func<Player, bool> seesAccount = p => List(p.Api.Call("poll", null), "players").Any(x => Wire.S(x, "name") == "Alice" && Wire.S(x, "account") == "True");
+            client.Post("SwitchAccount"); Until(() => client.Dialog() == "Infinite account");
+            Assert.Equal("Account created. OK — log in.", client.Press("Create account", "alice", "alice@example.org", "secret-alice"));
+            Assert.Equal("Wrong username or password.", client.Press("Log in", "alice", "", "not-the-password"));
+            client.Press("Log in", "alice", "", "secret-alice");
+            // A new account has no name yet: the name dialog asks once.
+            Until(() => client.Dialog() == "Welcome to Infinite"); client.Press("Enter lobby", "Alice");
+            Until(() => seesAccount(bob), 20000);
+            // Logging in again takes the name from the lobby: straight back in, no name dialog.
+            client.Post("SwitchAccount"); Until(() => client.Dialog() == "Infinite account");
+            client.Press("Log in", "alice", "", "secret-alice");
+            Until(() => seesAccount(bob) && client.Dialog() == "", 20000);
+            // After a restart the lobby still knows the account: the client's next poll gets 401 and it signs in again by itself.
+            Stop(); Start();
+            var carl = Join("Carl"); Until(() => seesAccount(carl), 20000); Assert.Equal("", client.Dialog());
+        });
+    }
+    [Fact]
+    public void ClientThatCannotReachTheLobbyOffersRetryConnectionWhichConnects() {
+        Stop();
+        WithClient(Alice, client => {
+            Until(() => client.On(f => { var b = (Button)ClientDomain.Get(f, "reconnect"); return b.Visible + " " + b.Text; }) == "True Retry connection", 20000);
+            Start(); client.On(f => { ((Button)ClientDomain.Get(f, "reconnect")).PerformClick(); return ""; });
+            AliceId(Join("Bob"));
+        });
+    }
+    [Fact]
+    public void ClientLikesAndIgnoresFromTheProfileCardAndTheIgnoredPlayersChatLeaves() {
+        WithClient(Alice, client => {
+            var bob = Join("Bob"); AliceId(bob); bob.Api.Call("chat", Wire.D("text", "hi"));
+            Func<string> chat = () => client.On(f => string.Join("|", ((SortedDictionary<long, string>)ClientDomain.Get(f, "chatLines")).Values));
+            Until(() => chat() == "Bob   hi");
+            client.On(f => { ClientDomain.Call(f, "ShowProfile", ((Dictionary<string, object>[])ClientDomain.Get(f, "players")).Single(p => Wire.S(p, "name") == "Bob")); return ""; });
+            client.On(f => { LobbyTests.All((Control)((Popup)ClientDomain.Get(f, "openPopup")).Content).OfType<Button>().Single(b => b.Text == "Like").PerformClick(); return ""; });
+            client.On(f => { LobbyTests.All((Control)((Popup)ClientDomain.Get(f, "openPopup")).Content).OfType<Button>().Single(b => b.Text == "Ignore").PerformClick(); return ""; });
+            Until(() => client.On(f => { var p = ((Dictionary<string, object>[])ClientDomain.Get(f, "players")).Single(); return Wire.S(p, "likes") + Wire.S(p, "blocked"); }) == "1True");
+            Until(() => chat() == "");
+        });
+    }
+    [Fact]
+    public void ClientCreatesAnInviteCodeThatAnotherPlayerJoins() {
+        WithClient(Alice, client => {
+            var bob = Join("Bob"); var hello = Hello("Bob", bob.Credential); AliceId(bob);
+            hello["games"] = Wire.D("thirdstrike", "thirdstrike-1.04"); hello["wants"] = new[] { "thirdstrike" }; bob.Api.Call("presence", hello);
+            client.On(f => { using (var menu = (MenuPanel)ClientDomain.Call(f, "BuildAvatarMenu")) menu.Activate("CREATE INVITE CODE"); return ""; });
+            Func<string> status = () => client.On(f => ((Label)ClientDomain.Get(f, "status")).Text);
+            Until(() => status().StartsWith("Invite code: "));
+            Assert.Equal("connecting", Wire.S(Room(bob.Api.Call("join", Wire.D("code", status().Substring(13)))), "phase"));
+            Until(() => status() == "Connecting to Bob…");
+        });
+    }
 }
 
 // Client windows run in an AppDomain of their own: Mono sends every WinForms continuation to the first thread that
@@ -334,6 +290,22 @@ public sealed class ClientDomain : MarshalByRefObject {
     const System.Reflection.BindingFlags Any = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
     public static object Get(object o, string name) { return o.GetType().GetField(name, Any).GetValue(o); }
     public static object Call(object o, string name, params object[] args) { return o.GetType().GetMethod(name, Any).Invoke(o, args); }
+    // Posts a form method to the UI thread without waiting for it (one that opens a modal dialog).
+    public void Post(string method) { form.BeginInvoke(new Action(() => Call(form, method))); }
+    // The open dialog's title ("" when none). Press fills the dialog's text boxes in order (null skips one), presses the
+    // button and answers the dialog's message once that has settled ("" when the dialog has closed).
+    public string Dialog() { return On(f => string.Join(",", Application.OpenForms.Cast<Form>().Where(x => x != f).Select(x => x.Text))); }
+    public string Press(string button, params string[] texts) {
+        Func<string> message = () => On(f => { var d = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x != f); return d == null ? "" : LobbyTests.All(d).OfType<Label>().Last().Text; });
+        string before = message(), now = before;
+        On(f => {
+            var d = Application.OpenForms.Cast<Form>().First(x => x != f); var boxes = LobbyTests.All(d).OfType<TextBox>().ToArray();
+            for (int i = 0; i < texts.Length; i++) if (texts[i] != null) boxes[i].Text = texts[i];
+            LobbyTests.All(d).OfType<Button>().Single(b => b.Text == button).PerformClick(); return "";
+        });
+        SpinWait.SpinUntil(() => (now = message()) != before && !now.EndsWith("…"), 10000);
+        return now;
+    }
     public static string Press(LobbyForm f, string text) { LobbyTests.All(((ModalLayer)Get(f, "openModal")).Card).OfType<Button>().Single(b => b.Text == text).PerformClick(); return ""; }
     public string Status() { return (string)form.Invoke(new Func<string>(() => string.Join(" / ", LobbyTests.All(form).OfType<Label>().Select(l => l.Text).Where(t => t.StartsWith("Connected"))))); }
     public void Close() { if (form != null) form.BeginInvoke(new Action(form.Close)); ui.Join(15000); }

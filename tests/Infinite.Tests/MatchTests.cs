@@ -149,6 +149,14 @@ public class MatchTests : IDisposable {
         Assert.Equal("2 0", string.Join(" ", ((System.Collections.IEnumerable)ranked["scores"]).Cast<object>())); Assert.True((bool)ranked["complete"]);
         Assert.Equal("Ranked set ended · " + Wire.S(ranked, "notice"), a.Bar("roomBar"));
     }
+    [Fact]
+    public void BothQueueRankedFromTheBarAndTheLobbyPairsThemForASet() {
+        OfflineClient a = Client("Alice", true), b = Client("Bob", true);
+        Until(() => Seen(a, "Bob") != null && Seen(b, "Alice") != null);
+        a.Click("Queue ranked"); b.Click("Queue ranked");
+        // The lobby has both clients ping each other before it offers the set to one of them.
+        Until(() => new[] { a, b }.Any(c => Phase(c) == "pending" && Room(c).ContainsKey("ranked")));
+    }
     static string Read(string path) { using (var r = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))) return r.ReadToEnd(); }
 }
 

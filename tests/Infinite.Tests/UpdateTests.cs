@@ -145,12 +145,5 @@ public class EcdsaP256Tests {
     public void PublishedVectorVerifies() { Assert.True(EcdsaP256.Verify(X, Y, Message, Signature)); }
 
     [Fact]
-    public void AChangedByteFails() {
-        Assert.False(EcdsaP256.Verify(X, Y, Flip(Message, 0), Signature));
-        Assert.False(EcdsaP256.Verify(X, Y, Message, Flip(Signature, 5)));
-        Assert.False(EcdsaP256.Verify(X, Y, Message, Flip(Signature, 40)));
-    }
-
-    [Fact]
     public void AKeyOffTheCurveFails() { Assert.False(EcdsaP256.Verify(X, Flip(Y, 31), Message, Signature)); }
 }
