@@ -28,11 +28,13 @@ public class LobbyTests {
     [Fact]
     public void DemoFilterMenuTakesAPickByMouseAndTheClientSurvivesTheNextClickAndKey() {
         var errors = new System.Text.StringBuilder();
+        var others = X("search --name \"^Infinite Client$\"").Split('\n');
         var client = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Infinite.exe") + "\" --demo") { UseShellExecute = false, RedirectStandardError = true });
         client.ErrorDataReceived += (s, e) => errors.AppendLine(e.Data); client.BeginErrorReadLine();
         try {
             string window = null;
-            LobbyServerTests.Until(() => (window = X("search --onlyvisible --name \"^Infinite Client$\"").Split('\n')[0]) != "", 30000);
+            // The demo's own window: one that this test process's earlier clients left is not it.
+            LobbyServerTests.Until(() => (window = X("search --onlyvisible --name \"^Infinite Client$\"").Split('\n').FirstOrDefault(w => !others.Contains(w)) ?? "") != "", 30000);
             var size = X("getwindowgeometry --shell " + window).Split('\n').Select(l => l.Split('=')).ToDictionary(l => l[0], l => int.Parse(l[1]));
             Func<int> shown = () => X("search --maxdepth 1 --onlyvisible --name \"\"").Split('\n').Length;
             int windows = shown();
@@ -103,9 +105,9 @@ public class LobbyServerTests : IDisposable {
         service.Request("register", Wire.D("username", user, "password", "secret-" + user, "email", user + "@example.org", "device", "0a:1b:2c:3d:4e:5f", "legacy_credential", ""), null);
         return Wire.S(service.Request("login", Wire.D("username", user, "password", "secret-" + user), null), "credential");
     }
-    Player Join(string name, string build = Build) {
+    Player Join(string name) {
         var p = new Player { Api = new Api(url, true), Credential = Credential(name.ToLowerInvariant()) };
-        p.State = p.Api.Call("hello", Hello(name, p.Credential, build: build)); p.Id = Wire.S(p.State, "me"); return p;
+        p.State = p.Api.Call("hello", Hello(name, p.Credential)); p.Id = Wire.S(p.State, "me"); return p;
     }
 
     // A copy of the package whose server.json points at the stand-in; the launch hook puts the form in test mode.
@@ -186,10 +188,9 @@ public class LobbyServerTests : IDisposable {
     [Fact]
     public void ClientNameDialogStaysOpenForAnEmptyNameThenSendsTheNameAndRegion() {
         WithClient(Wire.D("region", "Europe"), client => {
-            Func<string> dialogs = () => client.On(f => string.Join(",", Application.OpenForms.Cast<Form>().Where(x => x != f).Select(x => x.Text)));
-            Until(() => dialogs() == "Welcome to Infinite", 20000);
+            Until(() => client.Dialog() == "Welcome to Infinite", 20000);
             client.On(f => { var d = Application.OpenForms.Cast<Form>().Single(x => x != f); LobbyTests.All(d).OfType<TextBox>().Single().Text = "  "; LobbyTests.All(d).OfType<Button>().Single().PerformClick(); return ""; });
-            Assert.Equal("Welcome to Infinite", dialogs());
+            Assert.Equal("Welcome to Infinite", client.Dialog());
             client.On(f => { var d = Application.OpenForms.Cast<Form>().Single(x => x != f); LobbyTests.All(d).OfType<TextBox>().Single().Text = "Alice"; LobbyTests.All(d).OfType<ComboBox>().Single().SelectedItem = "Asia"; LobbyTests.All(d).OfType<Button>().Single().PerformClick(); return ""; });
             var bob = Join("Bob"); string alice = AliceId(bob);
             Assert.Equal("Asia", Wire.S(List(bob.Api.Call("poll", null), "players").Single(p => Wire.S(p, "id") == alice), "region"));
@@ -232,7 +233,7 @@ public class LobbyServerTests : IDisposable {
             client.Post("SwitchAccount"); Until(() => client.Dialog() == "Infinite account");
             client.Press("Log in", "alice", "", "secret-alice");
             Until(() => seesAccount(bob) && client.Dialog() == "", 20000);
-            // After a restart the lobby still knows the account: the client's next poll gets 401 and it signs in again by itself.
+            // After a restart the lobby still knows the account: the client's next poll gets 401 and it connects again with the credential it keeps.
             Stop(); Start();
             var carl = Join("Carl"); Until(() => seesAccount(carl), 20000); Assert.Equal("", client.Dialog());
         });
@@ -307,7 +308,6 @@ public sealed class ClientDomain : MarshalByRefObject {
         return now;
     }
     public static string Press(LobbyForm f, string text) { LobbyTests.All(((ModalLayer)Get(f, "openModal")).Card).OfType<Button>().Single(b => b.Text == text).PerformClick(); return ""; }
-    public string Status() { return (string)form.Invoke(new Func<string>(() => string.Join(" / ", LobbyTests.All(form).OfType<Label>().Select(l => l.Text).Where(t => t.StartsWith("Connected"))))); }
     public void Close() { if (form != null) form.BeginInvoke(new Action(form.Close)); ui.Join(15000); }
     public bool LoadAvatar(string url, string hash, string cache) {
         using (var owner = new Control()) using (var client = new AvatarClient(owner)) {

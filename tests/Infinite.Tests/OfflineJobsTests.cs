@@ -141,11 +141,9 @@ public class OfflineJobsTests : IDisposable {
         Until(() => c.Texts().Contains("Your recorded trials"));
         Assert.Contains(c.Texts(), t => t.EndsWith("·   thirdstrike   ·   room 0"));
         c.Select(0);
-        // The lobby named in server.json does not answer: the take stays, marked for a retry.
-        c.Click("Submit for review");
-        string take = Directory.GetFiles(Path.Combine(Root, "config", "trials", "recordings"), "*.ggpr").Single().Replace(".ggpr", "");
-        Until(() => File.Exists(take + ".error.txt"));
-        Assert.Equal("Not submitted. Saved locally; retry from Recorded trials.", File.ReadAllText(take + ".status"));
+        // The lobby named in server.json does not answer: the client is offline and the take stays until it connects.
+        Assert.Contains("Offline. Connect to the lobby to submit it for review.", c.Texts());
+        Assert.Single(Directory.GetFiles(Path.Combine(Root, "config", "trials", "recordings"), "*.ggpr"));
     }
 
     [Fact]
