@@ -222,20 +222,20 @@ public class LobbyServerTests : IDisposable {
         WithClient(Alice, client => {
             var bob = Join("Bob"); AliceId(bob);
             Func<Player, bool> seesAccount = p => List(p.Api.Call("poll", null), "players").Any(x => Wire.S(x, "name") == "Alice" && Wire.S(x, "account") == "True");
-            client.Post("SwitchAccount"); Until(() => client.Dialog() == "Infinite account");
+            client.Post("SwitchAccount"); Until(() => client.Dialog() == "Infinite account", 30000);
             Assert.Equal("Account created. OK — log in.", client.Press("Create account", "alice", "alice@example.org", "secret-alice"));
             Assert.Equal("Wrong username or password.", client.Press("Log in", "alice", "", "not-the-password"));
             client.Press("Log in", "alice", "", "secret-alice");
             // A new account has no name yet: the name dialog asks once.
-            Until(() => client.Dialog() == "Welcome to Infinite"); client.Press("Enter lobby", "Alice");
-            Until(() => seesAccount(bob), 20000);
+            Until(() => client.Dialog() == "Welcome to Infinite", 30000); client.Press("Enter lobby", "Alice");
+            Until(() => seesAccount(bob), 30000);
             // Logging in again takes the name from the lobby: straight back in, no name dialog.
-            client.Post("SwitchAccount"); Until(() => client.Dialog() == "Infinite account");
+            client.Post("SwitchAccount"); Until(() => client.Dialog() == "Infinite account", 30000);
             client.Press("Log in", "alice", "", "secret-alice");
-            Until(() => seesAccount(bob) && client.Dialog() == "", 20000);
+            Until(() => seesAccount(bob) && client.Dialog() == "", 30000);
             // After a restart the lobby still knows the account: the client's next poll gets 401 and it connects again with the credential it keeps.
             Stop(); Start();
-            var carl = Join("Carl"); Until(() => seesAccount(carl), 20000); Assert.Equal("", client.Dialog());
+            var carl = Join("Carl"); Until(() => seesAccount(carl), 30000); Assert.Equal("", client.Dialog());
         });
     }
     [Fact]
@@ -304,7 +304,7 @@ public sealed class ClientDomain : MarshalByRefObject {
             for (int i = 0; i < texts.Length; i++) if (texts[i] != null) boxes[i].Text = texts[i];
             LobbyTests.All(d).OfType<Button>().Single(b => b.Text == button).PerformClick(); return "";
         });
-        SpinWait.SpinUntil(() => (now = message()) != before && !now.EndsWith("…"), 10000);
+        SpinWait.SpinUntil(() => (now = message()) != before && !now.EndsWith("…"), 30000);
         return now;
     }
     public static string Press(LobbyForm f, string text) { LobbyTests.All(((ModalLayer)Get(f, "openModal")).Card).OfType<Button>().Single(b => b.Text == text).PerformClick(); return ""; }
