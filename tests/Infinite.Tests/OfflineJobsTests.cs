@@ -93,6 +93,8 @@ public class OfflineJobsTests : IDisposable {
         Portable(); var c = Open(hook: false);
         Until(() => c.Windows().Contains("Infinite setup"));
         c.Click("Not now"); Until(() => !c.Windows().Contains("Infinite setup"));
+        // The first setup run has ended once it asks for Retry setup; a Prepare before that is refused as a second run.
+        Until(() => c.Text("status") == "Choose your 3rd Strike ROMs to finish setup. Press Retry setup.");
         c.Post("Prepare", roms);
         Until(() => c.Windows().Contains("Infinite setup"));
         var texts = c.Texts();
