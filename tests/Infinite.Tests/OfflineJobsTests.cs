@@ -181,7 +181,8 @@ public class OfflineJobsTests : IDisposable {
         Assert.Contains("nAudVolume 3333", File.ReadAllLines(shared));
         c.Pick("BuildGameMenu", "3RD STRIKE", false);
         Until(() => c.Playing());
-        Assert.Contains("INFINITE_SETTINGS_GLOBAL=" + shared + "\0", c.GameEnv());
+        // The game's environment reads empty while its exec is still under way.
+        Until(() => c.GameEnv().Contains("INFINITE_SETTINGS_GLOBAL=" + shared + "\0"));
     }
 
     [Fact]
