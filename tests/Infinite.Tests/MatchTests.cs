@@ -16,9 +16,7 @@ public class MatchTests : IDisposable {
     readonly List<Tuple<AppDomain, OfflineClient>> clients = new List<Tuple<AppDomain, OfflineClient>>();
 
     public MatchTests() {
-        string exe = Path.Combine(Bin, "LobbyServer.exe"), args = new Uri(url).Port + " --udp " + ConnectionPorts.Udp();
-        bool mono = Type.GetType("Mono.Runtime") != null;
-        server = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + args) { UseShellExecute = false, RedirectStandardOutput = true });
+        server = UpdateTests.StandIn(new Uri(url).Port + " --udp " + ConnectionPorts.Udp(), "LobbyServer.exe");
         server.BeginOutputReadLine(); Until(() => Api.LocalHostAvailable(url));
     }
     public void Dispose() {
