@@ -102,10 +102,8 @@ public sealed partial class LobbyForm : ChromeForm {
     void PickTrial(object sender, EventArgs e) {
         string selected = TrialView.SelectedItem as string;
         TrialView.Items.Clear();
-        foreach (string file in Directory.EnumerateFiles(TrialRecordings(), "take_*_submission.json").OrderByDescending(p => p)) {
-            string take = Path.GetFileName(file).Replace("_submission.json", "");
-            if (TrialSubmissionClient.ValidTake(take)) TrialView.Items.Add(take);
-        }
+        // The same takes as the screen's own fill lists: every recording.
+        foreach (string file in Directory.GetFiles(TrialRecordings(), "*.ggpr")) TrialView.Items.Add(Path.GetFileNameWithoutExtension(file));
         // Keeps the previous selection across a reload when that take still exists.
         if (selected != null && TrialView.Items.Contains(selected)) TrialView.SelectedItem = selected;
         else if (TrialView.Items.Count > 0) TrialView.SelectedIndex = 0;
@@ -181,7 +179,8 @@ public sealed partial class LobbyForm : ChromeForm {
             } catch (IOException) {}
             if (!closing && current_generation == generation) Failure(ex.Message);
         }
-        finally { trialUploading = false; }
+        // An open Recorded trials screen shows the upload's outcome.
+        finally { trialUploading = false; if (TrialView != null && !TrialView.IsDisposed) PickTrial(null, null); }
     }
 }
 }

@@ -274,16 +274,10 @@ namespace Infinite
             return card;
         }
 
-        // Training from the game menu starts the chosen game, which becomes the last one played.
+        // Training from the game menu: the chosen game becomes the last one played, as a Play offline row makes it.
         async void StartTraining(string id)
         {
-            try
-            {
-                if (!prepared || !Free()) throw new InvalidOperationException("Finish your current session first.");
-                localVariantID = id; Save();
-                await StartTraining();
-                if (game != null || demo) launchBar.Show("Training · " + GameName(id), "opening the game window");
-            }
+            try { await switchGame(id); await StartTraining(); }
             catch (Exception e) { Failure(e.Message); }
         }
 

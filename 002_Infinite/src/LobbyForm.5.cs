@@ -377,7 +377,7 @@ namespace Infinite {
 			{
 				string id = Wire.S(v, "id");
 				string why = ChallengeBlocker(p, id);
-				MenuItem row = menu.Add("CHALLENGE", delegate { Challenge(p, id); }, why == "");
+				MenuItem row = menu.Add("CHALLENGE", async delegate { await SafeAsync(delegate { return Challenge(p, id); }); }, why == "");
 				row.Big = true;
 				row.Detail = Wire.S(v, "name").ToUpperInvariant();
 				row.Tip = why;
@@ -389,7 +389,7 @@ namespace Infinite {
 				foreach (int ft in new[] { 2, 3, 5 })
 				{
 					int bound = ft;
-					menu.Add("RANKED FT" + bound, delegate { Rank(p, bound); }, Free());
+					menu.Add("RANKED FT" + bound, async delegate { await SafeAsync(delegate { return Rank(p, bound); }); }, Free());
 				}
 			menu.Add("PROFILE", delegate { ShowProfile(p); });
 			Dictionary<string, object> live = this.live.FirstOrDefault(r => Wire.S(r, "a") == Wire.S(p, "id") || Wire.S(r, "b") == Wire.S(p, "id"));

@@ -100,7 +100,8 @@ namespace Infinite
                 }
                 else
                 {
-                    detail.Text = "Keep this file. Press Submit — it is also retried automatically.";
+                    // A failed upload or a rejected review says so, with its reason.
+                    ShowTrialDetail(null, null);
                 }
             };
             send.Click += QueueSelectedTrial;

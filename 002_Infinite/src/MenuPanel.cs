@@ -117,7 +117,7 @@ public sealed class MenuPanel : Control {
             hover = h;
             Invalidate();
             string t = h >= 0 ? Items[h].Tip : "";
-            if (t != "") tip.Show(t, Owner.OwnerForm, Owner.OwnerForm.PointToClient(PointToScreen(new Point(e.X + 12, e.Y + 18))), 2500); else tip.Hide(this);
+            if (t != "") tip.Show(t, Owner.OwnerForm, Owner.OwnerForm.PointToClient(PointToScreen(new Point(e.X + 12, e.Y + 18))), 2500); else tip.Hide(Owner.OwnerForm);
             Cursor = h >= 0 && Items[h].Enabled ? Cursors.Hand : Cursors.Default;
         }
         base.OnMouseMove(e);
@@ -125,7 +125,7 @@ public sealed class MenuPanel : Control {
 
     protected override void OnMouseLeave(EventArgs e) {
         hover = -1;
-        tip.Hide(this);
+        tip.Hide(Owner.OwnerForm);
         Invalidate();
         base.OnMouseLeave(e);
     }

@@ -42,7 +42,7 @@ namespace InfiniteNet {
       if (router == null) throw new InvalidOperationException("No router found.");
       byte[] reply = Exchange(router.Endpoint, Request(port, port, LeaseSeconds), 129, 16);
       int external = reply[10] << 8 | reply[11];
-      var local = new IPEndPoint(LocalAddressTowards(router.Endpoint), port);
+      var local = new IPEndPoint(IPAddress.Any, port);
       return new Mapping(new IPEndPoint(router.ExternalAddress, external), local) { Router = router.Endpoint };
     }
 
@@ -93,13 +93,6 @@ namespace InfiniteNet {
         }
       }
       throw new TimeoutException("No router answered.");
-    }
-
-    static IPAddress LocalAddressTowards(IPEndPoint router) {
-      using (var probe = new Socket(router.AddressFamily, SocketType.Dgram, ProtocolType.Udp)) {
-        probe.Connect(router);
-        return ((IPEndPoint)probe.LocalEndPoint).Address;
-      }
     }
   }
 }

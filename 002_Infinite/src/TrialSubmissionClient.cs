@@ -22,7 +22,8 @@ namespace Infinite {
       if (!ValidTake(take)) throw new InvalidDataException("This is not a recorded take.");
       string stem = Path.Combine(recordings, take);
       if (!File.Exists(stem + "_submission.json")) throw new FileNotFoundException("The take's submission file is missing. Record it again.");
-      File.Delete(stem + ".error.txt");
+      // A take sent again drops what its last upload left: the error and the receipt.
+      File.Delete(stem + ".error.txt"); File.Delete(stem + ".receipt.json");
       File.WriteAllText(stem + ".request", take, new UTF8Encoding(false));
       File.WriteAllText(stem + ".status", "Queued. It will submit when you are connected.");
     }

@@ -1,4 +1,4 @@
-// Stands in for the user's home router: a NAT-PMP (RFC 6886) responder that keeps a real table of UDP/TCP port mappings.
+// Stands in for the user's home router: a NAT-PMP (RFC 6886) responder that keeps a real table of UDP port mappings.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -15,8 +15,8 @@ namespace RouterStub {
       var at = new IPEndPoint(IPAddress.Parse(listen.Substring(0, colon)), int.Parse(listen.Substring(colon + 1)));
       var external = args.Length > 1 ? IPAddress.Parse(args[1]) : at.Address;
       var clock = Stopwatch.StartNew();
-      // (client address, protocol, internal port) -> (external port, expiry in clock seconds)
-      var table = new Dictionary<Tuple<IPAddress, int, int>, Tuple<int, long>>();
+      // (client address, internal port) -> (external port, expiry in clock seconds)
+      var table = new Dictionary<Tuple<IPAddress, int>, Tuple<int, long>>();
       using (var udp = new UdpClient(at)) {
         Console.WriteLine("router stand-in: NAT-PMP on " + at + ", external address " + external);
         while (true) {
@@ -32,22 +32,22 @@ namespace RouterStub {
             reply.AddRange(Be16(0)); reply.AddRange(Be32((uint)now)); reply.AddRange(external.GetAddressBytes());
             Send(udp, reply, from); Console.WriteLine(from + " asked for the external address"); continue;
           }
-          if ((op != 1 && op != 2) || q.Length < 12) { reply.AddRange(Be16(5)); reply.AddRange(Be32((uint)now)); Send(udp, reply, from); continue; }   // unsupported opcode
+          if (op != 1 || q.Length < 12) { reply.AddRange(Be16(5)); reply.AddRange(Be32((uint)now)); Send(udp, reply, from); continue; }   // unsupported opcode
           int inside = q[4] << 8 | q[5], wanted = q[6] << 8 | q[7];
           uint lifetime = (uint)(q[8] << 24 | q[9] << 16 | q[10] << 8 | q[11]);
-          var key = Tuple.Create(from.Address, (int)op, inside);
+          var key = Tuple.Create(from.Address, inside);
           int outside = 0;
           if (lifetime == 0) {
-            if (table.Remove(key)) Console.WriteLine("removed " + (op == 1 ? "udp " : "tcp ") + from.Address + ":" + inside);
+            if (table.Remove(key)) Console.WriteLine("removed udp " + from.Address + ":" + inside);
           } else {
             Tuple<int, long> held;
             if (table.TryGetValue(key, out held)) outside = held.Item1;
             else {
-              var taken = new HashSet<int>(table.Where(e => e.Key.Item2 == op).Select(e => e.Value.Item1));
+              var taken = new HashSet<int>(table.Values.Select(v => v.Item1));
               outside = wanted != 0 && !taken.Contains(wanted) ? wanted : Enumerable.Range(1024, 64512).First(p => !taken.Contains(p));
             }
             table[key] = Tuple.Create(outside, now + lifetime);
-            Console.WriteLine("mapped " + (op == 1 ? "udp " : "tcp ") + external + ":" + outside + " -> " + from.Address + ":" + inside + " for " + lifetime + " s");
+            Console.WriteLine("mapped udp " + external + ":" + outside + " -> " + from.Address + ":" + inside + " for " + lifetime + " s");
           }
           reply.AddRange(Be16(0)); reply.AddRange(Be32((uint)now)); reply.AddRange(Be16(inside)); reply.AddRange(Be16(outside)); reply.AddRange(Be32(lifetime));
           Send(udp, reply, from);

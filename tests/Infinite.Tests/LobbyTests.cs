@@ -93,7 +93,6 @@ public class LobbyServerTests : IDisposable {
     internal static void Until(Func<bool> done, int ms = 10000) { var w = System.Diagnostics.Stopwatch.StartNew(); while (!done()) { Assert.True(w.ElapsedMilliseconds < ms, "timed out"); Thread.Sleep(50); } }
     static Dictionary<string, object>[] List(Dictionary<string, object> d, string key) { return d.ContainsKey(key) && d[key] != null ? ((System.Collections.IEnumerable)d[key]).Cast<Dictionary<string, object>>().ToArray() : new Dictionary<string, object>[0]; }
     static Dictionary<string, object> Room(Dictionary<string, object> state) { return state.ContainsKey("room") ? state["room"] as Dictionary<string, object> : null; }
-    static Dictionary<string, object> Seen(Player viewer, Player other) { return List(viewer.Api.Call("poll", null), "players").Single(p => Wire.S(p, "id") == other.Id); }
     // The body LobbyForm.HelloData sends with hello and presence.
     static Dictionary<string, object> Hello(string name, string key, string availability = "Available", string region = "Europe", string build = Build) {
         return Wire.D("protocol", 4, "name", name, "region", region, "build", build, "client_key", key, "playing", false, "games", Wire.D(Game, build),
@@ -133,7 +132,7 @@ public class LobbyServerTests : IDisposable {
             try {
                 using (var image = new System.Drawing.Bitmap(200, 150)) { using (var g = System.Drawing.Graphics.FromImage(image)) g.Clear(System.Drawing.Color.FromArgb(200, 40, Environment.TickCount & 255)); image.Save(picture, System.Drawing.Imaging.ImageFormat.Png); }
                 // The settings card from the avatar menu: an empty name is refused with the card's text, then an image is picked and saved.
-                client.On(f => { ClientDomain.Call(f, "OpenSettings"); ((TextBox)ClientDomain.Get(ClientDomain.Card(f), "NameBox")).Text = ""; return ClientDomain.Press(f, "Save"); });
+                client.On(f => { using (var menu = (MenuPanel)ClientDomain.Call(f, "BuildAvatarMenu")) menu.Activate("SETTINGS"); ((TextBox)ClientDomain.Get(ClientDomain.Card(f), "NameBox")).Text = ""; return ClientDomain.Press(f, "Save"); });
                 Assert.Equal("Choose a display name of 1 to 24 characters.", client.On(f => ((Label)ClientDomain.Get(ClientDomain.Card(f), "Error")).Text));
                 client.On(f => { ((TextBox)ClientDomain.Get(ClientDomain.Card(f), "NameBox")).Text = "Alice"; return ""; });
                 client.Choose(picture);
@@ -154,8 +153,9 @@ public class LobbyServerTests : IDisposable {
     public void ClientChatSendsTheMessageButNothingForAnEmptyOne() {
         WithClient(Alice, client => {
             var bob = Join("Bob"); AliceId(bob);
-            client.On(f => { ((TextBox)ClientDomain.Get(f, "chatInput")).Text = "   "; ClientDomain.Call(f, "SendChat"); return ""; });
-            client.On(f => { ((TextBox)ClientDomain.Get(f, "chatInput")).Text = "good games"; ClientDomain.Call(f, "SendChat"); return ""; });
+            // Typed in the composer and sent with its Send button.
+            client.On(f => { ((TextBox)ClientDomain.Get(f, "chatInput")).Text = "   "; ((Button)ClientDomain.Get(f, "sendChat")).PerformClick(); return ""; });
+            client.On(f => { ((TextBox)ClientDomain.Get(f, "chatInput")).Text = "good games"; ((Button)ClientDomain.Get(f, "sendChat")).PerformClick(); return ""; });
             Until(() => List(bob.Api.Call("poll", null), "chat").Any());
             Assert.Equal("Alice: good games", string.Join("|", List(bob.Api.Call("poll", null), "chat").Select(l => Wire.S(l, "name") + ": " + Wire.S(l, "text"))));
             Until(() => client.On(f => ((TextBox)ClientDomain.Get(f, "chatInput")).Text) == "");
@@ -215,6 +215,17 @@ public class LobbyServerTests : IDisposable {
                 client.On(accept ? (Func<LobbyForm, string>)(f => ClientDomain.Press(f, "Accept")) : f => ClientDomain.Press(f, "Decline"));
                 Until(() => Wire.S(Room(bob.Api.Call("poll", null)), "phase") == (accept ? "connecting" : ""));
             }
+        });
+    }
+    [Fact]
+    public void ClientChallengeThatTheLobbyRefusesShowsWhy() {
+        WithClient(Alice, client => {
+            var bob = Join("Bob"); var hello = Hello("Bob", bob.Credential); AliceId(bob);
+            hello["games"] = Wire.D("thirdstrike", "thirdstrike-1.04"); hello["wants"] = new[] { "thirdstrike" }; bob.Api.Call("presence", hello);
+            bob.Api.Call("ignore", Wire.D("profile", Wire.S(List(bob.Api.Call("poll", null), "players").Single(p => Wire.S(p, "name") == "Alice"), "profile_id")));
+            Until(() => client.On(f => string.Join(",", ((Dictionary<string, object>[])ClientDomain.Get(f, "players")).SelectMany(p => ((System.Collections.IEnumerable)p["shared_games"]).Cast<object>()))) == "thirdstrike", 20000);
+            client.On(f => { using (var menu = (MenuPanel)ClientDomain.Call(f, "BuildPlayerMenu", ((Dictionary<string, object>[])ClientDomain.Get(f, "players")).Single())) menu.Activate("CHALLENGE"); return ""; });
+            Until(() => client.On(f => ((Label)ClientDomain.Get(f, "status")).Text) == "Bob is not taking challenges from you.");
         });
     }
     [Fact]

@@ -77,8 +77,11 @@ public class MatchTests : IDisposable {
         Assert.Matches("stop frame [1-9][0-9]+ packets [1-9]", Read(Directory.GetFiles(Path.Combine(dir, "Alice", "profile", "logs", "desync")).Single()));
         Until(() => !a.Playing() && !b.Playing() && Phase(a) == "finished" && Phase(b) == "finished");
         Until(() => a.Bar("roomBar") == "Good games with Bob · Rematch, or head back to the lobby" && Probe(a).Enabled("accept"));
+        // The rematch is a new match: Bob accepts and both game windows open again.
         a.Click("Rematch");
         Until(() => Phase(b) == "pending");
+        b.Click("Accept");
+        Until(() => a.Playing() && b.Playing() && Phase(a) == "playing");
     }
 
     [Fact]

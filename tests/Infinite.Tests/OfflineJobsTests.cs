@@ -124,6 +124,10 @@ public class OfflineJobsTests : IDisposable {
         Assert.Equal(new[] { "sfiii3nr1 savestates/entry.fs ../../training/3rd_training.lua" }, c.Launched());
         Thread.Sleep(1000); Assert.True(c.Playing());
         Assert.True(Directory.Exists(Path.Combine(Root, "training", "saved", "recordings")));
+        // Once its window closes, nothing of the game stays on the lobby.
+        c.EndGame();
+        Until(() => !c.Playing());
+        Assert.False(((Control)c.Get("launchBar")).Visible);
     }
 
     [Fact]
@@ -149,23 +153,36 @@ public class OfflineJobsTests : IDisposable {
     }
 
     [Fact]
-    public void ARecordedTakeIsSubmittedToTheLobbyAndItsReviewIsListed() {
-        string url = Wire.S(Wire.Parse(File.ReadAllText(Path.Combine(Root, "server.json"))), "url"), exe = Path.Combine(Bin, "LobbyServer.exe");
-        bool mono = Type.GetType("Mono.Runtime") != null;
-        lobby = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + new Uri(url).Port + " --udp " + ConnectionPorts.Udp()) { UseShellExecute = false, RedirectStandardOutput = true });
+    public void RecordedTakesAreSubmittedAndRefreshShowsTheReviewTeamsVerdicts() {
+        string url = Wire.S(Wire.Parse(File.ReadAllText(Path.Combine(Root, "server.json"))), "url"), reviews = Path.Combine(dir, "reviews.txt");
+        string recordings = Path.Combine(Root, "config", "trials", "recordings");
+        lobby = UpdateTests.StandIn(new Uri(url).Port + " --udp " + ConnectionPorts.Udp() + " --reviews \"" + reviews + "\"", "LobbyServer.exe");
         lobby.BeginOutputReadLine(); for (var w = Stopwatch.StartNew(); !Api.LocalHostAvailable(url) && w.ElapsedMilliseconds < 15000;) Thread.Sleep(100);
         var c = Open(live: true);
         Until(() => c.Text("status").StartsWith("Connected · "));
-        c.Pick("BuildGameMenu", "Record trial", true);
-        Until(() => c.Playing()); c.EndGame(); Until(() => !c.Playing());
+        for (int i = 0; i < 2; i++) { c.Pick("BuildGameMenu", "Record trial", true); Until(() => c.Playing()); c.EndGame(); Until(() => !c.Playing()); }
+        // A take the recorder did not finish is listed too, and stays listed after a Refresh.
+        File.WriteAllText(Path.Combine(recordings, "take_unfinished.ggpr"), "");
+        var takes = Directory.GetFiles(recordings, "*.ggpr").Select(Path.GetFileNameWithoutExtension).ToList();
         c.Pick("BuildGameMenu", "Recorded trials", true);
         Until(() => c.Texts().Contains("Your recorded trials"));
-        c.Select(0); c.Click("Submit for review");
-        string take = Directory.GetFiles(Path.Combine(Root, "config", "trials", "recordings"), "*.ggpr").Single().Replace(".ggpr", "");
-        Until(() => File.ReadAllText(take + ".status") == "Submitted: pending review.");
-        Assert.Equal("pending", Wire.S(Wire.Parse(File.ReadAllText(take + ".receipt.json")), "status"));
+        // Each submitted row follows its upload to the lobby's receipt.
+        foreach (var take in takes.Where(t => t != "take_unfinished")) {
+            c.Select(takes.IndexOf(take)); c.Click("Submit for review");
+            Until(() => c.Texts().Contains("Submitted. It is waiting for review."));
+        }
+        string accepted = takes.First(t => t != "take_unfinished"), rejected = takes.Last(t => t != "take_unfinished");
+        File.WriteAllLines(reviews, new[] { accepted + " | accepted", rejected + " | rejected | The take ends before the trial does." });
         c.Click("Refresh status");
-        Until(() => File.ReadAllText(take + ".status") == "Review: pending" && c.Texts().Contains("Submitted. It is waiting for review."));
+        Until(() => File.ReadAllText(Path.Combine(recordings, rejected + ".status")).StartsWith("Review: rejected"));
+        Until(() => c.Texts().Any(t => t.Split('|').Length == 3));
+        c.Select(takes.IndexOf(accepted));
+        Assert.Contains("Accepted by the review team. Thank you!", c.Texts());
+        // The rejected take says why, and can be sent again.
+        c.Select(takes.IndexOf(rejected));
+        Assert.Contains("Review: rejected — The take ends before the trial does.", c.Texts());
+        c.Click("Submit for review");
+        Until(() => c.Texts().Contains("Submitted. It is waiting for review."));
     }
 
     [Fact]
@@ -244,7 +261,6 @@ public sealed class OfflineClient : MarshalByRefObject {
     T On<T>(Func<T> f) { return (T)form.Invoke(f); }
     void On(Action f) { form.Invoke(f); }
     public object Get(string name) { return On(() => Field(name).GetValue(form)); }
-    public string Call(string method, params object[] args) { return On(() => Convert.ToString(typeof(LobbyForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args))); }
     public string Text(string name) { return On(() => ((Control)Field(name).GetValue(form)).Text); }
     // An InfoBar's title and detail, as it paints them.
     public string Bar(string name) { return On(() => { var b = Field(name).GetValue(form); Func<string, object> f = n => typeof(InfoBar).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(b); return f("title") + " · " + f("detail"); }); }
