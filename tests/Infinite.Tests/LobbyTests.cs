@@ -153,7 +153,8 @@ public class LobbyServerTests : IDisposable {
     public void ClientChatSendsTheMessageButNothingForAnEmptyOne() {
         WithClient(Alice, client => {
             var bob = Join("Bob"); AliceId(bob);
-            // Typed in the composer and sent with its Send button.
+            // Typed in the composer and sent with its Send button, once the lobby has enabled it.
+            Until(() => client.On(f => ((Button)ClientDomain.Get(f, "sendChat")).Enabled.ToString()) == "True", 20000);
             client.On(f => { ((TextBox)ClientDomain.Get(f, "chatInput")).Text = "   "; ((Button)ClientDomain.Get(f, "sendChat")).PerformClick(); return ""; });
             client.On(f => { ((TextBox)ClientDomain.Get(f, "chatInput")).Text = "good games"; ((Button)ClientDomain.Get(f, "sendChat")).PerformClick(); return ""; });
             Until(() => List(bob.Api.Call("poll", null), "chat").Any());
@@ -271,7 +272,8 @@ public class LobbyServerTests : IDisposable {
             // Logging in again takes the name from the lobby: straight back in, no name dialog.
             client.Post("SwitchAccount"); Until(() => client.Dialog() == "Infinite account", 30000);
             client.Press("Log in", "alice", "", "secret-alice");
-            Until(() => seesAccount(bob) && client.Dialog() == "", 30000);
+            // The handshake has ended (a lobby that goes away during it leaves the client at Retry connection).
+            Until(() => seesAccount(bob) && client.Dialog() == "" && client.Status().StartsWith("Connected · "), 30000);
             // After a restart the lobby still knows the account: the client's next poll gets 401 and it connects again with the credential it keeps.
             Stop(); Start();
             var carl = Join("Carl"); Until(() => seesAccount(carl), 30000); Assert.Equal("", client.Dialog());
