@@ -135,9 +135,12 @@ public sealed partial class LobbyForm : ChromeForm {
                     Dictionary<string, object> manifest = review["manifest"] as Dictionary<string, object>;
                     string take = Wire.S(manifest, "take");
                     // Only takes with a valid name and a local submission file get a status file.
-                    if (TrialSubmissionClient.ValidTake(take) && File.Exists(Path.Combine(TrialRecordings(), take + "_submission.json")))
+                    if (TrialSubmissionClient.ValidTake(take) && File.Exists(Path.Combine(TrialRecordings(), take + "_submission.json"))) {
                         File.WriteAllText(Path.Combine(TrialRecordings(), take + ".status"), "Review: " + Wire.S(review, "status")
                             + (Wire.S(review, "reason") == "" ? "" : " — " + Wire.S(review, "reason")));
+                        // The review is the take's receipt now, which the take list reads.
+                        File.WriteAllText(Path.Combine(TrialRecordings(), take + ".receipt.json"), Wire.Json(D("id", Wire.S(review, "id"), "status", Wire.S(review, "status"))), new UTF8Encoding(false));
+                    }
                 }
             }
             PickTrial(null, null);

@@ -36,14 +36,10 @@ namespace Infinite {
       return File.Exists(Path.Combine(directory, take + ".error.txt")) ? "failed" : "saved";
     }
 
-    // The review that Refresh status last fetched ("Review: <status>[ — <reason>]" in take.status), else the receipt's.
     static string Receipt(string directory, string take) {
-      string path = Path.Combine(directory, take + ".receipt.json"), shown = Path.Combine(directory, take + ".status");
-      try {
-        string review = File.Exists(shown) ? File.ReadAllText(shown) : "";
-        if (review.StartsWith("Review: ")) return review.Substring(8).Split(' ')[0];
-        return File.Exists(path) && new FileInfo(path).Length <= 16384 ? Wire.S(Wire.Parse(File.ReadAllText(path)), "status") : "";
-      } catch (System.Exception) { return ""; }
+      string path = Path.Combine(directory, take + ".receipt.json");
+      try { return File.Exists(path) && new FileInfo(path).Length <= 16384 ? Wire.S(Wire.Parse(File.ReadAllText(path)), "status") : ""; }
+      catch (System.Exception) { return ""; }
     }
   }
 }
