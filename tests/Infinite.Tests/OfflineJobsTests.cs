@@ -301,17 +301,8 @@ public sealed class OfflineClient : MarshalByRefObject {
     public void Type(string window, int box, string text) { On(() => All(Application.OpenForms.Cast<Form>().First(f => f.Text == window)).OfType<TextBox>().ElementAt(box).AppendText(text)); }
     public void Select(int row) { On(() => All(form).OfType<ListBox>().First().SelectedIndex = row); }
     static IEnumerable<Control> All(Control c) { foreach (Control child in c.Controls) { yield return child; foreach (var inner in All(child)) yield return inner; } }
-    SpectatorTransfer[] Transfers() { return new[] { "publishing", "viewing" }.Select(n => Get(n) as SpectatorTransfer).Where(t => t != null).ToArray(); }
     public void Close() {
-        var transfers = new List<SpectatorTransfer>();
-        try {
-            transfers.AddRange(Transfers());
-            var game = Get("game") as Process; if (game != null && !game.HasExited) { game.CloseMainWindow(); game.WaitForExit(10000); }
-            transfers.AddRange(Transfers());
-        } catch (Exception) { }
-        // A stream's transfer posts on the pool until it is stopped, and Mono hangs unloading a domain while one of its
-        // requests is in flight.
-        foreach (var t in transfers) t.StopAsync().Wait(15000);
+        try { var game = Get("game") as Process; if (game != null && !game.HasExited) { game.CloseMainWindow(); game.WaitForExit(10000); } } catch (Exception) { }
         // Dialogs first (their ShowDialog returns), then the lobby.
         for (int i = 0; i < 100 && ui.IsAlive; i++) {
             try { form.BeginInvoke(new Action(() => { var open = Application.OpenForms.Cast<Form>().Where(f => f != form).ToArray(); foreach (var f in open) f.Close(); if (open.Length == 0) form.Close(); })); } catch (Exception) { }
