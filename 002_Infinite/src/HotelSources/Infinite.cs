@@ -17,8 +17,8 @@ namespace HotelSources
 {
     public class Infinite : IHotel
     {
-        public static string clientCode = string.Empty;
-        public static string _password = string.Empty;
+        public string clientCode = string.Empty;
+        public string _password = string.Empty;
         public static string HotelActionURL = "https://api.infinitehotel.com/gekko-front/ws/v2_4/AvailabilityService?wsdl";
         private HotelSearchRQ _searchRequest;
         private Random rnd = new Random();
@@ -60,21 +60,28 @@ namespace HotelSources
                                 // Each comma-separated city code gets its own availability
                                 // request, run in parallel. Results collect in response_multi and
                                 // are appended to the caller's list only once all cities finish.
+                                // Each city reads its own response; one city at a time parses it
+                                // into the shared results, strings and counters.
+                                object parsing = new object();
                                 System.Threading.Tasks.Parallel.ForEach(pSearchRequest.Request.HotelCity.InfiniteCode.Split(new[] { ',' }), (CityCode) =>
                                 {
                                     string pSearchQuery_multi = GetSearchRQ(CityCode);
-                                    if (GetSupplierRS(pSearchQuery_multi, "HotelAvailability", ref searchRS))
+                                    string searchRS_multi = string.Empty;
+                                    if (GetSupplierRS(pSearchQuery_multi, "HotelAvailability", ref searchRS_multi))
                                     {
-                                        RequestXml += pSearchQuery_multi;
-                                        ResponseXml += searchRS;
+                                        lock (parsing)
+                                        {
+                                            RequestXml += pSearchQuery_multi;
+                                            ResponseXml += searchRS_multi;
 
-                                        GetSearchRS(searchRS, ref response_multi, ref SupplierCount, ref ParseCount);
+                                            GetSearchRS(searchRS_multi, ref response_multi, ref SupplierCount, ref ParseCount);
+                                        }
                                     }
                                     else
                                     {
                                         Audit.SaveXml("Infinite/Search/RQ_" + CityCode + traceid, HidePassword(pSearchQuery_multi));
-                                        Audit.SaveXml("Infinite/Search/RS_" + CityCode + traceid, searchRS);
-                                        Audit.Add(traceid, EventType.Search.ToString(), "supplier interation failed", string.Empty, HotelSource.Infinite.ToString(), false, HidePassword(pSearchQuery_multi), searchRS, 0, 0);
+                                        Audit.SaveXml("Infinite/Search/RS_" + CityCode + traceid, searchRS_multi);
+                                        Audit.Add(traceid, EventType.Search.ToString(), "supplier interation failed", string.Empty, HotelSource.Infinite.ToString(), false, HidePassword(pSearchQuery_multi), searchRS_multi, 0, 0);
                                     }
                                 });
 
@@ -319,10 +326,10 @@ namespace HotelSources
                     );
                 }
 
-                // Without a meal type the input is a raw supplier envelope, so it is wrapped in
-                // HotelResults here. With a meal type the input is the cached copy, which was
-                // saved already wrapped, so wrapping it again would nest the root.
-                if (string.IsNullOrEmpty(_searchRequest.Request.MealType))
+                // A raw supplier envelope, as Search passes it, is wrapped in HotelResults here.
+                // The cached copy that Search_Filter passes was saved already wrapped, so wrapping
+                // it again would nest the root.
+                if (!searchRS.StartsWith("<HotelResults>"))
                     searchRS = "<" + "HotelResults" + ">" + searchRS.Replace("\n\n", "") + "</" + "HotelResults" + ">";
                 SerializeDeserialize<HotelResults> serialize = new SerializeDeserialize<HotelResults>();
                 // The XML declaration is removed because it cannot appear inside the HotelResults
@@ -386,17 +393,16 @@ namespace HotelSources
                                         oHotelStay.BasicPropertyInfo.Meals += (string.IsNullOrEmpty(oHotelStay.BasicPropertyInfo.Meals) ? "" : ",") + mealBasis;
                                     bedType += (string.IsNullOrEmpty(bedType) ? "" : ",") + MapHotelBoardBasis.GetMappedBoardBasis(offer.boardType.Value);
                                 }
-                                // The conversion factor is looked up by the offer's currency. It
-                                // is stored in a field, so it carries over to later offers and
-                                // calls.
-                                if (_searchRequest.GeneralInfo.RequestedCurrency != room.currency) ConversionRate = _searchRequest.CurrencyConversion.Where(conv => conv.FromCurrency == room.currency).FirstOrDefault().CurrentConversionFactor;
+                                // The conversion factor is looked up by the offer's currency, and
+                                // is 1 for an offer already in the requested currency.
+                                ConversionRate = _searchRequest.GeneralInfo.RequestedCurrency != room.currency ? _searchRequest.CurrencyConversion.Where(conv => conv.FromCurrency == room.currency).FirstOrDefault().CurrentConversionFactor : 1;
 
                             }
                             // An offer counts only when its matching board entries equal the
                             // number of requested rooms. For 2 rooms, an offer whose two room
                             // offers both pass the meal check gives "BB,BB", which splits into 2
                             // and is accepted.
-                            if (bedType.Split(',').Count() == _searchRequest.Request.Rooms.Count())
+                            if (bedType.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Count() == _searchRequest.Request.Rooms.Count())
                             {
                                 var string_price = string.Empty;
 
@@ -508,8 +514,8 @@ namespace HotelSources
                                 RoomsType Roomslist_val = new RoomsType();
                                 foreach (availResponseHotelResponseOffer rooms in x.offers)
                                 {
-                                    if (_searchRequest.GeneralInfo.RequestedCurrency != rooms.currency)
-                                        ConversionRate = _searchRequest.CurrencyConversion.Where(conv => conv.FromCurrency == rooms.currency).FirstOrDefault().CurrentConversionFactor;
+                                    ConversionRate = _searchRequest.GeneralInfo.RequestedCurrency != rooms.currency
+                                        ? _searchRequest.CurrencyConversion.Where(conv => conv.FromCurrency == rooms.currency).FirstOrDefault().CurrentConversionFactor : 1;
 
                                     List<Image> images = new List<Image>();
                                     Roomslist_val = new RoomsType();
@@ -528,7 +534,7 @@ namespace HotelSources
                                     }
 
                                     Roomslist_val.RoomType = HotelRoomsInfo.GetHotelRoomInfo(roomBasis);
-                                    Roomslist_val.FilterMealType = MapHotelBoardBasis.GetMappedBoardBasis(roomBasis[0].ToUpper());
+                                    Roomslist_val.FilterMealType = MapHotelBoardBasis.GetMappedBoardBasis(boardList[0].ToUpper());
                                     Roomslist_val.BoardBasis = HotelRoomsInfo.GetHotelRoomInfo(boardList);
                                     Roomslist_val.TotalPrice = Math.Round(Convert.ToDecimal(rooms.totalPrice.value) * ConversionRate, 2);
                                     Roomslist_val.RoomAmenities = Basic_Amenity;
@@ -542,7 +548,7 @@ namespace HotelSources
                                             CancelPenaltyType oCanPen = new CancelPenaltyType();
                                             oCanPen.AmountPercent = new AmountPercentType();
                                             oCanPen.AmountPercent.BasisType = AmountPercentTypeBasisType.Item3;
-                                            oCanPen.AmountPercent.Amount = Math.Round(Convert.ToDecimal(fees.price), 2);
+                                            oCanPen.AmountPercent.Amount = Math.Round(Convert.ToDecimal(fees.price) * ConversionRate, 2);
                                             string fromDate = fees.fromDate;
                                             string toDate = fees.toDate;
                                             DateTime deadline = DateTime.ParseExact(toDate, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
@@ -569,9 +575,9 @@ namespace HotelSources
                                     if (!string.IsNullOrEmpty(meal))
                                     {
                                         // With a meal filter, an offer is listed only when the
-                                        // number of room types found in the filter equals the
-                                        // number of requested rooms.
-                                        var _Roomslist_new = roomBasis.Where(o => meal.ToString().ToUpper().Split(',').Contains(o.ToUpper())).ToList();
+                                        // number of boards found in the filter equals the number
+                                        // of requested rooms.
+                                        var _Roomslist_new = boardList.Where(o => meal.ToString().ToUpper().Split(',').Contains(MapHotelBoardBasis.GetMappedBoardBasis(o.ToUpper()))).ToList();
                                         if (Rooms.Count() == _Roomslist_new.Count)
                                             Roomslist.Add(Roomslist_val);
                                     }
@@ -1022,6 +1028,12 @@ namespace HotelSources
                             Audit.Add(traceid, EventType.Cancel.ToString(), ex.Message, ex.ToString(), HotelSource.Infinite.ToString(), false, "", "", 0, 0);
                         }
                     }
+                    else
+                    {
+                        Audit.SaveXml("Infinite/Cancel/RS_" + traceid, pCancelRS);
+                        Audit.Add(traceid, EventType.Cancel.ToString(), "supplier interation failed", "", HotelSource.Infinite.ToString(), false, HidePassword(strRequest.ToString()), pCancelRS, 0, 0);
+                        pOutput = Common.Serialize(new HotelCancelRQRS { CancelStatus = "Fail" });
+                    }
                 }
                 else
                     Audit.Add(traceid, EventType.Cancel.ToString(), "Credentials Not Found", "", HotelSource.Infinite.ToString(), false, "", "", 0, 0);
@@ -1093,8 +1105,8 @@ namespace HotelSources
         private bool getCredentials(List<AgentSupplierMapping> AgentSupplierMapping)
         {
             string key = string.Empty;
-            // This fills the static clientCode and _password fields, so they are shared by every
-            // instance of this class.
+            // This fills this instance's clientCode and _password fields, so each request is sent
+            // with its own agent's account.
             return Credentials.getCredentials(AgentSupplierMapping, ref clientCode, ref _password, ref key, traceid, "INF", true);
         }
 
