@@ -239,7 +239,7 @@ namespace Infinite
         /// <summary>
         /// One notch scrolls 60 px.
         /// </summary>
-        protected override void OnMouseWheel(MouseEventArgs e) { Bar.Value -= e.Delta / 120 * 60; base.OnMouseWheel(e); }
+        protected override void OnMouseWheel(MouseEventArgs e) { Bar.Value -= e.Delta * 60 / 120; base.OnMouseWheel(e); }
 
         /// <summary>
         /// Without this, the arrow and paging keys would move focus instead of reaching OnKeyDown.

@@ -379,7 +379,7 @@ public class SlimScrollBar : Control {
     protected override void OnMouseUp(MouseEventArgs e) { grab = -1; Invalidate(); base.OnMouseUp(e); }
     protected override void OnMouseEnter(EventArgs e) { hot = true; Invalidate(); base.OnMouseEnter(e); }
     protected override void OnMouseLeave(EventArgs e) { hot = false; Invalidate(); base.OnMouseLeave(e); }
-    protected override void OnMouseWheel(MouseEventArgs e) { Value -= e.Delta / 120 * Math.Max(1, page / 8); base.OnMouseWheel(e); }
+    protected override void OnMouseWheel(MouseEventArgs e) { Value -= e.Delta * Math.Max(1, page / 8) / 120; base.OnMouseWheel(e); }
 
     protected override void OnPaint(PaintEventArgs e) {
         e.Graphics.Clear(BackColor);

@@ -177,9 +177,9 @@ namespace Infinite
 
         protected override void OnMouseWheel(MouseEventArgs e)
         {
-            // One wheel notch of 120 scrolls exactly one row of 76 px. Integer division means
-            // deltas under 120 move nothing.
-            Bar.Value -= e.Delta / 120 * 76;
+            // One wheel notch of 120 scrolls exactly one row of 76 px; a smaller delta scrolls its
+            // share.
+            Bar.Value -= e.Delta * 76 / 120;
             base.OnMouseWheel(e);
         }
     }

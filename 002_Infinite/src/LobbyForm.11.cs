@@ -25,7 +25,7 @@ namespace Infinite{
                         // other error keeps pendingFinish so the next poll retries it.
                         if(pendingFinish!=""){try{await Request("finish",D("room",pendingFinish));pendingFinish="";}catch(ApiException e){if(e.StatusCode==409)pendingFinish="";else throw;}}
                         var next=await Request("poll",D("playing",game!=null&&!roomWindowWaiting,"chat_cursor",chatCursor,"chat_revision",chatRevision,"roster_cursor",rosterCursor));
-                        state=next;if(closing||generation!=this.generation)return;lastLobbyError="";ApplyState(state);
+                        if(closing||generation!=this.generation)return;state=next;lastLobbyError="";ApplyState(state);
                         if(room==null&&game==null&&DateTime.UtcNow<failureUntil){status.Text=lastFailure;status.ForeColor=Color.Salmon;}
                         await RankedPing();
                         if(room!=null&&transport!=null){

@@ -27,12 +27,12 @@ namespace Infinite
 
         async void StartOriginalTrialSuiteAsync()
         {
-            try{await PlayTrialSuite(false);}catch(Exception e){Failure(e.Message);}
+            try{await PlayTrialSuite(true);}catch(Exception e){Failure(e.Message);}
         }
 
         async void StartVanillaTrialSuiteAsync()
         {
-            try{await PlayTrialSuite(true);}catch(Exception e){Failure(e.Message);}
+            try{await PlayTrialSuite(false);}catch(Exception e){Failure(e.Message);}
         }
 
         async System.Threading.Tasks.Task PlayTrialSuite(bool original)

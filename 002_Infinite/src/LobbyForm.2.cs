@@ -16,12 +16,14 @@ namespace Infinite
             var failure = !String.IsNullOrEmpty(problem);
             var f = dialog("Infinite setup", 560, 100);
             var controls = new System.Collections.Generic.List<Control>();
-            // Each label is placed at the running y, which then advances by 24 plus its spacing.
-            // Later controls and the final height depend on this order.
+            // Each label is placed at the running y, which then advances by 24 plus its spacing,
+            // plus the height of the lines a longer text wraps onto. Later controls and the final
+            // height depend on this order.
             Func<string, Font, Color, int, Label> text = delegate(string value, Font font, Color color, int spacing)
             {
-                var label = new Label { Text = value, Font = font, ForeColor = color, Location = new Point(24, y), Size = new Size(512, 28), BackColor = Theme.Card, AutoEllipsis = true };
-                controls.Add(label); y += 24 + spacing; return label;
+                int wrapped = Math.Max(0, TextRenderer.MeasureText(value, font, new Size(512, 0), TextFormatFlags.WordBreak).Height - TextRenderer.MeasureText(value, font).Height);
+                var label = new Label { Text = value, Font = font, ForeColor = color, Location = new Point(24, y), Size = new Size(512, 28 + wrapped), BackColor = Theme.Card, AutoEllipsis = true };
+                controls.Add(label); y += 24 + spacing + wrapped; return label;
             };
             text(failure ? "These ROMs can’t be used" : "Find your 3rd Strike and 2nd Impact ROMs", Theme.UI(18f, System.Drawing.FontStyle.Bold), Theme.Ink, 10);
             if (failure)

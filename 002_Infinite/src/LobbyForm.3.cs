@@ -170,10 +170,10 @@ public sealed partial class LobbyForm : ChromeForm {
         if (File.Exists(record) && new FileInfo(record).Length<=262144 &&
           Flag(ReadJson(record),"attempted")) recordingTrialLaunch=true;
       } catch(Exception recordFailure) { Log("trial.record.read",D("error",recordFailure.Message)); }
-      selectedMenu.FadeInto(TrialsStatusPanel(),delegate{StartOriginalTrialSuiteAsync();return Task.FromResult(0);});
+      selectedMenu.FadeInto(TrialsStatusPanel(),delegate{StartVanillaTrialSuiteAsync();return Task.FromResult(0);});
     },true);
     if (OriginalTrialsSupported()) trialPanel.Add("3RD STRIKE ORIGINAL · SAMPLE_MAKER42",
-      delegate { StartVanillaTrialSuiteAsync(); },true);
+      delegate { StartOriginalTrialSuiteAsync(); },true);
     trialPanel.Finish(); return trialPanel;
   }
   async Task TrialsPlay() {

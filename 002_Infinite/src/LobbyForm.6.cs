@@ -169,7 +169,7 @@ namespace Infinite
                 // Being ready wins over a pending send, which wins over the countdown. Ceiling
                 // rounds 4.2 seconds left up to 5.
                 roomCountdown.Text = ready != null && Flag(ready, me) ? "You are ready."
-                    : pendingRoomReady != "" ? "Sending Ready…"
+                    : pendingRoomReady == Wire.S(subject, "id") + ":" + Number(subject, "match") ? "Sending Ready…"
                     : Math.Max(0, (int)Math.Ceiling((deadline.ToUniversalTime() - LobbyNow).TotalSeconds)) + " seconds to get ready";
                 var prompt = Wire.S(subject, "id") + ":" + Number(subject, "match");
                 // The prompt key is remembered, so the challenge sound plays once per room and

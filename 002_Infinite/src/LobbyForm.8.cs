@@ -68,8 +68,11 @@ namespace Infinite
                     refresh.Enabled = api != null || File.Exists(Path.Combine(
                         TrialRecordings(), "upload-status.json"));
                 }
-                catch
+                catch (Exception ex)
                 {
+                    // The list stays empty, and the detail line says why.
+                    send.Enabled = false;
+                    detail.Text = ex.Message;
                 }
             };
             list.SelectedIndexChanged += (s, e) =>

@@ -24,6 +24,11 @@ public sealed class MenuPanel : Control {
 
     public int MenuWidth = 236;
 
+    protected override void Dispose(bool disposing) {
+        if (disposing) tip.Dispose();
+        base.Dispose(disposing);
+    }
+
     public MenuItem Add(string text, Action run, bool enabled = true) {
         var it = new MenuItem { Text = text, Run = run, Enabled = enabled };
         Items.Add(it);

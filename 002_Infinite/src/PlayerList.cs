@@ -399,8 +399,8 @@ public sealed class PlayerList : Control
     }
     protected override void OnMouseWheel(MouseEventArgs e)
     {
-        // Each 120-unit notch scrolls 3 units, 57 px. Deltas under 120 truncate to no scroll.
-        Bar.Value -= (e.Delta / 120) * 3;
+        // Each 120-unit notch scrolls 3 units, 57 px; a smaller delta scrolls its share.
+        Bar.Value -= e.Delta * 3 / 120;
         base.OnMouseWheel(e);
     }
     protected override bool IsInputKey(Keys key)

@@ -121,7 +121,8 @@ namespace Infinite
                 if (upload)
                 {
                     while (!stopping && !capture.Initialized && capture.Error == null) Thread.Sleep(100);
-                    if (stopping || capture.Error != null) return;
+                    if (stopping) return;
+                    if (capture.Error != null) throw new IOException(capture.Error);
                     file = new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
                 }
                 else

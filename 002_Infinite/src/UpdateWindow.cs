@@ -143,7 +143,7 @@ namespace Infinite {
                         // A segment 28% of the bar's width sweeps from fully left of the bar to
                         // fully right every 1.4 s. The clip hides the parts outside the bar, and
                         // the previous clip is then restored.
-                        var position = (float)((Environment.TickCount % 1400) / 1400.0);
+                        var position = (float)(((Environment.TickCount & int.MaxValue) % 1400) / 1400.0);
                         var widthS = bar.Width * 0.28f;
                         var x = bar.X + (bar.Width + widthS) * position - widthS;
                         var region = g.Clip;

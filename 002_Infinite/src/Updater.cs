@@ -758,14 +758,15 @@ namespace Infinite {
             File.Move(Path.Combine(fresh, entry.Path.Replace('/', '\\')), local);
             if (++step == fault) Process.GetCurrentProcess().Kill();
           }
-          // The state is written inside the try, so a failure here also rolls the files back.
-          WriteState(root, head, files.Select(e => e.Path));
+          // The journal is removed once every file is in place, and only then is the new state
+          // saved: a stop between the two leaves the new files with the old state, which the next
+          // run checks against the manifest again.
+          File.Delete(Path.Combine(work, "journal.json"));
         } catch {
           Recover(root);
           throw;
         }
-        // The journal is removed only after the new state has been saved.
-        File.Delete(Path.Combine(work, "journal.json"));
+        WriteState(root, head, files.Select(e => e.Path));
         Clean(work);
         result.Status = "updated";
         return result;

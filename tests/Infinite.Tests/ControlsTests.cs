@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Infinite;
 using Xunit;
@@ -60,5 +61,18 @@ public class ControlsTests {
         bar.Value -= 50;
         Assert.Equal(0, bar.Value);
         Assert.Equal(3, moves);
+    }
+
+    // A touchpad's wheel steps are smaller than a notch (120): each scrolls its share, in the chat and on the bar itself.
+    [Fact]
+    public void ASmallWheelStepScrollsItsShareOfANotch() {
+        var feed = new ChatFeed();
+        feed.Bar.SetRange(1000, 160, 500);
+        Action<Control> wheel = c => c.GetType().GetMethod("OnMouseWheel", BindingFlags.Instance | BindingFlags.NonPublic)
+            .Invoke(c, new object[] { new MouseEventArgs(MouseButtons.None, 0, 0, 0, -40) });
+        wheel(feed);
+        Assert.Equal(520, feed.Bar.Value);
+        wheel(feed.Bar);
+        Assert.Equal(526, feed.Bar.Value);
     }
 }

@@ -74,6 +74,7 @@ public class OfflineJobsTests : IDisposable {
         Portable(); var c = Open(hook: false);
         Until(() => c.Windows().Contains("Infinite setup"));
         Assert.Contains("Find your 3rd Strike and 2nd Impact ROMs", c.Texts());
+        Assert.Empty(c.Cut("Infinite setup"));
         c.Click("Not now");
         Until(() => !c.Windows().Contains("Infinite setup"));
         Until(() => c.Text("status") == "Choose your 3rd Strike ROMs to finish setup. Press Retry setup.");
@@ -100,6 +101,7 @@ public class OfflineJobsTests : IDisposable {
         var texts = c.Texts();
         Assert.Contains("These ROMs can’t be used", texts); Assert.Contains(roms, texts);
         Assert.Contains(texts, t => t.StartsWith("Wrong original ROM member: sfiii3"));
+        Assert.Empty(c.Cut("Infinite setup"));
         c.Click("Not now");
         Assert.False(Directory.Exists(Path.Combine(Game, "roms")));
     }
@@ -294,6 +296,9 @@ public sealed class OfflineClient : MarshalByRefObject {
     // The texts of every control in the open windows: the lobby, its cards and any dialog on top.
     public string[] Texts() { return On(() => Application.OpenForms.Cast<Form>().SelectMany(f => All(f)).Select(c => c is ListBox l ? string.Join("|", l.Items.Cast<object>().Select(l.GetItemText)) : c.Text).ToArray()); }
     public string[] Windows() { return On(() => Application.OpenForms.Cast<Form>().Select(f => f.Text).ToArray()); }
+    // The texts in this window's labels that need more lines than their label holds.
+    public string[] Cut(string window) { return On(() => All(Application.OpenForms.Cast<Form>().First(f => f.Text == window)).OfType<Label>()
+        .Where(l => TextRenderer.MeasureText(l.Text, l.Font, new System.Drawing.Size(l.Width, 0), TextFormatFlags.WordBreak).Height > l.Height).Select(l => l.Text).ToArray()); }
     // Clicks the first visible button with this text (or, for an icon, name) in the topmost window that has one.
     public void Click(string text) {
         On(() => Application.OpenForms.Cast<Form>().Reverse().SelectMany(f => All(f)).OfType<Button>().First(b => (b.Text == text || b.AccessibleName == text) && b.Visible).PerformClick());
