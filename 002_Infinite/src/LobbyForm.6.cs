@@ -166,12 +166,12 @@ namespace Infinite
                 // If parsing fails, the deadline stays DateTime.MinValue and the countdown below
                 // falls to 0 through Math.Max.
                 DateTime.TryParse(Wire.S(subject, "deadline"), null, DateTimeStyles.AdjustToUniversal, out deadline);
-                // Being ready wins over a pending send, which wins over the countdown. Ceiling
-                // rounds 4.2 seconds left up to 5.
-                roomCountdown.Text = ready != null && Flag(ready, me) ? "You are ready."
-                    : pendingRoomReady == Wire.S(subject, "id") + ":" + Number(subject, "match") ? "Sending Ready…"
-                    : Math.Max(0, (int)Math.Ceiling((deadline.ToUniversalTime() - LobbyNow).TotalSeconds)) + " seconds to get ready";
                 var prompt = Wire.S(subject, "id") + ":" + Number(subject, "match");
+                // Being ready wins over a pending send for this match, which wins over the
+                // countdown. Ceiling rounds 4.2 seconds left up to 5.
+                roomCountdown.Text = ready != null && Flag(ready, me) ? "You are ready."
+                    : pendingRoomReady == prompt ? "Sending Ready…"
+                    : Math.Max(0, (int)Math.Ceiling((deadline.ToUniversalTime() - LobbyNow).TotalSeconds)) + " seconds to get ready";
                 // The prompt key is remembered, so the challenge sound plays once per room and
                 // match, not on every render.
                 if (shownRoomPrompt != prompt)
