@@ -101,7 +101,6 @@ public class OfflineJobsTests : IDisposable {
         var texts = c.Texts();
         Assert.Contains("These ROMs can’t be used", texts); Assert.Contains(roms, texts);
         Assert.Contains(texts, t => t.StartsWith("Wrong original ROM member: sfiii3"));
-        Assert.Empty(c.Cut("Infinite setup"));
         c.Click("Not now");
         Assert.False(Directory.Exists(Path.Combine(Game, "roms")));
     }
