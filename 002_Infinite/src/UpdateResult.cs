@@ -1,9 +1,5 @@
 using System;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography;
 using System.Collections.Generic;
-using System.Web.Script.Serialization;
 
 namespace Infinite
 {
