@@ -144,9 +144,9 @@ namespace Infinite {
 						List<Candidate> alternates = candidates.Where(c => string.Equals(BaseName(c.Entry.FullName), member.Key, StringComparison.OrdinalIgnoreCase)).ToList();
 						byte[] use = null;
 						// This archive first, then another archive's folder named after this archive, then the rest.
-						IEnumerable<Candidate> found2 = alternates.Where(c => c.Entry.Length == size).OrderBy(c =>
+						IEnumerable<Candidate> ranked = alternates.Where(c => c.Entry.Length == size).OrderBy(c =>
 							c.Archive == archive ? (c.Entry.FullName == member.Key ? 0 : 1) : (c.Entry.FullName.Replace('\\', '/').StartsWith(folder, StringComparison.OrdinalIgnoreCase) ? 2 : 3));
-						foreach (Candidate candidate in found2) {
+						foreach (Candidate candidate in ranked) {
 							byte[] bytes = null;
 							try { bytes = Read(candidate.Entry); } catch (InvalidDataException) { }
 							if (bytes == null) continue;
@@ -231,10 +231,10 @@ namespace Infinite {
 						// are too large or fractional fail here.
 						Require(edit.Length == 2 && edit[0] is int, "Invalid ROM patch offset.");
 						int offset = (int)edit[0];
-						byte[] old = Convert.FromBase64String(Convert.ToString(edit[1]));
+						byte[] replacement = Convert.FromBase64String(Convert.ToString(edit[1]));
 						// The long cast stops offset plus length from overflowing int.
-						Require(offset >= 0 && old.Length > 0 && (long)offset + old.Length <= data.Length, "Invalid ROM patch range.");
-						Buffer.BlockCopy(old, 0, data, offset, old.Length); edits++;
+						Require(offset >= 0 && replacement.Length > 0 && (long)offset + replacement.Length <= data.Length, "Invalid ROM patch range.");
+						Buffer.BlockCopy(replacement, 0, data, offset, replacement.Length); edits++;
 					}
 					// Each member must match its target hash even when it has no edits.
 					Require(Hash(data) == Str(recipe, "target"), "Patched member verification failed: " + member.Key);
@@ -265,8 +265,8 @@ namespace Infinite {
 			Dictionary<string, Dictionary<string, byte[]>> contents = LoadSource(source, specs, sourceHashes, plainSource);
 			Require(ProgramHash(contents) == Original, "Original program verification failed.");
 			int edits = Apply(contents, specs);
-			string heroic = ProgramHash(contents);
-			Require(heroic == program, "Patched ROM verification failed");
+			string patchedHash = ProgramHash(contents);
+			Require(patchedHash == program, "Patched ROM verification failed");
 			// Copy mode must leave the program unchanged.
 			if (mode == "copy") Require(edits == 0 && program == Original, "Original ROM preparation cannot contain edits.");
 			Dictionary<string, object> archiveHashes = mode == "patch" ? Obj(r["archive_sha256"]) : null;
@@ -284,7 +284,7 @@ namespace Infinite {
 				// check in Load covers it.
 				if (mode != "copy" || copySource) Require(hashes[archive] == (copySource ? sourceHashes[archive] : Str(archiveHashes, archive)), "Patched archive verification failed");
 			}
-			Dictionary<string, object> report = new Dictionary<string, object> { { "passed", true }, { "patched_program_sha256", heroic }, { "archives", hashes } };
+			Dictionary<string, object> report = new Dictionary<string, object> { { "passed", true }, { "patched_program_sha256", patchedHash }, { "archives", hashes } };
 			if (mode == "copy") { report["original_program_sha256"] = Original; report["rom_edits"] = 0; }
 			// The marker is written last, so it exists only after every archive has passed. It is
 			// written as UTF-8 without a BOM.
