@@ -246,7 +246,7 @@ namespace Infinite {
 			// The recipe file is verified by hash before it is parsed.
 			Require(FileHash(recipePath) == Str(variant, "rom_patch_sha256"), "ROM patch specification verification failed.");
 			Dictionary<string, object> r = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(recipePath, Encoding.UTF8));
-			if (r.ContainsKey("schema") && Str(r, "schema") == "infinite_rom_preparation_ssfp_v1") {
+			if (r.ContainsKey("schema") && Str(r, "schema") == SsfpRecipe.Schema) {
 				Require(Str(r, "program_sha256") == Str(variant, "rom_sha256"), "Patched ROM verification failed");
 				string markerName = Str(variant, "marker"); MemberName(markerName); Require(markerName == Str(r, "marker"), "ROM marker specification mismatch.");
 				SsfpRecipe.Prepare(package, r, source, OtherRomFolders ?? new string[0], target);
