@@ -218,7 +218,7 @@ namespace Infinite {
         // different content.
         foreach (var item in part) got3[item.Key + "|" + archiveName] = item.Value;
       }
-      var got2 = (Dictionary<string, byte[]>)null;
+      Dictionary<string, byte[]> got2 = null;
       RomSourceException firstProblem = null;
       Used2I = null;
       // Look first in the chosen folder itself, then in every other folder given.
