@@ -342,21 +342,21 @@ public static class SetupNative {
         // A path the caller gives is the only candidate; otherwise every discovered FBNeo folder
         // is tried in discovery order.
         if(sourcePath != "") candidates.Add(sourcePath); else candidates.AddRange(sources.Select(s => Str(s["fbneo"])));
-        string froms = null, fromParent = null;
+        string fromRom = null, fromParent = null;
         foreach(var candidate in candidates) {
             foreach(var place in new[]{"sfiii4n.zip","ROMs/sfiii4n.zip","emulator/fbneo/ROMs/sfiii4n.zip","fbneo/ROMs/sfiii4n.zip"}) {
                 var p = Join(candidate,place);
                 if(!TestArchive(p,Prop(v,"rom_members"))) continue;
                 // The parent must sit in the same folder as sfiii4n.zip.
                 var sibling = Join(Path.GetDirectoryName(Path.GetFullPath(p)),"sfiii3.zip");
-                if(TestArchive(sibling,Prop(v,"parent_members"))) { froms = p; fromParent = sibling; break; }
+                if(TestArchive(sibling,Prop(v,"parent_members"))) { fromRom = p; fromParent = sibling; break; }
             }
-            if(froms != null) break;
+            if(fromRom != null) break;
         }
-        if(froms == null) return false;
+        if(fromRom == null) return false;
         var stage = Child(package,Join(gameRoot,"optional-"+Guid.NewGuid().ToString("N")));
         Directory.CreateDirectory(stage);
-        File.Copy(froms, Join(stage,"sfiii4n.zip"));
+        File.Copy(fromRom, Join(stage,"sfiii4n.zip"));
         File.Copy(fromParent, Join(stage,"sfiii3.zip"));
         // Both copies are checked again, so a file that changed while copying is not kept.
         if(!TestArchive(Join(stage,"sfiii4n.zip"),Prop(v,"rom_members"))) throw new Exception("Optional import changed during copying");
@@ -426,8 +426,8 @@ public static class SetupNative {
                 try { var p = proc.MainModule.FileName; if(!string.IsNullOrEmpty(p)) add(Path.GetDirectoryName(p),"running-process"); } catch { }
             }
         }
-        foreach(var base_ in new[]{Environment.GetFolderPath(Environment.SpecialFolder.Desktop),Environment.GetFolderPath(Environment.SpecialFolder.Personal),Join(Environment.GetEnvironmentVariable("USERPROFILE")??"","Downloads")}.Where(x => !string.IsNullOrEmpty(x) && Directory.Exists(x)).Distinct().ToArray())
-            foreach(var child in new[]{"Fightcade","Fightcade2"}) add(Join(base_,child),"common-folder");
+        foreach(var userFolder in new[]{Environment.GetFolderPath(Environment.SpecialFolder.Desktop),Environment.GetFolderPath(Environment.SpecialFolder.Personal),Join(Environment.GetEnvironmentVariable("USERPROFILE")??"","Downloads")}.Where(x => !string.IsNullOrEmpty(x) && Directory.Exists(x)).Distinct().ToArray())
+            foreach(var child in new[]{"Fightcade","Fightcade2"}) add(Join(userFolder,child),"common-folder");
         return found;
     }
     /// <summary>
