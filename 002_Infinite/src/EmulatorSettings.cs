@@ -167,9 +167,9 @@ namespace Infinite {
                     provenance.Add(new { path = relative.Replace('\\','/'), mtimeUtc = source.Time.ToString("o"), sha256 = Hash(bytes), template = source.Template });
                 }
                 List<object> migratedLayouts = new List<object>();
-                string padHardFx;
+                string hardFxLine;
                 // Value 12 is moved to 14 once and recorded in the marker.
-                if (global.TryGetValue("nviddx9hardfx", out padHardFx) && Number(padHardFx, -1) == 12) { global["nviddx9hardfx"] = "nVidDX9HardFX 14"; migratedLayouts.Add(new { field = "nVidDX9HardFX", from = 12, to = 14, name = "1.05b CRT Lola - 1084S RGB default" }); }
+                if (global.TryGetValue("nviddx9hardfx", out hardFxLine) && Number(hardFxLine, -1) == 12) { global["nviddx9hardfx"] = "nVidDX9HardFX 14"; migratedLayouts.Add(new { field = "nVidDX9HardFX", from = 12, to = 14, name = "1.05b CRT Lola - 1084S RGB default" }); }
                 if (!local.ContainsKey("version")) local["version"] = "version 0x029744";
                 Atomic(Path.Combine(temp,"fcadefbneo.ini"), Bytes(global,false,false));
                 Atomic(Path.Combine(temp,"controls.ini"), Bytes(local,true,false));
