@@ -174,17 +174,17 @@ internal class SetupCompat {
     }
 
     /// <summary>
-    /// Byte i of chip "half" lands at base + i*4 + half, so four 0x200000-byte chips fill one
+    /// Byte i of lane "lane" lands at base + i*4 + lane, so four 0x200000-byte lanes fill one
     /// 0x800000 half. Part 1 (sfiii3nr1.zip) fills the low half and part 2 (sfiii3.zip) the high
-    /// half. Example: part 2, half 3, i = 1 lands at 0x800007.
+    /// half. Example: part 2, lane 3, i = 1 lands at 0x800007.
     /// </summary>
     static byte[] Program(Dictionary<string, Dictionary<string, byte[]>> archives) {
         var output = new byte[0x1000000];
         for (int part = 1; part <= 2; part++) {
             var a = archives[part == 1 ? "sfiii3nr1.zip" : "sfiii3.zip"];
-            for (int half = 0; half < 4; half++) {
-                byte[] m; if (!a.TryGetValue("sfiii3-simm" + part + "." + half, out m) || m.Length != 0x200000) throw new Exception("Invalid program SIMM");
-                for (int i = 0; i < m.Length; i++) output[(part - 1) * 0x800000 + i * 4 + half] = m[i];
+            for (int lane = 0; lane < 4; lane++) {
+                byte[] m; if (!a.TryGetValue("sfiii3-simm" + part + "." + lane, out m) || m.Length != 0x200000) throw new Exception("Invalid program SIMM");
+                for (int i = 0; i < m.Length; i++) output[(part - 1) * 0x800000 + i * 4 + lane] = m[i];
             }
         }
         // XORs each 4-byte word with the mask for address 0x06000000 + i. The mask's top byte goes

@@ -26,9 +26,9 @@ public class SetupCompatTests : IDisposable {
 
     public SetupCompatTests() {
         // Program lanes sfiii3-simm1.0-3 (sfiii3nr1.zip) and sfiii3-simm2.0-3 (sfiii3.zip), 2 MiB each.
-        for (int part = 1; part <= 2; part++) for (int half = 0; half < 4; half++) {
-            var b = new byte[0x200000]; for (int i = 0; i < b.Length; i++) b[i] = (byte)(i % 251 ^ (part * 16 + half));
-            lanes["sfiii3-simm" + part + "." + half] = b;
+        for (int part = 1; part <= 2; part++) for (int lane = 0; lane < 4; lane++) {
+            var b = new byte[0x200000]; for (int i = 0; i < b.Length; i++) b[i] = (byte)(i % 251 ^ (part * 16 + lane));
+            lanes["sfiii3-simm" + part + "." + lane] = b;
         }
         WriteRoms(lanes);
         var patched = lanes.ToDictionary(x => x.Key, x => (byte[])x.Value.Clone());
@@ -156,8 +156,8 @@ public class SetupCompatTests : IDisposable {
     // the CPS3 address mask for 0x06000000 + offset, then hashed.
     static string ProgramHash(Dictionary<string, byte[]> l) {
         var img = new byte[0x1000000];
-        for (int part = 1; part <= 2; part++) for (int half = 0; half < 4; half++) {
-            var m = l["sfiii3-simm" + part + "." + half]; for (int i = 0; i < m.Length; i++) img[(part - 1) * 0x800000 + i * 4 + half] = m[i];
+        for (int part = 1; part <= 2; part++) for (int lane = 0; lane < 4; lane++) {
+            var m = l["sfiii3-simm" + part + "." + lane]; for (int i = 0; i < m.Length; i++) img[(part - 1) * 0x800000 + i * 4 + lane] = m[i];
         }
         for (int i = 0; i < img.Length; i += 4) { uint k = Mask((uint)(0x06000000 + i)); img[i] ^= (byte)(k >> 24); img[i + 1] ^= (byte)(k >> 16); img[i + 2] ^= (byte)(k >> 8); img[i + 3] ^= (byte)k; }
         return Sha(img);
