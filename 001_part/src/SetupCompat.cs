@@ -433,13 +433,13 @@ internal class SetupCompat {
         }
         var patches = Read(Under(root, "portable/patches.json")); var runtime = new List<object>(); var optional = new List<string>(); var declined = new List<string>();
         foreach (var v in variants.Where(x => !x.ContainsKey("optional"))) {
-            var d = S(v, "path") == "" ? root : Under(root, S(v, "path")); Directory.CreateDirectory(d); var game = Under(d, "roms");
-            if (!Valid(game, v)) {
+            var d = S(v, "path") == "" ? root : Under(root, S(v, "path")); Directory.CreateDirectory(d); var roms = Under(d, "roms");
+            if (!Valid(roms, v)) {
                 // Without a given source, a discovered install is used only when exactly one of
                 // them holds both archives. Otherwise the user is asked to choose.
-                var archive = FindRoms(source); if (archive == null && source == "") { var ready = found.Select(x => S(x, "root")).Where(x => FindRoms(x) != null).ToArray(); if (ready.Length == 1) { source = ready[0]; archive = FindRoms(source); } }
-                if (archive == null) return D("status", "needs_source", "message", "Choose your Fightcade folder or the folder containing original sfiii3.zip and sfiii3nr1.zip. On Mac, you can choose FightCade2.app.", "folder", source, "problem", source == "" ? "" : "sfiii3.zip and sfiii3nr1.zip were not found. Both files must be in the folder, under exactly those names.");
-                PrepareRom(archive, d, v, Obj(patches[S(v, "id")]));
+                var romFolder = FindRoms(source); if (romFolder == null && source == "") { var ready = found.Select(x => S(x, "root")).Where(x => FindRoms(x) != null).ToArray(); if (ready.Length == 1) { source = ready[0]; romFolder = FindRoms(source); } }
+                if (romFolder == null) return D("status", "needs_source", "message", "Choose your Fightcade folder or the folder containing original sfiii3.zip and sfiii3nr1.zip. On Mac, you can choose FightCade2.app.", "folder", source, "problem", source == "" ? "" : "sfiii3.zip and sfiii3nr1.zip were not found. Both files must be in the folder, under exactly those names.");
+                PrepareRom(romFolder, d, v, Obj(patches[S(v, "id")]));
             }
             runtime.Add(D("name", S(v, "name"), "preferences", Import(d, source, false, S(v, "driver") == "" ? "sfiii3nr1" : S(v, "driver")), "rom_sha256", S(v, "rom_sha256")));
         }
