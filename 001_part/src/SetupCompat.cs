@@ -365,11 +365,11 @@ internal class SetupCompat {
         // matching parent.
         if (parentPath == null && !string.IsNullOrEmpty(source)) { var sourceRoms = FindRoms(source); if (sourceRoms != null) parentPath = OriginalParent(v, sourceRoms); }
         try {
-            var n = Under(game, "roms");
-            var marker = Read(Path.Combine(n, S(v, "marker")));
+            var roms = Under(game, "roms");
+            var marker = Read(Path.Combine(roms, S(v, "marker")));
             var archives = Obj(marker["archives"]);
             // Already published with matching hashes, so nothing is copied again.
-            if (Convert.ToBoolean(marker["passed"]) && S(marker, "patched_program_sha256") == S(v, "rom_sha256") && FileHash(Path.Combine(n, child)) == S(archives, child) && FileHash(Path.Combine(n, "sfiii3.zip")) == S(archives, "sfiii3.zip")) return true;
+            if (Convert.ToBoolean(marker["passed"]) && S(marker, "patched_program_sha256") == S(v, "rom_sha256") && FileHash(Path.Combine(roms, child)) == S(archives, child) && FileHash(Path.Combine(roms, "sfiii3.zip")) == S(archives, "sfiii3.zip")) return true;
         } catch {}
         if (parentPath == null || !File.Exists(parentPath)) return false;
         string childPath = null;
