@@ -25,7 +25,7 @@ namespace Infinite
         {
             // Only chat messages (Kind 0) are joined, each as name and text. The setter ignores
             // assignments.
-            get { return string.Join(Environment.NewLine, items.Where(i => i.Kind == 0).Select(Plain)); }
+            get { return string.Join(Environment.NewLine, items.Where(i => i.Kind == FeedItem.Message).Select(Plain)); }
             set { }
         }
 
@@ -36,7 +36,7 @@ namespace Infinite
             try { Clipboard.SetText(text); } catch (ExternalException) { SystemSounds.Beep.Play(); }
         }
 
-        private static string Plain(FeedItem i) { return i.Kind == 0 ? i.Name + "   " + i.Text : i.Text; }
+        private static string Plain(FeedItem i) { return i.Kind == FeedItem.Message ? i.Name + "   " + i.Text : i.Text; }
 
         public ChatFeed()
         {
@@ -84,7 +84,7 @@ namespace Infinite
             int inner = Inner;
             foreach (var i in items)
             {
-                if (i.Kind == 2)
+                if (i.Kind == FeedItem.Welcome)
                 {
                     // Patch notes: the update title on top, the notes
                     // themselves wrapping beneath.
@@ -94,7 +94,7 @@ namespace Infinite
                     // 36 px avatar.
                     i.H = 30 + i.TextHeight + 10;
                 }
-                else if (i.Kind == 1) i.H = 20;
+                else if (i.Kind == FeedItem.System) i.H = 20;
                 else
                 {
                     i.TextHeight = TextRenderer.MeasureText(i.Text, Theme.UI(14), new Size(inner - 48, 4000), TextFormatFlags.Left | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak).Height;
@@ -141,8 +141,8 @@ namespace Infinite
                 int y = it.Y - offset;
                 if (y + it.H < 0 || y > Height) continue;
                 // Patch notes can be selected but are never highlighted.
-                if (k == selected && it.Kind != 2) Theme.Fill(g, new Rectangle(14, y - 4, inner + 12, it.H + 8), 6, Theme.White(Theme.Main, 0.035));
-                if (it.Kind == 2)
+                if (k == selected && it.Kind != FeedItem.Welcome) Theme.Fill(g, new Rectangle(14, y - 4, inner + 12, it.H + 8), 6, Theme.White(Theme.Main, 0.035));
+                if (it.Kind == FeedItem.Welcome)
                 {
                     var r = new Rectangle(20, y, inner, it.H);
                     var wash = Theme.Mix(Theme.Main, Theme.Accent, 0.06);
@@ -165,7 +165,7 @@ namespace Infinite
                     }
                     continue;
                 }
-                if (it.Kind == 1)
+                if (it.Kind == FeedItem.System)
                 {
                     Theme.Dot(g, 48, y + 7, 6, Theme.Live);
                     int tw = Math.Min(Theme.Width(it.Text, Theme.UI(13)) + 4, inner - 100);
@@ -209,7 +209,7 @@ namespace Infinite
             int h = At(e.Location);
             var page = new Point(e.X, e.Y + offset);
             // Your own name is never a clickable target.
-            bool over = h >= 0 && (items[h].Link.Contains(page) || (items[h].Kind == 0 && !items[h].Me && items[h].Who.Contains(page)));
+            bool over = h >= 0 && (items[h].Link.Contains(page) || (items[h].Kind == FeedItem.Message && !items[h].Me && items[h].Who.Contains(page)));
             Cursor = over ? Cursors.Hand : Cursors.Default;
             base.OnMouseMove(e);
         }
@@ -228,10 +228,10 @@ namespace Infinite
                 var it = items[h];
                 if (it.Link.Contains(page))
                 {
-                    if (it.Kind == 1) { if (WatchRequested != null) WatchRequested(it.Room); }
+                    if (it.Kind == FeedItem.System) { if (WatchRequested != null) WatchRequested(it.Room); }
                     else if (LinkRequested != null) LinkRequested();
                 }
-                else if (it.Kind == 0 && !it.Me && it.Who.Contains(page) && NameClicked != null) NameClicked(it.Name, e.Location);
+                else if (it.Kind == FeedItem.Message && !it.Me && it.Who.Contains(page) && NameClicked != null) NameClicked(it.Name, e.Location);
             }
             base.OnMouseDown(e);
         }
