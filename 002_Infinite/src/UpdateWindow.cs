@@ -108,19 +108,19 @@ namespace Infinite {
                   lastTick = now; lastPhase = phase;
                   try {
                         BeginInvoke((Action)delegate {
-                              var byte_ = text.StartsWith("Downloading") || text.StartsWith("Retrying");
+                              var byteReport = text.StartsWith("Downloading") || text.StartsWith("Retrying");
                               // Only the first step status replaces the "Checking" heading;
                               // Announce overwrites it later.
-                              if (!byte_ && heading.StartsWith("Checking")) heading = text.TrimEnd('.') + "…";
+                              if (!byteReport && heading.StartsWith("Checking")) heading = text.TrimEnd('.') + "…";
                               // A total of 0 or less switches back to the marquee; otherwise the
                               // fraction is clamped to 0..1.
                               fraction = total > 0 ? Math.Max(0, Math.Min(1, (double)done / total)) : -1.0;
                               // For a step, "Verifying." with 3 of 10 reads "Verifying 3 of 10".
                               // Byte reports show the text as sent.
-                              line = byte_ ? text : text.TrimEnd('.') + (total > 0 ? " " + done + " of " + total : "");
+                              line = byteReport ? text : text.TrimEnd('.') + (total > 0 ? " " + done + " of " + total : "");
                               // Sizes are in mebibytes, so 5,242,880 of 10,485,760 reads "5.0 /
                               // 10.0 MB".
-                              eta = byte_ ? (done / 1048576.0).ToString("0.0") + " / " + (total / 1048576.0).ToString("0.0") + " MB" : "";
+                              eta = byteReport ? (done / 1048576.0).ToString("0.0") + " / " + (total / 1048576.0).ToString("0.0") + " MB" : "";
                               Invalidate();
                         });
                   } catch { }
@@ -144,11 +144,11 @@ namespace Infinite {
                         // fully right every 1.4 s. The clip hides the parts outside the bar, and
                         // the previous clip is then restored.
                         var position = (float)(((Environment.TickCount & int.MaxValue) % 1400) / 1400.0);
-                        var widthS = bar.Width * 0.28f;
-                        var x = bar.X + (bar.Width + widthS) * position - widthS;
+                        var segment = bar.Width * 0.28f;
+                        var x = bar.X + (bar.Width + segment) * position - segment;
                         var region = g.Clip;
                         g.SetClip(bar);
-                        Theme.Fill(g, new RectangleF(x, bar.Y, widthS, 6), 3, Theme.Accent);
+                        Theme.Fill(g, new RectangleF(x, bar.Y, segment, 6), 3, Theme.Accent);
                         g.Clip = region;
                   }
                   Theme.Text(g, line, Theme.UI(12f), new Rectangle(24, 108, 300, 20), Theme.Ink2, single);
