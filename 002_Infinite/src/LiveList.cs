@@ -119,7 +119,7 @@ namespace Infinite
                 Theme.Text(g, "vs", Theme.UI(14), new Rectangle(x + aw + 4, row.Y + 12, vs, 20), Theme.Faint, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
                 Theme.Text(g, m.B, name, new Rectangle(x + aw + 4 + vs, row.Y + 12, inner / 2, 20), Theme.Ink);
                 string kind = m.Kind == "room" ? " · Room" : m.Kind == "invite" ? " · Invite match" : "";
-                Theme.Text(g, m.Game + kind + " · " + Clock(Now - m.Started) + " · " + m.Viewers + (m.Viewers == 1 ? " watching" : " watching"),
+                Theme.Text(g, m.Game + kind + " · " + Clock(Now - m.Started) + " · " + m.Viewers + " watching",
                     Theme.UI(12), new Rectangle(x, row.Y + 34, inner - 200, 18), Theme.Muted);
 
                 // Cleared here so that rows showing a status label instead of the button cannot be
