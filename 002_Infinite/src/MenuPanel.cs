@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace Infinite {
 
-// the hamburger panel. a popup, not a dropdown: it is keyboard-navigable and esc closes it.
+// a menu of painted rows, shown in a Popup for the avatar, player, filter and other menus: it is keyboard-navigable and esc closes it.
 public sealed class MenuPanel : Control {
     public Popup Owner;
     public readonly List<MenuItem> Items = new List<MenuItem>();
