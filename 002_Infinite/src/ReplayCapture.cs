@@ -86,7 +86,7 @@ namespace Infinite
             // Writing status "Recording" with the owner's PID and start time lets
             // RecoverInterrupted find this file after a crash.
             File.WriteAllText(Metadata, Wire.Json(metadata));
-            worker = Task.Run(new Action(Run));
+            worker = Task.Run(Run);
         }
         private static string Hash(byte[] bytes)
         {

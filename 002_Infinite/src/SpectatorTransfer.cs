@@ -41,7 +41,7 @@ namespace Infinite
             capture = source;
             upload = true;
             Path = source.Partial;
-            worker = Task.Run(new Action(Run));
+            worker = Task.Run(Run);
         }
         /// <summary>
         /// Download mode uses CreateNew, so an existing file is refused unless resumeExisting
@@ -53,7 +53,7 @@ namespace Infinite
             room = session;
             Path = path;
             resumeDownload = resumeExisting;
-            worker = Task.Run(new Action(Run));
+            worker = Task.Run(Run);
         }
         /// <summary>
         /// The worker checks the flag only at the top of its loop, so a request in flight (up to 6

@@ -100,7 +100,7 @@ public sealed class CrewEpochReplay {
         if(from<0||from>10000000)throw new ArgumentException("Invalid replay boundary.");
         ReplayCapture.ArcadeStateHash(state); source=System.IO.Path.GetFullPath(wholeMatch); Path=System.IO.Path.GetFullPath(target);
         if(source==Path)throw new ArgumentException("Epoch replay must have its own file."); start=from; checkpoint=(byte[])state.Clone();
-        worker=System.Threading.Tasks.Task.Run(new Action(Run));
+        worker=System.Threading.Tasks.Task.Run(Run);
     }
     /// <summary>
     /// The seal is relative to this replay's start. It may be set again only to the same value, and
