@@ -113,7 +113,7 @@ namespace Infinite
             try
             {
                 long uploaded = 0;
-                int failures = 0, frames = 0, stride = 0;
+                int failures = 0, stateSize = 0, stride = 0;
                 // The first upload request is an empty resync that learns how much the server
                 // already holds.
                 bool resync = upload;
@@ -132,15 +132,15 @@ namespace Infinite
                     if (resumeDownload)
                     {
                         byte[] prefix = new byte[20];
-                        // The header has 20 bytes: the "INFRPL1\0" magic, then int32 frames at 8,
+                        // The header has 20 bytes: the "INFRPL1\0" magic, then int32 state size at 8,
                         // stride at 12 and the frame count at 16.
                         if (file.Read(prefix, 0, 20) != 20 || Encoding.ASCII.GetString(prefix, 0, 8) != "INFRPL1\0") throw new IOException("Invalid spectator continuation.");
-                        frames = BitConverter.ToInt32(prefix, 8);
+                        stateSize = BitConverter.ToInt32(prefix, 8);
                         stride = BitConverter.ToInt32(prefix, 12);
                         uploaded = file.Length;
-                        // The data after the header and the frames block must be whole
+                        // The data after the header and the starting state must be whole
                         // stride-sized records, and the file must stay within 32 MiB.
-                        if (frames < 24 || frames > 16777216 || stride < 1 || stride > 128 || uploaded < 20 + frames || uploaded > 33554432 || (uploaded - 20 - frames) % stride != 0)
+                        if (stateSize < 24 || stateSize > 16777216 || stride < 1 || stride > 128 || uploaded < 20 + stateSize || uploaded > 33554432 || (uploaded - 20 - stateSize) % stride != 0)
                             throw new IOException("Incomplete spectator continuation.");
                         // The frame count is set to 10000000 while streaming, and the ending
                         // writes the real count.
@@ -149,9 +149,9 @@ namespace Infinite
                         file.Write(markerFrames, 0, 4);
                         file.Flush();
                         file.Position = uploaded;
-                        // Ready needs 180 records, e.g. frames 24 and stride 4 give 20 + 24 + 720
+                        // Ready needs 180 records, e.g. state 24 and stride 4 give 20 + 24 + 720
                         // = 764 bytes.
-                        Ready = uploaded >= 20 + frames + 180L * stride;
+                        Ready = uploaded >= 20 + stateSize + 180L * stride;
                     }
                 }
                 while (!stopping)
@@ -256,20 +256,20 @@ namespace Infinite
                                     using (BinaryReader reader = new BinaryReader(probe))
                                     {
                                         if (Encoding.ASCII.GetString(reader.ReadBytes(8)) != "INFRPL1\0") throw new IOException("Invalid spectator stream.");
-                                        int headerFrames = reader.ReadInt32(), headerStride = reader.ReadInt32();
-                                        if (headerFrames < 24 || headerFrames > 16777216 || headerStride < 1 || headerStride > 128) throw new IOException("Invalid spectator initialization.");
-                                        frames = headerFrames;
+                                        int headerStateSize = reader.ReadInt32(), headerStride = reader.ReadInt32();
+                                        if (headerStateSize < 24 || headerStateSize > 16777216 || headerStride < 1 || headerStride > 128) throw new IOException("Invalid spectator initialization.");
+                                        stateSize = headerStateSize;
                                         stride = headerStride;
-                                        Ready = uploaded >= 20L + headerFrames + 180L * headerStride;
+                                        Ready = uploaded >= 20L + headerStateSize + 180L * headerStride;
                                     }
                                 }
                                 if (response.Headers["X-Infinite-End"] == "1" && remaining <= 0)
                                 {
                                     int count;
                                     if (!int.TryParse(response.Headers["X-Infinite-Frames"], out count) || count < 1 || count > 10000000 || stride < 1) throw new IOException("Invalid spectator ending.");
-                                    long expected = 20L + frames + (long)count * stride;
+                                    long expected = 20L + stateSize + (long)count * stride;
                                     // At most one partial record may trail the data, and SetLength
-                                    // drops it. For example, frames 24, stride 4 and count 100
+                                    // drops it. For example, state 24, stride 4 and count 100
                                     // give 444 bytes, so 444 to 447 are accepted.
                                     if (uploaded < expected || uploaded - expected >= stride) throw new IOException("Incomplete spectator ending.");
                                     file.SetLength(expected);
