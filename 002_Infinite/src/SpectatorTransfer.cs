@@ -85,9 +85,9 @@ namespace Infinite
             catch (Exception ex)
             {
                 Error = ex.Message;
-                ExceptionDispatchInfo capture = ExceptionDispatchInfo.Capture(ex);
+                ExceptionDispatchInfo failure = ExceptionDispatchInfo.Capture(ex);
                 await StopAsync().ConfigureAwait(false);
-                capture.Throw();
+                failure.Throw();
                 return null;
             }
         }
