@@ -12,9 +12,9 @@ namespace Infinite {
         public static Dictionary<string, object>[] Variants(Dictionary<string, object> manifest) {
             // Entries under "replay_variants" follow "variants". A missing "variants" key throws.
             IEnumerable<Dictionary<string, object>> variants = ((IEnumerable)manifest["variants"]).Cast<Dictionary<string, object>>();
-            Object rareVariants;
-            if (manifest.TryGetValue("replay_variants", out rareVariants))
-                variants = variants.Concat(((IEnumerable)rareVariants).Cast<Dictionary<string, object>>());
+            Object replayVariants;
+            if (manifest.TryGetValue("replay_variants", out replayVariants))
+                variants = variants.Concat(((IEnumerable)replayVariants).Cast<Dictionary<string, object>>());
             return variants.ToArray();
         }
 
@@ -95,9 +95,9 @@ namespace Infinite {
                 try {
                     using (ZipArchive input = ZipFile.OpenRead(Path.Combine(source, "roms", archive.Key)))
                     using (ZipArchive output = ZipFile.Open(temporary, ZipArchiveMode.Create)) {
-                        foreach (KeyValuePair<string, object> edits in entries) {
-                            Dictionary<string, object> edit = (Dictionary<string, object>)edits.Value;
-                            byte[] data = Bytes(input.GetEntry(edits.Key));
+                        foreach (KeyValuePair<string, object> member in entries) {
+                            Dictionary<string, object> edit = (Dictionary<string, object>)member.Value;
+                            byte[] data = Bytes(input.GetEntry(member.Key));
                             string actual = Hash(data);
                             // A member already at its target is copied unchanged. Any other member
                             // must match the source hash before edits apply.
@@ -107,21 +107,21 @@ namespace Infinite {
                                 foreach (Object operation in (IEnumerable)edit["edits"]) {
                                     object[] parts = ((IEnumerable)operation).Cast<object>().ToArray();
                                     int offset = Convert.ToInt32(parts[0]);
-                                    byte[] expected = Convert.FromBase64String(Convert.ToString(parts[1]));
+                                    byte[] replacement = Convert.FromBase64String(Convert.ToString(parts[1]));
                                     // The long cast stops offset plus length from overflowing int.
                                     // For example, 2147483000 + 1000 would wrap negative and pass
                                     // the check.
-                                    if (offset < 0 || offset + (long)expected.Length > data.Length)
+                                    if (offset < 0 || offset + (long)replacement.Length > data.Length)
                                         throw new IOException("Invalid replay ROM patch range.");
                                     // Edits only overwrite bytes in place, so the member keeps its
                                     // length.
-                                    Buffer.BlockCopy(expected, 0, data, offset, expected.Length);
+                                    Buffer.BlockCopy(replacement, 0, data, offset, replacement.Length);
                                 }
                                 if (Hash(data) != Wire.S(edit, "target"))
                                     throw new IOException("Replay ROM conversion failed verification.");
                             }
-                            using (Stream output2 = output.CreateEntry(edits.Key, CompressionLevel.Optimal).Open())
-                                output2.Write(data, 0, data.Length);
+                            using (Stream stream = output.CreateEntry(member.Key, CompressionLevel.Optimal).Open())
+                                stream.Write(data, 0, data.Length);
                         }
                     }
                     // The written archive is reopened and checked before it replaces the
