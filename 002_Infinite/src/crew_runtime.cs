@@ -127,12 +127,12 @@ public sealed class CrewEpochReplay {
                         lock(gate){
                             // Only whole frames are copied, and never past the seal. This runs
                             // under the same lock as Seal so the two stay consistent.
-                            long available=(read.Length-read.Position)/frame; int target2=seal; if(target2>=0)available=Math.Min(available,target2-Frames);
+                            long available=(read.Length-read.Position)/frame; int sealAt=seal; if(sealAt>=0)available=Math.Min(available,sealAt-Frames);
                             int count=(int)Math.Min(buffer.Length,available*frame);
                             if(count>0){int got=read.Read(buffer,0,count);if(got!=count)throw new IOException("The immutable replay prefix changed.");output.Write(buffer,0,count);output.Flush();Frames+=count/frame;}
                             // The real frame count is patched in and the write position restored,
                             // then the loop ends.
-                            if(target2>=0&&Frames==target2){long position=write.Position;write.Position=16;output.Write(target2);output.Flush();write.Position=position;Sealed=true;break;}
+                            if(sealAt>=0&&Frames==sealAt){long position=write.Position;write.Position=16;output.Write(sealAt);output.Flush();write.Position=position;Sealed=true;break;}
                         }
                         System.Threading.Thread.Sleep(50);
                     }
