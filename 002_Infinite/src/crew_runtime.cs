@@ -112,24 +112,24 @@ public sealed class CrewEpochReplay {
         try {
             using (var read=new FileStream(source,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete)) using (var input=new BinaryReader(read)){
                 if(read.Length<20||System.Text.Encoding.ASCII.GetString(input.ReadBytes(8))!="INFRPL1\0")throw new IOException("Invalid whole-match replay.");
-                int size=input.ReadInt32(),frame=input.ReadInt32(); input.ReadInt32();
+                int size=input.ReadInt32(),inputSize=input.ReadInt32(); input.ReadInt32();
                 // The header is 20 bytes: an 8-byte tag and three ints. With size=1000 and
                 // start=50, copying begins at 20+1000+50*20=2020.
-                if(size!=checkpoint.Length||frame!=20||read.Length<20L+size+(long)start*frame)throw new IOException("Incomplete prior graphics history.");
-                read.Position=20+size+(long)start*frame;
+                if(size!=checkpoint.Length||inputSize!=20||read.Length<20L+size+(long)start*inputSize)throw new IOException("Incomplete prior graphics history.");
+                read.Position=20+size+(long)start*inputSize;
                 using (var write=new FileStream(Path,FileMode.CreateNew,FileAccess.ReadWrite,FileShare.ReadWrite)) using (var output=new BinaryWriter(write)){
                     // The frame count is written as 10000000 until sealing patches the real value
                     // at offset 16.
-                    output.Write(System.Text.Encoding.ASCII.GetBytes("INFRPL1\0")); output.Write(checkpoint.Length); output.Write(frame); output.Write(10000000); output.Write(checkpoint); output.Flush(); Initialized=true;
+                    output.Write(System.Text.Encoding.ASCII.GetBytes("INFRPL1\0")); output.Write(checkpoint.Length); output.Write(inputSize); output.Write(10000000); output.Write(checkpoint); output.Flush(); Initialized=true;
                     // 65520 is 3276 whole 20-byte frames, so every copy ends on a frame boundary.
                     var buffer=new byte[65520];
                     while(!stopping){
                         lock(gate){
                             // Only whole frames are copied, and never past the seal. This runs
                             // under the same lock as Seal so the two stay consistent.
-                            long available=(read.Length-read.Position)/frame; int sealAt=seal; if(sealAt>=0)available=Math.Min(available,sealAt-Frames);
-                            int count=(int)Math.Min(buffer.Length,available*frame);
-                            if(count>0){int got=read.Read(buffer,0,count);if(got!=count)throw new IOException("The immutable replay prefix changed.");output.Write(buffer,0,count);output.Flush();Frames+=count/frame;}
+                            long available=(read.Length-read.Position)/inputSize; int sealAt=seal; if(sealAt>=0)available=Math.Min(available,sealAt-Frames);
+                            int count=(int)Math.Min(buffer.Length,available*inputSize);
+                            if(count>0){int got=read.Read(buffer,0,count);if(got!=count)throw new IOException("The immutable replay prefix changed.");output.Write(buffer,0,count);output.Flush();Frames+=count/inputSize;}
                             // The real frame count is patched in and the write position restored,
                             // then the loop ends.
                             if(sealAt>=0&&Frames==sealAt){long position=write.Position;write.Position=16;output.Write(sealAt);output.Flush();write.Position=position;Sealed=true;break;}
