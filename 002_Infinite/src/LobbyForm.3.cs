@@ -24,8 +24,8 @@ public sealed partial class LobbyForm : ChromeForm {
     // Win32Exception and is skipped, so only a readable match on this build's emulator path blocks
     // the launch.
     foreach (Process p in launchOverride == null ? Process.GetProcessesByName("fcadefbneo") : new Process[0]) try { if (string.Equals(p.MainModule.FileName, emulator, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("This copy of Infinite is already running."); } catch(System.ComponentModel.Win32Exception) {}
-    string p1 = Wire.S(ActiveVariant(),"local_args");
-    if (p1 == "") p1 = "sfiii3nr1 savestates/entry.fs";
+    string arguments = Wire.S(ActiveVariant(),"local_args");
+    if (arguments == "") arguments = "sfiii3nr1 savestates/entry.fs";
     if (!offline) {
       if (!transport.FrameDelayReady) throw new InvalidOperationException("Both players must confirm input delay before starting.");
       int d = transport.LocalFrameDelay, emuPort;
@@ -33,7 +33,7 @@ public sealed partial class LobbyForm : ChromeForm {
       // so the emulator can bind that port, and the transport learns it before the process starts.
       using (UdpClient claim = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) emuPort = ((IPEndPoint)claim.Client.LocalEndPoint).Port;
       transport.AttachEmulator(emuPort);
-      p1 = "quark:direct," + GameDriver() + "," + emuPort + ",127.0.0.1," + transport.LocalPort + "," + Convert.ToInt32(room["side"]) + "," + d + ",0";
+      arguments = "quark:direct," + GameDriver() + "," + emuPort + ",127.0.0.1," + transport.LocalPort + "," + Convert.ToInt32(room["side"]) + "," + d + ",0";
     }
     if (trainingMode) {
       if (!offline) throw new InvalidOperationException("Training is local only.");
@@ -44,7 +44,7 @@ public sealed partial class LobbyForm : ChromeForm {
       // The trailing separator makes MakeRelativeUri treat dir as a folder; without it the last
       // folder name would be dropped from the relative path.
       string relative = new Uri(dir.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar).MakeRelativeUri(new Uri(lua)).ToString();
-      p1 = p1 + " " + relative;
+      arguments = arguments + " " + relative;
     }
     if (trialsMode) {
       if (!offline || trainingMode) throw new InvalidOperationException("Trials are local only.");
@@ -58,15 +58,15 @@ public sealed partial class LobbyForm : ChromeForm {
       if (!File.Exists(script) || !File.Exists(seed)) throw new FileNotFoundException("The bundled trials are missing. Repair this installation.");
       Directory.CreateDirectory(SafeChild(originalSet ? "config/trials_original/states" : "config/trials/recordings"));
       // Trials arguments discard everything built above, including any local_args.
-      p1 = GameDriver() + " " + Quote(seed) + " " + Quote(script);
+      arguments = GameDriver() + " " + Quote(seed) + " " + Quote(script);
     }
     // The override gets the final arguments and returns before mode setup, logging or any process
     // start.
-    if (launchOverride != null) { launchOverride(p1); return; }
+    if (launchOverride != null) { launchOverride(arguments); return; }
     EnsureLaunchGameMode(dir, offline, trainingMode, trialsMode);
     Log("launch", D("mode", trialsMode ? "trials" : trainingMode ? "training" : offline ? "local" : "network",
-      "arguments", p1, "build", ActiveBuild()));
-    ProcessStartInfo info = new ProcessStartInfo(emulator, p1) {
+      "arguments", arguments, "build", ActiveBuild()));
+    ProcessStartInfo info = new ProcessStartInfo(emulator, arguments) {
       WorkingDirectory = dir, UseShellExecute = false, WindowStyle=testMode ? ProcessWindowStyle.Hidden : ProcessWindowStyle.Normal };
     if (recordingTrialLaunch) info.EnvironmentVariables["INFINITE_TRIAL_RECORDER"]="1";
     if (!offline) StartCrewRuntime(info);
