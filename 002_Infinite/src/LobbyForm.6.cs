@@ -267,13 +267,13 @@ namespace Infinite
             foreach (var row in people)
             {
                 var name = (string)row[0];
-                var games = ((string[])row[5]).Select(DemoVersion).ToArray();
+                var games = ((string[])row[5]).Select(DemoGameID).ToArray();
                 // Ids are a running counter in 24-digit hex, so the first player is 23 zeros
                 // followed by "1". Room ids below use 32 digits.
                 var id = (++playerCount).ToString("x24");
                 demoPlayers.Add(D("id", id, "profile_id", Wire.Mac("preview", name).Substring(0, 24), "name", name,
                     "region", (string)row[2], "likes", (int)row[4], "status", (string)row[1],
-                    "preferences", new[] { "Casual" }, "games", games.ToDictionary<string, string, object>(Itself, AttachmentFromFile),
+                    "preferences", new[] { "Casual" }, "games", games.ToDictionary<string, string, object>(Itself, DemoBuild),
                     "wants", games, "shared_games", games, "liked", false, "can_like", true,
                     "favourite", name == "northstar", "blocked", false));
                 demoPings[id] = Convert.ToDouble(row[3]);
@@ -300,7 +300,7 @@ namespace Infinite
                     "kind", (string)match[3], "playing", false));
             }
             roster.Ping = DemoPing;
-            roster.PingAge = DemoMatchPing;
+            roster.PingAge = DemoPingAge;
             var now = DateTime.UtcNow;
             Func<int, string> minutesAgo = minutes => now.AddMinutes(-minutes).ToString("o");
             var chat = new object[]
@@ -329,7 +329,7 @@ namespace Infinite
                 "live", rooms.ToArray(),
                 "server_time", DateTime.UtcNow.ToString("o"));
             ApplyState(state);
-            knownLive = new HashSet<string>(live.Select(RoomCode));
+            knownLive = new HashSet<string>(live.Select(RoomOf));
             status.Text = PlayerStatusLine();
         }
     }

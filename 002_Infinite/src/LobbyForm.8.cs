@@ -371,7 +371,7 @@ namespace Infinite
         {
             return x;
         }
-        static string DemoVersion(string g)
+        static string DemoGameID(string g)
         {
             // Any name other than the two listed maps to "3v3".
             return g == "Super SF3" ? "super_sf3" : g == "3rd Strike" ? "thirdstrike" : "3v3";
@@ -380,7 +380,7 @@ namespace Infinite
         {
             return g;
         }
-        static object AttachmentFromFile(string g)
+        static object DemoBuild(string g)
         {
             return "preview-" + (g == "super_sf3" ? "ssf3" : g == "thirdstrike" ? "3s" : "3v3");
         }
@@ -388,13 +388,13 @@ namespace Infinite
         {
             return demoPings.ContainsKey(id) ? demoPings[id] : -1.0;
         }
-        double DemoMatchPing(string id)
+        double DemoPingAge(string id)
         {
-            // Demo peers with a known non-negative ping report a fixed match ping of 4. All others
-            // report -1.
+            // Demo peers with a known non-negative ping report a fixed ping age of 4 seconds. All
+            // others report -1.
             return demoPings.ContainsKey(id) && demoPings[id] >= 0 ? 4 : -1;
         }
-        static string RoomCode(Dictionary<string, object> m)
+        static string RoomOf(Dictionary<string, object> m)
         {
             return Wire.S(m, "room");
         }
