@@ -189,10 +189,10 @@ namespace Infinite
                 using (var inflate = new System.IO.Compression.DeflateStream(compressed, System.IO.Compression.CompressionMode.Decompress)) {
                 // The buffer has one byte more than the expected 1024, so an inflated payload that
                 // is too long is caught: read would be 1025.
-                var raw0 = new byte[1025]; var read = 0; while (read < raw0.Length) { var n = inflate.Read(raw0, read, raw0.Length - read); if (n <= 0) break; read += n; }
+                var inflated = new byte[1025]; var read = 0; while (read < inflated.Length) { var n = inflate.Read(inflated, read, inflated.Length - read); if (n <= 0) break; read += n; }
                 // The decoded payload must be exactly 1024 bytes, and its two mode copies must
                 // agree and be at most 3.
-                return read != 1024 || raw0[37] != raw0[85] || raw0[37] > 3 ? -1 : raw0[37]; }
+                return read != 1024 || inflated[37] != inflated[85] || inflated[37] > 3 ? -1 : inflated[37]; }
             }
             catch (System.IO.InvalidDataException) { return -1; }
             catch (System.IO.IOException) { return -1; }
