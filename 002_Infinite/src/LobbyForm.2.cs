@@ -203,13 +203,13 @@ namespace Infinite
             var variant = ActiveVariant();
             // Offline normal play on a mode-1 build keeps a saved file already set to mode 3.
             // Every other launch restores the bundled profile.
-            if (offline && !trainingMode && !trialsMode && Wire.S(variant, "nvram") != "" && Convert.ToInt32(variant["mode"]) == 1) {
+            if (offline && !trainingMode && !trialsMode && Wire.S(variant, "nvram") != "" && Convert.ToInt32(variant["mode"]) == SavageStrikeBaseMode) {
                 var path = System.IO.Path.Combine(gameFolder, "config", "games", GameDriver() + ".fs"); byte[] current = null;
                 // A missing, unreadable or oversized file leaves current null, which parses as -1
                 // and so is never kept.
                 try { if (System.IO.File.Exists(path) && new System.IO.FileInfo(path).Length <= 65536L) current = System.IO.File.ReadAllBytes(path); }
                 catch (System.IO.IOException) {}
-                if (SavedGameMode(current) == 3) { Log("game_mode", D("game", variantID, "mode", 3, "kept", true)); return; }
+                if (SavedGameMode(current) == SavageStrikeMode) { Log("game_mode", D("game", variantID, "mode", SavageStrikeMode, "kept", true)); return; }
             }
             EnsureGameMode(gameFolder);
         }
