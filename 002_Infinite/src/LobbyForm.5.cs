@@ -193,7 +193,7 @@ namespace Infinite {
 			// announced. Your own match never is.
 			if (knownLive != null)
 				foreach (LiveList.Match started in view.Where(r => !knownLive.Contains(r.Room) && !r.Mine))
-					systemLines.Add(new FeedItem { Kind = 1, Time = LobbyNow, Text = started.A + " vs " + started.B + " started.",
+					systemLines.Add(new FeedItem { Kind = FeedItem.System, Time = LobbyNow, Text = started.A + " vs " + started.B + " started.",
 						Room = started.Room, Id = -systemLines.Count - 1 });
 			knownLive = seen;
 			while (systemLines.Count > 30) systemLines.RemoveAt(0);
@@ -243,7 +243,7 @@ namespace Infinite {
 				chatExpiry[id] = expires;
 				chatItems[id] = new FeedItem
 				{
-					Kind = 0, Id = id, Time = posted,
+					Kind = FeedItem.Message, Id = id, Time = posted,
 					Name = Wire.S(message, "name"), Text = Wire.S(message, "text"),
 					Avatar = Wire.S(message, "avatar"),
 					// A server that predates the profile_id column simply omits it.

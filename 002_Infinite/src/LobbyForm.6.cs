@@ -314,8 +314,8 @@ namespace Infinite
             };
             // These feed lines point at rooms[0] and rooms[1], so they depend on the order of the
             // matches table. Their negative ids are kept apart from the chat ids.
-            systemLines.Add(new FeedItem() { Kind = 1, Time = now.AddMinutes(-8), Text = "indigo vs koma started.", Room = ((Dictionary<string, object>)rooms[0])["room"].ToString(), Id = -1 });
-            systemLines.Add(new FeedItem() { Kind = 1, Time = now.AddMinutes(-1.5), Text = "pallas vs hanzo_b started.", Room = ((Dictionary<string, object>)rooms[1])["room"].ToString(), Id = -2 });
+            systemLines.Add(new FeedItem() { Kind = FeedItem.System, Time = now.AddMinutes(-8), Text = "indigo vs koma started.", Room = ((Dictionary<string, object>)rooms[0])["room"].ToString(), Id = -1 });
+            systemLines.Add(new FeedItem() { Kind = FeedItem.System, Time = now.AddMinutes(-1.5), Text = "pallas vs hanzo_b started.", Room = ((Dictionary<string, object>)rooms[1])["room"].ToString(), Id = -2 });
             // chat_cursor 6 equals the highest chat id above.
             state = D("me", "preview-self",
                 "profile", D("profile_id", "preview-profile", "name", username),
