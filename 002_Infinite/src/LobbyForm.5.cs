@@ -138,8 +138,8 @@ namespace Infinite {
 				return;
 			}
 			if (viewing == null && !watchStarting) { watchBar.Visible = false; return; }
-			Dictionary<string,object> m2 = live.FirstOrDefault(row => Wire.S(row, "room") == watchingRoom);
-			string who = m2 == null ? "the match" : Wire.S(m2, "a_name") + " vs " + Wire.S(m2, "b_name");
+			Dictionary<string,object> watched = live.FirstOrDefault(row => Wire.S(row, "room") == watchingRoom);
+			string who = watched == null ? "the match" : Wire.S(watched, "a_name") + " vs " + Wire.S(watched, "b_name");
 			string detail;
 			// Completed outranks Ended, which outranks Reconnecting.
 			if (viewing != null && viewing.Ready)
