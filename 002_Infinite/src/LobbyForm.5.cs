@@ -388,8 +388,7 @@ namespace Infinite {
 			if (Flag(p, "account") && HasAccountCredential() && SharedGames(p).Contains("thirdstrike_original"))
 				foreach (int ft in new[] { 2, 3, 5 })
 				{
-					int bound = ft;
-					menu.Add("RANKED FT" + bound, async delegate { await SafeAsync(delegate { return Rank(p, bound); }); }, Free());
+					menu.Add("RANKED FT" + ft, async delegate { await SafeAsync(delegate { return Rank(p, ft); }); }, Free());
 				}
 			menu.Add("PROFILE", delegate { ShowProfile(p); });
 			Dictionary<string, object> live = this.live.FirstOrDefault(r => Wire.S(r, "a") == Wire.S(p, "id") || Wire.S(r, "b") == Wire.S(p, "id"));
@@ -510,7 +509,7 @@ namespace Infinite {
 			if (hasManual) menu.Add("MANUAL", delegate { try { OpenManual(); } catch (Exception e) { Failure(e.Message); } });
 			// The special builds, playable when prepared and idle, and not in the
 			// storefront demo.
-			foreach (var w in SpecialVariants()) { var special = w; menu.Add(Wire.S(special, "name").ToUpperInvariant(), delegate { try { StartSpecial(special); } catch (Exception e) { Failure(e.Message); } }, prepared && Free() && !demo); }
+			foreach (var special in SpecialVariants()) { menu.Add(Wire.S(special, "name").ToUpperInvariant(), delegate { try { StartSpecial(special); } catch (Exception e) { Failure(e.Message); } }, prepared && Free() && !demo); }
 			// Enabled only where there is a file to open, and not in the storefront demo.
 			menu.Add("PATCH NOTES", delegate { OpenPatchNotes(); }, PatchNotesPath() != "" && !demo);
 			menu.Add("SETTINGS", async delegate { await OpenSettings(); });
