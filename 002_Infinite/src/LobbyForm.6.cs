@@ -196,11 +196,11 @@ namespace Infinite
             }
             copyRoomCodeButton.Visible = owner && Wire.S(subject, "code") != "";
             RenderCrewPrompt();
-            var team2 = Wire.S(options, "kind") == "3v3";
+            var teamRoom = Wire.S(options, "kind") == "3v3";
             // Picking a team only applies when teams are fixed.
-            chooseTeamButton.Visible = team2 && place != null && phase == "waiting" && Wire.S(options, "teams") == "fixed";
-            shuffleTeamsButton.Visible = shuffleOrderButton.Visible = owner && team2 && phase == "waiting";
-            shuffleChallengersButton.Visible = owner && !team2 && phase == "waiting";
+            chooseTeamButton.Visible = teamRoom && place != null && phase == "waiting" && Wire.S(options, "teams") == "fixed";
+            shuffleTeamsButton.Visible = shuffleOrderButton.Visible = owner && teamRoom && phase == "waiting";
+            shuffleChallengersButton.Visible = owner && !teamRoom && phase == "waiting";
         }
 
         /// <summary>
