@@ -48,10 +48,10 @@ namespace Infinite
                                 ? Wire.SharedGames[Wire.S(meta, "game")] : Wire.S(meta, "game");
                             // Marked when the recording's game and room number match the room
                             // currently held.
-                            string ourTurn = game == CaptureGame(Wire.S(room, "game")) && Wire.I(meta, "room") == Wire.I(room, "room")
+                            string currentRoom = game == CaptureGame(Wire.S(room, "game")) && Wire.I(meta, "room") == Wire.I(room, "room")
                                 ? "  (current room)" : "";
                             texts[take] = File.GetCreationTime(name).ToString("yyyy-MM-dd HH:mm")
-                                + "   ·   " + game + "   ·   room " + Wire.I(meta, "room") + ourTurn;
+                                + "   ·   " + game + "   ·   room " + Wire.I(meta, "room") + currentRoom;
                         }
                         catch
                         {
