@@ -313,8 +313,8 @@ namespace Infinite
         }
 
         /// <summary>
-        /// IPv4 is tested both by address and by unicast entry, through the same InterNetwork
-        /// check.
+        /// The lobby host's DNS addresses. Ipv4 picks among these, and Unicast among the local
+        /// unicast entries, by the same InterNetwork check.
         /// </summary>
         IPAddress[] HostAddresses()
         {
