@@ -228,8 +228,8 @@ namespace Infinite {
 					System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal,
 					out posted))
 				{
-					// The storefront demo strings carry no timestamp of their own;
-					// they are, by definition, just posted. A live server message
+					// In the storefront demo a message whose time does not parse
+					// counts as just posted. A live server message
 					// with a garbled timestamp is just skipped.
 					if (!demo) continue;
 					posted = DateTime.UtcNow;
