@@ -189,10 +189,10 @@ namespace Infinite
                 using (var inflate = new System.IO.Compression.DeflateStream(compressed, System.IO.Compression.CompressionMode.Decompress)) {
                 // The buffer has one byte more than the expected 1024, so an inflated payload that
                 // is too long is caught: read would be 1025.
-                var raw0 = new byte[1025]; var read = 0; while (read < raw0.Length) { var n = inflate.Read(raw0, read, raw0.Length - read); if (n <= 0) break; read += n; }
+                var inflated = new byte[1025]; var read = 0; while (read < inflated.Length) { var n = inflate.Read(inflated, read, inflated.Length - read); if (n <= 0) break; read += n; }
                 // The decoded payload must be exactly 1024 bytes, and its two mode copies must
                 // agree and be at most 3.
-                return read != 1024 || raw0[37] != raw0[85] || raw0[37] > 3 ? -1 : raw0[37]; }
+                return read != 1024 || inflated[37] != inflated[85] || inflated[37] > 3 ? -1 : inflated[37]; }
             }
             catch (System.IO.InvalidDataException) { return -1; }
             catch (System.IO.IOException) { return -1; }
@@ -203,13 +203,13 @@ namespace Infinite
             var variant = ActiveVariant();
             // Offline normal play on a mode-1 build keeps a saved file already set to mode 3.
             // Every other launch restores the bundled profile.
-            if (offline && !trainingMode && !trialsMode && Wire.S(variant, "nvram") != "" && Convert.ToInt32(variant["mode"]) == 1) {
+            if (offline && !trainingMode && !trialsMode && Wire.S(variant, "nvram") != "" && Convert.ToInt32(variant["mode"]) == SavageStrikeBaseMode) {
                 var path = System.IO.Path.Combine(gameFolder, "config", "games", GameDriver() + ".fs"); byte[] current = null;
                 // A missing, unreadable or oversized file leaves current null, which parses as -1
                 // and so is never kept.
                 try { if (System.IO.File.Exists(path) && new System.IO.FileInfo(path).Length <= 65536L) current = System.IO.File.ReadAllBytes(path); }
                 catch (System.IO.IOException) {}
-                if (SavedGameMode(current) == 3) { Log("game_mode", D("game", variantID, "mode", 3, "kept", true)); return; }
+                if (SavedGameMode(current) == SavageStrikeMode) { Log("game_mode", D("game", variantID, "mode", SavageStrikeMode, "kept", true)); return; }
             }
             EnsureGameMode(gameFolder);
         }

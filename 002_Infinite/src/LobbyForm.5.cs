@@ -138,8 +138,8 @@ namespace Infinite {
 				return;
 			}
 			if (viewing == null && !watchStarting) { watchBar.Visible = false; return; }
-			Dictionary<string,object> m2 = live.FirstOrDefault(row => Wire.S(row, "room") == watchingRoom);
-			string who = m2 == null ? "the match" : Wire.S(m2, "a_name") + " vs " + Wire.S(m2, "b_name");
+			Dictionary<string,object> watched = live.FirstOrDefault(row => Wire.S(row, "room") == watchingRoom);
+			string who = watched == null ? "the match" : Wire.S(watched, "a_name") + " vs " + Wire.S(watched, "b_name");
 			string detail;
 			// Completed outranks Ended, which outranks Reconnecting.
 			if (viewing != null && viewing.Ready)
@@ -193,7 +193,7 @@ namespace Infinite {
 			// announced. Your own match never is.
 			if (knownLive != null)
 				foreach (LiveList.Match started in view.Where(r => !knownLive.Contains(r.Room) && !r.Mine))
-					systemLines.Add(new FeedItem { Kind = 1, Time = LobbyNow, Text = started.A + " vs " + started.B + " started.",
+					systemLines.Add(new FeedItem { Kind = FeedItem.System, Time = LobbyNow, Text = started.A + " vs " + started.B + " started.",
 						Room = started.Room, Id = -systemLines.Count - 1 });
 			knownLive = seen;
 			while (systemLines.Count > 30) systemLines.RemoveAt(0);
@@ -228,8 +228,8 @@ namespace Infinite {
 					System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal,
 					out posted))
 				{
-					// The storefront demo strings carry no timestamp of their own;
-					// they are, by definition, just posted. A live server message
+					// In the storefront demo a message whose time does not parse
+					// counts as just posted. A live server message
 					// with a garbled timestamp is just skipped.
 					if (!demo) continue;
 					posted = DateTime.UtcNow;
@@ -243,7 +243,7 @@ namespace Infinite {
 				chatExpiry[id] = expires;
 				chatItems[id] = new FeedItem
 				{
-					Kind = 0, Id = id, Time = posted,
+					Kind = FeedItem.Message, Id = id, Time = posted,
 					Name = Wire.S(message, "name"), Text = Wire.S(message, "text"),
 					Avatar = Wire.S(message, "avatar"),
 					// A server that predates the profile_id column simply omits it.
@@ -388,8 +388,7 @@ namespace Infinite {
 			if (Flag(p, "account") && HasAccountCredential() && SharedGames(p).Contains("thirdstrike_original"))
 				foreach (int ft in new[] { 2, 3, 5 })
 				{
-					int bound = ft;
-					menu.Add("RANKED FT" + bound, async delegate { await SafeAsync(delegate { return Rank(p, bound); }); }, Free());
+					menu.Add("RANKED FT" + ft, async delegate { await SafeAsync(delegate { return Rank(p, ft); }); }, Free());
 				}
 			menu.Add("PROFILE", delegate { ShowProfile(p); });
 			Dictionary<string, object> live = this.live.FirstOrDefault(r => Wire.S(r, "a") == Wire.S(p, "id") || Wire.S(r, "b") == Wire.S(p, "id"));
@@ -510,7 +509,7 @@ namespace Infinite {
 			if (hasManual) menu.Add("MANUAL", delegate { try { OpenManual(); } catch (Exception e) { Failure(e.Message); } });
 			// The special builds, playable when prepared and idle, and not in the
 			// storefront demo.
-			foreach (var w in SpecialVariants()) { var special = w; menu.Add(Wire.S(special, "name").ToUpperInvariant(), delegate { try { StartSpecial(special); } catch (Exception e) { Failure(e.Message); } }, prepared && Free() && !demo); }
+			foreach (var special in SpecialVariants()) { menu.Add(Wire.S(special, "name").ToUpperInvariant(), delegate { try { StartSpecial(special); } catch (Exception e) { Failure(e.Message); } }, prepared && Free() && !demo); }
 			// Enabled only where there is a file to open, and not in the storefront demo.
 			menu.Add("PATCH NOTES", delegate { OpenPatchNotes(); }, PatchNotesPath() != "" && !demo);
 			menu.Add("SETTINGS", async delegate { await OpenSettings(); });

@@ -196,11 +196,11 @@ namespace Infinite
             }
             copyRoomCodeButton.Visible = owner && Wire.S(subject, "code") != "";
             RenderCrewPrompt();
-            var team2 = Wire.S(options, "kind") == "3v3";
+            var teamRoom = Wire.S(options, "kind") == "3v3";
             // Picking a team only applies when teams are fixed.
-            chooseTeamButton.Visible = team2 && place != null && phase == "waiting" && Wire.S(options, "teams") == "fixed";
-            shuffleTeamsButton.Visible = shuffleOrderButton.Visible = owner && team2 && phase == "waiting";
-            shuffleChallengersButton.Visible = owner && !team2 && phase == "waiting";
+            chooseTeamButton.Visible = teamRoom && place != null && phase == "waiting" && Wire.S(options, "teams") == "fixed";
+            shuffleTeamsButton.Visible = shuffleOrderButton.Visible = owner && teamRoom && phase == "waiting";
+            shuffleChallengersButton.Visible = owner && !teamRoom && phase == "waiting";
         }
 
         /// <summary>
@@ -267,13 +267,13 @@ namespace Infinite
             foreach (var row in people)
             {
                 var name = (string)row[0];
-                var games = ((string[])row[5]).Select(DemoVersion).ToArray();
+                var games = ((string[])row[5]).Select(DemoGameID).ToArray();
                 // Ids are a running counter in 24-digit hex, so the first player is 23 zeros
                 // followed by "1". Room ids below use 32 digits.
                 var id = (++playerCount).ToString("x24");
                 demoPlayers.Add(D("id", id, "profile_id", Wire.Mac("preview", name).Substring(0, 24), "name", name,
                     "region", (string)row[2], "likes", (int)row[4], "status", (string)row[1],
-                    "preferences", new[] { "Casual" }, "games", games.ToDictionary<string, string, object>(Itself, AttachmentFromFile),
+                    "preferences", new[] { "Casual" }, "games", games.ToDictionary<string, string, object>(Itself, DemoBuild),
                     "wants", games, "shared_games", games, "liked", false, "can_like", true,
                     "favourite", name == "northstar", "blocked", false));
                 demoPings[id] = Convert.ToDouble(row[3]);
@@ -300,7 +300,7 @@ namespace Infinite
                     "kind", (string)match[3], "playing", false));
             }
             roster.Ping = DemoPing;
-            roster.PingAge = DemoMatchPing;
+            roster.PingAge = DemoPingAge;
             var now = DateTime.UtcNow;
             Func<int, string> minutesAgo = minutes => now.AddMinutes(-minutes).ToString("o");
             var chat = new object[]
@@ -314,8 +314,8 @@ namespace Infinite
             };
             // These feed lines point at rooms[0] and rooms[1], so they depend on the order of the
             // matches table. Their negative ids are kept apart from the chat ids.
-            systemLines.Add(new FeedItem() { Kind = 1, Time = now.AddMinutes(-8), Text = "indigo vs koma started.", Room = ((Dictionary<string, object>)rooms[0])["room"].ToString(), Id = -1 });
-            systemLines.Add(new FeedItem() { Kind = 1, Time = now.AddMinutes(-1.5), Text = "pallas vs hanzo_b started.", Room = ((Dictionary<string, object>)rooms[1])["room"].ToString(), Id = -2 });
+            systemLines.Add(new FeedItem() { Kind = FeedItem.System, Time = now.AddMinutes(-8), Text = "indigo vs koma started.", Room = ((Dictionary<string, object>)rooms[0])["room"].ToString(), Id = -1 });
+            systemLines.Add(new FeedItem() { Kind = FeedItem.System, Time = now.AddMinutes(-1.5), Text = "pallas vs hanzo_b started.", Room = ((Dictionary<string, object>)rooms[1])["room"].ToString(), Id = -2 });
             // chat_cursor 6 equals the highest chat id above.
             state = D("me", "preview-self",
                 "profile", D("profile_id", "preview-profile", "name", username),
@@ -329,7 +329,7 @@ namespace Infinite
                 "live", rooms.ToArray(),
                 "server_time", DateTime.UtcNow.ToString("o"));
             ApplyState(state);
-            knownLive = new HashSet<string>(live.Select(RoomCode));
+            knownLive = new HashSet<string>(live.Select(RoomOf));
             status.Text = PlayerStatusLine();
         }
     }
