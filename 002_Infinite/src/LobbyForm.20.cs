@@ -14,7 +14,7 @@ namespace Infinite {
             Dictionary<string, object> options = edit ? LobbyForm.Map(sublobby, "options") : null;
 
             using (Form dialog = Dialog(edit ? "Room setup" : "Create room", 610, 570)) {
-                ga room = new ga();
+                RoomSetupControls room = new RoomSetupControls();
                 TableLayoutPanel grid = new TableLayoutPanel();
                 grid.Dock = DockStyle.Fill;
                 grid.ColumnCount = 2;
@@ -138,8 +138,8 @@ namespace Infinite {
 
                 // The handler is attached after the saved kind is selected, so sync runs once here
                 // to set up the initial state.
-                room.sync = new Action(room.bau);
-                room.kind.SelectedIndexChanged += new EventHandler(room.bav);
+                room.sync = room.EnableForKind;
+                room.kind.SelectedIndexChanged += room.KindChanged;
                 room.sync();
 
                 // The click action does nothing; DialogResult.OK is what closes the dialog. It

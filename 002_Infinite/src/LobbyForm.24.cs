@@ -290,18 +290,18 @@ namespace Infinite
         /// challenger settings to winner-stays rooms (kind 0); sync enables only the ones that
         /// apply to the chosen kind.
         /// </summary>
-        sealed class ga
+        sealed class RoomSetupControls
         {
             public ComboBox kind, teams, order, challengers;
             public CheckBox autoTeams, autoOrder, autoQueue;
             public Action sync;
-            public void bau()
+            public void EnableForKind()
             {
                 bool team = kind.SelectedIndex == 1;
                 teams.Enabled = order.Enabled = autoTeams.Enabled = autoOrder.Enabled = team;
                 challengers.Enabled = autoQueue.Enabled = !team;
             }
-            public void bav(object sender, EventArgs e) { sync(); }
+            public void KindChanged(object sender, EventArgs e) { sync(); }
         }
     }
 }
