@@ -4,10 +4,10 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using LI=System.Threading.Tasks;
+using System.Threading.Tasks;
 namespace Infinite{
     public sealed partial class LobbyForm:ChromeForm{
-        async LI.Task Poll(){
+        async Task Poll(){
             // Skips overlapping polls and polls during closing or connecting.
             if(polling||closing||connecting)return;
             // Captures the generation so results that arrive after a reconnect or close are thrown
@@ -59,8 +59,8 @@ namespace Infinite{
                 }
             }finally{polling=false;}
         }
-        async LI.Task Invite(string gameID){if(!wantedGames.Contains(gameID))throw new Exception("Add this game to Settings › Games I play online before inviting someone.");state=await Request("invite",D("game",gameID));ApplyState(state);if(!demo&&room!=null)try{Clipboard.SetText(Wire.S(room,"code"));}catch(System.Runtime.InteropServices.ExternalException){}}
-        async LI.Task JoinByCode(){var code=await AskText("Join with a code","The invite code your opponent shared","");if(!string.IsNullOrWhiteSpace(code)){state=await Request("join",D("code",code.Trim()));ApplyState(state);}}
-        async LI.Task Respond(){if(room==null)return;state=await Request(Wire.S(room,"phase")=="finished"?"rematch":"accept",D("room",Wire.S(room,"id")));ApplyState(state);}
+        async Task Invite(string gameID){if(!wantedGames.Contains(gameID))throw new Exception("Add this game to Settings › Games I play online before inviting someone.");state=await Request("invite",D("game",gameID));ApplyState(state);if(!demo&&room!=null)try{Clipboard.SetText(Wire.S(room,"code"));}catch(System.Runtime.InteropServices.ExternalException){}}
+        async Task JoinByCode(){var code=await AskText("Join with a code","The invite code your opponent shared","");if(!string.IsNullOrWhiteSpace(code)){state=await Request("join",D("code",code.Trim()));ApplyState(state);}}
+        async Task Respond(){if(room==null)return;state=await Request(Wire.S(room,"phase")=="finished"?"rematch":"accept",D("room",Wire.S(room,"id")));ApplyState(state);}
     }
 }

@@ -9,20 +9,20 @@ namespace Infinite
 {
     public sealed partial class LobbyForm : ChromeForm
     {
-        public async System.Threading.Tasks.Task RefreshPresence()
+        public async Task RefreshPresence()
         {
             if(room==null)return;
             state=await Request("leave",D("room",Wire.S(room,"id")));
             ApplyState(state);
         }
 
-        public async System.Threading.Tasks.Task StartTraining()
+        public async Task StartTraining()
         {
             if(!prepared || game!=null || room!=null ||watchStarting || !TrainingSupported())return;
             variantID=localVariantID;
             StartGame(true,true,false);
             timer.Start();
-            await System.Threading.Tasks.Task.FromResult(0);
+            await Task.FromResult(0);
         }
 
         async void StartOriginalTrialSuiteAsync()
@@ -35,7 +35,7 @@ namespace Infinite
             try{await PlayTrialSuite(false);}catch(Exception e){Failure(e.Message);}
         }
 
-        async System.Threading.Tasks.Task PlayTrialSuite(bool original)
+        async Task PlayTrialSuite(bool original)
         {
             if(!prepared || preparing || game!=null || room!=null || watchStarting || !(original?OriginalTrialsSupported():InfiniteTrialsSupported()))return;
             if(original)
@@ -43,7 +43,7 @@ namespace Infinite
                 preparing=true;SyncVariantPicker();status.Text="Preparing original trials…";
                 // The finally block clears preparing even if preparation throws. The exception
                 // still reaches the caller.
-                try{await System.Threading.Tasks.Task.Run(()=>EnsureOriginalTrialsStates());}
+                try{await Task.Run(()=>EnsureOriginalTrialsStates());}
                 finally{preparing=false;SyncVariantPicker();}
                 // The await above yields to the UI, so the form may be closing or a game or room
                 // may have started by now. Check again before starting.
@@ -52,10 +52,10 @@ namespace Infinite
             variantID=original?"thirdstrike_original":Wire.S(manifest,"trials_game");
             StartGame(true,false,true);
             timer.Start();
-            await System.Threading.Tasks.Task.FromResult(0);
+            await Task.FromResult(0);
         }
 
-        async System.Threading.Tasks.Task ShowTrialsMenuAsync()
+        async Task ShowTrialsMenuAsync()
         {
             if(!prepared||game!=null||room!=null||watchStarting||!TrialsSupported())return;
             // If original trials are available, let the player pick from a menu. Otherwise start
@@ -64,13 +64,13 @@ namespace Infinite
             await PlayTrialSuite(false);
         }
 
-        async System.Threading.Tasks.Task StartLocalStrikesAsync()
+        async Task StartLocalStrikesAsync()
         {
             if(!prepared||game!=null||room!=null||watchStarting)return;
             variantID=localVariantID;
             StartGame(true,false,false);
             timer.Start();
-            await System.Threading.Tasks.Task.FromResult(0);
+            await Task.FromResult(0);
         }
 
         protected override async void OnFormClosing(FormClosingEventArgs e)
@@ -87,10 +87,10 @@ namespace Infinite
             Transport oldTransport=transport;transport=null;
             if(oldTransport!=null)oldTransport.Dispose();
             Mapping oldMapping=mapping;mapping=null;Api oldApi=api;
-            var cleanup=System.Threading.Tasks.Task.Run(()=>{if(oldMapping!=null)try{RouterSetup.Remove(oldMapping);}catch{}if(oldApi!=null)try{oldApi.Call("logout",null);}catch{}});
+            var cleanup=Task.Run(()=>{if(oldMapping!=null)try{RouterSetup.Remove(oldMapping);}catch{}if(oldApi!=null)try{oldApi.Call("logout",null);}catch{}});
             // Wait at most 8 seconds for router removal and logout, then close anyway. The cleanup
             // task may still be running, and its failures are swallowed.
-            await System.Threading.Tasks.Task.WhenAny(cleanup,System.Threading.Tasks.Task.Delay(8000));
+            await Task.WhenAny(cleanup,Task.Delay(8000));
             if(notification!=null)notification.Dispose();
             if(soundStream!=null)soundStream.Dispose();
             tips.Dispose();timer.Dispose();closeComplete=true;Close();
