@@ -169,7 +169,7 @@ namespace Infinite
                     Transport current = this.transport;
                     // Not awaited, so router discovery never delays the lobby handshake; it
                     // catches and logs its own failures.
-                    this._StartMapping(current, epoch);
+                    this.StartMapping(current, epoch);
                     string[] endpoints = NetworkInterface.GetAllNetworkInterfaces()
                         .Where(LobbyForm.NetworkUp)
                         .SelectMany<NetworkInterface, UnicastIPAddressInformation>(LobbyForm.Addresses)
@@ -219,7 +219,7 @@ namespace Infinite
             }
         }
 
-        private async void _StartMapping(Transport current, int epoch)
+        private async void StartMapping(Transport current, int epoch)
         {
             if (this.testMode || this.LoopbackTest())
             {

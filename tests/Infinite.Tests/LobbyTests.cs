@@ -248,7 +248,7 @@ public class LobbyServerTests : IDisposable {
                     string log = client.On(f => {
                         // Both flags are read before the mapping's first await, and put back after it starts.
                         Action<bool> flags = on => { foreach (var flag in new[] { "testMode", "localHTTP" }) typeof(LobbyForm).GetField(flag, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(f, on); };
-                        flags(false); ClientDomain.Call(f, "_StartMapping", ClientDomain.Get(f, "transport"), ClientDomain.Get(f, "generation")); flags(true);
+                        flags(false); ClientDomain.Call(f, "StartMapping", ClientDomain.Get(f, "transport"), ClientDomain.Get(f, "generation")); flags(true);
                         return Path.Combine((string)ClientDomain.Get(f, "profileDirectory"), "logs", "lobby.jsonl");
                     });
                     Until(() => File.Exists(log) && File.ReadAllText(log).Contains("\"kind\":\"router\",\"data\":{\"status\":\"mapped\""));
