@@ -36,7 +36,7 @@ namespace Infinite {
             }
             try {
                 Directory.CreateDirectory(ReplayDirectory);
-                await Task.Run(new Action(RecoverInterruptedCaptures));
+                await Task.Run(RecoverInterruptedCaptures);
             } catch (Exception error) {
                 if (!IsDisposed && generation == replayRefreshGeneration)
                     replaysInfo.Text = error.Message;

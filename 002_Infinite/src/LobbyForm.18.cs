@@ -207,7 +207,7 @@ namespace Infinite
                              .Contains(me) && !Flag(Map(sublobby, "ready"), me);
             // Match 5 gives id 1073741829; unchecked lets a large match number wrap instead of
             // throwing.
-            if (!nativeCrew.Ready(crewGeneration, unchecked((int)0x40000000 +
+            if (!nativeCrew.Ready(crewGeneration, unchecked(0x40000000 +
                 matchID), ready, autostart))
                 return;
 

@@ -63,9 +63,9 @@ namespace Infinite {
                 NumericUpDown minimum = new NumericUpDown();
                 // The range is set before Value so the saved minimum is checked against 3..6; a
                 // value outside it makes NumericUpDown throw.
-                minimum.Minimum = new decimal(3);
-                minimum.Maximum = new decimal(6);
-                minimum.Value = (decimal)(options == null ? 3 : LobbyForm.Number(options, "minimum"));
+                minimum.Minimum = 3;
+                minimum.Maximum = 6;
+                minimum.Value = options == null ? 3 : LobbyForm.Number(options, "minimum");
                 minimum.Width = 260;
 
                 room.teams = RoomChoice(
@@ -131,7 +131,7 @@ namespace Infinite {
                 // control for one row.
                 for (int row = 0; row < fields.Length; row++) {
                     // Row 7 holds the three stacked shuffle checkboxes and needs the taller row.
-                    grid.RowStyles.Add(new RowStyle(SizeType.Absolute, (float)(row == 7 ? 90 : 42)));
+                    grid.RowStyles.Add(new RowStyle(SizeType.Absolute, row == 7 ? 90 : 42));
                     grid.Controls.Add(TextLabel(labels[row], 10, muted), 0, row);
                     grid.Controls.Add(fields[row], 1, row);
                 }
@@ -216,7 +216,7 @@ namespace Infinite {
 
             try {
                 try {
-                    UpdateResult result = await Task.Run<UpdateResult>(new Func<UpdateResult>(LobbyForm.CheckForUpdate));
+                    UpdateResult result = await Task.Run(LobbyForm.CheckForUpdate);
 
                     // Closing is checked again because the form may have started closing during
                     // the background check.
@@ -234,7 +234,7 @@ namespace Infinite {
                     // The restart button is added only once, even if the prompt is shown again.
                     if (updateNow == null) {
                         updateNow = updateBar.AddAction("Restart now", ButtonKind.Accent);
-                        updateNow.Click += new EventHandler(UpdateClicked);
+                        updateNow.Click += UpdateClicked;
                     }
 
                     // Starts a 30-second countdown and switches the timer to one-second ticks to

@@ -153,7 +153,7 @@ namespace Infinite
                     {
                         return;
                     }
-                    IPAddress[] addresses = await Task.Run(new Func<IPAddress[]>(this.HostAddresses));
+                    IPAddress[] addresses = await Task.Run(this.HostAddresses);
                     IPAddress lobby = addresses.FirstOrDefault(LobbyForm.Ipv4);
                     if (lobby == null)
                     {
