@@ -82,11 +82,11 @@ public sealed partial class LobbyForm : ChromeForm {
         // This is the time left to the deadline, clamped to 0–10000 ms. A deadline 12.5 s away
         // gives 10000, and one already past gives 0. If the deadline fails to parse, it stays
         // DateTime.MinValue, which also gives 0.
-        int ready = (int)Math.Max(0, Math.Min(10000, (deadline.ToUniversalTime() - LobbyNow).TotalMilliseconds));
+        int remainingMs = (int)Math.Max(0, Math.Min(10000, (deadline.ToUniversalTime() - LobbyNow).TotalMilliseconds));
         if (stage == "ready") {
             BindCrewOffer(agreement);
-            bool origin = Flag(Map(agreement, "ready"), me);
-            if (nativeCrew.Ready(crewGeneration, Number(agreement, "attempt"), targeted && !origin, ready)) crewReadyRequested = true;
+            bool readied = Flag(Map(agreement, "ready"), me);
+            if (nativeCrew.Ready(crewGeneration, Number(agreement, "attempt"), targeted && !readied, remainingMs)) crewReadyRequested = true;
         } else nativeCrew.CancelReady();
         // Each new agreement copies the replay prefix up to the agreed frame. It then requires the
         // paused checkpoint there to hash to the agreed state before any later stage can run.
@@ -118,8 +118,8 @@ public sealed partial class LobbyForm : ChromeForm {
             if (targeted && !Flag(Map(agreement, "caught_up"), me))
                 await AcknowledgeNativeHandoverAsync(agreement, false, true);
         } else if (stage == "ready") {
-            bool man = Flag(Map(agreement, "ready"), me);
-            if (targeted && !man && crewReadyRequested && ready > 0) await AcknowledgeNativeHandoverAsync(agreement, false, false);
+            bool readied = Flag(Map(agreement, "ready"), me);
+            if (targeted && !readied && crewReadyRequested && remainingMs > 0) await AcknowledgeNativeHandoverAsync(agreement, false, false);
         } else {
             nativeCrew.CancelReady();
             if (stage == "connecting" && targeted) {

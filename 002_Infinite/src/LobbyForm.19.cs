@@ -23,8 +23,8 @@ public sealed partial class LobbyForm : ChromeForm {
         var nativeRoom = Wire.S(sublobby, "native_room");
         var me = Wire.S(state, "me");
         var match = Number(sublobby, "match");
-        var players = sublobby.ContainsKey("controllers") ? sublobby["controllers"] : null;
-        bool mePlaying = Strings(players).Contains(me);
+        var controllers = sublobby.ContainsKey("controllers") ? sublobby["controllers"] : null;
+        bool mePlaying = Strings(controllers).Contains(me);
         // Connects once per prepared phase: the return skips the rest of this pass, and the game,
         // watch and viewing checks stop a second connect.
         if (phase == "prepared" && mePlaying && game == null && !watchStarting && viewing == null) {
@@ -99,12 +99,12 @@ public sealed partial class LobbyForm : ChromeForm {
         if (sublobby != null && Wire.S(sublobby, "phase") == "handover" && nativeCrew != null)
             await BeginNativeHandoverAsync();
         else if (sublobby != null && pendingRoomReady == "") {
-            int ready = Number(sublobby, "match");
+            int match = Number(sublobby, "match");
             // A non-empty pendingRoomReady blocks a second ready until the request ends. The
             // finally clears it even when the request fails.
-            pendingRoomReady = Wire.S(sublobby, "id") + ":" + ready;
+            pendingRoomReady = Wire.S(sublobby, "id") + ":" + match;
             roomReadyButton.Enabled = false;
-            try { await RoomAction("sublobby_ready", D("match", ready)); }
+            try { await RoomAction("sublobby_ready", D("match", match)); }
             finally { pendingRoomReady = ""; RenderRoomDetails(); }
         }
     }

@@ -242,8 +242,8 @@ namespace Infinite {
                     updateRestartAt = DateTime.UtcNow.AddSeconds(30.0);
                     updateTimer.Interval = 1000;
                     TickUpdateBar();
-                } catch (Exception a) {
-                    Log("update", LobbyForm.D(new object[2] { "message", a.Message }));
+                } catch (Exception error) {
+                    Log("update", LobbyForm.D(new object[2] { "message", error.Message }));
                 }
             } finally {
                 // Cleared even after an early return or an error, so later ticks can check again.
