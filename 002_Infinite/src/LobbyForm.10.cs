@@ -27,8 +27,7 @@ namespace Infinite {
       // If the form closed or a newer recovery began meanwhile, this session is stale; log it out
       // and keep the current api.
       if (closing || recoveryGeneration != generation) {
-        var retiring=replacement;
-        await Task.Run(()=>retiring.Call("logout",null));
+        await Task.Run(()=>replacement.Call("logout",null));
         return;
       }
       api=replacement;

@@ -83,8 +83,7 @@ namespace Infinite {
             string why = ChallengeBlocker(p, gameID);
             // An empty string from ChallengeBlocker means the challenge is allowed.
             if (why != "") throw new Exception(why + ".");
-            Dictionary<string, object> reply = await Request("challenge", D("target", Wire.S(p, "id"), "game", gameID));
-            state = reply; ApplyState(state);
+            state = await Request("challenge", D("target", Wire.S(p, "id"), "game", gameID)); ApplyState(state);
         }
 
         void PreviewChallengeSound(SettingsCard v) {

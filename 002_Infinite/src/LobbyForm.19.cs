@@ -92,8 +92,7 @@ public sealed partial class LobbyForm : ChromeForm {
         // A caller's dictionary is modified in place and gains the sublobby key.
         var body = extra ?? D();
         body["sublobby"] = Wire.S(sublobby, "id");
-        var state = await Request(action, body);
-        ApplyState(state);
+        ApplyState(await Request(action, body));
     }
     async Task SafeCrewHandoverAsync() {
         if (sublobby != null && Wire.S(sublobby, "phase") == "handover" && nativeCrew != null)
@@ -116,8 +115,7 @@ public sealed partial class LobbyForm : ChromeForm {
         string code = await AskText("Join a room", "The room's invite code", "");
         // A blank code sends nothing.
         if (string.IsNullOrWhiteSpace(code)) return;
-        var state = await Request("sublobby_join", D("code", code.Trim()));
-        ApplyState(state);
+        ApplyState(await Request("sublobby_join", D("code", code.Trim())));
         SelectLobbySection("rooms");
     }
 }
