@@ -14,7 +14,7 @@ namespace Infinite {
       localVariantID=id; Save();
       await Task.FromResult(0);
     }
-    private async Task recoverIdentity() {
+    private async Task RecoverIdentity() {
       if (closing) return;
       if (game == null) { await Connect(); return; }
       // Captured before any await so later checks can detect a newer recovery.

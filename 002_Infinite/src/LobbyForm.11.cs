@@ -55,7 +55,7 @@ namespace Infinite{
                 if(failure!=null&&!closing&&generation==this.generation){
                     // A 401 tries session recovery. If that fails, the failure is reported
                     // instead.
-                    var apiError=failure as ApiException;if(apiError!=null&&apiError.StatusCode==401)try{await recoverIdentity();lastLobbyError="";}catch(Exception session){LobbyFailure(session);}else LobbyFailure(failure);
+                    var apiError=failure as ApiException;if(apiError!=null&&apiError.StatusCode==401)try{await RecoverIdentity();lastLobbyError="";}catch(Exception session){LobbyFailure(session);}else LobbyFailure(failure);
                 }
             }finally{polling=false;}
         }
