@@ -17,14 +17,14 @@ namespace Infinite {
     private async Task RecoverIdentity() {
       if (closing) return;
       if (game == null) { await Connect(); return; }
-      // Captured before any await so later checks can detect a newer recovery.
+      // Captured before any await so later checks can detect a reconnect.
       int recoveryGeneration = generation;
       var replacement=new Api(url,localHTTP);
       await netGate.WaitAsync();
       try {
       var watcher=viewing;
       var response=await Task.Run(()=>replacement.Call("hello",HelloData(watcher==null)));
-      // If the form closed or a newer recovery began meanwhile, this session is stale; log it out
+      // If the form closed or a reconnect began meanwhile, this session is stale; log it out
       // and keep the current api.
       if (closing || recoveryGeneration != generation) {
         await Task.Run(()=>replacement.Call("logout",null));
