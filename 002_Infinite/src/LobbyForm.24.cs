@@ -13,7 +13,7 @@ namespace Infinite
 {
     public sealed partial class LobbyForm : ChromeForm
     {
-        // Set while a challenge is open; closing a sub-lobby drops it.
+        // Nothing sets it; closing a sub-lobby clears it.
         Dictionary<string, object> challenge;
 
         // Saved online replays live in the profile, beside the recording cache.
