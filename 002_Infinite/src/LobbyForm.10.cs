@@ -14,21 +14,20 @@ namespace Infinite {
       localVariantID=id; Save();
       await Task.FromResult(0);
     }
-    private async Task recoverIdentity() {
+    private async Task RecoverIdentity() {
       if (closing) return;
       if (game == null) { await Connect(); return; }
-      // Captured before any await so later checks can detect a newer recovery.
+      // Captured before any await so later checks can detect a reconnect.
       int recoveryGeneration = generation;
       var replacement=new Api(url,localHTTP);
       await netGate.WaitAsync();
       try {
       var watcher=viewing;
       var response=await Task.Run(()=>replacement.Call("hello",HelloData(watcher==null)));
-      // If the form closed or a newer recovery began meanwhile, this session is stale; log it out
+      // If the form closed or a reconnect began meanwhile, this session is stale; log it out
       // and keep the current api.
       if (closing || recoveryGeneration != generation) {
-        var retiring=replacement;
-        await Task.Run(()=>retiring.Call("logout",null));
+        await Task.Run(()=>replacement.Call("logout",null));
         return;
       }
       api=replacement;

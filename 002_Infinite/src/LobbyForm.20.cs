@@ -14,7 +14,7 @@ namespace Infinite {
             Dictionary<string, object> options = edit ? LobbyForm.Map(sublobby, "options") : null;
 
             using (Form dialog = Dialog(edit ? "Room setup" : "Create room", 610, 570)) {
-                ga room = new ga();
+                RoomSetupControls room = new RoomSetupControls();
                 TableLayoutPanel grid = new TableLayoutPanel();
                 grid.Dock = DockStyle.Fill;
                 grid.ColumnCount = 2;
@@ -63,9 +63,9 @@ namespace Infinite {
                 NumericUpDown minimum = new NumericUpDown();
                 // The range is set before Value so the saved minimum is checked against 3..6; a
                 // value outside it makes NumericUpDown throw.
-                minimum.Minimum = new decimal(3);
-                minimum.Maximum = new decimal(6);
-                minimum.Value = (decimal)(options == null ? 3 : LobbyForm.Number(options, "minimum"));
+                minimum.Minimum = 3;
+                minimum.Maximum = 6;
+                minimum.Value = options == null ? 3 : LobbyForm.Number(options, "minimum");
                 minimum.Width = 260;
 
                 room.teams = RoomChoice(
@@ -131,15 +131,15 @@ namespace Infinite {
                 // control for one row.
                 for (int row = 0; row < fields.Length; row++) {
                     // Row 7 holds the three stacked shuffle checkboxes and needs the taller row.
-                    grid.RowStyles.Add(new RowStyle(SizeType.Absolute, (float)(row == 7 ? 90 : 42)));
+                    grid.RowStyles.Add(new RowStyle(SizeType.Absolute, row == 7 ? 90 : 42));
                     grid.Controls.Add(TextLabel(labels[row], 10, muted), 0, row);
                     grid.Controls.Add(fields[row], 1, row);
                 }
 
                 // The handler is attached after the saved kind is selected, so sync runs once here
                 // to set up the initial state.
-                room.sync = new Action(room.bau);
-                room.kind.SelectedIndexChanged += new EventHandler(room.bav);
+                room.sync = room.EnableForKind;
+                room.kind.SelectedIndexChanged += room.KindChanged;
                 room.sync();
 
                 // The click action does nothing; DialogResult.OK is what closes the dialog. It
@@ -216,7 +216,7 @@ namespace Infinite {
 
             try {
                 try {
-                    UpdateResult result = await Task.Run<UpdateResult>(new Func<UpdateResult>(LobbyForm.CheckForUpdate));
+                    UpdateResult result = await Task.Run(LobbyForm.CheckForUpdate);
 
                     // Closing is checked again because the form may have started closing during
                     // the background check.
@@ -234,7 +234,7 @@ namespace Infinite {
                     // The restart button is added only once, even if the prompt is shown again.
                     if (updateNow == null) {
                         updateNow = updateBar.AddAction("Restart now", ButtonKind.Accent);
-                        updateNow.Click += new EventHandler(UpdateClicked);
+                        updateNow.Click += UpdateClicked;
                     }
 
                     // Starts a 30-second countdown and switches the timer to one-second ticks to
@@ -242,8 +242,8 @@ namespace Infinite {
                     updateRestartAt = DateTime.UtcNow.AddSeconds(30.0);
                     updateTimer.Interval = 1000;
                     TickUpdateBar();
-                } catch (Exception a) {
-                    Log("update", LobbyForm.D(new object[2] { "message", a.Message }));
+                } catch (Exception error) {
+                    Log("update", LobbyForm.D(new object[2] { "message", error.Message }));
                 }
             } finally {
                 // Cleared even after an early return or an error, so later ticks can check again.

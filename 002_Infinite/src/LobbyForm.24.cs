@@ -13,7 +13,7 @@ namespace Infinite
 {
     public sealed partial class LobbyForm : ChromeForm
     {
-        // Set while a challenge is open; closing a sub-lobby drops it.
+        // Nothing sets it; closing a sub-lobby clears it.
         Dictionary<string, object> challenge;
 
         // Saved online replays live in the profile, beside the recording cache.
@@ -290,18 +290,18 @@ namespace Infinite
         /// challenger settings to winner-stays rooms (kind 0); sync enables only the ones that
         /// apply to the chosen kind.
         /// </summary>
-        sealed class ga
+        sealed class RoomSetupControls
         {
             public ComboBox kind, teams, order, challengers;
             public CheckBox autoTeams, autoOrder, autoQueue;
             public Action sync;
-            public void bau()
+            public void EnableForKind()
             {
                 bool team = kind.SelectedIndex == 1;
                 teams.Enabled = order.Enabled = autoTeams.Enabled = autoOrder.Enabled = team;
                 challengers.Enabled = autoQueue.Enabled = !team;
             }
-            public void bav(object sender, EventArgs e) { sync(); }
+            public void KindChanged(object sender, EventArgs e) { sync(); }
         }
     }
 }
