@@ -8,7 +8,7 @@ using System.Windows.Forms;
 
 namespace Infinite {
   public sealed partial class LobbyForm : ChromeForm {
-    private async Task switchGame(string id) {
+    private async Task SwitchGame(string id) {
       if (game != null || room != null) throw new Exception("Finish the current session first.");
       if (!Variants().Any(v=>Wire.S(v, "id").Equals(id, StringComparison.OrdinalIgnoreCase))) throw new Exception("Unknown game");
       localVariantID=id; Save();

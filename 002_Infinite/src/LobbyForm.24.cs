@@ -277,7 +277,7 @@ namespace Infinite
         // Training from the game menu: the chosen game becomes the last one played, as a Play offline row makes it.
         async void StartTraining(string id)
         {
-            try { await switchGame(id); await StartTraining(); }
+            try { await SwitchGame(id); await StartTraining(); }
             catch (Exception e) { Failure(e.Message); }
         }
 

@@ -434,7 +434,7 @@ namespace Infinite {
 				MenuItem row = menu.Add(Wire.S(v, "name").ToUpperInvariant(), async delegate
 				{
 					if (training) { StartTraining(id); return; }
-					try { await switchGame(id); await StartLocalStrikesAsync(); }
+					try { await SwitchGame(id); await StartLocalStrikesAsync(); }
 					catch (Exception e) { Failure(e.Message); }
 				}, ok);
 				if (!ok) row.Tip = training && !VariantTrainingSupported(v) ? "No training for this game" : "Finish your current session first";
