@@ -116,7 +116,7 @@ namespace Infinite
             if (await SignInAccount()) await Connect();
         }
 
-        async Task DropRank()
+        async Task ToggleRankedQueue()
         {
             // While already queued this acts as a cancel, and it returns before the Free check so
             // a queued player can always leave.

@@ -301,7 +301,7 @@ namespace Infinite
         Task WatchPlayer(Dictionary<string, object> p) { return WatchLive(Wire.S(p, "watch_room")); }
 
         // A match line in the chat does not replace a match you already watch.
-        Task Whisper(string room, bool replace)
+        Task WatchFromChat(string room, bool replace)
         {
             if (!replace && watchingRoom != "" && watchingRoom != room) throw new InvalidOperationException("Stop watching first.");
             return WatchLive(room);

@@ -146,7 +146,7 @@ namespace Infinite
         chatText=new ChatFeed { Dock=DockStyle.Fill };
         chatText.WatchRequested += async delegate(string id)
         {
-            if (!await SafeAsync(delegate { return Whisper(id, false); })) Failure("Could not whisper that player.");
+            if (!await SafeAsync(delegate { return WatchFromChat(id, false); })) Failure("Could not whisper that player.");
         };
         chatText.LinkRequested += delegate { OpenPatchNotes(); };
         chatText.NameClicked += delegate(string who, Point at)

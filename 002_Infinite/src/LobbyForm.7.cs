@@ -162,7 +162,7 @@ namespace Infinite {
             rankedBar = new InfoBar(BarKind.Info) { OwnerSetsVisible = true };
             rankedQueueButton = rankedBar.AddAction("Queue ranked", ButtonKind.Accent);
             rankedFormatButton = rankedBar.AddAction("FT2 / FT3 / FT5", ButtonKind.Outline);
-            Bind(rankedQueueButton, () => DropRank(), e => Failure(e.Message));
+            Bind(rankedQueueButton, () => ToggleRankedQueue(), e => Failure(e.Message));
             rankedFormatButton.Click += (sender, args) => ShowRankedFormats();
             rankedBar.Visible = false;
         }
