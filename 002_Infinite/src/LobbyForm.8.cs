@@ -82,7 +82,7 @@ namespace Infinite
                     return;
                 }
                 string name = Path.Combine(directory, (string)list.Items[list.SelectedIndex] + ".ggpr");
-                string why = TrialUploads.RemovalReason(directory, name);
+                string why = TrialUploads.SubmissionBlocker(directory, name);
                 bool submitting = why == null && TrialUploads.State(directory, name,
                     Trials.StateFileName(name),
                     () => File.Exists(Path.Combine(directory, Trials.UploadClaim(name)))) == "submitting";

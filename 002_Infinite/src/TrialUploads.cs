@@ -9,7 +9,7 @@ namespace Infinite {
     /// <summary>
     /// Why the take cannot be submitted, or null when it can.
     /// </summary>
-    public static string RemovalReason(string directory, string name) {
+    public static string SubmissionBlocker(string directory, string name) {
       string take = Path.GetFileNameWithoutExtension(name);
       if (!TrialSubmissionClient.ValidTake(take) || !string.Equals(Path.GetFullPath(Path.GetDirectoryName(name)),
         Path.GetFullPath(directory).TrimEnd('\\', '/'), System.StringComparison.OrdinalIgnoreCase))
