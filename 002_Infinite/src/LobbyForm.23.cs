@@ -27,9 +27,6 @@ namespace Infinite
             return d != null && d.ContainsKey(key) && d[key] != null ? Convert.ToInt32(d[key]) : 0;
         }
 
-        // The form itself picks sections: a lobby tab, or "settings" for the settings card.
-        LobbyForm section { get { return this; } }
-
         async void SelectSection(string key)
         {
             if (key != "settings") { SelectLobbySection(key); return; }

@@ -13,9 +13,6 @@ namespace Infinite
 {
     public sealed partial class LobbyForm : ChromeForm
     {
-        // Nothing sets it; closing a sub-lobby clears it.
-        Dictionary<string, object> challenge;
-
         // Saved online replays live in the profile, beside the recording cache.
         string ReplayDirectory { get { return Path.Combine(profileDirectory, "replays"); } }
 
@@ -237,9 +234,6 @@ namespace Infinite
             if (why != "") Failure(why);
             return Task.FromResult(why == "");
         }
-
-        // Menus fade into a card over the lobby; the form itself holds it.
-        LobbyForm selectedMenu { get { return this; } }
 
         /// <summary>
         /// Shows next as a card over the lobby. With an after step, the card stays up while it

@@ -170,7 +170,7 @@ public sealed partial class LobbyForm : ChromeForm {
         if (File.Exists(record) && new FileInfo(record).Length<=262144 &&
           Flag(ReadJson(record),"attempted")) recordingTrialLaunch=true;
       } catch(Exception recordFailure) { Log("trial.record.read",D("error",recordFailure.Message)); }
-      selectedMenu.FadeInto(TrialsStatusPanel(),delegate{StartVanillaTrialSuiteAsync();return Task.FromResult(0);});
+      FadeInto(TrialsStatusPanel(),delegate{StartVanillaTrialSuiteAsync();return Task.FromResult(0);});
     },true);
     if (OriginalTrialsSupported()) trialPanel.Add("3RD STRIKE ORIGINAL · SAMPLE_MAKER42",
       delegate { StartOriginalTrialSuiteAsync(); },true);
@@ -193,7 +193,7 @@ public sealed partial class LobbyForm : ChromeForm {
       if (transport != null && Wire.S(transport.Hello, "status") == "pairing" &&
           MessageBox.Show(this, "Pair again so the game uses these input bindings.",
           "Emulator settings saved", MessageBoxButtons.OK, MessageBoxIcon.Information) == DialogResult.OK) {
-        await selectedMenu.FadeInto(PairingPanel());
+        await FadeInto(PairingPanel());
       } else MessageBox.Show(this, "Emulator and game-control settings have been saved.",
         "Settings saved", MessageBoxButtons.OK, MessageBoxIcon.Information);
     } else if (nativeCrew != null && nativeCrew.Persistent) {
@@ -226,7 +226,7 @@ public sealed partial class LobbyForm : ChromeForm {
         var finish = transport.FinishClose(8);
         // Waits at most 3 seconds for the room to finish closing.
         if (finish != null) await Task.WhenAny(finish, Task.Delay(3000));
-        sublobby = null; rankedSet = null; challenge = null;
+        sublobby = null; rankedSet = null;
         Log("sublobby.cancel", D("phase","challenge"));
         // Environment.Exit is used because this close was already cancelled.
         transport.Reset(); Environment.Exit(0);

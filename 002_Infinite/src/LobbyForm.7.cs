@@ -63,7 +63,7 @@ namespace Infinite {
                 case "Live": SelectLobbySection("live"); break; case "Rooms": SelectLobbySection("rooms"); break; case "Replays": SelectLobbySection("replays"); break;
                 // Selecting the section is queued, and DoEvents lets it run before the scenario
                 // returns.
-                case "Settings": BeginInvoke(new Action(() => section.SelectSection("settings"))); Application.DoEvents(); break; case "Avatar menu": ShowAvatarMenu(); break;
+                case "Settings": BeginInvoke(new Action(() => SelectSection("settings"))); Application.DoEvents(); break; case "Avatar menu": ShowAvatarMenu(); break;
                 case "Filter menu": ShowFilterMenu(); break;
                 case "Play offline menu": ShowGameMenu(localPlay, false); break;
                 case "Error": Failure("Lobby busy; retry shortly"); break;
