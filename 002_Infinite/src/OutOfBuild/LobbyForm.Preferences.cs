@@ -15,7 +15,7 @@ using System.Windows.Forms;
 
 namespace Infinite {
 public sealed partial class LobbyForm {
-    // From LobbyForm.Lifecycle.cs.
+    // From LobbyForm.Dialogs.cs.
     async Task LaunchLocal(String id,Boolean training){
         FailBar.Visible=false;
         try{
@@ -120,12 +120,12 @@ public sealed partial class LobbyForm {
         }finally{hardwareMenu.Close();preferences.Close();}
     }
     async Task ProbeSelected(){SetBusy(true);SetInfo("Testing the selected hardware profile…");try{await ProbeHardware();SetInfo("Selected-hardware profile complete.");}finally{SetBusy(false);}}
-    // From LobbyForm.12.cs.
+    // From LobbyForm.LocalGames.cs.
         async System.Threading.Tasks.Task ShowPreferencesAsync()
         {
             await ShowPreferences();
         }
-    // From LobbyForm.20.cs.
+    // From LobbyForm.RoomSetup.cs.
         /// <summary>
         /// An exception escaping an async void handler would be rethrown on the UI thread, so it is
         /// caught here.

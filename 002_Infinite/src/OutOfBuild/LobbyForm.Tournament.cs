@@ -25,7 +25,7 @@ public sealed partial class LobbyForm {
         await api.Social(action,new Dictionary<String,Object>{{"user",user},{"reason",action=="report"?"Reported by player":""},{"comment",action=="report"?"Sent from Infinite's player list":""}});
         await Refresh();
     }
-    // From LobbyForm.2.cs.
+    // From LobbyForm.Variants.cs.
         async System.Threading.Tasks.Task SwitchVariant(string id)
         {
             var changing = variantID != id; variantID = id;
@@ -98,11 +98,11 @@ public sealed partial class LobbyForm {
             try { data = await Request("CREATE_TOURNAMENT", D("build", ActiveBuild(), "code", code)); } catch (ApiException error) { Failure(error.Message); return; }
             Apply(data); timer.Start();
         }
-    // From LobbyForm.14.cs.
+    // From LobbyForm.Actions.cs.
         async Task PlayedGame(string id, bool training) {
             await SwitchVariant(id); if (training) await TrainingPlay(); else await LocalPlay(); if (game != null || demo) launchBar.Show((training ? "Training" : "Playing offline") + " · " + GameName(id), "opening the game window");
         }
-    // From LobbyForm.5.cs.
+    // From LobbyForm.Menus.cs.
 		async Task SetAvailability(string value)
 		{
 			// Nothing happens without a snapshot, with a local snapshot, or with no api outside
