@@ -149,14 +149,14 @@ namespace Infinite {
             Dictionary<string, object> boundary = Map(agreement, "boundary");
             // The agreement's match, epoch, attempt and boundary values are sent back as they were
             // received, so the server can tie this ack to that exact offer.
-            await RoomAction("sublobby_handover_ack", D(new object[] {
+            await RoomAction("sublobby_handover_ack", D(
                 "match", Number(agreement, "match"),
                 "epoch", Number(agreement, "epoch"),
                 "attempt", Number(agreement, "attempt"),
                 "frame", Number(boundary, "frame"),
                 "state", Wire.S(boundary, "state"),
                 "inputs", Wire.S(boundary, "inputs"),
-                "loaded", loaded, "caught_up", caughtUp }));
+                "loaded", loaded, "caught_up", caughtUp));
         }
 
         async Task BeginNativeHandoverAsync()
@@ -214,9 +214,9 @@ namespace Infinite {
             temporaryCapture = !saveReplays;
             recording = new ReplayCapture(temporaryCapture ?
                 Path.Combine(profileDirectory, "cache", "recording") :
-                ReplayDirectory, D(new object[] {
+                ReplayDirectory, D(
                     "game", variantID, "build", ActiveBuild(),
-                    "players", username, "side", Number(connection, "side") }),
+                    "players", username, "side", Number(connection, "side")),
                 continuation, nativeCrew.EpochPath(generation, "journal"));
             transport.AttachEmulator(emulatorPort);
             nativeCrew.PreparePlayer(generation, emulatorPort,

@@ -219,7 +219,7 @@ namespace Infinite
                     {
                         // Under a launch override, setup is skipped and replaced by a synthetic
                         // ready result with no preferences.
-                        setup = D(new object[] { "status", "ready", "preferences", new object[0] });
+                        setup = D("status", "ready", "preferences", new object[0]);
                     }
                     else
                     {
@@ -237,11 +237,10 @@ namespace Infinite
                     if (Wire.S(setup, "status") == "error" && UpdateFlow.PortableSetup(folder) != ""
                         && Wire.S(setup, "message").IndexOf("ROM", StringComparison.Ordinal) >= 0)
                     {
-                        setup = D(new object[]
-                        {
+                        setup = D(
                             "status", "needs_source", "message", "", "folder", source,
                             "problem", Wire.S(setup, "message")
-                        });
+                        );
                     }
                     if (Wire.S(setup, "status") == "needs_source")
                     {
@@ -278,7 +277,7 @@ namespace Infinite
                     LoadPreferences();
                     SyncVariantPicker();
                     prepared = true;
-                    Log("setup", D(new object[] { "status", "ready", "build", ActiveBuild(), "preferences", setup["preferences"] }));
+                    Log("setup", D("status", "ready", "build", ActiveBuild(), "preferences", setup["preferences"]));
                     await ResolveLobbyRoute();
 
                     // Sign-in is checked before the display name. Settings are saved and the

@@ -155,7 +155,7 @@ namespace Infinite {
                 }
 
                 // D takes flat key/value pairs, so 20 entries make 10 settings.
-                Dictionary<string, object> settings = LobbyForm.D(new object[20] {
+                Dictionary<string, object> settings = LobbyForm.D(
                     "kind", room.kind.SelectedIndex == 1 ? "3v3" : "winner_stays",
                     "game", ((GameChoice)game.SelectedItem).ID,
                     "private", access.SelectedIndex == 1,
@@ -166,14 +166,14 @@ namespace Infinite {
                     "auto_teams", room.autoTeams.Checked,
                     "auto_order", room.autoOrder.Checked,
                     "auto_challengers", room.autoQueue.Checked
-                });
+                );
 
                 if (edit) {
-                    await RoomAction("sublobby_configure", LobbyForm.D(new object[] { "options", settings }));
+                    await RoomAction("sublobby_configure", LobbyForm.D("options", settings));
                 } else {
                     // A new room takes its state from the create response; an edit goes through
                     // RoomAction.
-                    ApplyState(await Request("sublobby_create", LobbyForm.D(new object[2] { "options", settings })));
+                    ApplyState(await Request("sublobby_create", LobbyForm.D("options", settings)));
                 }
 
                 SelectLobbySection("rooms");
@@ -228,7 +228,7 @@ namespace Infinite {
                     updateVersion = result.Version.Replace('_', ' ');
                     Log(
                         "update",
-                        LobbyForm.D(new object[2] { "version", result.Version })
+                        LobbyForm.D("version", result.Version)
                     );
 
                     // The restart button is added only once, even if the prompt is shown again.
@@ -243,7 +243,7 @@ namespace Infinite {
                     updateTimer.Interval = 1000;
                     TickUpdateBar();
                 } catch (Exception error) {
-                    Log("update", LobbyForm.D(new object[2] { "message", error.Message }));
+                    Log("update", LobbyForm.D("message", error.Message));
                 }
             } finally {
                 // Cleared even after an early return or an error, so later ticks can check again.
