@@ -58,11 +58,7 @@ namespace Infinite
                 this.url = "http://127.0.0.1:8790/";
                 this.localHTTP = true;
                 this.hostMode = true;
-                this.Log("lobby_route", LobbyForm.D(new object[]
-                {
-                    "mode",
-                    "local host detected"
-                }));
+                this.Log("lobby_route", LobbyForm.D("mode", "local host detected"));
             }
         }
 
@@ -130,11 +126,7 @@ namespace Infinite
                         }
                         catch (Exception logoutError)
                         {
-                            this.Log("logout", LobbyForm.D(new object[]
-                            {
-                                "message",
-                                logoutError.Message
-                            }));
+                            this.Log("logout", LobbyForm.D("message", logoutError.Message));
                         }
                         this.api = null;
                     }
@@ -177,11 +169,7 @@ namespace Infinite
                         .Select(x => x.Address + ":" + current.ExternalPort)
                         .Take(8)
                         .ToArray();
-                    await this.Request("lan", LobbyForm.D(new object[]
-                    {
-                        "endpoints",
-                        endpoints
-                    }));
+                    await this.Request("lan", LobbyForm.D("endpoints", endpoints));
                     this.reconnect.Text = "Reconnect";
                     this.identityText = this.username + "  ·  " + this.region;
                     this.SyncAvatar();
@@ -235,22 +223,10 @@ namespace Infinite
                 if (!this.closing && epoch == this.generation && current == this.transport)
                 {
                     this.mapping = found;
-                    this.Log("router", LobbyForm.D(new object[]
-                    {
-                        "status",
-                        "mapped",
-                        "port",
-                        found.Port,
-                        "address",
-                        found.ExternalAddress
-                    }));
+                    this.Log("router", LobbyForm.D("status", "mapped", "port", found.Port, "address", found.ExternalAddress));
                     // Goes through Request, so a reconnect in the meantime cancels it, and the
                     // exception is logged below.
-                    await this.Request("mapped", LobbyForm.D(new object[]
-                    {
-                        "port",
-                        found.Port
-                    }));
+                    await this.Request("mapped", LobbyForm.D("port", found.Port));
                 }
                 else
                 {
@@ -259,13 +235,7 @@ namespace Infinite
             }
             catch (Exception exception)
             {
-                this.Log("router", LobbyForm.D(new object[]
-                {
-                    "status",
-                    "optional setup unavailable",
-                    "message",
-                    exception.Message
-                }));
+                this.Log("router", LobbyForm.D("status", "optional setup unavailable", "message", exception.Message));
             }
         }
     }
