@@ -285,8 +285,9 @@ public sealed class OfflineClient : MarshalByRefObject {
     }
     public string[] Launched() { lock (Launches) return Launches.ToArray(); }
     public bool Playing() { return On(() => { var g = (Process)Field("game").GetValue(form); return g != null; }); }
-    // Closes the game window as its close box does, once it is open; the client's poll then frees the lobby.
-    public int EndGame() { var g = On(() => (Process)Field("game").GetValue(form)); Thread.Sleep(2000); g.CloseMainWindow(); if (!g.WaitForExit(10000)) throw new TimeoutException(); return g.ExitCode; }
+    // Closes the game window as its close box does, once it is open; the client's poll then frees the lobby. The exit code
+    // is read on the UI thread, before the poll there disposes of the process.
+    public int EndGame() { var g = On(() => (Process)Field("game").GetValue(form)); Thread.Sleep(2000); return On(() => { g.CloseMainWindow(); if (!g.WaitForExit(10000)) throw new TimeoutException(); return g.ExitCode; }); }
     // The environment the running game was started with (Linux).
     public string GameEnv() { return File.ReadAllText("/proc/" + On(() => ((Process)Field("game").GetValue(form)).Id) + "/environ"); }
     // "card" stands for the settings card the Export ROMs menu belongs to.
